@@ -1,0 +1,7 @@
+namespace Galvoto.Revit.Configuration;
+
+public sealed record ProjectPresetAssignment(
+    ProjectPresetKey Key,
+    string PresetId,
+    string PresetName,
+    DateTime SavedAtUtc);

@@ -1,0 +1,7 @@
+namespace Galvoto.Revit.Emz;
+
+/// <summary>
+/// As a record, equal counts compare equal.
+/// </summary>
+internal sealed record EmzWriteBackSiteCounts(
+    int PlacedSites, int AutoHandledSites, int FailedSites);

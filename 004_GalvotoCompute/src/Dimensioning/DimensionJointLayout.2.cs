@@ -1,0 +1,6 @@
+using Galvoto.Compute.Placement.Math;
+
+namespace Galvoto.Compute.Dimensioning;
+
+public static partial class DimensionJointLayout
+{}

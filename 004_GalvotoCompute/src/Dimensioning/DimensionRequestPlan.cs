@@ -1,0 +1,5 @@
+namespace Galvoto.Compute.Dimensioning;
+
+public sealed record DimensionRequestPlan(
+    IReadOnlyList<DimensionRequest> Requests,
+    IReadOnlyList<DimensionRequestSkip> Skips);

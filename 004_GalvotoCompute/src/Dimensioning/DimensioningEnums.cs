@@ -1,0 +1,93 @@
+using System;
+
+namespace Galvoto.Compute.Dimensioning;
+
+public enum DimensionChainTextSlot { Centred, PastFarFace, OppositeSide }
+
+public enum DimensionCorridorStatus { Available, DuctTooShort, NoPositiveGridSpan, OutsideViewCrop }
+
+/// <summary>
+/// Powers of two, so kinds combine; Ducts | Pipes is 3 and None means no kind.
+/// </summary>
+[Flags]
+public enum DimensionElementTypes
+{
+    None = 0,
+    Ducts = 1,
+    Pipes = 2,
+    Equipment = 4,
+    Penetrations = 8
+}
+
+[Flags]
+public enum DimensionMemberEnds
+{
+    None = 0,
+    Start = 1,
+    End = 2,
+    Both = 3
+}
+
+public enum DimensionObstacleKind { Background, Model, Annotation, Tag, DimensionValue, DimensionStroke, Text }
+
+/// <summary>
+/// Size | Offset (3) records both reasons at once.
+/// </summary>
+[Flags]
+public enum DimensionOffsetSplitReason
+{
+    None = 0,
+    Size = 1,
+    Offset = 2
+}
+
+public enum DimensionRequestSkipReason
+{
+    DuctNotEligible,
+    NoVisibleStraightGrid,
+    NoParallelGrid,
+    AlreadyDimensioned,
+    ShorterThanMinimum
+}
+
+public enum DimensionTargetKind { Grid, WallFace, WallCenterline, ColumnFace, ColumnCenter }
+
+public enum DimensionUnplacedReason
+{
+    DuctTooShort,
+    OnTheGrid,
+    OutsideCrop,
+    NoTextRoom,
+    NoFreeSpace,
+    NoRankedCandidate,
+    LostToNeighbour
+}
+
+public enum PenoDimensionSkipReason { NoParallelGrid, AlreadyDimensioned, CoveredByPenetration }
+
+public enum PenoKind { Penetration, FireDamper }
+
+public enum PenoMounting { Wall, Floor }
+
+public enum PipeDimensionSkipReason
+{
+    NotEligible,
+    ShorterThanMinimum,
+    NoVisibleStraightGrid,
+    NoParallelGrid,
+    OnGrid,
+    AlreadyDimensioned,
+    SharesPlanLine
+}
+
+public enum PipeDimensionUnplacedReason { NoRoomOnPipe, Blocked }
+
+public enum SectionConnectorShape { Other, Round, Rectangular, Oval }
+
+public enum SectionDimensionSkipReason { Hidden, NoLevelBelow, AlreadyDimensioned, ShortDucts }
+
+public enum SectionElementKind { Duct, Fitting, Accessory, Branch, Equipment }
+
+public enum SectionFittingPart { Other, Union, Transition, Branch }
+
+public enum SectionReferenceTarget { UndersideFace, Centreline }
