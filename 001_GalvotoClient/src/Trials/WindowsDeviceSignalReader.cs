@@ -96,7 +96,8 @@ public sealed class WindowsDeviceSignalReader : IDeviceSignalReader
     private static string? ReadSystemDriveSerial()
     {
         // Example: "C:\Windows\system32" gives root "C:\" and drive id "C:".
-        var root = Path.GetPathRoot(Environment.SystemDirectory);
+        var systemDirectory = Environment.SystemDirectory;
+        var root = string.IsNullOrEmpty(systemDirectory) ? null : Path.GetPathRoot(systemDirectory);
         if (string.IsNullOrWhiteSpace(root))
         {
             return null;

@@ -1,0 +1,8 @@
+namespace Galvoto.Client.Storage;
+
+public interface IDataProtector
+{
+    byte[] Protect(byte[] plaintext);
+
+    byte[] Unprotect(byte[] ciphertext);
+}
