@@ -37,8 +37,8 @@ namespace Galvoto.Revit.Host
                 using (updateService.AcquireCommandPackFolderLock(TimeSpan.FromMinutes(5)))
                 {
                     var plan = updateService.PrepareDeveloperReload();
-                    // UpdateAvailable is the only success value, for both the plan and the apply.
-                    if (plan.Result != UpdateCheckResult.UpdateAvailable)
+                    // Succeeded is the only success value, for both the plan and the apply.
+                    if (plan.Result != UpdateResult.Succeeded)
                     {
                         TaskDialog.Show("Galvoto Developer Reload", plan.ErrorMessage ?? "Developer Pack was not activated.");
                         return Result.Failed;
@@ -49,7 +49,7 @@ namespace Galvoto.Revit.Host
                     // active after apply, whether it loaded or was restored. If no active pack is
                     // reported, the prior pack is kept.
                     UpdateCommandState.CurrentPack = ClickRouterState.ActivePack ?? currentPack;
-                    if (apply.Result != UpdateCheckResult.UpdateAvailable)
+                    if (apply.Result != UpdateResult.Succeeded)
                     {
                         TaskDialog.Show("Galvoto Developer Reload", apply.ErrorMessage ?? "Developer Pack failed to load. Previous Pack was restored.");
                         return Result.Failed;

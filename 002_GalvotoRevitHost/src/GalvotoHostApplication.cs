@@ -303,7 +303,7 @@ public class GalvotoHostApplication : IExternalApplication
     /// Recovers from a Revit crash during the pack directory swap.
     /// If current\ is missing but previous\ exists, restore previous\ to current\.
     /// </summary>
-    private static void StartupRecovery(string packRootDirectory)
+    internal static void StartupRecovery(string packRootDirectory)
     {
         string currentDir = System.IO.Path.Combine(packRootDirectory, "current");
         string previousDir = System.IO.Path.Combine(packRootDirectory, "previous");

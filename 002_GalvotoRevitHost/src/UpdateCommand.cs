@@ -128,7 +128,7 @@ public sealed class UpdateCommand : IExternalCommand
             if (!UpdateAvailableDialog.Show(
                 currentPack.Version,
                 updateInfo.Version,
-                updateInfo.ReleaseNotes, isAutomatic: true))
+                updateInfo.ReleaseNotes, offerUpdate: true))
             {
                 DiagnosticLogger.Log("UpdateCommand: update declined.");
 

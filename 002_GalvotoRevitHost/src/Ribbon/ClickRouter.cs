@@ -153,11 +153,9 @@ namespace Galvoto.Revit.Host.Ribbon
                 // This only warns early. Because PostCommand runs later, exclusivity itself comes
                 // from TryEnterCommandExecution in the forwarder.
                 DiagnosticLogger.Log("  -> Command execution active. Showing warning and returning.");
-                System.Windows.MessageBox.Show(
+                ShowMessage(
                     "A Galvoto command is already running. Please wait for it to complete before clicking another button.",
-                    "Galvoto",
-                    System.Windows.MessageBoxButton.OK,
-                    System.Windows.MessageBoxImage.Information);
+                    warning: false);
                 return;
             }
 
@@ -201,11 +199,9 @@ namespace Galvoto.Revit.Host.Ribbon
                     // Cleared so a later forwarder run cannot execute a click whose post never
                     // happened.
                     ClickRouterState.ClearPendingCommand();
-                    System.Windows.MessageBox.Show(
+                    ShowMessage(
                         "Galvoto could not start that command because it is not registered in this Revit session. Try reloading the plugin or restarting Revit. If it keeps failing, use Found a bug?",
-                        "Galvoto",
-                        System.Windows.MessageBoxButton.OK,
-                        System.Windows.MessageBoxImage.Warning);
+                        warning: true);
                 }
             }
             catch (Exception postCommandError)
@@ -213,11 +209,9 @@ namespace Galvoto.Revit.Host.Ribbon
                 DiagnosticLogger.Log($"  -> PostCommand THREW: {postCommandError.GetType().Name}: {postCommandError.Message}. Clearing pending.");
                 // Same reason as above: the post failed, so the stored click must not run later.
                 ClickRouterState.ClearPendingCommand();
-                System.Windows.MessageBox.Show(
+                ShowMessage(
                     "Galvoto could not start the command: " + postCommandError.Message + ". Revit is still open. Try again, or use Found a bug? if it keeps failing.",
-                    "Galvoto",
-                    System.Windows.MessageBoxButton.OK,
-                    System.Windows.MessageBoxImage.Warning);
+                    warning: true);
             }
         }
 
@@ -228,6 +222,17 @@ namespace Galvoto.Revit.Host.Ribbon
         internal static bool TryEnterCommandExecution() => ClickRouterState.TryEnterCommandExecution();
 
         internal static void ReleaseGuard() => ClickRouterState.ExitCommandExecution();
+
+        /// <summary>
+        /// Kept out of the click handler, so the handler needs no WPF until a message is shown.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void ShowMessage(string text, bool warning) =>
+            System.Windows.MessageBox.Show(
+                text,
+                "Galvoto",
+                System.Windows.MessageBoxButton.OK,
+                warning ? System.Windows.MessageBoxImage.Warning : System.Windows.MessageBoxImage.Information);
 
         /// <summary>
         /// A linear manifest scan on every routed click, with no cache to keep in step after

@@ -1,0 +1,9 @@
+namespace Galvoto.Revit.Host.Update;
+
+public enum UpdatePhase
+{
+    Downloading,
+    Verifying,
+    Extracting,
+    Installing,
+}
