@@ -11,7 +11,6 @@ public class RibbonControl
 public class RibbonTab
 {
     public string? Id { get; set; }
-    public string? Name { get; set; }
     public string? Title { get; set; }
     public ObservableCollection<RibbonPanel> Panels { get; } = new();
 }
@@ -24,7 +23,6 @@ public class RibbonPanel
 public class RibbonPanelSource
 {
     public string? Id { get; set; }
-    public string? Name { get; set; }
     public string? Title { get; set; }
     public RibbonItemCollection Items { get; } = new();
 }

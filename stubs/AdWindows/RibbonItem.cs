@@ -19,7 +19,6 @@ public class RibbonItem
     public object? LargeImage { get; set; }
     public RibbonItemSize Size { get; set; }
     public bool IsEnabled { get; set; } = true;
-    public bool IsVisible { get; set; } = true;
     public bool ShowImage { get; set; } = true;
     public bool ShowText { get; set; } = true;
     public object? ToolTip { get; set; }

@@ -21,9 +21,9 @@ internal sealed class RevitSession
     public RevitSession(IReadOnlyList<AddinEntry> addins)
     {
         _addins = addins;
-        var application = Db.CreateApplication();
+        var application = new Autodesk.Revit.ApplicationServices.Application();
         _uiApplication = new UIApplication(application);
-        _uiControlledApplication = new UIControlledApplication(_uiApplication, Db.CreateControlledApplication(application));
+        _uiControlledApplication = new UIControlledApplication(_uiApplication, new Autodesk.Revit.ApplicationServices.ControlledApplication(application));
         AppDomain.CurrentDomain.AssemblyResolve += ResolveFromAddinFolders;
     }
 
@@ -93,6 +93,8 @@ internal sealed class RevitSession
     {
         if (_shutDown) return;
         _shutDown = true;
+        foreach (var document in _uiApplication.Application.Documents.Cast<Document>().ToList())
+            document.Close(false);
         foreach (var application in Enumerable.Reverse(_applications))
         {
             try
@@ -110,18 +112,18 @@ internal sealed class RevitSession
 
     private void Open(string path)
     {
-        var document = Db.Open(_uiApplication.Application, path);
+        var document = _uiApplication.Application.OpenDocumentFile(path);
         var uiDocument = new UIDocument(document);
         _uiApplication.ActiveUIDocument = uiDocument;
         Console.WriteLine($"[Revit] opened '{document.Title}'; active view: {uiDocument.ActiveView?.Name ?? "(none)"}");
-        foreach (var view in Db.Views(document))
+        foreach (var view in Views(document))
             Console.WriteLine($"    view {view.Id}: {view.Name}");
     }
 
     private void SetView(string nameOrId)
     {
         var uiDocument = RequireDocument();
-        var views = Db.Views(uiDocument.Document);
+        var views = Views(uiDocument.Document);
         var view = views.FirstOrDefault(v => v.Id.ToString() == nameOrId)
             ?? views.FirstOrDefault(v => string.Equals(v.Name, nameOrId, StringComparison.Ordinal))
             ?? throw new ArgumentException($"no view '{nameOrId}'");
@@ -176,30 +178,57 @@ internal sealed class RevitSession
         }
     }
 
+    /// <summary>As Revit does, a command that ends Failed or Cancelled (or throws) leaves the document as it found it.</summary>
     private void RunCommand(RevitCommandId commandId)
     {
         var entry = _commands[commandId.Name];
         Console.WriteLine($"[Revit] running command {entry.FullClassName}");
+        var document = _uiApplication.ActiveUIDocument?.Document;
+        using var changes = document is null ? null : new TransactionGroup(document, entry.Name);
+        changes?.Start();
+        var result = Result.Failed;
         try
         {
             var command = (IExternalCommand)Activator.CreateInstance(LoadType(entry))!;
             using var data = new ExternalCommandData { Application = _uiApplication };
             var message = "";
-            var result = command.Execute(data, ref message, new ElementSet());
-            Console.WriteLine($"[Revit] command {entry.FullClassName} -> {result}" + (message.Length > 0 ? $": {message}" : ""));
+            result = command.Execute(data, ref message, new ElementSet());
+            Console.WriteLine($"[Revit] command {entry.FullClassName} -> {result}");
+            if (result == Result.Failed && message.Length > 0)
+                Console.WriteLine($"[Revit] error: {message}");
         }
         catch (Exception ex)
         {
             Console.WriteLine($"[Revit] command {entry.FullClassName} threw: {ex}");
         }
+
+        if (changes is null || changes.HasEnded()) return;
+        try
+        {
+            if (result == Result.Succeeded)
+            {
+                changes.Assimilate();
+                return;
+            }
+        }
+        catch (Exception ex)
+        {
+            // A transaction the command left open.
+            Console.WriteLine($"[Revit] {ex.Message}");
+        }
+        changes.RollBack();
+        Console.WriteLine("[Revit] the command's changes were rolled back.");
     }
 
     private void Save(string path)
     {
         var uiDocument = RequireDocument();
-        Db.Save(uiDocument.Document, path);
+        uiDocument.Document.SaveAs(path);
         Console.WriteLine($"[Revit] saved '{uiDocument.Document.Title}' to {path}");
     }
+
+    private static IReadOnlyList<View> Views(Document document) =>
+        new FilteredElementCollector(document).OfClass(typeof(View)).Cast<View>().Where(v => !v.IsTemplate).ToList();
 
     private UIDocument RequireDocument() =>
         _uiApplication.ActiveUIDocument ?? throw new InvalidOperationException("no document is open");

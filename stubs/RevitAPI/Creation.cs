@@ -47,6 +47,7 @@ namespace Autodesk.Revit.Creation
             if (level != null) rec["levelId"] = level.Id.Value;
             if (J.Obj(symbol.Data, "localBox") is JObject lb) rec["localBox"] = lb.DeepClone();
             if (J.Arr(symbol.Data, "connectors") is JArray cons) rec["connectors"] = cons.DeepClone();
+            if (J.Arr(symbol.Data, "instanceParameters") is JArray ps) rec["parameters"] = ps.DeepClone();
             return (FamilyInstance)Doc.AddElement(rec);
         }
 
@@ -100,6 +101,7 @@ namespace Autodesk.Revit.Creation
                 ["bbox"] = new JObject { ["min"] = J.Of(at - new XYZ(size, size, size)), ["max"] = J.Of(at + new XYZ(size, size, size)) },
                 ["connectors"] = new JArray(Con(1, c1), Con(2, c2)),
             };
+            if (J.Arr(symbol.Data, "instanceParameters") is JArray ps) rec["parameters"] = ps.DeepClone();
             var fitting = (FamilyInstance)Doc.AddElement(rec);
             var fc = fitting.MEPModel.ConnectorManager.All().ToList();
             Connector.Link(fc[0], c1);

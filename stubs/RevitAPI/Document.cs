@@ -209,7 +209,16 @@ namespace Autodesk.Revit.DB
         {
             if (loadedFamily == null || !loadedFamily.IsEditable)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The family is not editable.");
-            var model = new JObject { ["title"] = loadedFamily.Name, ["familyDocument"] = true, ["elements"] = new JArray() };
+            // The family document holds the family's label texts: one text type and label per type of the family.
+            var elements = new JArray();
+            var id = 1;
+            foreach (var sym in ElementsOfType<FamilySymbol>().Where(s => J.Id(s.Data, "familyId") == loadedFamily.Id.Value))
+            {
+                var typeId = id++;
+                elements.Add(new JObject { ["id"] = typeId, ["class"] = "TextElementType", ["name"] = sym.Name, ["textSize"] = J.Dbl(sym.Data, "textSize", 2.5 / 304.8), ["textFont"] = J.Str(sym.Data, "textFont") ?? "Arial" });
+                elements.Add(new JObject { ["id"] = id++, ["class"] = "TextElement", ["category"] = "OST_GenericAnnotation", ["typeId"] = typeId, ["text"] = J.Str(sym.Data, "label") ?? "", ["coord"] = J.Of(XYZ.Zero) });
+            }
+            var model = new JObject { ["title"] = loadedFamily.Name, ["familyDocument"] = true, ["elements"] = elements };
             var fam = new Document(Application, model, null);
             fam.SourceFamily = loadedFamily;
             return fam;
@@ -295,17 +304,29 @@ namespace Autodesk.Revit.DB
             if (i < 0) return;
             while (_frames.Count > i + 1) RollBackFrame(_frames[_frames.Count - 1]);
             _frames.RemoveAt(i);
+            var added = new List<ElementId>();
+            var deleted = new List<ElementId>();
+            var modified = new List<ElementId>();
             foreach (var kv in f.Journal)
             {
                 var (obj, original) = kv.Value;
-                if (original == null) _elements.Remove(kv.Key);
+                var wasAlive = _elements.ContainsKey(kv.Key);
+                if (original == null)
+                {
+                    _elements.Remove(kv.Key);
+                    if (wasAlive) deleted.Add(new ElementId(kv.Key));
+                }
                 else
                 {
                     obj.Data = original;
                     _elements[kv.Key] = obj;
+                    (wasAlive ? modified : added).Add(new ElementId(kv.Key));
                 }
             }
             if (f.Kind == TxKind.Transaction) PendingFailures.Clear();
+            // Undoing a group undoes transactions it had committed: Revit reports that as a change.
+            if (f.Kind == TxKind.Group && f.Journal.Count > 0)
+                Application.RaiseDocumentChanged(new DocumentChangedEventArgs(this, UndoOperation.TransactionGroupRolledBack, f.Name, added, modified, deleted));
         }
 
         private void RaiseChanged(TxFrame f, UndoOperation op)

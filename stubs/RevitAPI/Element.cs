@@ -43,9 +43,10 @@ namespace Autodesk.Revit.DB
             get => J.Str(Data, "name") ?? DefaultName();
             set { Touch(); Data["name"] = value; }
         }
-        internal virtual string DefaultName() => "";
+        internal virtual string DefaultName() => this is ElementType ? "" : TypeElement?.Name ?? "";
 
-        public Category Category => Doc.CategoryOf(Data);
+        public Category Category => Doc.CategoryOf(Data) ?? Doc.CategoryOf(DefaultCategory);
+        internal virtual BuiltInCategory DefaultCategory => BuiltInCategory.INVALID;
         internal BuiltInCategory BuiltInCategoryValue => Category is Category c ? (BuiltInCategory)c.Id.Value : BuiltInCategory.INVALID;
 
         public ElementId LevelId => J.EId(Data, "levelId");
@@ -395,10 +396,10 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
-        public bool Set(double value) => _storage == StorageType.Double ? Write(value) : throw new Autodesk.Revit.Exceptions.ArgumentException("The parameter's storage type is not Double.");
-        public bool Set(int value) => _storage == StorageType.Integer ? Write(value) : throw new Autodesk.Revit.Exceptions.ArgumentException("The parameter's storage type is not Integer.");
-        public bool Set(string value) => _storage == StorageType.String ? Write(value) : throw new Autodesk.Revit.Exceptions.ArgumentException("The parameter's storage type is not String.");
-        public bool Set(ElementId value) => _storage == StorageType.ElementId ? Write(value) : throw new Autodesk.Revit.Exceptions.ArgumentException("The parameter's storage type is not ElementId.");
+        public bool Set(double value) => _storage == StorageType.Double ? Write(value) : false;
+        public bool Set(int value) => _storage == StorageType.Integer ? Write(value) : false;
+        public bool Set(string value) => _storage == StorageType.String ? Write(value) : false;
+        public bool Set(ElementId value) => _storage == StorageType.ElementId ? Write(value) : false;
     }
 
     public class Location : APIObject

@@ -42,7 +42,14 @@ namespace Autodesk.Revit.DB
         private JObject DimRecord(FabricationDimensionDefinition dim) =>
             DimRecords().FirstOrDefault(d => J.Str(d, "name") == dim.Name) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The part has no dimension '" + dim.Name + "'.");
 
-        public double GetDimensionValue(FabricationDimensionDefinition dim) => J.Dbl(DimRecord(dim), "value");
+        public double GetDimensionValue(FabricationDimensionDefinition dim)
+        {
+            var r = DimRecord(dim);
+            // A calculated length follows the part's centreline (it changes when the part is split).
+            if (J.Bool(r, "calculated") && dim.UnitType == FabricationDimensionUnitType.Length && dim.Name.IndexOf("Length", StringComparison.OrdinalIgnoreCase) >= 0 && LocationCurveValue != null)
+                return CenterlineLength;
+            return J.Dbl(r, "value");
+        }
         public bool IsDimensionCalculated(FabricationDimensionDefinition dim) => J.Bool(DimRecord(dim), "calculated");
         public void SetDimensionValue(FabricationDimensionDefinition dim, double value)
         {
@@ -78,10 +85,11 @@ namespace Autodesk.Revit.DB
             return CurveSplitter.Split(this, position);
         }
 
-        public static void ConnectAndCouple(Document document, Connector connector1, Connector connector2)
+        public static bool ConnectAndCouple(Document document, Connector connector1, Connector connector2)
         {
             if (connector1.Origin.DistanceTo(connector2.Origin) > 1.0 / 256) throw new Autodesk.Revit.Exceptions.ArgumentException("The connectors do not meet.");
             connector1.ConnectTo(connector2);
+            return connector1.IsConnectedTo(connector2);
         }
     }
 

@@ -30,6 +30,7 @@ namespace Autodesk.Revit.DB
     public class FamilyInstance : Instance
     {
         internal FamilyInstance() { }
+        internal override BuiltInCategory DefaultCategory => Symbol?.BuiltInCategoryValue ?? BuiltInCategory.INVALID;
 
         public FamilySymbol Symbol
         {
@@ -101,8 +102,25 @@ namespace Autodesk.Revit.DB
             var lb = LocalBox;
             if (lb == null) return null;
             var symbolSolid = Solid.Box(lb.Min, lb.Max, Transform.Identity, this);
+            if (BendFace() is RevolvedFace bend) symbolSolid = symbolSolid.WithFace((Face)bend.Transformed(InstanceTransform.Inverse));
             var symbolKey = (Symbol?.UniqueId ?? "symbol") + ":geometry";
             return new GeometryElement(new GeometryObject[] { new GeometryInstance(new GeometryElement(new GeometryObject[] { symbolSolid }), InstanceTransform, symbolKey) });
+        }
+
+        /// <summary>An elbow's bend: the surface revolved about the axis normal to its two connector directions,
+        /// at the bend radius (its "Bend Radius" parameter, else one and a half connector sizes) from the first connector.</summary>
+        private RevolvedFace BendFace()
+        {
+            if (J.Str(Data, "partType") != "Elbow" || !(MEPModel is MEPModel m)) return null;
+            var cons = m.ConnectorManager.All().ToList();
+            if (cons.Count < 2) return null;
+            var d1 = cons[0].CoordinateSystem.BasisZ; var d2 = cons[1].CoordinateSystem.BasisZ;
+            var axis = d1.CrossProduct(d2);
+            if (axis.GetLength() < 1e-6) return null;
+            var inward = (d2 - d1 * d2.DotProduct(d1)).Normalize();
+            var size = cons[0].Shape == ConnectorProfileType.Round ? cons[0].Radius * 2 : Math.Max(cons[0].Width, cons[0].Height);
+            var r = LookupParameter("Bend Radius") is Parameter p && p.StorageType == StorageType.Double && p.AsDouble() > 0 ? p.AsDouble() : size * 1.5;
+            return new RevolvedFace { Origin = cons[0].Origin + inward * r, Axis = axis.Normalize() };
         }
 
         public IList<Reference> GetReferences(FamilyInstanceReferenceType referenceType)
@@ -241,6 +259,17 @@ namespace Autodesk.Revit.DB
             var t = Transform.Identity;
             t.Origin = a; t.BasisX = x; t.BasisY = y; t.BasisZ = z;
             return t;
+        }
+
+        internal override BoundingBoxXYZ ComputeBoundingBox(View view)
+        {
+            var c = LocationCurveValue;
+            if (c == null) return base.ComputeBoundingBox(view);
+            var (w, h) = Section;
+            if (w <= 0) w = 1.0 / 12; if (h <= 0) h = w;
+            var len = c.GetEndPoint(0).DistanceTo(c.GetEndPoint(1));
+            var o = View.WorldBox(new BoundingBoxXYZ { Min = new XYZ(0, -w / 2, -h / 2), Max = new XYZ(len, w / 2, h / 2), Transform = CurveFrame(c) });
+            return new BoundingBoxXYZ { Min = o.MinimumPoint, Max = o.MaximumPoint };
         }
 
         internal override GeometryElement BuildGeometry(Options options)
@@ -604,6 +633,7 @@ namespace Autodesk.Revit.DB.Mechanical
     public class Duct : MEPCurve
     {
         internal Duct() { }
+        internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_DuctCurves;
         public DuctType DuctType
         {
             get => TypeElement as DuctType;
@@ -626,6 +656,7 @@ namespace Autodesk.Revit.DB.Mechanical
     public class FlexDuct : MEPCurve
     {
         internal FlexDuct() { }
+        internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_FlexDuctCurves;
         public FlexDuctType FlexDuctType
         {
             get => TypeElement as FlexDuctType;
@@ -633,10 +664,10 @@ namespace Autodesk.Revit.DB.Mechanical
         }
     }
 
-    public class DuctType : MEPCurveType { internal DuctType() { } }
-    public class FlexDuctType : MEPCurveType { internal FlexDuctType() { } }
-    public class DuctInsulation : InsulationLiningBase { internal DuctInsulation() { } }
-    public class DuctLining : InsulationLiningBase { internal DuctLining() { } }
+    public class DuctType : MEPCurveType { internal DuctType() { } internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_DuctCurves; }
+    public class FlexDuctType : MEPCurveType { internal FlexDuctType() { } internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_FlexDuctCurves; }
+    public class DuctInsulation : InsulationLiningBase { internal DuctInsulation() { } internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_DuctInsulations; }
+    public class DuctLining : InsulationLiningBase { internal DuctLining() { } internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_DuctLinings; }
     public class MechanicalSystemType : MEPSystemType { internal MechanicalSystemType() { } }
     public class MechanicalSystem : MEPSystem { internal MechanicalSystem() { } }
 
@@ -694,6 +725,7 @@ namespace Autodesk.Revit.DB.Plumbing
     public class Pipe : MEPCurve
     {
         internal Pipe() { }
+        internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_PipeCurves;
         internal override BuiltInParameter DiameterParameter => BuiltInParameter.RBS_PIPE_DIAMETER_PARAM;
         public PipeType PipeType => TypeElement as PipeType;
 
@@ -722,12 +754,13 @@ namespace Autodesk.Revit.DB.Plumbing
     public class FlexPipe : MEPCurve
     {
         internal FlexPipe() { }
+        internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_FlexPipeCurves;
         internal override BuiltInParameter DiameterParameter => BuiltInParameter.RBS_PIPE_DIAMETER_PARAM;
     }
 
-    public class PipeType : MEPCurveType { internal PipeType() { } }
-    public class FlexPipeType : MEPCurveType { internal FlexPipeType() { } }
-    public class PipeInsulation : InsulationLiningBase { internal PipeInsulation() { } }
+    public class PipeType : MEPCurveType { internal PipeType() { } internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_PipeCurves; }
+    public class FlexPipeType : MEPCurveType { internal FlexPipeType() { } internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_FlexPipeCurves; }
+    public class PipeInsulation : InsulationLiningBase { internal PipeInsulation() { } internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_PipeInsulations; }
     public class PipingSystemType : MEPSystemType { internal PipingSystemType() { } }
     public class PipingSystem : MEPSystem { internal PipingSystem() { } }
 
@@ -743,6 +776,7 @@ namespace Autodesk.Revit.DB.Electrical
     public class Conduit : MEPCurve
     {
         internal Conduit() { }
+        internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Conduit;
         internal override BuiltInParameter DiameterParameter => BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM;
 
         internal override IEnumerable<Parameter> BoundParameters()
@@ -759,12 +793,13 @@ namespace Autodesk.Revit.DB.Electrical
         }
     }
 
-    public class CableTray : MEPCurve { internal CableTray() { } }
-    public class CableTrayType : MEPCurveType { internal CableTrayType() { } }
+    public class CableTray : MEPCurve { internal CableTray() { } internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_CableTray; }
+    public class CableTrayType : MEPCurveType { internal CableTrayType() { } internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_CableTray; }
 
     public class ConduitType : MEPCurveType
     {
         internal ConduitType() { }
+        internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Conduit;
         public bool IsWithFitting => J.Bool(Data, "withFitting", true);
     }
 

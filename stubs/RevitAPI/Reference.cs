@@ -94,6 +94,7 @@ namespace Autodesk.Revit.DB
         internal static Reference Resolve(Element e, string key)
         {
             if (string.IsNullOrEmpty(key)) return new Reference(e);
+            if (key == "plane" && e is Level level) return level.GetPlaneReference();
             if (key.StartsWith("ref:") && e is FamilyInstance fi && Enum.TryParse<FamilyInstanceReferenceType>(key.Substring(4), out var rt))
                 return fi.GetReferences(rt).FirstOrDefault() ?? throw new Autodesk.Revit.Exceptions.ArgumentException("No such reference.");
             var geo = e.get_Geometry(new Options { ComputeReferences = true });

@@ -7,7 +7,6 @@ public enum ExternalEventRequest
     Accepted,
     Pending,
     Denied,
-    TimedOut,
 }
 
 public class ExternalEvent : IDisposable

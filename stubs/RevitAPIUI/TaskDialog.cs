@@ -28,7 +28,6 @@ public enum TaskDialogResult
     CommandLink1 = 1001,
     CommandLink2 = 1002,
     CommandLink3 = 1003,
-    CommandLink4 = 1004,
 }
 
 public enum TaskDialogCommandLinkId
@@ -36,7 +35,6 @@ public enum TaskDialogCommandLinkId
     CommandLink1 = 1001,
     CommandLink2 = 1002,
     CommandLink3 = 1003,
-    CommandLink4 = 1004,
 }
 
 public class TaskDialog : APIObject

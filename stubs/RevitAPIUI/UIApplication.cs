@@ -1,5 +1,5 @@
-// Stand-in for Revit's API (RevitAPIUI): the UI application of the session. Posted commands, view changes
-// and raised external events wait here until the Revit stand-in (stubs/Revit) runs its next idle.
+// Stand-in for Revit's API (RevitAPIUI): the UI application of the session. A posted command waits here until
+// the Revit stand-in (stubs/Revit) runs its next idle.
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.UI.Events;
 

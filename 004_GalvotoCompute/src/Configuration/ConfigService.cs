@@ -139,7 +139,7 @@ namespace Galvoto.Compute.Configuration
         }
 
         private RuntimeGalvotoSettings CreateEmptySettings() =>
-            new(mappingIndex: null, triggerRules: TriggerRules, sourceConfiguration: null)
+            new(MappingIndex: null, TriggerRules: TriggerRules, SavedTagMapping: null)
             {
                 GlobalSettings = new GlobalGalvotoSettings()
             };
@@ -163,9 +163,9 @@ namespace Galvoto.Compute.Configuration
                 globalSettingsLoad.Settings, globalSettingsLoad.LoadError, _secondaryGroupLayoutProfileStore);
 
             return new RuntimeGalvotoSettings(
-                mappingIndex: (tagMappingLoad as TagMappingLoadResult.Loaded)?.Index,
-                triggerRules: TriggerRules,
-                sourceConfiguration: (tagMappingLoad as TagMappingLoadResult.Loaded)?.Configuration)
+                MappingIndex: (tagMappingLoad as TagMappingLoadResult.Loaded)?.Index,
+                TriggerRules: TriggerRules,
+                SavedTagMapping: (tagMappingLoad as TagMappingLoadResult.Loaded)?.Configuration)
             {
                 TagMappingFailure = (tagMappingLoad as TagMappingLoadResult.Unavailable)?.Failure,
                 GlobalSettings = globalSettingsLoad.Settings,

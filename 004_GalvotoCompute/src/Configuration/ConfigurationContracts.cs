@@ -6,19 +6,13 @@ public interface IConfigService
 {
     RuntimeGalvotoSettings Current { get; }
 
-    IReadOnlyDictionary<(ElementGroup, string, string), ResolvedMapping> MappingIndex { get; }
+    IReadOnlyDictionary<(ElementGroup, string FamilyName, string TypeName), ResolvedMapping> MappingIndex { get; }
 
     RuntimeGalvotoSettings Reload();
 
     void UpdateGlobalSettings(GlobalGalvotoSettings settings);
 }
 
-public interface IGlobalGalvotoSettingsStore
-{
-    GlobalGalvotoSettings LoadOrCreate();
-
-    void Save(GlobalGalvotoSettings settings);
-}
 
 public interface INamedProfile
 {

@@ -146,13 +146,6 @@ public enum InstanceGeometryBehavior
 
 public enum InstanceTagOrientation { Default, AlwaysHorizontal, PreferHorizontal }
 
-/// <summary>
-/// JSON text comes from LeaderAttachmentSidesJsonConverter, so renaming members can change what is
-/// read and written.
-/// </summary>
-[JsonConverter(typeof(LeaderAttachmentSidesJsonConverter))]
-public enum LeaderAttachmentSides { LeftRightOnly, All }
-
 public enum MechanicalEquipmentInstance { Unclassified, General, WallPenetration, Tundish, Sensor }
 
 public enum PipeAccessoryInstance { Valve }

@@ -181,14 +181,14 @@ public static class InstanceBehaviorRegistry
     {
         foreach (var instance in Enum.GetValues<MechanicalEquipmentInstance>())
         {
-            // Louver and WallPenetration are limited to the outside-only convention. All other
-            // members use the default convention.
-            var conventionBehavior = instance is MechanicalEquipmentInstance.Louver or MechanicalEquipmentInstance.WallPenetration
+            // WallPenetration is limited to the outside-only convention. All other members use the
+            // default convention.
+            var conventionBehavior = instance is MechanicalEquipmentInstance.WallPenetration
                 ? InstanceConventionBehavior.MechanicalEquipmentOutsideOnly
                 : InstanceConventionBehavior.MechanicalEquipmentDefault;
-            // Unknown stays registered but with an empty content set. It counts as a valid
+            // Unclassified stays registered but with an empty content set. It counts as a valid
             // instance that offers nothing to annotate.
-            var supportedContentTypes = instance == MechanicalEquipmentInstance.Unknown
+            var supportedContentTypes = instance == MechanicalEquipmentInstance.Unclassified
                 ? ContentSets.MechanicalEquipmentUnsupported
                 : ContentSets.MechanicalEquipmentAll;
 
@@ -282,12 +282,12 @@ public static class InstanceBehaviorRegistry
     /// </summary>
     private static class Semantics
     {
-        public static readonly ElementPlacementSemantics AllowsInterior = new(AllowsTagsInteriorToBounds: true, AllowsSymbolInteriorToBounds: true);
+        public static readonly ElementPlacementSemantics AllowsInterior = new(AllowsOwnInteriorPlacement: true, HasInteriorCollisionFeatures: true);
         /// <summary>
         /// Same as AllowsInterior, with section interior lines added. It is used by the multi-port
         /// duct fittings.
         /// </summary>
-        public static readonly ElementPlacementSemantics AllowsInteriorWithSectionLines = new(AllowsTagsInteriorToBounds: true, AllowsSymbolInteriorToBounds: true)
+        public static readonly ElementPlacementSemantics AllowsInteriorWithSectionLines = new(AllowsOwnInteriorPlacement: true, HasInteriorCollisionFeatures: true)
         {
             HasSectionInteriorLines = true
         };

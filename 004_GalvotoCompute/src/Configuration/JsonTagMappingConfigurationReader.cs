@@ -1,7 +1,5 @@
 using System.IO;
 using System.Text.Json;
-using Galvoto.Compute.Configuration.Controls;
-using Galvoto.Compute.Configuration.Migration;
 
 namespace Galvoto.Compute.Configuration;
 

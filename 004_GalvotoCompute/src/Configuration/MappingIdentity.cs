@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Galvoto.Compute.Configuration.Migration;
 
 namespace Galvoto.Compute.Configuration;
 

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Galvoto.Compute.Layout;
 
 namespace Galvoto.Compute.Configuration;
 

@@ -56,7 +56,7 @@ public sealed class ProfileKind<TProfile> where TProfile : class, INamedProfile 
   /// cannot be loaded falls back to <see cref="Default"/> with an explanation, as does a global
   /// settings file that could not be read.
   /// </summary>
-  public (TProfile Profile, string? Error) ResolveActive(GlobalGalvotoSettings settings, string? globalSettingsLoadError, IProfileStore<TProfile> store) {
+  public (TProfile Profile, string? LoadError) ResolveActive(GlobalGalvotoSettings settings, string? globalSettingsLoadError, IProfileStore<TProfile> store) {
     // This is checked first because the settings object may not hold the real active name when the
     // file could not be read, so its name is not used.
     if (globalSettingsLoadError is not null) {

@@ -2,9 +2,6 @@ using Galvoto.Compute.Placement.Math;
 
 namespace Galvoto.Compute.Dimensioning;
 
-/// <summary>A station interval along a grid, in millimetres.</summary>
-public readonly record struct DimensionStationRange(double MinMm, double MaxMm);
-
 /// <summary>
 /// Plan-space extent of the dimension text and the clearances used when searching for where a
 /// dimension line may stand.

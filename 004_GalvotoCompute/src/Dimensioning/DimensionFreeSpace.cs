@@ -184,13 +184,13 @@ public static class DimensionFreeSpace
         {
             foreach (var interval in candidate)
             {
-                SweepText(domain, activeBounds, textRects, textCount, interval.Left, interval.Right, regions);
+                SweepText(domain, activeBounds, textRects, textCount, interval.Min, interval.Max, regions);
             }
         }
 
         return new DimensionFreeSpaceResult(
-            candidate.Select(x => new DimensionStationRange(x.Left, x.Right)).ToArray(),
-            suppressed.Select(x => new DimensionStationRange(x.Left, x.Right)).ToArray(),
+            candidate.Select(x => new DimensionStationRange(x.Min, x.Max)).ToArray(),
+            suppressed.Select(x => new DimensionStationRange(x.Min, x.Max)).ToArray(),
             regions,
             Copy(lineBlockers),
             Copy(textBlockers));

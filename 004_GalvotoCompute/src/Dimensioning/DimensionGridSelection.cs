@@ -40,7 +40,7 @@ public static class DimensionGridSelection
                 end++;
             }
 
-            placement.AddRange(ranked[start..end].OrderBy(x => x.Grid.Name, StringComparer.OrdinalIgnoreCase)
+            placement.AddRange(ranked.Skip(start).Take(end - start).OrderBy(x => x.Grid.Name, StringComparer.OrdinalIgnoreCase)
                 .ThenBy(x => x.Grid.ElementId)
                 .Select(x => x.Grid));
             start = end;

@@ -426,8 +426,8 @@ public static class DimensionLayoutPlanner
     {
         var profile = settings.Profile;
         // Example: text gap 2, witness extension 1.5 and clearance 1 give a text gap of 2.5.
-        profile.TextGapMm = Math.Max(settings.Profile.TextGapMm,
-            settings.Profile.WitnessExtensionMm + settings.Profile.ClearanceMm);
+        profile = profile with { TextGapMm = Math.Max(settings.Profile.TextGapMm,
+            settings.Profile.WitnessExtensionMm + settings.Profile.ClearanceMm) };
         return profile;
     }
 

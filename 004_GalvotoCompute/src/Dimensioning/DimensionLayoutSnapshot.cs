@@ -145,7 +145,7 @@ public sealed record DimensionLayoutSnapshot(
                 AlignmentReward,
                 StatesPerGroup,
                 MaximumExtensionMm,
-                AnnotateOverlaps: true));
+                PlacesPastGrid: true));
     }
 
     private Func<double, double?>? Lengths()

@@ -13,4 +13,4 @@ public sealed record DimensionTarget(
     DimensionTargetKind Kind,
     string Name,
     DimensionGridFrame Frame,
-    DimensionStationRange? Stations);
+    DimensionStationRange? Stations = null);

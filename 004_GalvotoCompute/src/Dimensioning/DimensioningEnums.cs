@@ -4,7 +4,7 @@ namespace Galvoto.Compute.Dimensioning;
 
 public enum DimensionChainTextSlot { Centred, PastFarFace, OppositeSide }
 
-public enum DimensionCorridorStatus { Available, DuctTooShort, NoPositiveGridSpan, OutsideViewCrop }
+public enum DimensionCorridorStatus { Complete, DuctTooShort, NoPositiveGridSpan, OutsideViewCrop, GridPartial }
 
 /// <summary>
 /// Powers of two, so kinds combine; Ducts | Pipes is 3 and None means no kind.
@@ -28,7 +28,7 @@ public enum DimensionMemberEnds
     Both = 3
 }
 
-public enum DimensionObstacleKind { Background, Model, Annotation, Tag, DimensionValue, DimensionStroke, Text }
+public enum DimensionObstacleKind { Background, Model, Annotation, Tag, DimensionValue, DimensionStroke, Text, AnnotationBox, LineSegment, GridLine, Source }
 
 /// <summary>
 /// Size | Offset (3) records both reasons at once.
@@ -52,17 +52,6 @@ public enum DimensionRequestSkipReason
 
 public enum DimensionTargetKind { Grid, WallFace, WallCenterline, ColumnFace, ColumnCenter }
 
-public enum DimensionUnplacedReason
-{
-    DuctTooShort,
-    OnTheGrid,
-    OutsideCrop,
-    NoTextRoom,
-    NoFreeSpace,
-    NoRankedCandidate,
-    LostToNeighbour
-}
-
 public enum PenoDimensionSkipReason { NoParallelGrid, AlreadyDimensioned, CoveredByPenetration }
 
 public enum PenoKind { Penetration, FireDamper }
@@ -80,13 +69,11 @@ public enum PipeDimensionSkipReason
     SharesPlanLine
 }
 
-public enum PipeDimensionUnplacedReason { NoRoomOnPipe, Blocked }
+public enum PipeDimensionUnplacedReason { NoRoomOnPipe, Blocked, NoReachableSpan, NoRoomOnAnyGridLine }
 
 public enum SectionConnectorShape { Other, Round, Rectangular, Oval }
 
 public enum SectionDimensionSkipReason { Hidden, NoLevelBelow, AlreadyDimensioned, ShortDucts }
-
-public enum SectionElementKind { Duct, Fitting, Accessory, Branch, Equipment }
 
 public enum SectionFittingPart { Other, Union, Transition, Branch }
 

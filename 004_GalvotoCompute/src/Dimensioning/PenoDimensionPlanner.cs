@@ -142,7 +142,7 @@ public static class PenoDimensionPlanner
                     ? "WallPenetration"
                     : "WallPenetration";
                 ElementTypeName type = new(familyName, typeName);
-                string[] matches = ElementInstanceNameMatcher.Match(group, [type],
+                IReadOnlyList<string> matches = ElementInstanceNameMatcher.Match(group, [type],
                     DefaultNameVocabulary.Instance)[0].MatchedInstanceNames;
                 return matches.Contains(dedicated)
                     ? (PenoKind.Penetration, words.Overlaps(FloorWords)

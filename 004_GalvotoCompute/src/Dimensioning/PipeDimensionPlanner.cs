@@ -115,7 +115,7 @@ public static class PipeDimensionPlanner
             {
                 // Fittings and other non-pipe members neither join nor end a leg. Collinear pipes
                 // on either side of a fitting still form one leg.
-                if (member.Kind is not Topology.PipeRuns.PipeRunMemberKind.Pipe) continue;
+                if (member.Kind is not Topology.PipeRuns.PipeRunNodeKind.Pipe) continue;
                 var selected = input.SelectedPipeIds.Contains(member.ElementId);
                 // The out piece is always built, even when it is not eligible. That lets the line
                 // test below use an ineligible piece.

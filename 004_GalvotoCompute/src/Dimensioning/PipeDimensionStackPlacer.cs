@@ -335,6 +335,46 @@ public static partial class PipeDimensionStackPlacer
         }
 
         /// <summary>
+        /// Places a bundle's legs on its own grid line: each shared span's largest stacks first, then every leg
+        /// still open as a stack of its own. Legs with no reach, or with no room, come back waiting.
+        /// </summary>
+        private List<Leg> Place(PipeDimensionBundle bundle)
+        {
+            var grid = bundle.Grid.Frame;
+            var legs = bundle.Legs
+                .Select(leg => new Leg(leg, SignedOffsetMm(leg, grid), Reaches(leg, grid, _input.CropMm, _input.Settings.ViewScale)))
+                .ToList();
+            var waiting = legs.Where(leg => leg.Reaches.Count == 0).ToList();
+            var open = legs.Where(leg => leg.Reaches.Count > 0).ToList();
+
+            foreach (var span in bundle.SharedSpans)
+            {
+                var members = open.Where(leg => span.LegIds.Contains(leg.Source.LegId)).ToList();
+                while (members.Count >= 2 && LargestStack(bundle, members, span) is { } stack)
+                {
+                    Draw(bundle, stack.Placements);
+                    foreach (var leg in stack.Legs)
+                    {
+                        members.Remove(leg);
+                        open.Remove(leg);
+                    }
+                }
+            }
+
+            foreach (var leg in open)
+            {
+                AutoTagLiveProgress.ThrowIfCancelRequested();
+                var placements = Fit(bundle, new[] { leg }, double.NegativeInfinity, double.PositiveInfinity);
+                if (placements is null)
+                    waiting.Add(leg);
+                else
+                    Draw(bundle, placements);
+            }
+
+            return waiting;
+        }
+
+        /// <summary>
         /// Once every bundle has been tried on its own line, places what is left past the pipes' ends, and then on
         /// the legs' fallback grid lines.
         /// </summary>

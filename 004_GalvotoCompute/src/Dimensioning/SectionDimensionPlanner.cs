@@ -150,7 +150,7 @@ public static class SectionDimensionPlanner
             var request = new DimensionRequest(
                 requestId, requestId, requestId, grid, run.RepresentativeId,
                 [member], DimensionOffsetSplitReason.None,
-                MarkedPointMm: new Point2D(
+                OffsetChangeMm: null, MidpointMm: new Point2D(
                     (run.LeftMm + run.RightMm) / 2.0, run.HeightMm))
             { ValueOffsetMm = valueOffsets[level.ElementId] };
             dimensionedRuns.Add(new SectionDimensionRun(request, run.Pieces));

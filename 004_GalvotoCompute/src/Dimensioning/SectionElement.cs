@@ -11,17 +11,12 @@ public enum SectionElementKind
     Pipe,
     Fitting,
     Equipment,
-    Opening
-}
-
-/// <summary>
-/// Which reference plane a section horizontal dimension is measured to.
-/// </summary>
-public enum SectionReferenceTarget
-{
-    Centre,
-    OuterEdge,
-    InnerEdge
+    Opening,
+    Accessory,
+    Branch,
+    Lighting,
+    CableTray,
+    OpenEndAccessory
 }
 
 /// <summary>

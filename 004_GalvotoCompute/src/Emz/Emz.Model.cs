@@ -1,5 +1,3 @@
-using Galvoto.Compute.Emz.Graph;
-using Galvoto.Compute.Geometry;
 
 namespace Galvoto.Compute.Emz;
 

@@ -529,7 +529,7 @@ public static class EmzAttachRegionBuilder
             return new EmzSegmentAttachRegion(
                 ToWire(center - span),
                 ToWire(center + span),
-                MarkerPaper: ToWire(center));
+                DefaultPoint: ToWire(center));
         }
 
         Vector2D axisX = outlinePaper.AxisX * halfX;
@@ -546,7 +546,7 @@ public static class EmzAttachRegionBuilder
             Array.Reverse(ring);
         return new EmzPolygonAttachRegion(
             Array.ConvertAll(ring, ToWire),
-            MarkerPaper: ToWire(center));
+            DefaultPoint: ToWire(center));
     }
 
     /// <summary>

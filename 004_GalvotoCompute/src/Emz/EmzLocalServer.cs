@@ -79,7 +79,7 @@ public sealed class EmzLocalServer : IDisposable
     {
         try
         {
-            await using var stream = client.GetStream();
+            using var stream = client.GetStream();
             using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(10));
             Request request;
             // The 10 second deadline covers only reading the request. The registration is disposed

@@ -177,7 +177,7 @@ namespace Galvoto.Compute.Emz
             // Dominant angles are voted from centerline ducts among both tagged and collision
             // geometry. Each segment spans Center ± PrimaryAxis scaled to PrimaryExtent: center
             // (0,0), axis (3,4) and extent 5 give (-3,-4) to (3,4).
-            IReadOnlyList<EmzDominantAngleVote> dominantVotes = EmzDominantAngleDetector.Detect(
+            IReadOnlyList<double> dominantVotes = EmzDominantAngleDetector.Detect(
                 taggedGeometries.Concat(collisionGeometries)
                     .Where(g => EmzAttachRegionBuilder.IsCenterlineDuct(g.ElementGroup))
                     .Select(g =>
@@ -459,7 +459,7 @@ namespace Galvoto.Compute.Emz
                     TagOrientation.Horizontal,
                     0.0,
                     0.0,
-                    HasCustomHeadOrientation: true,
+                    skipViewReadabilityFlip: true,
                     TagReadableAngleMode.UndirectedLineReadableAxis)
                 { LocalTagSize = c.TagSize }).ToArray();
 

@@ -120,8 +120,7 @@ public static class AutoTagPerformanceDiagnosticsLogger
     /// disabled.
     /// </summary>
     public static string RuntimeClock() =>
-        $"jitMs={System.Runtime.JitInfo.GetCompilationTime(currentThread: false).TotalMilliseconds:F0} " +
-        $"jitMethods={System.Runtime.JitInfo.GetCompiledMethodCount(currentThread: false)} " +
+        "jitMs=n/a jitMethods=n/a " + // .NET Framework keeps no JIT counters.
         $"gcPauseMs={GC.GetTotalPauseDuration().TotalMilliseconds:F0} " +
         $"allocMb={GC.GetTotalAllocatedBytes(false) / (1024.0 * 1024.0):F0} " +
         $"gen0={GC.CollectionCount(0)} gen1={GC.CollectionCount(1)} gen2={GC.CollectionCount(2)}";

@@ -691,8 +691,8 @@ public sealed class CustomDataBuilder : ICustomDataBuilder
         // Only reached for crossing segments, whose end Z values always differ. The direction
         // follows the modelled start-to-end order, not which end lies below the plane.
         return duct.EndPoint.Z > duct.StartPoint.Z
-            ? VerticalContinuationDirection.UpOffView
-            : VerticalContinuationDirection.DownOffView;
+            ? VerticalContinuationDirection.GoingUp
+            : VerticalContinuationDirection.GoingDown;
     }
 
     /// <summary>

@@ -92,10 +92,10 @@ internal sealed class DuctContentRunBuilder : IDuctContentRunBuilder
     }
 
     /// <summary>
-    /// Mark and SystemType always count as shown, so they never raise NoContentValue.
+    /// Identifier and SystemAbbreviation always count as shown, so they never raise NoContentValue.
     /// </summary>
     private static bool ShowsValue(NormalizedDuct duct, ContentType contentType)
-        => contentType is ContentType.Mark or ContentType.SystemType
+        => contentType is ContentType.Identifier or ContentType.SystemAbbreviation
            || DuctTagEmissionPolicy.HasValue(duct, contentType);
 
     /// <summary>

@@ -27,8 +27,8 @@ namespace Galvoto.Compute.Pipeline
                         ContentType = group.Key.ContentType,
                         Kind = group.Any(emission => emission.Kind == DuctTagEmissionKind.Required)
                             ? DuctTagEmissionKind.Required
-                            : DuctTagEmissionKind.OpportunisticFill,
-                        Reasons = group.SelectMany(emission => emission.Reasons).ToHashSet().AsReadOnly()
+                            : DuctTagEmissionKind.FrequencyFill,
+                        Reasons = ReadOnlySetHelper.Create(group.SelectMany(emission => emission.Reasons).ToHashSet())
                     };
                 })
                 .OrderBy(emission => emission.RunId, StringComparer.Ordinal)

@@ -41,7 +41,7 @@ internal sealed class DuctRequiredEmissionDetector : IDuctRequiredEmissionDetect
                 var duct = DuctTagEmissionPolicy.GetDuct(input, entry.ElementId);
                 if (previous is null || !DuctTagEmissionPolicy.ContentValuesEqual(previous, duct, run.ContentType))
                 {
-                    if (rule.ValueChange != DuctChangeTags.None)
+                    if (rule.ValueChange != DuctChangeTags.Off)
                         AddEmission(emissions, entry, ValueReasonAt(index, entries.Count));
                     if (rule.ValueChange == DuctChangeTags.BeforeAndAfter && previous is not null)
                         AddEmission(emissions, previousEntry!, DuctTagEmissionReason.BeforeValueChange);
@@ -52,7 +52,7 @@ internal sealed class DuctRequiredEmissionDetector : IDuctRequiredEmissionDetect
                 // last directed duct.
                 if (DuctTagEmissionPolicy.HasPlanDirection(duct))
                 {
-                    if (previousDirected is not null && rule.DirectionChange != DuctChangeTags.None && DuctTagEmissionPolicy.TurnsBetween(previousDirected, duct))
+                    if (previousDirected is not null && rule.DirectionChange != DuctChangeTags.Off && DuctTagEmissionPolicy.TurnsBetween(previousDirected, duct))
                     {
                         AddEmission(emissions, entry, DuctTagEmissionReason.DirectionChanged);
                         if (rule.DirectionChange == DuctChangeTags.BeforeAndAfter)
@@ -101,7 +101,7 @@ internal sealed class DuctRequiredEmissionDetector : IDuctRequiredEmissionDetect
             PositionInRun = entry.PositionInRun,
             ContentType = entry.ContentType,
             Kind = DuctTagEmissionKind.Required,
-            Reasons = new HashSet<DuctTagEmissionReason> { reason }
+            Reasons = ReadOnlySetHelper.Create(new HashSet<DuctTagEmissionReason> { reason })
         });
     }
 }

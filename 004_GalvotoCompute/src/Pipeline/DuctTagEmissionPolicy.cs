@@ -69,7 +69,7 @@ namespace Galvoto.Compute.Pipeline
             ElementKey elementId)
         {
             if (!input.EligibilityByElementId.TryGetValue(elementId, out var eligibility))
-                return new HashSet<Configuration.ContentType>().AsReadOnly();
+                return ReadOnlySetHelper.Create(new HashSet<Configuration.ContentType>());
             return eligibility.EnabledContentTypes;
         }
 
@@ -156,6 +156,8 @@ namespace Galvoto.Compute.Pipeline
             var cosine = Math.Abs(leftDirection.Value.DotProduct(rightDirection.Value));
             return cosine < Math.Cos(TurnToleranceDegrees * Math.PI / 180.0);
         }
+
+        public static bool HasPlanDirection(NormalizedDuct duct) => PlanDirection(duct).HasValue;
 
         private static Vector2D? PlanDirection(NormalizedDuct duct)
         {

@@ -354,7 +354,7 @@ internal static class BandSearch
     for (var index = 0; index < forbiddenRegion.Count; index++)
     {
       var local = ZoneCoordinateProjection.ToLocalCoordinates(zone, forbiddenRegion[index]);
-      vertices.Add((local.T, local.D));
+      vertices.Add((local.Along, local.Away));
     }
 
     var dMin = vertices[0].D;
@@ -491,7 +491,7 @@ internal static class BandSearch
     for (var i = 0; i < count; i++)
       indexedPoints[i] = (points[i], i);
 
-    indexedPoints.AsSpan(0, count).Sort(CompareXThenYThenIndexDelegate);
+    Array.Sort(indexedPoints, 0, count, Comparer<(Point2D Point, int Index)>.Create(CompareXThenYThenIndexDelegate));
     return indexedPoints;
   }
 

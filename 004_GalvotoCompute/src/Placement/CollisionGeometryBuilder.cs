@@ -56,28 +56,28 @@ public static class CollisionGeometryBuilder
         var placementSemantics = ElementPlacementSemanticsResolver.Resolve(element.Group, element.InstanceName);
         var localFrame = ResolveLocalFrame(aabb.Value, envelopeObb);
 
-        // The source intent, centerline, connectors and symbolic type are not filled by this
-        // builder. IsHorizontal is always true here.
+        // The family name, visible lines, connectors, bend and run id are not filled by this
+        // builder.
         return new ElementPlacementGeometry(
             ElementId: element.ElementId,
-            Group: element.Group,
+            ElementGroup: element.Group,
             InstanceName: element.InstanceName,
-            SourceIntent: string.Empty,
+            FamilyName: string.Empty,
             Center: center,
-            RotationRadians: localFrame.RotationRadians,
-            AABB: aabb.Value,
-            EnvelopeObb: envelopeObb,
-            AxisX: localFrame.AxisX,
-            ExtentX: localFrame.ExtentX,
-            ExtentY: localFrame.ExtentY,
-            FootprintObbs: footprintObbs,
-            FootprintPolygons: footprintPolygons,
-            CenterlinePoints: null,
-            Connectors: null,
-            PlacementSemantics: placementSemantics,
-            InsulationThickness: element.InsulationThickness,
-            IsHorizontal: true,
-            SymbolicType: null
+            Rotation: localFrame.RotationRadians,
+            BoundingBox: aabb.Value,
+            OrientedBox: envelopeObb,
+            PrimaryAxis: localFrame.AxisX,
+            PrimaryExtent: localFrame.ExtentX,
+            SecondaryExtent: localFrame.ExtentY,
+            FootprintOBBs: footprintObbs!,
+            FootprintPolygons: footprintPolygons!,
+            VisibleLines: Array.Empty<ElementCollisionLine>(),
+            Connectors: Array.Empty<ConnectorInfo>(),
+            Semantics: placementSemantics,
+            Bend: null,
+            RunId: null,
+            InsulationThicknessMm: element.InsulationThickness
             )
         {
             VisibleGraphics = SymbolicPlanGraphics.From(element.SymbolicGraphics),

@@ -145,7 +145,7 @@ internal static class DuctInsideLayoutSolver {
 				// gives wall -2; Top keeps it at 0 (tops line up), Bottom moves it to -4 (bottoms
 				// line up), Middle leaves -2.
 				var wall = among.Y + (among.H - h) / 2;
-				var across_ = vAlign is Level.Bottom ? double.Min(wall, among.Y + among.H - h) : vAlign is Level.Top ? double.Max(wall, among.Y) : wall;
+				var across_ = vAlign is Level.Bottom ? System.Math.Min(wall, among.Y + among.H - h) : vAlign is Level.Top ? System.Math.Max(wall, among.Y) : wall;
 				var along_ = hAlign is Side.Right ? among.X + among.W - w : hAlign is Side.Left ? among.X : among.X + (among.W - w) / 2;
 				box[rule.Role] = at.Relation switch {
 					DuctInsideRelation.RightOf => new Box(boxes.Max(b => b.X + b.W) + pad, across_, w, h),
@@ -206,13 +206,13 @@ internal static class DuctInsideLayoutSolver {
 			var (x2, y2) = shape[(i + 1) % shape.Length];
 			var (v1, s1, v2, s2) = across ? (y1, x1, y2, x2) : (x1, y1, x2, y2);
 			// A vertex inside the band counts. Edges crossing a band edge add the crossing point.
-			if (v1 >= a && v1 <= b) (lo, hi) = (double.Min(lo, s1), double.Max(hi, s1));
+			if (v1 >= a && v1 <= b) (lo, hi) = (System.Math.Min(lo, s1), System.Math.Max(hi, s1));
 			foreach (var v in new[] { a, b })
 				if ((v1 - v) * (v2 - v) < 0) {
 					// The product being negative means v1 and v2 differ, so the division is
 					// defined.
 					var s = s1 + (s2 - s1) * (v - v1) / (v2 - v1);
-					(lo, hi) = (double.Min(lo, s), double.Max(hi, s));
+					(lo, hi) = (System.Math.Min(lo, s), System.Math.Max(hi, s));
 				}
 		}
 		return lo <= hi ? (lo, hi) : null;
@@ -252,15 +252,15 @@ internal static class DuctInsideLayoutSolver {
 		Shape Beyond(Shape cut, double x) => new(HullOf([.. cut.Points, new(x, cut.Top), new(x, cut.Bottom)]), cut.Clearance);
 		// The cut's span is clamped to the duct and stepped in by Eps, so both sampled heights
 		// meet the shape.
-		double[] Safe((double Lo, double Hi) span) => [double.Max(0, span.Lo) + Eps, double.Min(width, span.Hi) - Eps];
+		double[] Safe((double Lo, double Hi) span) => [System.Math.Max(0, span.Lo) + Eps, System.Math.Min(width, span.Hi) - Eps];
 		var stretches = new List<Stretch>();
 		for (var gap = 0; gap <= cuts.Count; gap++) {
 			(Shape Shape, (double Lo, double Hi) Span)? before = gap > 0 ? cuts[gap - 1] : null;
 			(Shape Shape, (double Lo, double Hi) Span)? after = gap < cuts.Count ? cuts[gap] : null;
 			// The stretch starts at the smaller of the cut's right edges at the two sampled
 			// heights. A height that misses the shape gives infinity and is ignored by Min.
-			var x0 = before is null ? 0 : double.Max(0, Safe(before.Value.Span).Min(y => SpanAt(before.Value.Shape, y)?.Hi ?? double.PositiveInfinity));
-			var x1 = after is null ? length : double.Min(length, Safe(after.Value.Span).Max(y => SpanAt(after.Value.Shape, y)?.Lo ?? double.NegativeInfinity));
+			var x0 = before is null ? 0 : System.Math.Max(0, Safe(before.Value.Span).Min(y => SpanAt(before.Value.Shape, y)?.Hi ?? double.PositiveInfinity));
+			var x1 = after is null ? length : System.Math.Min(length, Safe(after.Value.Span).Max(y => SpanAt(after.Value.Shape, y)?.Lo ?? double.NegativeInfinity));
 			if (x1 <= x0) continue;
 			// Room at mid-width between the cuts. Where a cut does not reach mid-width, the
 			// stretch's own bound is used.
@@ -366,7 +366,7 @@ internal static class DuctInsideLayoutSolver {
 				var want = Anchor(align, 0, Height, tag.H) + tag.H / 2;
 				// Centres each tag on that tag's centre, clamped into the row. Example: Height 10,
 				// Bottom, owner H 6 gives centre 7; a tag with H 4 gets drop 5.
-				Dy[entry] = Math.Min(Math.Max(want - entry.Item.H / 2, 0), Height - entry.Item.H);
+				Dy[entry] = System.Math.Min(System.Math.Max(want - entry.Item.H / 2, 0), Height - entry.Item.H);
 			}
 		}
 
@@ -475,7 +475,7 @@ internal static class DuctInsideLayoutSolver {
 				if (end is not { } placed) return null;
 				// Counts grouped tags that left their shifted ideal. NudgedDrawing uses this count
 				// to compare gap settings.
-				if (item.Group != null && (Math.Abs(placed.X - ideal.X) > Eps || Math.Abs(placed.Y - ideal.Y) > Eps)) overlaps++;
+				if (item.Group != null && (System.Math.Abs(placed.X - ideal.X) > Eps || System.Math.Abs(placed.Y - ideal.Y) > Eps)) overlaps++;
 				at[item] = placed;
 			}
 			return (new Part(items.Select(item => (item, at[item])).ToList(), [], true), overlaps);
@@ -490,7 +490,7 @@ internal static class DuctInsideLayoutSolver {
 			}
 			// Cost is compared left to right: distance moved, then vertical move, then higher
 			// first, then further left.
-			Func<double, double, double[]?> nearest = (x, y) => [Math.Abs(x - start.X) + Math.Abs(y - start.Y), Math.Abs(y - start.Y), y, x];
+			Func<double, double, double[]?> nearest = (x, y) => [System.Math.Abs(x - start.X) + System.Math.Abs(y - start.Y), System.Math.Abs(y - start.Y), y, x];
 			if (group.Offsets[item.Role].Relation is { } relation) {
 				var sideways = relation is DuctInsideRelation.RightOf or DuctInsideRelation.LeftOf;
 				var forward = relation is DuctInsideRelation.RightOf or DuctInsideRelation.Below ? 1 : -1;
@@ -500,7 +500,7 @@ internal static class DuctInsideLayoutSolver {
 					var (along, across) = sideways ? (x - start.X, y - start.Y) : (y - start.Y, x - start.X);
 					// A move back toward the tag it was placed by, or toward the group's aligned
 					// edge, is not allowed (null).
-					return along * forward < -Eps || across * open < -Eps ? null : new[] { Math.Abs(across), Math.Abs(along), y, x };
+					return along * forward < -Eps || across * open < -Eps ? null : new[] { System.Math.Abs(across), System.Math.Abs(along), y, x };
 				};
 			}
 			yield return nearest;
@@ -529,7 +529,7 @@ internal static class DuctInsideLayoutSolver {
 					var (rise, reach) = (shape.Clearance * across, shape.Clearance * along);
 					if (SpanIn(shape.Points, y - rise + Eps, y + h + rise - Eps, true) is { } there) spans.Add((there.Lo - reach - w, there.Hi + reach));
 				}
-				var xs = new List<double> { Math.Min(Math.Max(start.X, left), right), left, right };
+				var xs = new List<double> { System.Math.Min(System.Math.Max(start.X, left), right), left, right };
 				foreach (var (lo, hi) in spans) xs.AddRange([lo, hi]);
 				foreach (var x in xs) {
 					// Ends of a blocked span are allowed. A candidate strictly inside any span is
@@ -549,7 +549,7 @@ internal static class DuctInsideLayoutSolver {
 		private static bool Before(double[] a, double[] b) {
 			// Compares costs in order, treating values within Eps as equal. A tie returns false,
 			// so the first spot found is kept.
-			for (var i = 0; i < a.Length; i++) if (Math.Abs(a[i] - b[i]) > Eps) return a[i] < b[i];
+			for (var i = 0; i < a.Length; i++) if (System.Math.Abs(a[i] - b[i]) > Eps) return a[i] < b[i];
 			return false;
 		}
 
@@ -619,7 +619,7 @@ internal static class DuctInsideLayoutSolver {
 			}
 			// Nearest to home first. At equal distance existing rows come before new ones, then
 			// the lower row.
-			var sorted = options.OrderBy(o => Math.Abs(o.Order - home)).ThenBy(o => o.I is null).ThenByDescending(o => o.Order).ToList();
+			var sorted = options.OrderBy(o => System.Math.Abs(o.Order - home)).ThenBy(o => o.I is null).ThenByDescending(o => o.Order).ToList();
 			return sides.SelectMany(s => sorted.Select(o => new Place(s, o.Key, o.I))).ToList();
 		}
 
@@ -676,7 +676,7 @@ internal static class DuctInsideLayoutSolver {
 				// Gaps and insets shrink until the widths fit the length, never past their full
 				// size. Example: length 100, widths 40 and 40, pad 10, inset 10 give (100-80)/30,
 				// about 0.67.
-				scales[i] = gaps > 0 ? Math.Min(1, (length - used) / gaps) : 1;
+				scales[i] = gaps > 0 ? System.Math.Min(1, (length - used) / gaps) : 1;
 			}
 			return scales;
 		}
@@ -705,7 +705,7 @@ internal static class DuctInsideLayoutSolver {
 			var left = Along(Side.Left);
 			var x = x0;
 			for (var i = 0; i < left.Count; i++) {
-				if (i > 0) x = Math.Max(x, xs[left[i - 1]] + left[i - 1].Item.W + DrawnGap(left[i - 1], left[i]));
+				if (i > 0) x = System.Math.Max(x, xs[left[i - 1]] + left[i - 1].Item.W + DrawnGap(left[i - 1], left[i]));
 				x = Forward(x, left[i].Item.W);
 				xs[left[i]] = x;
 				x += left[i].Item.W + gap;
@@ -718,16 +718,16 @@ internal static class DuctInsideLayoutSolver {
 				var entry = right[i];
 				// A missing drawn gap is negative infinity, so the subtraction gives positive
 				// infinity and sets no limit.
-				end = Math.Min(end - gap, i < right.Count - 1 ? xs[right[i + 1]] - DrawnGap(entry, right[i + 1]) : double.PositiveInfinity);
+				end = System.Math.Min(end - gap, i < right.Count - 1 ? xs[right[i + 1]] - DrawnGap(entry, right[i + 1]) : double.PositiveInfinity);
 				end = Backward(end, entry.Item.W) - entry.Item.W;
 				xs[entry] = end;
 			}
 			var rightEnd = right.Count > 0 ? end - gap : x1;
 			var center = Along(Side.Center);
-			var span = center.Sum(e => e.Item.W) + gap * Math.Max(0, center.Count - 1);
+			var span = center.Sum(e => e.Item.W) + gap * System.Math.Max(0, center.Count - 1);
 			// The centred run is kept between the left and right runs. Overlap left over is caught
 			// by PackAlong.
-			var at = Math.Min(Math.Max((x0 + x1 - span) / 2, leftEnd), rightEnd - span);
+			var at = System.Math.Min(System.Math.Max((x0 + x1 - span) / 2, leftEnd), rightEnd - span);
 			foreach (var entry in center) {
 				at = Forward(at, entry.Item.W);
 				xs[entry] = at;
@@ -750,7 +750,7 @@ internal static class DuctInsideLayoutSolver {
 				var block = blocks[r];
 				// Each row starts as low as it can go, but not below the row under it. It then
 				// moves up past shapes and lower boxes.
-				var y = Math.Min(width - inset * sv - block.Height, r < k - 1 ? down[r + 1].Y : double.PositiveInfinity);
+				var y = System.Math.Min(width - inset * sv - block.Height, r < k - 1 ? down[r + 1].Y : double.PositiveInfinity);
 				List<TagBox>? boxes = null;
 				for (var tries = 0; tries < 50 && y >= up[r].Y - Eps; tries++) {
 					var at = y;
@@ -766,7 +766,7 @@ internal static class DuctInsideLayoutSolver {
 						foreach (var box in boxes)
 							for (var lower = r + 1; lower < k; lower++)
 								foreach (var other in down[lower].Boxes)
-									if (Meet(other, box)) clear = Math.Min(clear, other.Y - pad * sv - box.H - block.Dy[box.E]);
+									if (Meet(other, box)) clear = System.Math.Min(clear, other.Y - pad * sv - box.H - block.Dy[box.E]);
 						if (clear >= at - Eps) break;
 						y = clear;
 						boxes = null;
@@ -806,7 +806,7 @@ internal static class DuctInsideLayoutSolver {
 			foreach (var block in blocks) {
 				// Starts at the previous row's top, not its bottom. Overlapping boxes then push
 				// the row down.
-				var y = Math.Max(inset * scale, placed.Count > 0 ? placed[^1].Y : double.NegativeInfinity);
+				var y = System.Math.Max(inset * scale, placed.Count > 0 ? placed[^1].Y : double.NegativeInfinity);
 				List<TagBox>? boxes = null;
 				for (var tries = 0; tries < 50 && y + block.Height <= width + Eps; tries++) {
 					var at = y;
@@ -824,7 +824,7 @@ internal static class DuctInsideLayoutSolver {
 						foreach (var box in boxes)
 							foreach (var above in placed)
 								foreach (var other in above.Boxes)
-									if (Meet(other, box)) clear = Math.Max(clear, other.Y + other.H + pad * scale - block.Dy[box.E]);
+									if (Meet(other, box)) clear = System.Math.Max(clear, other.Y + other.H + pad * scale - block.Dy[box.E]);
 						if (clear <= at + Eps) break;
 						y = clear;
 						boxes = null;
@@ -903,9 +903,9 @@ internal static class DuctInsideLayoutSolver {
 				if (hit is not { } found) return to;
 				(from, to) = (last, found);
 			}
-			var back = to + Math.Sign(from - to) * 0.05;
+			var back = to + System.Math.Sign(from - to) * 0.05;
 			// Backs off 0.05 toward from and bisects 8 times for the fitting height nearest from.
-			if (Math.Abs(to - from) <= 0.05 || PackAt(block, back, scale) == null) return to;
+			if (System.Math.Abs(to - from) <= 0.05 || PackAt(block, back, scale) == null) return to;
 			to = back;
 			for (var i = 0; i < 8; i++) {
 				var mid = (from + to) / 2;

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using Galvoto.Compute.Collision.Ray;
 using Galvoto.Compute.Configuration;
 using Galvoto.Compute.Elements;
 using Galvoto.Compute.Logging;
@@ -188,7 +187,7 @@ internal sealed class DuctInsideTagAlignmentPass
       AutoTagPerformanceDiagnosticsLogger.WriteLazy(() =>
           $"INSIDE_SLOW_GROUP host={group.ElementId} items={group.Items.Count} " +
           $"externalEntries={externalEntries.Count} " +
-          $"topSources=[{PlacementGeometrySourceDiagnostics.DescribeSources(externalEntries, topCount: 3)}] " +
+          $"topSources=[{PlacementGeometrySourceDiagnostics.DescribeSources(externalEntries, maximumSources: 3)}] " +
           $"placed={layout.PlacedCells.Count} failed={layout.FailedItems.Count} " +
           $"layoutsTried={layout.LayoutsTried} " +
           $"elapsedMs={diagnosticsStopwatch.Elapsed.TotalMilliseconds:F1}");
@@ -249,7 +248,7 @@ internal sealed class DuctInsideTagAlignmentPass
     // inside it.
     return EntryCollisionRules.ShouldSkipForHost(
         group.ElementId,
-        ignoreHostElement: true,
+        allowOwnBodyOverlap: true,
         entry);
   }
 
@@ -270,21 +269,21 @@ internal sealed class DuctInsideTagAlignmentPass
     return new PlacedTag(
         cell.Item.Candidate.Candidate,
         cell.Item.Candidate.InstanceName,
-        position: storedPoint,
-        orientation: cell.Item.Orientation.Orientation,
-        rotationRadians: tagPlacement.RotationRadians,
-        measurementRotationCorrectionRadians: cell.Item.Candidate.MeasurementRotationCorrectionRadians,
-        anchor: null,
-        footprint: tagPlacement.Footprint,
-        tagCenterToAnchorOffset: cell.Item.Candidate.MeasurementTagCenterToAnchorOffset,
-        zoneType: ZoneTypeName.DuctInsideZone,
-        pathSegmentIndex: null,
-        subElementIndex: 0,
-        familyName: cell.Item.Candidate.FamilyName,
-        maskRelevant: false,
-        participatesInMaskProjection: false,
-        readableAngleMode: TagReadableAngleMode.UndirectedLineReadableAxis,
-        collisionPaddingMode: cell.Profile.Mode)
+        DisplayText: null!,
+        AnchorPosition: storedPoint,
+        Orientation: cell.Item.Orientation.Orientation,
+        RotationRadians: tagPlacement.RotationRadians,
+        MeasurementRotationCorrectionRadians: cell.Item.Candidate.MeasurementRotationCorrectionRadians,
+        HasLeader: false,
+        LeaderTouchPoint: null,
+        Footprint: tagPlacement.Footprint,
+        MeasurementTagCenterToAnchorOffset: cell.Item.Candidate.MeasurementTagCenterToAnchorOffset,
+        PlacedInZone: ZoneTypeName.DuctInsideZone,
+        ReferenceSegmentIndex: null,
+        Layer: 0,
+        FamilyName: cell.Item.Candidate.FamilyName,
+        ReadableAngleMode: TagReadableAngleMode.UndirectedLineReadableAxis,
+        PaddingMode: cell.Profile.Mode)
     {
       MeasurementTagCenterToLeaderAttachOffset = cell.Item.Candidate.MeasurementTagCenterToLeaderAttachOffset,
     };

@@ -52,7 +52,7 @@ internal static class ElementCollisionLineClassifier
         Galvoto.Compute.Elements.PlanLine2D line)
     {
         // Only duct groups have an outer boundary; every line of any other group is interior.
-        if (elementGroup is not (ElementGroup.RectangularDuct or ElementGroup.CylindricalDuct))
+        if (elementGroup is not (ElementGroup.Duct or ElementGroup.FabricationDuct))
             return false;
 
         var x = primaryAxis.Normalize();

@@ -1,6 +1,5 @@
 using Galvoto.Compute.Configuration;
 using Galvoto.Compute.Elements;
-using Galvoto.Compute.Geometry;
 using Galvoto.Compute.Placement.Math;
 
 namespace Galvoto.Compute.Placement;
@@ -49,7 +48,7 @@ public sealed class ElementGeometryBuilder
         // Only elbow-behaviour fittings get a selected connector set. Elsewhere elbowConnectors
         // stays null, and later steps fall back to the element's own connectors.
         if (element is NormalizedDuctFitting directFitting
-            && ResolveGeometryBehavior(directFitting) is InstanceGeometryBehavior.DuctFittingElbow
+            && ResolveGeometryBehavior(directFitting) is InstanceGeometryBehavior.DuctFittingElbowRadius
                or InstanceGeometryBehavior.DuctFittingElbowMitered
             && ElbowConnectorSelector.Select(
                 directFitting.Connectors,
@@ -150,7 +149,7 @@ public sealed class ElementGeometryBuilder
             flexStartConnectorPlanAxis,
             flexEndConnectorPlanAxis,
             flexInsulationThickness,
-            isNullValueFlexConnector: false,
+            false,
             elbowTopExtensionConnectorIndex,
             elbowBottomExtensionConnectorIndex)
         {
@@ -606,7 +605,7 @@ public sealed class ElementGeometryBuilder
             return new FootprintResolution([fitting.Geometry.OBB.Value], null);
 
         var geometryBehavior = ResolveGeometryBehavior(fitting);
-        var usesAxisAlignedConnectorInference = geometryBehavior is InstanceGeometryBehavior.DuctFittingElbow
+        var usesAxisAlignedConnectorInference = geometryBehavior is InstanceGeometryBehavior.DuctFittingElbowRadius
             or InstanceGeometryBehavior.DuctFittingElbowMitered;
 
         if (usesAxisAlignedConnectorInference)
@@ -848,7 +847,7 @@ public sealed class ElementGeometryBuilder
         IReadOnlyList<NormalizedConnector> connectors)
     {
         var geometryBehavior = ResolveGeometryBehavior(fitting);
-        var usesAxisAlignedConnectorInference = geometryBehavior is InstanceGeometryBehavior.DuctFittingElbow
+        var usesAxisAlignedConnectorInference = geometryBehavior is InstanceGeometryBehavior.DuctFittingElbowRadius
             or InstanceGeometryBehavior.DuctFittingElbowMitered;
 
         if (!usesAxisAlignedConnectorInference)

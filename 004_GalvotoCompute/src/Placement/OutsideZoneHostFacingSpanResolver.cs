@@ -191,6 +191,6 @@ internal static class OutsideZoneHostFacingSpanResolver
 
     private static double ProjectT(IZone zone, Point2D point)
     {
-        return ZoneCoordinateProjection.ToLocalCoordinates(zone, point).T;
+        return ZoneCoordinateProjection.ToLocalCoordinates(zone, point).Along;
     }
 }

@@ -1,10 +1,7 @@
 using Galvoto.Compute.Configuration;
-using Galvoto.Compute.Host;
-using Galvoto.Compute.InstanceTags.Host;
 using Galvoto.Compute.Elements;
 using Galvoto.Compute.Pipeline;
 using Galvoto.Compute.Placement.Conventions;
-using Galvoto.Compute.Placement.Insulation;
 using Galvoto.Compute.Placement.PipeLeaders;
 using Galvoto.Compute.Placement.Math;
 using Galvoto.Compute.Review;

@@ -166,8 +166,8 @@ public static class PlacementGeometryBuilder
         {
             foreach (var (minimumX, maximumX) in PolygonUnion2D.Slice(
                 occupiedRegions,
-                isHorizontal: false,
-                value: y))
+                vertical: false,
+                position: y))
             {
                 var width = maximumX - minimumX;
                 // A slice must be wider than the current best by more than the tolerance. Equal

@@ -184,7 +184,7 @@ public sealed class PlacementOrchestrator
             spatialIndex);
 
         // ── 2. Detect grid patterns in air terminals ─────────────────
-        Dictionary<ElementKey, GridGroup> gridGroups;
+        IReadOnlyDictionary<ElementKey, GridGroup> gridGroups;
         using (AutoTagPerformanceDiagnosticsLogger.BeginTiming("placement.orchestrator.grid-detection"))
         {
             if (_settings.EnableGridPatternDetection)
@@ -670,7 +670,7 @@ public sealed class PlacementOrchestrator
                         _settings.SecondaryLeaderMinimumFirstLegMm,
                         _secondaryLeaderVisualFrame,
                         _settings.LeaderAttachmentSides,
-                        searchTimeLimitMs: 5000,
+                        streamedSearchTimeLimitMs: 5000,
                         searchBuffers);
                 }
                 legalSearchStopwatch?.Stop();
@@ -859,7 +859,7 @@ public sealed class PlacementOrchestrator
             // Reusing the Primary winner preserves its approved orientation and
             // leader geometry.
             orientations[index] =
-                candidate.TagOrientationSetting == TagOrientationSetting.Automatic &&
+                candidate.TagOrientationSetting == InstanceTagOrientation.Default &&
                 primaryOrientations.TryGetValue(candidate.CandidateId, out var primaryOrientation)
                     ? primaryOrientation
                     : ResolvePrimaryOrientationForSecondary(
@@ -972,10 +972,10 @@ public sealed class PlacementOrchestrator
         IReadOnlyDictionary<ElementKey, ElementGroup> hostGroupsByElementId,
         HashSet<string> seenCandidateKeys)
     {
-        // Hosts that are not in the element list are treated as Annotation.
+        // Hosts that are not in the element list are treated as generic models.
         var hostGroup = hostGroupsByElementId.TryGetValue(obstacle.HostElementId, out var resolved)
             ? resolved
-            : ElementGroup.Annotation;
+            : ElementGroup.GenericModel;
 
         var footprint = obstacle.Footprint;
 
@@ -1054,20 +1054,20 @@ public sealed class PlacementOrchestrator
     {
         var dummyContent = new HashSet<ContentType> { ContentType.Size };
         return new PhysicalTagCandidate(
-            HostElementId: hostElementId,
-            HostGroup: hostGroup,
-            HostCategoryOrFamily: "PRESEEDED_EXISTING_TAG",
-            ElementCategory: string.Empty,
-            Symbol: string.Empty,
-            Binding: new PhysicalTagBinding(
-                BindingId: new PhysicalBindingId(bindingId),
-                ContentTypes: ReadOnlySetHelper.Create(dummyContent),
-                FamilyName: string.Empty,
-                TypeName: string.Empty,
-                HostIsTaggable: false),
-            ContentTypes: ReadOnlySetHelper.Create(dummyContent),
-            PrimaryContentType: ContentType.Size,
-            Diagnostics: ReadOnlySetHelper.Create(new HashSet<string> { "PreExistingTagObstacle" }));
+            ElementId: hostElementId,
+            ElementGroup: hostGroup,
+            InstanceName: "PRESEEDED_EXISTING_TAG",
+            HostFamilyName: string.Empty,
+            HostTypeName: string.Empty,
+            TagBinding: new PhysicalTagBinding(
+                Id: new PhysicalBindingId(bindingId),
+                CoveredContentTypes: ReadOnlySetHelper.Create(dummyContent),
+                TagFamilyName: string.Empty,
+                TagFamilyTypeName: string.Empty,
+                IsEnabled: false),
+            TriggeredContentTypes: ReadOnlySetHelper.Create(dummyContent),
+            PlacementContentType: ContentType.Size,
+            EmittingRuleNames: ReadOnlySetHelper.Create(new HashSet<string> { "PreExistingTagObstacle" }));
     }
 
     public static Dictionary<ElementKey, ElementGroup> BuildHostGroupIndex(
@@ -1363,7 +1363,7 @@ public sealed class PlacementOrchestrator
         return zoneFactory.Create(
             zoneReference,
             candidate,
-            insideBodyOverlapToleranceMmOverride: 0.0);
+            insideHostInsetOverrideMm: 0.0);
     }
 
     internal static List<EligibleZone> BuildEligibleZones(
@@ -1608,7 +1608,7 @@ public sealed class PlacementOrchestrator
             var obb = OBB.FromLineAndWidth(line.Start, line.End, line.ThicknessMm);
             // Operation-arrow lines are indexed as opening cutouts. All other visible lines count
             // as host body.
-            var kind = carrier.Kind == ElementLineKind.OperationArrow
+            var kind = carrier.Kind == ElementCollisionLineKind.OperationArrow
                 ? SpatialEntryKind.OpeningCutout
                 : SpatialEntryKind.HostBody;
             index.Insert(obb, element.ElementId, kind);

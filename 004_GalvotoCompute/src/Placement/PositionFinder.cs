@@ -1,8 +1,6 @@
 using Galvoto.Compute.Configuration;
 using Galvoto.Compute.Elements;
-using Galvoto.Compute.Geometry;
 using Galvoto.Compute.Placement.Conventions;
-using Galvoto.Compute.Placement.Geometry;
 using Galvoto.Compute.Placement.Math;
 using Galvoto.Compute.Placement.Overflow;
 using Galvoto.Compute.Placement.Zones;
@@ -83,7 +81,7 @@ public sealed class PositionFinder
             .Select(bandCenterD =>
             {
                 var centerRanges = BandSearch.ResolveOutsideCenterRanges(zone, tagExtents.ExtentInT, tagExtents.ExtentInD, bandCenterD, centerSpan)
-                    .Select(range => new OutsidePlacementCenterRange(range.MinT, range.MaxT))
+                    .Select(range => new OutsidePlacementCenterRange(range.Min, range.Max))
                     .ToList();
                 return new OutsidePlacementBandGuide(bandCenterD, centerRanges);
             })
@@ -420,7 +418,7 @@ public sealed class PositionFinder
     {
         // Traces only when logging is on and the placed T differs from the preferred T by more
         // than 1e-6.
-        if (!PlacementTraceLogger.Enabled || Math.Abs(placedT - preferredT) <= 1e-6)
+        if (!PlacementTraceLogger.Enabled || System.Math.Abs(placedT - preferredT) <= 1e-6)
         {
             return;
         }
@@ -465,7 +463,7 @@ public sealed class PositionFinder
         }
 
         double coarseD = coarseAttempt.D;
-        double delta = Math.Abs(coarseD - preferredD);
+        double delta = System.Math.Abs(coarseD - preferredD);
         if (delta <= 1e-6)
         {
             return null;
@@ -476,17 +474,17 @@ public sealed class PositionFinder
         double deltaSign = coarseD > preferredD ? 1.0 : -1.0;
         // Travel from the preferred d toward the coarse d and keep the first safe position found.
         // That gives bias a "best safe d inside this free band" role, without forcing it to win across a blocked intruder.
-        double relaxation = Math.Min(25.0, delta);
+        double relaxation = System.Math.Min(25.0, delta);
         PlacementAttempt? bestAttempt = null;
 
         // Walks from preferredD toward coarseD in steps of at most 25 mm and keeps the first valid
-        // position. The first try is preferredD itself. Math.Min clamps the last step onto
+        // position. The first try is preferredD itself. System.Math.Min clamps the last step onto
         // coarseD, and the 1e-6 slack lets an exact multiple of the step reach it. Example: delta
         // 60 tries offsets 0, 25 and 50, then stops because 75 is past 60. Delta 10 tries
         // preferredD, then coarseD.
         for (double offset = 0.0; offset <= delta + 1e-6; offset += relaxation)
         {
-            double candidateD = preferredD + deltaSign * Math.Min(offset, delta);
+            double candidateD = preferredD + deltaSign * System.Math.Min(offset, delta);
             diagnostics?.RecordRelaxationAttempt();
             PlacementAttempt? attempt = TryBuildValidPlacementAttempt(
                 zone,
@@ -714,8 +712,8 @@ public sealed class PositionFinder
                         tagSize,
                         orientation,
                         zone);
-                    maxExtentInT = Math.Max(maxExtentInT, extents.ExtentInT);
-                    maxExtentInD = Math.Max(maxExtentInD, extents.ExtentInD);
+                    maxExtentInT = System.Math.Max(maxExtentInT, extents.ExtentInT);
+                    maxExtentInD = System.Math.Max(maxExtentInD, extents.ExtentInD);
                     bandCenters.AddRange(GetBandCentersForZone(zone, extents.ExtentInD, candidate, idealT));
                 }
             }
@@ -775,8 +773,8 @@ public sealed class PositionFinder
                 // bounds. With no ranges, the full zone T range less half the tag width is kept.
                 if (boundaryRanges.Length > 0)
                 {
-                    minTCenter = boundaryRanges.Min(range => range.MinT);
-                    maxTCenter = boundaryRanges.Max(range => range.MaxT);
+                    minTCenter = boundaryRanges.Min(range => range.Min);
+                    maxTCenter = boundaryRanges.Max(range => range.Max);
                 }
             }
             double extentT = orientationGeometry.Width / 2.0 + outerPadding;
@@ -788,10 +786,10 @@ public sealed class PositionFinder
                 zone.ToWorldPosition(minTCenter - extentT, outsideBoundD + extentD));
             // The result only ever grows from the padded zone region, never shrinks below it.
             queryRegion = new Rect2D(
-                Math.Min(queryRegion.MinX, tagOnly.MinX),
-                Math.Min(queryRegion.MinY, tagOnly.MinY),
-                Math.Max(queryRegion.MaxX, tagOnly.MaxX),
-                Math.Max(queryRegion.MaxY, tagOnly.MaxY));
+                System.Math.Min(queryRegion.MinX, tagOnly.MinX),
+                System.Math.Min(queryRegion.MinY, tagOnly.MinY),
+                System.Math.Max(queryRegion.MaxX, tagOnly.MaxX),
+                System.Math.Max(queryRegion.MaxY, tagOnly.MaxY));
         }
 
         return queryRegion;
@@ -837,10 +835,10 @@ public sealed class PositionFinder
 
     private static Rect2D AabbOf(Point2D a, Point2D b, Point2D c, Point2D d)
     {
-        double minX = Math.Min(Math.Min(a.X, b.X), Math.Min(c.X, d.X));
-        double maxX = Math.Max(Math.Max(a.X, b.X), Math.Max(c.X, d.X));
-        double minY = Math.Min(Math.Min(a.Y, b.Y), Math.Min(c.Y, d.Y));
-        double maxY = Math.Max(Math.Max(a.Y, b.Y), Math.Max(c.Y, d.Y));
+        double minX = System.Math.Min(System.Math.Min(a.X, b.X), System.Math.Min(c.X, d.X));
+        double maxX = System.Math.Max(System.Math.Max(a.X, b.X), System.Math.Max(c.X, d.X));
+        double minY = System.Math.Min(System.Math.Min(a.Y, b.Y), System.Math.Min(c.Y, d.Y));
+        double maxY = System.Math.Max(System.Math.Max(a.Y, b.Y), System.Math.Max(c.Y, d.Y));
         return new Rect2D(minX, minY, maxX, maxY);
     }
 
@@ -870,9 +868,9 @@ public sealed class PositionFinder
             MeasurementRotationCorrectionRadians: candidate.MeasurementRotationCorrectionRadians,
             Footprint: tagPlacement.Footprint,
             Layer: layer,
-            PlacementContentType: zone.TypeName,
-            FlexDuctSegmentIndex: (zone as FlexDuctSegmentZone)?.SegmentIndex,
-            PlacedZoneDirection: zone.Direction,
+            ZoneType: zone.TypeName,
+            ReferenceSegmentIndex: (zone as FlexDuctSegmentZone)?.SegmentIndex,
+            ChosenDirection: zone.Direction,
             SkipViewReadabilityFlip: writeOrientationState.SkipViewReadabilityFlip,
             ReadableAngleMode: writeOrientationState.ReadableAngleMode,
             PaddingMode: paddingMode);
@@ -990,7 +988,7 @@ public sealed class PositionFinder
         bool anchorAtPreferredPositiveSide = BuildCanonicalBiasFrame(zone).StoredPositiveTMatchesCanonicalPrimary;
         double desiredT = anchorAtPreferredPositiveSide ? zone.T_min + tagHalfT : zone.T_max - tagHalfT;
         return ClampToRange(
-            anchorAtPreferredPositiveSide ? Math.Min(desiredT, biasedMidT) : Math.Max(desiredT, biasedMidT),
+            anchorAtPreferredPositiveSide ? System.Math.Min(desiredT, biasedMidT) : System.Math.Max(desiredT, biasedMidT),
             centerSpan.MinT,
             centerSpan.MaxT);
     }
@@ -1054,8 +1052,8 @@ public sealed class PositionFinder
         // Example: range 0..40 with preferredD 10 gives anchors 0, 20, 40 and 10. They are tried
         // as 10, 20, 0, 40.
         return candidateAnchors
-            .OrderBy(anchor => Math.Abs(anchor - preferredD))
-            .ThenBy(anchor => Math.Abs(anchor - centerD))
+            .OrderBy(anchor => System.Math.Abs(anchor - preferredD))
+            .ThenBy(anchor => System.Math.Abs(anchor - centerD))
             .ThenByDescending(anchor => anchor)
             .ToList();
     }
@@ -1070,7 +1068,7 @@ public sealed class PositionFinder
 
         // Scale the anchor count against a nominal 20 mm step so the broad phase covers most of the
         // free `D` interval before the bounded local relaxation cleans up the band at preferredD.
-        return Math.Max(2, (int)Math.Ceiling(availableSpanD / 20.0)) + 1;
+        return System.Math.Max(2, (int)System.Math.Ceiling(availableSpanD / 20.0)) + 1;
     }
 
     private static List<double> BuildInsideCoverageAnchors(
@@ -1105,7 +1103,7 @@ public sealed class PositionFinder
             // Duplicates are judged with the same 0.001 mm tolerance used for center containment.
             // The center and preferred anchors are therefore added only when no grid anchor
             // already sits there.
-            if (Math.Abs(existing - candidate) <= OutsideCenterContainmentEpsilonMm)
+            if (System.Math.Abs(existing - candidate) <= OutsideCenterContainmentEpsilonMm)
             {
                 return;
             }
@@ -1288,6 +1286,6 @@ public sealed class PositionFinder
 
     private static double RadiansToDegrees(double radians)
     {
-        return radians * (180.0 / Math.PI);
+        return radians * (180.0 / System.Math.PI);
     }
 }

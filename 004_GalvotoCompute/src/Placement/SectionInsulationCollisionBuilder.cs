@@ -103,7 +103,7 @@ internal static class SectionInsulationCollisionBuilder
             // leave gaps at corners, and inward offsets overlap.
             Vector2D offset = (outward ? normal : -normal) * thicknessMm;
             lines.Add(new ElementCollisionLine(
-                new PlanLine2D(start + offset, end + offset),
+                new PlanLine2D(start + offset, end + offset, 0.0),
                 ElementCollisionLineKind.InteriorFeature));
         }
     }

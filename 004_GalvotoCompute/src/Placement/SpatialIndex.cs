@@ -145,7 +145,7 @@ public class SpatialIndex
     public void Insert(OBB obb, ElementKey elementId, SpatialEntryKind kind = SpatialEntryKind.HostBody)
     {
         var aabb = obb.ToAABB();
-        var entry = new SpatialEntry(aabb, elementId, obb, kind: kind);
+        var entry = new SpatialEntry(aabb, elementId, obb, Kind: kind);
         InsertIntoGrid(_grid, aabb, entry);
     }
 
@@ -174,7 +174,7 @@ public class SpatialIndex
 
     public void Insert(Rect2D bbox, ElementKey elementId, SpatialEntryKind kind = SpatialEntryKind.HostBody)
     {
-        var entry = new SpatialEntry(bbox, elementId, kind: kind);
+        var entry = new SpatialEntry(bbox, elementId, null, Kind: kind);
         InsertIntoGrid(_grid, bbox, entry);
     }
 
@@ -278,7 +278,7 @@ public class SpatialIndex
         var nextStamp = ++_visitStamp;
         if (nextStamp == int.MaxValue)
         {
-            Array.Clear(_visitStamps);
+            Array.Clear(_visitStamps, 0, _visitStamps.Length);
             _visitStamp = 1;
         }
 
@@ -295,7 +295,7 @@ public class SpatialIndex
 
         if (id >= _visitStamps.Length)
         {
-            Array.Resize(ref _visitStamps, Math.Max(id + 1, _visitStamps.Length * 2));
+            Array.Resize(ref _visitStamps, System.Math.Max(id + 1, _visitStamps.Length * 2));
         }
         if (_visitStamps[id] == stamp)
         {
@@ -344,9 +344,9 @@ public class SpatialIndex
             aabb,
             elementId,
             footprint.ExactBox,
-            kind: SpatialEntryKind.Tag,
-            tagCandidateId: tag.CandidateId,
-            tagElementId: tag.TagElementId
+            Kind: SpatialEntryKind.Tag,
+            TagCandidateId: tag.CandidateId,
+            TagElementId: tag.TagElementId
         );
 
         // A tag and its leaders go into both grids: the main grid for general overlap checks, and
@@ -380,9 +380,9 @@ public class SpatialIndex
                 box.ToAABB(),
                 tag.ElementId,
                 box,
-                kind: SpatialEntryKind.Leader,
-                tagCandidateId: tag.CandidateId,
-                tagElementId: tag.TagElementId);
+                Kind: SpatialEntryKind.Leader,
+                TagCandidateId: tag.CandidateId,
+                TagElementId: tag.TagElementId);
         }
 
         foreach (var box in tag.DrawnTextBoxes)
@@ -391,9 +391,9 @@ public class SpatialIndex
                 box.ToAABB(),
                 tag.ElementId,
                 box,
-                kind: SpatialEntryKind.Tag,
-                tagCandidateId: tag.CandidateId,
-                tagElementId: tag.TagElementId);
+                Kind: SpatialEntryKind.Tag,
+                TagCandidateId: tag.CandidateId,
+                TagElementId: tag.TagElementId);
         }
 
         foreach (var segment in LeaderSegments(tag))
@@ -415,16 +415,16 @@ public class SpatialIndex
                 segment.Start + (delta * 0.5),
                 localX,
                 localY,
-                halfWidthX: length * 0.5,
-                halfWidthY: 0.01);
+                ExtentX: length * 0.5,
+                ExtentY: 0.01);
 
             yield return new SpatialEntry(
                 segmentBox.ToAABB(),
                 tag.ElementId,
                 segmentBox,
-                kind: SpatialEntryKind.Leader,
-                tagCandidateId: tag.CandidateId,
-                tagElementId: tag.TagElementId);
+                Kind: SpatialEntryKind.Leader,
+                TagCandidateId: tag.CandidateId,
+                TagElementId: tag.TagElementId);
         }
     }
 
@@ -530,7 +530,7 @@ public class SpatialIndex
                             // finally still closes the walk after an early return.
                             if (_entries[stored.Id].Kind == SpatialEntryKind.Tag
                                 && FirstVisit(stored.Id, stamp, privateVisits)
-                                && SpatialEntryCollision.Intersects(TagFootprint2D.AxisAligned(area), _entries[stored.Id]))
+                                && SpatialEntryCollision.Intersects(TagFootprint2D.AxisAligned(area), _entries[stored.Id], 0.0))
                             {
                                 return true;
                             }
@@ -639,10 +639,10 @@ public class SpatialIndex
 
         // Floor gives half-open cells. With a cell size of 300, x = -0.5 is column -1, and a rect
         // from 250 to 300 covers columns 0 and 1.
-        var minColumn = (int)Math.Floor(rect.MinX / _cellSize);
-        var minRow = (int)Math.Floor(rect.MinY / _cellSize);
-        var maxColumn = (int)Math.Floor(rect.MaxX / _cellSize);
-        var maxRow = (int)Math.Floor(rect.MaxY / _cellSize);
+        var minColumn = (int)System.Math.Floor(rect.MinX / _cellSize);
+        var minRow = (int)System.Math.Floor(rect.MinY / _cellSize);
+        var maxColumn = (int)System.Math.Floor(rect.MaxX / _cellSize);
+        var maxRow = (int)System.Math.Floor(rect.MaxY / _cellSize);
 
         // Finite double coordinates can still represent astronomically many cells.
         // Treat that pathological input as empty instead of exhausting memory.

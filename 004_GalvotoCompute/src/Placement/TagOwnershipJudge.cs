@@ -130,11 +130,11 @@ internal sealed class TagOwnershipJudge
         // The host's footprint boxes and polygons are its bodies; only when it has neither
         // does its oriented box stand in for them.
         foreach (var obb in host.FootprintOBBs ?? Array.Empty<OBB>())
-            bodies.Add(new SpatialEntry(obb.ToAABB(), host.ElementId, oriented: obb, kind: SpatialEntryKind.HostBody));
+            bodies.Add(new SpatialEntry(obb.ToAABB(), host.ElementId, OrientedBox: obb, Kind: SpatialEntryKind.HostBody));
         foreach (var polygon in host.FootprintPolygons ?? Array.Empty<Point2D[]>())
-            bodies.Add(new SpatialEntry(host.BoundingBox, host.ElementId, polygon: polygon, kind: SpatialEntryKind.HostBody));
+            bodies.Add(new SpatialEntry(host.BoundingBox, host.ElementId, null, ConvexPolygon: polygon, Kind: SpatialEntryKind.HostBody));
         if (bodies.Count == 0)
-            bodies.Add(new SpatialEntry(host.BoundingBox, host.ElementId, oriented: host.OrientedBox, kind: SpatialEntryKind.HostBody));
+            bodies.Add(new SpatialEntry(host.BoundingBox, host.ElementId, OrientedBox: host.OrientedBox, Kind: SpatialEntryKind.HostBody));
         return bodies;
     }
 

@@ -68,7 +68,7 @@ internal static class TagWriteOrientationResolver
         // Both conditions are required first. Only a model-direction orientation in the
         // resolved-frame pass can keep its axis.
         if (!orientation.IsModelDirection()
-            || candidate.OrientationPass != OrientationPass.ResolvedFrame)
+            || candidate.OrientationPass != TagOrientationPass.ResolvedFrame)
         {
             return false;
         }

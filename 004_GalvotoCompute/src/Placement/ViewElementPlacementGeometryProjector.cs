@@ -152,8 +152,8 @@ public static class ViewElementPlacementGeometryProjector
             InstanceGeometryBehavior.Default;
 
         return fitting.Group == ElementGroup.DuctFitting &&
-            geometryBehavior is InstanceGeometryBehavior.Elbow90 or
-            InstanceGeometryBehavior.Elbow45;
+            geometryBehavior is InstanceGeometryBehavior.DuctFittingElbowRadius or
+            InstanceGeometryBehavior.DuctFittingElbowMitered;
     }
 
     private static ViewElementPlacementProjectionResult ProjectDisplayedBody(
@@ -301,8 +301,8 @@ public static class ViewElementPlacementGeometryProjector
             InstanceBehaviorRegistry.GetDefinition(fitting.Group, fitting.InstanceName)?.GeometryBehavior ??
             InstanceGeometryBehavior.Default;
         if (fitting.Group != ElementGroup.DuctFitting ||
-            geometryBehavior is not (InstanceGeometryBehavior.Elbow90 or
-                InstanceGeometryBehavior.Elbow45))
+            geometryBehavior is not (InstanceGeometryBehavior.DuctFittingElbowRadius or
+                InstanceGeometryBehavior.DuctFittingElbowMitered))
         {
             return ViewElementPlacementProjectionResult.Fail(
                 ViewElementPlacementProjectionFailure.UnsupportedElement);

@@ -15,7 +15,7 @@ public sealed record ViewPlacementContext
         ViewModelDisplayLimits modelDisplayLimits,
         PlacementCropBoundary annotationPlacementBoundary)
     {
-        if (viewKind is not (PipelineViewKind.Plan or PipelineViewKind.Front or PipelineViewKind.Side))
+        if (viewKind is not (PipelineViewKind.FloorPlan or PipelineViewKind.CeilingPlan or PipelineViewKind.Section or PipelineViewKind.Elevation))
         {
             throw new ArgumentOutOfRangeException(
                 nameof(viewKind),

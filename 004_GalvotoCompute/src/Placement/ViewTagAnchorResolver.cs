@@ -23,6 +23,6 @@ public static class ViewTagAnchorResolver
 
         return input.Context.CoordinateFrame.UnprojectViewPointToModelMm(
             placement.ViewAnchorPointMm,
-            modelDepthMm: 0);
+            depthMm: 0);
     }
 }

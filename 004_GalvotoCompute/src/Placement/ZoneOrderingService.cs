@@ -318,19 +318,12 @@ internal static class ZoneOrderingService
 
     /// <summary>
     /// Sweep elbow outer zones are reordered within their own slots so the
-    /// apex and fan zones are tried first. Vertical elbows keep their order.
+    /// apex and fan zones are tried first.
     /// </summary>
     private static void ApplySweepElbowOuterOrdering(
         PlacementCandidate candidate,
         List<PlacementOrchestrator.EligibleZone> orderedZones)
     {
-        // Vertical elbows keep their incoming order.
-        if (candidate.PlacementContentType is ContentType.PipeElbowVertical
-            or ContentType.DuctElbowVertical)
-        {
-            return;
-        }
-
         var outerSlots = new List<int>();
         var outerEntries = new List<PlacementOrchestrator.EligibleZone>();
         for (var i = 0; i < orderedZones.Count; i++)

@@ -113,7 +113,7 @@ public static class PipeSceneReplay
             };
             // Only the view direction comes from the scene; every other field of this view context
             // is fixed.
-            input.IsThroughViewContinuation = PipeAngleLimits.Default.IsRiser(
+            input = input with { IsThroughViewContinuation = PipeAngleLimits.Default.IsRiser(
                 new RawPoint(pipe.Start[0], pipe.Start[1], pipe.Start[2]),
                 new RawPoint(pipe.End[0], pipe.End[1], pipe.End[2]),
                 new RawViewContext(
@@ -125,10 +125,10 @@ public static class PipeSceneReplay
                     default,
                     new RawPoint(scene.ViewDirection[0], scene.ViewDirection[1], scene.ViewDirection[2]),
                     default,
-                    default));
-            input.IsSloped = PipeAngleLimits.Default.IsSloped(
+                    default)) };
+            input = input with { IsSloped = PipeAngleLimits.Default.IsSloped(
                 new RawPoint(pipe.Start[0], pipe.Start[1], pipe.Start[2]),
-                new RawPoint(pipe.End[0], pipe.End[1], pipe.End[2]));
+                new RawPoint(pipe.End[0], pipe.End[1], pipe.End[2])) };
             return input;
         }).ToList();
     }

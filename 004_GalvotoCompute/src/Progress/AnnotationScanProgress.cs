@@ -1,4 +1,3 @@
-using Galvoto.Compute.Annotations;
 
 namespace Galvoto.Compute.Progress;
 

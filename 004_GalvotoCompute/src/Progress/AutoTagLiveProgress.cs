@@ -86,7 +86,7 @@ public static class AutoTagLiveProgress
     {
         // Without this guard, a started flag left over from a disabled run would make the window
         // show a run in progress.
-        if (!Volatile.Read(in _enabled))
+        if (!Volatile.Read(ref _enabled))
             return;
         Volatile.Write(ref _runStarted, true);
     }
@@ -95,7 +95,7 @@ public static class AutoTagLiveProgress
     /// Set when the run ended with a review to follow; stays set until the
     /// review window has opened.
     /// </summary>
-    public static bool ReviewPending => Volatile.Read(in _reviewPending);
+    public static bool ReviewPending => Volatile.Read(ref _reviewPending);
 
     /// <summary>Consumes the pending flag, once the review window has opened.</summary>
     public static void MarkReviewShown() => Volatile.Write(ref _reviewPending, false);
@@ -126,7 +126,7 @@ public static class AutoTagLiveProgress
 
     public static void OnPhaseBegin(Logging.PhaseKind kind)
     {
-        if (!Volatile.Read(in _enabled))
+        if (!Volatile.Read(ref _enabled))
             return;
         // A pending cancel aborts here, before any counters for the new phase are touched.
         ThrowIfCancelRequested();
@@ -137,7 +137,7 @@ public static class AutoTagLiveProgress
         _pipeWaveIndex = 0;
         Volatile.Write(ref _pipeWaveCount, 1);
         // Each phase kind sets its own bit, so the mask accumulates every phase seen since Reset.
-        Volatile.Write(ref _observedPhaseMask, Volatile.Read(in _observedPhaseMask) | (1 << (int)kind));
+        Volatile.Write(ref _observedPhaseMask, Volatile.Read(ref _observedPhaseMask) | (1 << (int)kind));
         // The phase is written last and Snapshot reads it first. A snapshot that sees the new
         // phase also sees its zeroed counters.
         Volatile.Write(ref _currentPhase, (int)kind);
@@ -145,7 +145,7 @@ public static class AutoTagLiveProgress
 
     public static void ReportUnitDone()
     {
-        if (!Volatile.Read(in _enabled))
+        if (!Volatile.Read(ref _enabled))
             return;
         // Interlocked, because several workers may report units at the same time.
         Interlocked.Increment(ref _unitsDone);
@@ -160,7 +160,7 @@ public static class AutoTagLiveProgress
     /// <summary>
     /// Polled by worker threads to abort a run.
     /// </summary>
-    public static bool IsCancellationRequested => Volatile.Read(in _cancelSignal);
+    public static bool IsCancellationRequested => Volatile.Read(ref _cancelSignal);
 
     public static void BeginRawTagCreation(int totalCandidates) => BeginPhaseStep(0, totalCandidates);
 
@@ -193,7 +193,7 @@ public static class AutoTagLiveProgress
     /// </summary>
     public static void BeginPipeLeaderWave(int index, int count)
     {
-        if (!Volatile.Read(in _enabled))
+        if (!Volatile.Read(ref _enabled))
             return;
         // The index must be set before the survey call, because that call computes its step from
         // it.
@@ -207,7 +207,7 @@ public static class AutoTagLiveProgress
     /// all waves done.
     /// </summary>
     public static void CompletePipeLeaderWaves() =>
-        BeginPhaseStep(PipeLeaderFirstStep + PipeLeaderStepsPerWave * Volatile.Read(in _pipeWaveCount), 0);
+        BeginPhaseStep(PipeLeaderFirstStep + PipeLeaderStepsPerWave * Volatile.Read(ref _pipeWaveCount), 0);
 
     public static void ReportBundleStarted() => ReportUnitDone();
 
@@ -229,7 +229,7 @@ public static class AutoTagLiveProgress
 
     private static void BeginPhaseStep(int step, int unitsTotal)
     {
-        if (!Volatile.Read(in _enabled))
+        if (!Volatile.Read(ref _enabled))
             return;
         // The step is written last and Snapshot reads it first. A snapshot showing the new step
         // also shows its reset count and total.
@@ -240,7 +240,7 @@ public static class AutoTagLiveProgress
 
     public static void SetInteractionPaused(bool paused)
     {
-        if (!Volatile.Read(in _enabled))
+        if (!Volatile.Read(ref _enabled))
             return;
         Volatile.Write(ref _interactionPaused, paused);
     }
@@ -278,7 +278,7 @@ public static class AutoTagLiveProgress
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static void ThrowIfCancelRequested()
     {
-        if (Volatile.Read(in _cancelSignal))
+        if (Volatile.Read(ref _cancelSignal))
             ThrowCancelled();
     }
 
@@ -319,13 +319,13 @@ public static class AutoTagLiveProgress
 
     public static ProgressSnapshot Snapshot()
     {
-        int phase = Volatile.Read(in _currentPhase);
-        int step = Volatile.Read(in _phaseStep);
-        int waves = Volatile.Read(in _pipeWaveCount);
-        int unitsTotal = Volatile.Read(in _unitsTotal);
-        int unitsDone = Volatile.Read(in _unitsDone);
-        bool started = Volatile.Read(in _runStarted);
-        bool ended = Volatile.Read(in _runEnded);
+        int phase = Volatile.Read(ref _currentPhase);
+        int step = Volatile.Read(ref _phaseStep);
+        int waves = Volatile.Read(ref _pipeWaveCount);
+        int unitsTotal = Volatile.Read(ref _unitsTotal);
+        int unitsDone = Volatile.Read(ref _unitsDone);
+        bool started = Volatile.Read(ref _runStarted);
+        bool ended = Volatile.Read(ref _runEnded);
 
         return new ProgressSnapshot(
             RunStarted: started,
@@ -334,10 +334,10 @@ public static class AutoTagLiveProgress
             UnitsDone: unitsDone,
             UnitsTotal: unitsTotal,
             PhaseStep: step,
-            ObservedPhaseMask: Volatile.Read(in _observedPhaseMask),
-            CancelRequested: Volatile.Read(in _cancelRequested),
-            CancelLocked: Volatile.Read(in _cancelLocked),
-            InteractionPaused: Volatile.Read(in _interactionPaused))
+            ObservedPhaseMask: Volatile.Read(ref _observedPhaseMask),
+            CancelRequested: Volatile.Read(ref _cancelRequested),
+            CancelLocked: Volatile.Read(ref _cancelLocked),
+            InteractionPaused: Volatile.Read(ref _interactionPaused))
         { PipeWaveCount = waves };
     }
 }

@@ -25,10 +25,10 @@ public static class TaggingReviewPanelContent
         // crossings that share an owner therefore count once.
         IReadOnlyList<ReviewPanelGroup> groups = GroupFindings(model.ReviewEntries);
         return new(
-            Title: "Tagging Review",
+            WindowTitle: "Tagging Review",
             Heading: Heading(model.CompletionDuration),
             Summary: Summary(model.Summary, groups.Sum(group => group.Findings.Count)),
-            SummaryTable: new(
+            Breakdown: new(
                 ["Group", "Found", "Tagged", "Placed", "Review"],
                 model.BreakdownRows.Select(row => new ReviewPanelTableRow(row.ElementGroup.ToString(), [
                     row.TotalElements.ToString(CultureInfo.InvariantCulture),
@@ -37,11 +37,12 @@ public static class TaggingReviewPanelContent
                     row.TagsNeedingReview.ToString(CultureInfo.InvariantCulture)
                 ])).ToArray()),
             Items: model.ReviewEntries.Select(entry => Item(entry, model.LinkNames)).ToArray(),
-            EmptyState: noElementsTagged
+            Empty: noElementsTagged
                 ? new(
                     "No tags placed",
-                    "Selected elements may lack configuration mappings. Please check the configuration file or contact help@tagging-support.example for support.")
-                : new("All tags placed cleanly", "Nothing needs manual review.", IsSuccess: true))
+                    "Selected elements may lack configuration mappings. Please check the configuration file or contact help@tagging-support.example for support.",
+                    ShowSuccessIcon: false)
+                : new("All tags placed cleanly", "Nothing needs manual review.", ShowSuccessIcon: true))
         {
             Groups = groups
         };
@@ -62,7 +63,7 @@ public static class TaggingReviewPanelContent
             .Select(section => new ReviewPanelGroup(
                 section.Title,
                 section.WhatToDo,
-                ExpandedByDefault: section.Kind != TaggingReviewFindingKind.StackedCopy,
+                InitiallyExpanded: section.Kind != TaggingReviewFindingKind.StackedCopy,
                 section.Kind == TaggingReviewFindingKind.LeaderCrossing
                     ? LeaderFindings(byKind[section.Kind])
                     : byKind[section.Kind].Select(entry =>

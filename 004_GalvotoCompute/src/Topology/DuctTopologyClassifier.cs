@@ -27,7 +27,7 @@ public sealed class DuctTopologyClassifier : IDuctTopologyClassifier
     private static DuctTopologyClassification ClassifyStandard(DuctTopologyInputNode node)
     {
         // Standard duct segments are always straight runs, whatever their other signals say.
-        if (node.ElementGroup == ElementGroup.DuctSegment)
+        if (node.ElementGroup == ElementGroup.Duct)
         {
             return Classification(
                 node,

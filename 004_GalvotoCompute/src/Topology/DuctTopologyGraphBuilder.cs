@@ -174,7 +174,7 @@ public sealed partial class DuctTopologyGraphBuilder : IDuctTopologyGraphBuilder
             // Pair only mutual nearest neighbours. A points to B and B points back to A, so each
             // free end can belong to at most one pair.
             if (!nearestNeighborsByKey.TryGetValue(bestCandidate.Key, out var reciprocalKey) ||
-                !string.Equals(reciprocalKey, candidate.Key, StringComparer.Ordinal))
+                !string.Equals(reciprocalKey, candidate.Key, StringComparison.Ordinal))
             {
                 continue;
             }
@@ -306,6 +306,21 @@ public sealed partial class DuctTopologyGraphBuilder : IDuctTopologyGraphBuilder
         }
 
         return nearestNeighborsByKey;
+    }
+
+    /// <summary>
+    /// Every size both ends report must differ by at most SoftJoinSizeToleranceMm; a round end
+    /// (diameter only) and a rectangular end (width and height) never agree.
+    /// </summary>
+    private static bool AreSizesCompatible(RawConnector a, RawConnector b)
+    {
+        static bool IsRound(RawConnector c) => c.Diameter is not null && c.Width is null && c.Height is null;
+        static bool IsRectangular(RawConnector c) => c.Width is not null && c.Height is not null;
+        static bool Agree(double? x, double? y) => x is null || y is null || Math.Abs(x.Value - y.Value) <= SoftJoinSizeToleranceMm;
+
+        if ((IsRound(a) && IsRectangular(b)) || (IsRectangular(a) && IsRound(b)))
+            return false;
+        return Agree(a.Diameter, b.Diameter) && Agree(a.Width, b.Width) && Agree(a.Height, b.Height);
     }
 
     private static bool TryMeasureSoftJoin(

@@ -7,20 +7,14 @@ namespace Autodesk.Revit.UI.Selection;
 
 public enum ObjectType
 {
-    Nothing,
-    Element,
-    PointOnElement,
-    Edge,
-    Face,
-    LinkedElement,
-    Subelement,
+    Element = 1,
+    PointOnElement = 2,
+    LinkedElement = 5,
 }
 
 public enum PickBoxStyle
 {
     Crossing,
-    Enclosing,
-    Directional,
 }
 
 public interface ISelectionFilter
@@ -104,7 +98,7 @@ public class Selection : APIObject
             Min = new XYZ(boxes.Min(b => b!.Min.X), boxes.Min(b => b!.Min.Y), boxes.Min(b => b!.Min.Z)),
             Max = new XYZ(boxes.Max(b => b!.Max.X), boxes.Max(b => b!.Max.Y), boxes.Max(b => b!.Max.Z)),
         };
-        Console.WriteLine($"    -> ({box.Min.X}, {box.Min.Y}) - ({box.Max.X}, {box.Max.Y})");
+        Console.WriteLine(FormattableString.Invariant($"    -> ({box.Min.X:0.###}, {box.Min.Y:0.###}) - ({box.Max.X:0.###}, {box.Max.Y:0.###})"));
         return box;
     }
 

@@ -1,4 +1,3 @@
-using Galvoto.Compute.Geometry;
 
 namespace Galvoto.Compute.Conduit.DebugSurvey;
 

@@ -34,12 +34,12 @@ public static class ConduitChainStudyBuilder
                 return null;
             }
 
-            if (node.Kind == NetworkNodeKind.Straight)
+            if (node.Kind == NetworkNodeKind.Conduit)
             {
                 steps.Add(Straight(steps.Count, node, entry, exit));
 
                 // Back to back straights still need a coupling between them.
-                if (i + 1 < ordered.Count && ordered[i + 1].Kind == NetworkNodeKind.Straight)
+                if (i + 1 < ordered.Count && ordered[i + 1].Kind == NetworkNodeKind.Conduit)
                 {
                     var nextStraight = ordered[i + 1];
                     var shared = exit;

@@ -3,9 +3,6 @@ using Galvoto.Compute.Pipeline;
 
 namespace Galvoto.Compute.Conduit.Join;
 
-/// <summary>How to route the joining segment(s).</summary>
-public enum JoinCase { InLine, LinesMeet, ParallelOffset, UTurn, Riser, Kink, SlopedSkew }
-
 /// <summary>User-chosen routing for a kink.</summary>
 public enum KinkRoute { ClimbWithTurn, ClimbThenTurn, FlatTurnThenKink, Split }
 

@@ -110,7 +110,7 @@ public static class JoinPlanner
 
         MillimetrePoint nearCorner, farCorner;
 
-        if (options.Route == RiserRoute.FlatThenTurn)
+        if (options.Route == RiserRoute.FlatTurnThenRise)
         {
             nearCorner = run.Point + leave * options.ReachMm;
             // Height gained over the flat distance left to the riser: 1000 mm at 5° gives about

@@ -130,7 +130,7 @@ public sealed class CascadeConfigurationBuilder : ICascadeConfigurationBuilder
             selectors.Add(new ElementFamilySelector(
                 familyTypes,
                 bindings,
-                Identity: MappingIdentity.NewId()));
+                Id: MappingIdentity.NewId()));
         }
 
         return selectors;

@@ -897,6 +897,45 @@ public sealed partial class MappingCascade : IMappingCascade
         }).ToList();
     }
 
+    private static IReadOnlyList<TagBindingDecision> ApplyTagBindingAnswers(
+        List<TagBindingDecision> bindings,
+        IReadOnlyList<ElementDecision> elements,
+        IReadOnlyList<TagContentDecision> tagContent,
+        IReadOnlyList<TagBindingAnswer> answers)
+    {
+        // Each accepted answer adds one enabled binding on the host it names. The tag identity is
+        // the tag-content row of that name in the host's category scope, when there is one.
+        foreach (var answer in answers)
+        {
+            if (answer.TagFamilyName is null || answer.TagFamilyTypeName is null || answer.CoveredContentTypes.Count == 0)
+                continue;
+
+            var host = elements.FirstOrDefault(decision =>
+                decision.Identity.Group == answer.Group
+                && decision.Identity.FamilyName == answer.HostFamilyName
+                && decision.Identity.TypeName == answer.HostTypeName);
+            if (host is null)
+                continue;
+
+            var tag = tagContent
+                .Select(decision => decision.Identity)
+                .FirstOrDefault(identity =>
+                    identity.TagFamilyName == answer.TagFamilyName
+                    && identity.TagFamilyTypeName == answer.TagFamilyTypeName
+                    && TagCategoryScope.Matches(answer.Group, identity.Group))
+                ?? new TagIdentity(answer.Group, answer.TagFamilyName, answer.TagFamilyTypeName, 0);
+            bindings.Add(new TagBindingDecision(
+                host.Identity,
+                tag,
+                Order(answer.CoveredContentTypes.Distinct()),
+                true,
+                MappingConfidence.ModelProposed,
+                answer.Rationale));
+        }
+
+        return bindings;
+    }
+
     private static IReadOnlyList<TagContentDecision> ApplyTagContentAnswers(
         IReadOnlyList<TagContentDecision> decisions,
         IReadOnlyList<TagContentAnswer> answers)

@@ -41,14 +41,14 @@ public interface ICascadeConfigurationBuilder
 
 public interface IMappingCascade
 {
-    (CascadeResolution, CascadeResidual) ResolveLocally(LocalEvidence evidence);
+    (CascadeResolution Resolution, CascadeResidual Residual) ResolveLocally(LocalEvidence evidence);
 
     /// <summary>
     /// Takes the local resolution from ResolveLocally together with answers already verified.
     /// </summary>
     CascadeResolution Complete(CascadeResolution localResolution, VerifiedAnswers verifiedAnswers);
 
-    (CascadeResolution, CascadeResidual) RebuildBindingResidual(
+    (CascadeResolution Resolution, CascadeResidual Residual) RebuildBindingResidual(
         LocalEvidence evidence, CascadeResolution resolution, IReadOnlyList<TagBindingQuestion> alreadyAsked);
 }
 

@@ -203,11 +203,11 @@ public sealed class RungThreeAnswerVerifier : IRungThreeAnswerVerifier
 
         foreach (var answer in answers)
         {
-            var identity = $"{answer.Host.Group} '{answer.Host.FamilyName}: {answer.Host.TypeName}'";
+            var identity = $"{answer.Group} '{answer.HostFamilyName}: {answer.HostTypeName}'";
             var key = new ElementKey(
-                answer.Host.Group,
-                answer.Host.FamilyName,
-                answer.Host.TypeName);
+                answer.Group,
+                answer.HostFamilyName,
+                answer.HostTypeName);
             if (!questions.TryGetValue(key, out var question))
             {
                 rejections.Add(new AnswerRejection(
@@ -217,73 +217,8 @@ public sealed class RungThreeAnswerVerifier : IRungThreeAnswerVerifier
                 continue;
             }
 
-            if (answer.Resolution == TagBindingResolution.PreferExistingTag)
-            {
-                if (!question.PolicyAllowsPreferringExistingTags)
-                {
-                    rejections.Add(new AnswerRejection(
-                        identity,
-                        AnswerRejectionReason.NotAnOfferedResolution,
-                        "Runtime policy does not allow preferring an existing PLACED tag."));
-                    continue;
-                }
-                if (question.HasPlacedCandidateInAnotherScopeWithSameName)
-                {
-                    rejections.Add(new AnswerRejection(
-                        identity,
-                        AnswerRejectionReason.AmbiguousTagCategory,
-                        "A PLACED tag with this family/type name exists in more than one category scope."));
-                    continue;
-                }
-                // On this path the family/type names must not match any offered candidate. The
-                // target is chosen only through ExistingTargetIndex.
-                if (question.CandidateTags.Any(candidate =>
-                        string.Equals(
-                            candidate.TagFamilyName,
-                            answer.TagFamilyName,
-                            StringComparison.Ordinal)
-                        && string.Equals(
-                            candidate.TagFamilyTypeName,
-                            answer.TagFamilyTypeName,
-                            StringComparison.Ordinal)))
-                {
-                    rejections.Add(new AnswerRejection(
-                        identity,
-                        AnswerRejectionReason.NotAnOfferedResolution,
-                        "PreferExistingTag cannot name the WILL_BE_PLACED candidate as its alternative target."));
-                    continue;
-                }
-
-                // ElementAtOrDefault gives null past the end, so both negative and too-large
-                // indexes end as OutOfRangeTarget.
-                var chosen = answer.ExistingTargetIndex < 0
-                    ? null
-                    : question.CandidateTags.ElementAtOrDefault(answer.ExistingTargetIndex);
-                if (chosen is null)
-                {
-                    rejections.Add(new AnswerRejection(
-                        identity,
-                        AnswerRejectionReason.OutOfRangeTarget,
-                        $"Target index {answer.ExistingTargetIndex} does not name one of the offered tags."));
-                    continue;
-                }
-                if (chosen.PlacedCount == 0)
-                {
-                    rejections.Add(new AnswerRejection(
-                        identity,
-                        AnswerRejectionReason.NotAnOfferedResolution,
-                        $"Target '{chosen.TagFamilyName}: {chosen.TagFamilyTypeName}' is not PLACED."));
-                    continue;
-                }
-
-                // PreferExistingTag skips the content, coverage and alternative checks below.
-                accepted.Add(answer);
-                continue;
-            }
-
-            // Empty content is dropped silently before the policy check, so a disallowed
-            // resolution with no content gets no rejection.
-            if (answer.DisplayedContentTypes.Count == 0)
+            // A declined answer names no tag and covers nothing; it is dropped silently.
+            if (answer.CoveredContentTypes.Count == 0)
             {
                 continue;
             }
@@ -291,31 +226,20 @@ public sealed class RungThreeAnswerVerifier : IRungThreeAnswerVerifier
             var alreadyCovered = existingCoverage.TryGetValue(key, out var coveredSet)
                 ? coveredSet
                 : [];
-            var displays = answer.DisplayedContentTypes.ToHashSet();
+            var displays = answer.CoveredContentTypes.ToHashSet();
 
             var alreadyProvided = displays.Where(contentType =>
                     alreadyCovered.Contains(contentType)
                     || question.AlreadyCoveredForHost.Contains(contentType))
                 .ToList();
-            // Coverage is checked before policy, so CoverageAlreadyExists outranks
-            // NotAnOfferedResolution. Duplicate content types were already merged into displays.
+            // Coverage is checked before the offered tags, so ContentAlreadyCoveredOnHost outranks
+            // NotAnOfferedCandidate. Duplicate content types were already merged into displays.
             if (alreadyProvided.Count > 0)
             {
                 rejections.Add(new AnswerRejection(
                     identity,
-                    AnswerRejectionReason.CoverageAlreadyExists,
+                    AnswerRejectionReason.ContentAlreadyCoveredOnHost,
                     $"{string.Join(", ", alreadyProvided)} coverage already exists on this host."));
-                continue;
-            }
-
-            var offered = answer.Resolution == TagBindingResolution.WillBePlaced
-                && question.PolicyAllowsWillBePlaced;
-            if (!offered)
-            {
-                rejections.Add(new AnswerRejection(
-                    identity,
-                    AnswerRejectionReason.NotAnOfferedResolution,
-                    $"Runtime policy does not allow {answer.Resolution} here."));
                 continue;
             }
 
@@ -332,10 +256,6 @@ public sealed class RungThreeAnswerVerifier : IRungThreeAnswerVerifier
                 continue;
             }
 
-            var nameKey = new TagScopeKey(
-                question.TagAuthoringScope,
-                answer.TagFamilyName,
-                answer.TagFamilyTypeName);
             var chosenCandidate = question.CandidateTags.FirstOrDefault(candidate =>
                 string.Equals(
                     candidate.TagFamilyName,
@@ -345,11 +265,22 @@ public sealed class RungThreeAnswerVerifier : IRungThreeAnswerVerifier
                     candidate.TagFamilyTypeName,
                     answer.TagFamilyTypeName,
                     StringComparison.Ordinal));
-            // The alternative search runs only when the answer names an offered candidate and
-            // content is known for that name in the question's authoring scope. A name outside
-            // CandidateTags is accepted without this search.
-            var compatibleAlternative = chosenCandidate is not null
-                && knownTagContent.TryGetValue(nameKey, out var supportedDisplays)
+            if (chosenCandidate is null)
+            {
+                rejections.Add(new AnswerRejection(
+                    identity,
+                    AnswerRejectionReason.NotAnOfferedCandidate,
+                    $"'{answer.TagFamilyName}: {answer.TagFamilyTypeName}' is not one of the offered tags."));
+                continue;
+            }
+
+            var nameKey = new TagScopeKey(
+                TagCategoryScope.For(chosenCandidate.Group),
+                answer.TagFamilyName!,
+                answer.TagFamilyTypeName!);
+            // The alternative search runs only when content is known for the chosen name in its
+            // category scope.
+            var compatibleAlternative = knownTagContent.TryGetValue(nameKey, out var supportedDisplays)
                 ? FindPlacedAlternative(
                     question,
                     chosenCandidate,
@@ -360,7 +291,7 @@ public sealed class RungThreeAnswerVerifier : IRungThreeAnswerVerifier
             {
                 rejections.Add(new AnswerRejection(
                     identity,
-                    AnswerRejectionReason.PreferableAlternativeExists,
+                    AnswerRejectionReason.NeverPlacedWithPlacedAlternative,
                     $"PLACED tag '{compatibleAlternative.TagFamilyName}: {compatibleAlternative.TagFamilyTypeName}' can provide the requested coverage with placed instances."));
                 continue;
             }

@@ -13,9 +13,9 @@ public static class ConfigValidator
         var diagnostics = new List<Diagnostic>();
         foreach (var rule in MappingRuleSet.All)
         {
-            // Rules that declare MappingRead.AutoTagged see the auto-tag copy; all others see the
+            // Rules that declare MappingCopy.AutoTag see the auto-tag copy; all others see the
             // coalesced mapping. Diagnostics keep rule order.
-            var source = rule.Reads == MappingRead.AutoTagged ? withAutoTags : coalesced;
+            var source = rule.Reads == MappingCopy.AutoTag ? withAutoTags : coalesced;
             diagnostics.AddRange(rule.Check(source, facts));
         }
 

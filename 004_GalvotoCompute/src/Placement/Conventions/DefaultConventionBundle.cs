@@ -77,7 +77,7 @@ public static class DefaultConventionBundle
     {
         // Air terminals try the four sides of the terminal, then the element corner.
         var convention = new ConventionEntry(
-            zoneReferences: new[]
+            Zones: new[]
             {
                 new ZoneReference(ZoneTypeName.AirTerminalAboveZone, SimpleZoneParams.Default),
                 new ZoneReference(ZoneTypeName.AirTerminalRightZone, SimpleZoneParams.Default),
@@ -85,7 +85,7 @@ public static class DefaultConventionBundle
                 new ZoneReference(ZoneTypeName.AirTerminalBelowZone, SimpleZoneParams.Default),
                 new ZoneReference(ZoneTypeName.ElementCornerZone, SimpleZoneParams.Default),
             },
-            orientationPreference: OrientationPreference.AlignedWithElementPrimaryAxis);
+            Orientation: OrientationPreference.AlignedWithElementPrimaryAxis);
 
         // One convention value serves all three air terminal names and every content type.
         RegisterCodeDefaultsForAllContentTypes(entries, "Diffuser", convention);
@@ -98,7 +98,7 @@ public static class DefaultConventionBundle
         // Mechanical equipment labels try the solid's inside first, then the
         // world-aligned zones around the element.
         var convention = new ConventionEntry(
-            zoneReferences: new[]
+            Zones: new[]
             {
                 new ZoneReference(ZoneTypeName.SolidInsideZone, SimpleZoneParams.Default),
                 new ZoneReference(ZoneTypeName.WorldAboveZone, SimpleZoneParams.Default),
@@ -107,14 +107,14 @@ public static class DefaultConventionBundle
                 new ZoneReference(ZoneTypeName.WorldBelowZone, SimpleZoneParams.Default),
                 new ZoneReference(ZoneTypeName.WorldCornerZone, SimpleZoneParams.Default),
             },
-            orientationPreference: OrientationPreference.AlwaysHorizontal);
+            Orientation: OrientationPreference.AlwaysHorizontal);
 
         RegisterCodeDefaultsForAllContentTypes(entries, MechanicalEquipmentWildcard, convention);
 
         // Tundish uses the same world zones without the inside zone, in
         // above-right-left-below-corner order.
         var tundishConvention = new ConventionEntry(
-            zoneReferences: new[]
+            Zones: new[]
             {
                 new ZoneReference(ZoneTypeName.WorldAboveZone, SimpleZoneParams.Default),
                 new ZoneReference(ZoneTypeName.WorldRightZone, SimpleZoneParams.Default),
@@ -122,7 +122,7 @@ public static class DefaultConventionBundle
                 new ZoneReference(ZoneTypeName.WorldBelowZone, SimpleZoneParams.Default),
                 new ZoneReference(ZoneTypeName.WorldCornerZone, SimpleZoneParams.Default),
             },
-            orientationPreference: OrientationPreference.AlwaysHorizontal);
+            Orientation: OrientationPreference.AlwaysHorizontal);
 
         // Instance-name key, registered alongside the MechanicalEquipment wildcard rather than
         // replacing it.
@@ -131,7 +131,7 @@ public static class DefaultConventionBundle
         // Wall penetration labels use the dedicated penetration zones, ordered
         // along the penetration run axis.
         var penetrationConvention = new ConventionEntry(
-            zoneReferences: new[]
+            Zones: new[]
             {
                 new ZoneReference(ZoneTypeName.PenetrationAboveZone, SimpleZoneParams.Default),
                 new ZoneReference(ZoneTypeName.PenetrationRightZone, SimpleZoneParams.Default),
@@ -139,7 +139,7 @@ public static class DefaultConventionBundle
                 new ZoneReference(ZoneTypeName.PenetrationBelowZone, SimpleZoneParams.Default),
                 new ZoneReference(ZoneTypeName.ElementCornerZone, SimpleZoneParams.Default),
             },
-            orientationPreference: OrientationPreference.AlignedWithElementPrimaryAxis)
+            Orientation: OrientationPreference.AlignedWithElementPrimaryAxis)
         {
             // This is the only convention in this bundle that uses PenetrationRunAxis ordering.
             ZoneOrdering = ZoneOrderingPreference.PenetrationRunAxis,
@@ -152,7 +152,7 @@ public static class DefaultConventionBundle
     {
         // Same pattern as MechanicalEquipment: inside zone first, then world zones.
         var convention = new ConventionEntry(
-            zoneReferences: new[]
+            Zones: new[]
             {
                 new ZoneReference(ZoneTypeName.SolidInsideZone, SimpleZoneParams.Default),
                 new ZoneReference(ZoneTypeName.WorldAboveZone, SimpleZoneParams.Default),
@@ -161,7 +161,7 @@ public static class DefaultConventionBundle
                 new ZoneReference(ZoneTypeName.WorldBelowZone, SimpleZoneParams.Default),
                 new ZoneReference(ZoneTypeName.WorldCornerZone, SimpleZoneParams.Default),
             },
-            orientationPreference: OrientationPreference.AlwaysHorizontal);
+            Orientation: OrientationPreference.AlwaysHorizontal);
 
         RegisterCodeDefaultsForAllContentTypes(entries, GenericModelWildcard, convention);
     }
@@ -175,15 +175,15 @@ public static class DefaultConventionBundle
         // Per-anchor convention factory — only the anchor preference differs
         // across the entries below.
         ConventionEntry FlexWithAnchor(FlexPathAnchorPreference anchor) => new(
-            zoneReferences: new[] { flexDuctZoneRef },
-            orientationPreference: OrientationPreference.Custom)
+            Zones: new[] { flexDuctZoneRef },
+            Orientation: OrientationPreference.Custom)
         { ZoneOrdering = ZoneOrderingPreference.FlexPath(anchor) };
 
         // No ZoneOrdering is set, so the wildcard and null keys keep ConventionEntry's default
         // ordering, unlike the anchored overrides.
         var flexFallback = new ConventionEntry(
-            zoneReferences: new[] { flexDuctZoneRef },
-            orientationPreference: OrientationPreference.Custom);
+            Zones: new[] { flexDuctZoneRef },
+            Orientation: OrientationPreference.Custom);
         // This writes every content type key, Size, Length and SystemAbbreviation included, so it
         // has to run before the overrides below. Moved after them, it would overwrite them with
         // the unanchored fallback.
@@ -213,13 +213,13 @@ public static class DefaultConventionBundle
     /// AddRigidDuctEntries uses it.
     /// </summary>
     private static readonly ConventionEntry RigidDuctConvention = new(
-        zoneReferences: new[]
+        Zones: new[]
         {
             new ZoneReference(ZoneTypeName.DuctInsideZone, SimpleZoneParams.Default),
             new ZoneReference(ZoneTypeName.DuctAboveZone, SimpleZoneParams.Default),
             new ZoneReference(ZoneTypeName.DuctBelowZone, SimpleZoneParams.Default),
         },
-        orientationPreference: OrientationPreference.AlignedWithElementPrimaryAxis)
+        Orientation: OrientationPreference.AlignedWithElementPrimaryAxis)
     {
         // Elevation, LiningThickness and InsulationThickness share priority 3, so this map alone
         // does not rank them against each other. Content types not listed, such as TopExtension,
@@ -272,59 +272,59 @@ public static class DefaultConventionBundle
         // Sweep elbow — label goes inside the arc first, then the outer zone,
         // then the inner corner.
         var elbow = new ConventionEntry(
-            zoneReferences: new[]
+            Zones: new[]
             {
                 new ZoneReference(ZoneTypeName.SweepElbowInsideZone, SimpleZoneParams.Default),
-                new ZoneReference(ZoneTypeName.SweepElbowOuterZone, new SimpleZoneParams(widthFactor: 1.0)),
-                new ZoneReference(ZoneTypeName.SweepElbowInnerCornerZone, new SimpleZoneParams(widthFactor: 1.0)),
+                new ZoneReference(ZoneTypeName.SweepElbowOuterZone, new SimpleZoneParams(CenterSpanFactor: 1.0)),
+                new ZoneReference(ZoneTypeName.SweepElbowInnerCornerZone, new SimpleZoneParams(CenterSpanFactor: 1.0)),
             },
-            orientationPreference: OrientationPreference.Custom)
+            Orientation: OrientationPreference.Custom)
         { ZoneOrdering = ZoneOrderingPreference.ConventionOrder };
 
         // Extension on outer zone — full outer zone, no covering label.
         var outerConvention = new ConventionEntry(
-            zoneReferences: new[] { new ZoneReference(ZoneTypeName.SweepElbowOuterZone, new SimpleZoneParams(widthFactor: 1.0)) },
-            orientationPreference: OrientationPreference.Custom)
+            Zones: new[] { new ZoneReference(ZoneTypeName.SweepElbowOuterZone, new SimpleZoneParams(CenterSpanFactor: 1.0)) },
+            Orientation: OrientationPreference.Custom)
         { ZoneOrdering = ZoneOrderingPreference.ConventionOrder };
 
         // Bottom extension: same full-width outer-zone placement as the top extension.
         var sweepExtensionConvention = new ConventionEntry(
-            zoneReferences: new[] { new ZoneReference(ZoneTypeName.SweepElbowOuterZone, new SimpleZoneParams(widthFactor: 1.0)) },
-            orientationPreference: OrientationPreference.Custom)
+            Zones: new[] { new ZoneReference(ZoneTypeName.SweepElbowOuterZone, new SimpleZoneParams(CenterSpanFactor: 1.0)) },
+            Orientation: OrientationPreference.Custom)
         { ZoneOrdering = ZoneOrderingPreference.ConventionOrder };
 
         // Transition — reducer/increaser. Inside zone first, then above and below.
         var transition = new ConventionEntry(
-            zoneReferences: new[]
+            Zones: new[]
             {
                 new ZoneReference(ZoneTypeName.TransitionInsideZone, SimpleZoneParams.Default),
                 new ZoneReference(ZoneTypeName.TransitionAboveZone, SimpleZoneParams.Default),
                 new ZoneReference(ZoneTypeName.TransitionBelowZone, SimpleZoneParams.Default),
             },
-            orientationPreference: OrientationPreference.AlignedWithElementPrimaryAxis)
+            Orientation: OrientationPreference.AlignedWithElementPrimaryAxis)
         { ZoneOrdering = ZoneOrderingPreference.ConventionOrder };
 
         // End cap — single end cap zone, aligned with the element's secondary axis.
         var endCap = new ConventionEntry(
-            zoneReferences: new[] { new ZoneReference(ZoneTypeName.EndCapZone, SimpleZoneParams.Default) },
-            orientationPreference: OrientationPreference.AlignedWithElementSecondaryAxis)
+            Zones: new[] { new ZoneReference(ZoneTypeName.EndCapZone, SimpleZoneParams.Default) },
+            Orientation: OrientationPreference.AlignedWithElementSecondaryAxis)
         { ZoneOrdering = ZoneOrderingPreference.ConventionOrder };
 
         // Union end — horizontal label at the union end face.
         var union = new ConventionEntry(
-            zoneReferences: new[] { new ZoneReference(ZoneTypeName.UnionEndZone, SimpleZoneParams.Default) },
-            orientationPreference: OrientationPreference.AlwaysHorizontal)
+            Zones: new[] { new ZoneReference(ZoneTypeName.UnionEndZone, SimpleZoneParams.Default) },
+            Orientation: OrientationPreference.AlwaysHorizontal)
         { ZoneOrdering = ZoneOrderingPreference.ConventionOrder };
 
         // Tap — branch off the main duct.
         var tap = new ConventionEntry(
-            zoneReferences: new[]
+            Zones: new[]
             {
                 new ZoneReference(ZoneTypeName.TapInsideZone, SimpleZoneParams.Default),
                 new ZoneReference(ZoneTypeName.TapRunRightZone, SimpleZoneParams.Default),
                 new ZoneReference(ZoneTypeName.TapRunLeftZone, SimpleZoneParams.Default),
             },
-            orientationPreference: OrientationPreference.AlignedWithElementPrimaryAxis)
+            Orientation: OrientationPreference.AlignedWithElementPrimaryAxis)
         {
             // Only Length is given a priority for taps; other content types are left out of this
             // map.
@@ -335,23 +335,23 @@ public static class DefaultConventionBundle
 
         // World-plane fallback: labels go above / right / left / below the
         // element's bbox, with zones sized by a 0.8 width factor.
-        var worldFallbackZoneParams = new SimpleZoneParams(widthFactor: 0.8);
+        var worldFallbackZoneParams = new SimpleZoneParams(CenterSpanFactor: 0.8);
         // This is also what the fitting wildcard and the discard arm of the switch below register.
         // It sets no ZoneOrdering, unlike the other fitting conventions. Its 0.8 factor is reused
         // by the world zones of wye, tee and cross.
         var worldFallback = new ConventionEntry(
-            zoneReferences: new[]
+            Zones: new[]
             {
                 new ZoneReference(ZoneTypeName.WorldAboveZone, worldFallbackZoneParams),
                 new ZoneReference(ZoneTypeName.WorldRightZone, worldFallbackZoneParams),
                 new ZoneReference(ZoneTypeName.WorldLeftZone, worldFallbackZoneParams),
                 new ZoneReference(ZoneTypeName.WorldBelowZone, worldFallbackZoneParams),
             },
-            orientationPreference: OrientationPreference.Custom);
+            Orientation: OrientationPreference.Custom);
 
         // Wye — inside zone first, then the world-plane fallback zones.
         var wye = new ConventionEntry(
-            zoneReferences: new[]
+            Zones: new[]
             {
                 new ZoneReference(ZoneTypeName.WyeInsideZone, SimpleZoneParams.Default),
                 new ZoneReference(ZoneTypeName.WorldAboveZone, worldFallbackZoneParams),
@@ -359,12 +359,12 @@ public static class DefaultConventionBundle
                 new ZoneReference(ZoneTypeName.WorldLeftZone, worldFallbackZoneParams),
                 new ZoneReference(ZoneTypeName.WorldBelowZone, worldFallbackZoneParams),
             },
-            orientationPreference: OrientationPreference.Custom)
+            Orientation: OrientationPreference.Custom)
         { ZoneOrdering = ZoneOrderingPreference.InsideFirstThenDensity };
 
         // Tee — inside zone first, then the world-plane fallback zones.
         var tee = new ConventionEntry(
-            zoneReferences: new[]
+            Zones: new[]
             {
                 new ZoneReference(ZoneTypeName.TeeInsideZone, SimpleZoneParams.Default),
                 new ZoneReference(ZoneTypeName.WorldAboveZone, worldFallbackZoneParams),
@@ -372,12 +372,12 @@ public static class DefaultConventionBundle
                 new ZoneReference(ZoneTypeName.WorldLeftZone, worldFallbackZoneParams),
                 new ZoneReference(ZoneTypeName.WorldBelowZone, worldFallbackZoneParams),
             },
-            orientationPreference: OrientationPreference.Custom)
+            Orientation: OrientationPreference.Custom)
         { ZoneOrdering = ZoneOrderingPreference.InsideFirstThenDensity };
 
         // Cross — inside zone first, then the world-plane fallback zones.
         var cross = new ConventionEntry(
-            zoneReferences: new[]
+            Zones: new[]
             {
                 new ZoneReference(ZoneTypeName.CrossInsideZone, SimpleZoneParams.Default),
                 new ZoneReference(ZoneTypeName.WorldAboveZone, worldFallbackZoneParams),
@@ -385,19 +385,19 @@ public static class DefaultConventionBundle
                 new ZoneReference(ZoneTypeName.WorldLeftZone, worldFallbackZoneParams),
                 new ZoneReference(ZoneTypeName.WorldBelowZone, worldFallbackZoneParams),
             },
-            orientationPreference: OrientationPreference.Custom)
+            Orientation: OrientationPreference.Custom)
         { ZoneOrdering = ZoneOrderingPreference.InsideFirstThenDensity };
 
         // Mitered elbow — angled joint between two duct legs.
         var miteredElbow = new ConventionEntry(
-            zoneReferences: new[]
+            Zones: new[]
             {
                 new ZoneReference(ZoneTypeName.MiteredElbowInsideZone, SimpleZoneParams.Default),
                 new ZoneReference(ZoneTypeName.MiteredElbowLegZone, SimpleZoneParams.Default),
-                new ZoneReference(ZoneTypeName.MiteredElbowOuterCornerZone, new SimpleZoneParams(widthFactor: 1.0)),
-                new ZoneReference(ZoneTypeName.MiteredElbowInnerCornerZone, new SimpleZoneParams(widthFactor: 1.0)),
+                new ZoneReference(ZoneTypeName.MiteredElbowOuterCornerZone, new SimpleZoneParams(CenterSpanFactor: 1.0)),
+                new ZoneReference(ZoneTypeName.MiteredElbowInnerCornerZone, new SimpleZoneParams(CenterSpanFactor: 1.0)),
             },
-            orientationPreference: OrientationPreference.Custom)
+            Orientation: OrientationPreference.Custom)
         { ZoneOrdering = ZoneOrderingPreference.ConventionOrder };
 
         // Single element-wide wildcard for every fitting, then override the
@@ -462,12 +462,12 @@ public static class DefaultConventionBundle
     {
         // Valve labels go above or below the accessory.
         var valve = new ConventionEntry(
-            zoneReferences: new[]
+            Zones: new[]
             {
                 new ZoneReference(ZoneTypeName.PipeAccessoryAboveZone, SimpleZoneParams.Default),
                 new ZoneReference(ZoneTypeName.PipeAccessoryBelowZone, SimpleZoneParams.Default),
             },
-            orientationPreference: OrientationPreference.PreferHorizontal);
+            Orientation: OrientationPreference.PreferHorizontal);
 
         // PreferHorizontal is used only by valves in this bundle.
         RegisterCodeDefaultsForAllContentTypes(entries, "Valve", valve);
@@ -477,37 +477,37 @@ public static class DefaultConventionBundle
     {
         // Duct accessories use the world zones around the element with a
         // 1.5 width factor.
-        var ductAccessoryZoneParams = new SimpleZoneParams(widthFactor: 1.5);
+        var ductAccessoryZoneParams = new SimpleZoneParams(CenterSpanFactor: 1.5);
         // 1.5 is the largest width factor in this file; the fitting world zones use 0.8.
         var ductAccessory = new ConventionEntry(
-            zoneReferences: new[]
+            Zones: new[]
             {
                 new ZoneReference(ZoneTypeName.WorldAboveZone, ductAccessoryZoneParams),
                 new ZoneReference(ZoneTypeName.WorldRightZone, ductAccessoryZoneParams),
                 new ZoneReference(ZoneTypeName.WorldLeftZone, ductAccessoryZoneParams),
                 new ZoneReference(ZoneTypeName.WorldBelowZone, ductAccessoryZoneParams),
             },
-            orientationPreference: OrientationPreference.Custom);
+            Orientation: OrientationPreference.Custom);
 
         RegisterCodeDefaultsForAllContentTypes(entries, DuctAccessoryWildcard, ductAccessory);
 
         // Rectangular flex connector — label sits on the connector's segment zone.
         var flexConnector = new ConventionEntry(
-            zoneReferences: new[]
+            Zones: new[]
             {
                 new ZoneReference(ZoneTypeName.RectangularFlexConnectorSegmentZone, SimpleZoneParams.Default),
             },
-            orientationPreference: OrientationPreference.AlwaysHorizontal);
+            Orientation: OrientationPreference.AlwaysHorizontal);
 
         RegisterCodeDefaultsForAllContentTypes(entries, "FlexConnector", flexConnector);
 
         // Damper — label sits in the damper side zone.
         var damper = new ConventionEntry(
-            zoneReferences: new[]
+            Zones: new[]
             {
                 new ZoneReference(ZoneTypeName.DamperSideZone, SimpleZoneParams.Default),
             },
-            orientationPreference: OrientationPreference.AlwaysHorizontal);
+            Orientation: OrientationPreference.AlwaysHorizontal);
 
         RegisterCodeDefaultsForAllContentTypes(entries, "Damper", damper);
     }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Galvoto.Compute.Placement.Fittings;
 using Galvoto.Compute.Placement.Zones;
 
 namespace Galvoto.Compute.Placement.Conventions;

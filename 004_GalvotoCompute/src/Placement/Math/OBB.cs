@@ -3,7 +3,7 @@ namespace Galvoto.Compute.Placement.Math;
 /// <summary>
 /// Oriented Bounding Box defined by center, local axis directions, and half-extents.
 /// </summary>
-public readonly record struct OBB(
+public record struct OBB(
     Point2D Center,
     Vector2D AxisX,
     Vector2D AxisY,

@@ -85,11 +85,11 @@ public static class SafeEdgeCalculator
 
     private static bool IsConnectingSide(SafeEdge edge, ElementPlacementGeometry geometry)
     {
-        // For duct, cable tray, flex duct and pipe runs, sides more than about 26° off the primary
+        // For duct, flex duct and pipe runs, sides more than about 26° off the primary
         // axis (|cos| below 0.9 for unit vectors) are the connecting ends and give no edge.
         return geometry.ElementGroup switch
         {
-            ElementGroup.Duct or ElementGroup.CableTray
+            ElementGroup.Duct
                 or ElementGroup.FlexDuct or ElementGroup.Pipe =>
                 System.Math.Abs(edge.Direction.DotProduct(geometry.PrimaryAxis)) < 0.9,
             _ => false

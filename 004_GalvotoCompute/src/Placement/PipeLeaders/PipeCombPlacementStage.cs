@@ -348,11 +348,13 @@ public static class PipeCombPlacementStage
             var placedComb = new PlacedComb(0, layout, 1.0);
             // The copy is changed, not the instance ToPlacedTags yielded. Only the first tag
             // carries the drawn leader runs and note box for the whole comb.
-            var first = tags[0] with { };
-            first.DrawnLeaderBoxes = placedComb.LeaderRuns;
-            first.DrawnTextBoxes = layout.ReadingNote is { } note
-                ? new[] { PipeLeaderObstacles.ToObb(layout, note.Box, 0) }
-                : Array.Empty<OBB>();
+            var first = tags[0] with
+            {
+                DrawnLeaderBoxes = placedComb.LeaderRuns,
+                DrawnTextBoxes = layout.ReadingNote is { } note
+                    ? new[] { PipeLeaderObstacles.ToObb(layout, note.Box, 0) }
+                    : Array.Empty<OBB>()
+            };
             tags[0] = first;
         }
         // Collapsed candidates are those of the comb that received no tag of their own. These
@@ -429,7 +431,7 @@ public static class PipeCombPlacementStage
                     // For one pipe, touching size and elevation on top of
                     // another: one covering tag (the elevation's is the
                     // higher number) and the duty beside it.
-                    if (settings.Convention == PipeLeaderConvention.OneLeaderPerElement
+                    if (settings.Convention == PipeLeaderConvention.OneLeaderPerTag
                         && SaysEverythingOnce(blockSlots, shared))
                     {
                         // The kept row has the lowest KeepPriority, so size comes first. Once it

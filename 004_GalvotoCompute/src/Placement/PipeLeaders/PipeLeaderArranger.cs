@@ -122,8 +122,8 @@ public static class PipeLeaderArranger
         // After multiplying by this sign, a larger sideways value is nearer the block side.
         // ordered[0] is the pipe nearest the block, and ElementId breaks ties so the order is
         // repeatable.
-        var sidewaysSign = side.BlockSide == PipeLeaderBlockSide.Left ? 1.0 : -1.0;
-        var alongSign = side.AlongSide == PipeLeaderAlongSide.Start ? 1.0 : -1.0;
+        var sidewaysSign = side.BlockSide == PipeLeaderBlockSide.PositiveSideways ? 1.0 : -1.0;
+        var alongSign = side.AlongSide == PipeLeaderAlongSide.PositiveAlong ? 1.0 : -1.0;
         var ordered = members
             .OrderByDescending(member => member.SidewaysPositionMm * sidewaysSign)
             .ThenBy(member => member.ElementId)
@@ -347,7 +347,7 @@ public static class PipeLeaderArranger
             var joinMiddle = stackIsUp ? join.Y : join.X;
             // Leg length along the leader is the stack distance divided by stackReach.
             var lowLegAlong = (relativeCentres[i] + joinMiddle - Middle(attachPoints[i])) / stackReach;
-            if (settings.Convention == PipeLeaderConvention.OnePipeOneLeader)
+            if (settings.Convention == PipeLeaderConvention.OneLeaderPerTag)
                 maximumLowJoin = System.Math.Max(maximumLowJoin, ordered[i].MinimumArrowLegMm - lowLegAlong);
         }
 
@@ -517,7 +517,7 @@ public static class PipeLeaderArranger
         // The extra block offset is left out here and applied once to the tail line, so it does
         // not lengthen the legs.
         var elbowSideways = clearanceSideways - offsets.ExtraBlockOffsetMm;
-        if (settings.Convention == PipeLeaderConvention.OnePipeOneLeader)
+        if (settings.Convention == PipeLeaderConvention.OneLeaderPerTag)
         {
             foreach (var member in ordered)
                 elbowSideways = System.Math.Max(elbowSideways, member.SidewaysPositionMm * sidewaysSign + member.MinimumArrowLegMm);
@@ -950,7 +950,7 @@ public static class PipeLeaderArranger
 
         // The leader starts on the oval's edge, on the block side of the members.
         var attachPoint = bundledLeader.AttachPoint;
-        var blockSideSign = layout.Side.BlockSide == PipeLeaderBlockSide.Left ? 1.0 : -1.0;
+        var blockSideSign = layout.Side.BlockSide == PipeLeaderBlockSide.PositiveSideways ? 1.0 : -1.0;
         // The foot sits on the oval's edge, one across radius toward the block side.
         var footAlongOffset = block.AcrossDirection.Normalize() * (blockSideSign * block.AcrossRadiusMm);
         var footFromAnchor = attachPoint + footAlongOffset;
@@ -1135,15 +1135,15 @@ public static class PipeLeaderArranger
         var totalBox = Union(leaders.SelectMany(leader => new[] { leader.TagBox, PointBox(frame, leader.AttachPoint), PointBox(frame, leader.ElbowPoint ?? leader.AttachPoint) }).Append(tagBlockBox));
         return new PipeLeaderLayout(
             Succeeded: true,
-            Reason: null,
+            FailureReason: null,
             Side: side,
             Shape: shape,
             LegSpacingUsedMm: legSpacingUsedMm,
             Leaders: leaders,
             TagBlockBox: tagBlockBox,
             TotalBox: totalBox,
-            FrameRight: frame.Right,
-            FrameOriginMm: frame.OriginMm)
+            ViewRightDirection: frame.Right,
+            OriginMm: frame.OriginMm)
         {
             MaxAlongShiftMm = maxAlongShiftMm,
             Offsets = offsets,
@@ -1200,13 +1200,13 @@ public static class PipeLeaderArranger
         string reason)
         => new(
             Succeeded: false,
-            Reason: reason,
+            FailureReason: reason,
             Side: side,
             Shape: shape,
             LegSpacingUsedMm: 0,
             Leaders: Array.Empty<PipeLeader>(),
             TagBlockBox: null,
             TotalBox: null,
-            FrameRight: frame.Right,
-            FrameOriginMm: frame.OriginMm);
+            ViewRightDirection: frame.Right,
+            OriginMm: frame.OriginMm);
 }

@@ -79,10 +79,10 @@ public static class PipeLeaderPlacementSearch
             // firstFailure is non-null only when no arrangement succeeded at all. Arrangements
             // that succeed but are never legal fall through to this generic reason.
             var noPath = new PipeLeaderPlacement(
-                isPlaced: false,
-                failureReason: firstFailure ?? "no clear spot for the tags in any of the four arrangements",
-                layout: null,
-                crossings: Array.Empty<PipeLeaderCrossing>());
+                Succeeded: false,
+                FailureReason: firstFailure ?? "no clear spot for the tags in any of the four arrangements",
+                Layout: null!,
+                Crossings: Array.Empty<PipeLeaderCrossing>());
             PipeLeaderSearchTrace.Finished(traceId, noPath);
             return noPath;
         }
@@ -95,9 +95,10 @@ public static class PipeLeaderPlacementSearch
         // Crossings are recomputed on the squeezed layout, because it may differ from the walk's
         // winner.
         var placement = new PipeLeaderPlacement(
-            isPlaced: true,
-            layout: layout,
-            crossings: PipeLeaderObstacles.ElementCrossings(
+            Succeeded: true,
+            FailureReason: null!,
+            Layout: layout,
+            Crossings: PipeLeaderObstacles.ElementCrossings(
                 layout, obstacles, ownElementIds, searchSettings.LeaderClearanceMm))
         {
             Cost = cost,
@@ -107,13 +108,13 @@ public static class PipeLeaderPlacementSearch
             traceId,
             "winner",
             layout,
-            decision: "selected",
+            result: "selected",
             reason: "lowest-cost",
-            measure: null,
+            detail: null,
             angledReachMm: AngledReachMm(request, layout),
-            score: cost,
-            crossingCount: placement.Crossings.Count,
-            clearRoomMm: null);
+            cost: cost,
+            crossings: placement.Crossings.Count,
+            roomMm: null);
         PipeLeaderSearchTrace.Finished(traceId, placement);
         return placement;
     }
@@ -203,13 +204,13 @@ public static class PipeLeaderPlacementSearch
                                 traceId,
                                 tracePass,
                                 anchor,
-                                decision: "rejected",
+                                result: "rejected",
                                 reason: "reach-cap",
-                                measure: $"maximum:{searchSettings.MaxAngledReachMm:F1}",
+                                detail: $"maximum:{searchSettings.MaxAngledReachMm:F1}",
                                 angledReachMm: angledReach,
-                                score: null,
-                                crossingCount: null,
-                                clearRoomMm: null);
+                                cost: null,
+                                crossings: null,
+                                roomMm: null);
                         }
                         continue;
                     }
@@ -229,13 +230,13 @@ public static class PipeLeaderPlacementSearch
                                 traceId,
                                 tracePass,
                                 anchor,
-                                decision: "skipped",
+                                result: "skipped",
                                 reason: "score-lower-bound",
-                                measure: $"incumbent:{bestCost:F3};lower-bound:{scoreLowerBound:F3}",
+                                detail: $"incumbent:{bestCost:F3};lower-bound:{scoreLowerBound:F3}",
                                 angledReachMm: angledReach,
-                                score: null,
-                                crossingCount: null,
-                                clearRoomMm: null);
+                                cost: null,
+                                crossings: null,
+                                roomMm: null);
                         }
                         continue;
                     }
@@ -330,13 +331,13 @@ public static class PipeLeaderPlacementSearch
                         traceId,
                         tracePass,
                         layout,
-                        decision: "rejected",
+                        result: "rejected",
                         reason: "attachment-window",
-                        measure: $"element:{leader.ElementId};position:{attachmentMm:F1};allowed:{alongMinMm + alongMarginMm:F1}..{alongMaxMm - alongMarginMm:F1}",
+                        detail: $"element:{leader.ElementId};position:{attachmentMm:F1};allowed:{alongMinMm + alongMarginMm:F1}..{alongMaxMm - alongMarginMm:F1}",
                         angledReachMm: null,
-                        score: null,
-                        crossingCount: null,
-                        clearRoomMm: null);
+                        cost: null,
+                        crossings: null,
+                        roomMm: null);
                 }
                 return null;
             }
@@ -358,13 +359,13 @@ public static class PipeLeaderPlacementSearch
                         traceId,
                         tracePass,
                         layout,
-                        decision: "rejected",
+                        result: "rejected",
                         reason: "crop",
-                        measure: "occupied-footprint-outside",
+                        detail: "occupied-footprint-outside",
                         angledReachMm: null,
-                        score: null,
-                        crossingCount: null,
-                        clearRoomMm: null);
+                        cost: null,
+                        crossings: null,
+                        roomMm: null);
                     return null;
                 }
             }
@@ -381,13 +382,13 @@ public static class PipeLeaderPlacementSearch
                 traceId,
                 tracePass,
                 layout,
-                decision: "rejected",
+                result: "rejected",
                 reason: "tag-blocked",
-                measure: blocker,
+                detail: blocker,
                 angledReachMm: null,
-                score: null,
-                crossingCount: null,
-                clearRoomMm: null);
+                cost: null,
+                crossings: null,
+                roomMm: null);
             return null;
         }
 
@@ -401,13 +402,13 @@ public static class PipeLeaderPlacementSearch
                 traceId,
                 tracePass,
                 layout,
-                decision: "rejected",
+                result: "rejected",
                 reason: "leader-blocked",
-                measure: blocker,
+                detail: blocker,
                 angledReachMm: null,
-                score: null,
-                crossingCount: null,
-                clearRoomMm: null);
+                cost: null,
+                crossings: null,
+                roomMm: null);
             return null;
         }
 
@@ -424,13 +425,13 @@ public static class PipeLeaderPlacementSearch
                     traceId,
                     tracePass,
                     layout,
-                    decision: "rejected",
+                    result: "rejected",
                     reason: "reach-cap",
-                    measure: $"maximum:{searchSettings.MaxAngledReachMm:F1}",
+                    detail: $"maximum:{searchSettings.MaxAngledReachMm:F1}",
                     angledReachMm: angledReachMm,
-                    score: null,
-                    crossingCount: null,
-                    clearRoomMm: null);
+                    cost: null,
+                    crossings: null,
+                    roomMm: null);
             }
             return null;
         }
@@ -453,13 +454,13 @@ public static class PipeLeaderPlacementSearch
             traceId,
             tracePass,
             layout,
-            decision: "legal",
+            result: "legal",
             reason: "scored",
-            measure: null,
+            detail: null,
             angledReachMm: angledReachMm,
-            score: score,
-            crossingCount: crossingCount,
-            clearRoomMm: clearRoomMm);
+            cost: score,
+            crossings: crossingCount,
+            roomMm: clearRoomMm);
         return score;
     }
 

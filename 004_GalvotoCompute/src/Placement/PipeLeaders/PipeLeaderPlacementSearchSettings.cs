@@ -1,4 +1,3 @@
-using Galvoto.Compute.Placement.ElementTags;
 
 namespace Galvoto.Compute.Placement.PipeLeaders;
 

@@ -1,4 +1,5 @@
 namespace Galvoto.Compute.Placement.PipeLeaders;
+using Math = System.Math;
 /// <summary>How groups of same-tag pipes share labels across a view.</summary>
 public enum PipeLeaderConvention
 {

@@ -63,7 +63,7 @@ public static class SecondaryCandidateValidator
                 result = collisionDetector.Check(
                     absolute,
                     host,
-                    candidateIsSecondary: false,
+                    allowOwnBodyOverlap: false,
                     candidateId: candidateId,
                     profileOverride: profileOverride);
             }

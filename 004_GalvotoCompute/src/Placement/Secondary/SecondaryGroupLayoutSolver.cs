@@ -2,6 +2,8 @@ using Galvoto.Compute.Configuration;
 
 namespace Galvoto.Compute.Placement.Secondary;
 
+using Math = System.Math;
+
 /// <summary>
 /// Packs one group's tags into a table. The search seeds the grid from the row profile, then tries every
 /// grid that moving the tags one at a time can form, each tag moving at most once, and keeps the table with

@@ -23,8 +23,8 @@ internal static class SecondaryLeaderExitSubjectAdapters
         }
 
         return new LeaderExitSubject(
-            bounds: layout.RelativeGroupBounds.ExactBox,
-            readingAxes: axes);
+            Bounds: layout.RelativeGroupBounds.ExactBox,
+            ReadingAxes: axes);
     }
 
     /// <summary>
@@ -35,9 +35,9 @@ internal static class SecondaryLeaderExitSubjectAdapters
     {
         Guard.ThrowIfNull(member, nameof(member));
         return new LeaderExitSubject(
-            bounds: member.RelativeFootprint.ExactBox,
-            readingAxes: [ToReadingAxisSource(member)],
-            measuredJoinOffset: member.Candidate.MeasurementTagCenterToLeaderAttachOffset);
+            Bounds: member.RelativeFootprint.ExactBox,
+            ReadingAxes: [ToReadingAxisSource(member)],
+            MeasuredJoinOffset: member.Candidate.MeasurementTagCenterToLeaderAttachOffset);
     }
 
     private static TagReadingAxisSource ToReadingAxisSource(this SecondaryMemberLayout member)

@@ -4,6 +4,8 @@ using Galvoto.Compute.Placement.Overflow;
 
 namespace Galvoto.Compute.Placement.Secondary;
 
+using Math = System.Math;
+
 /// <summary>
 /// Secondary-only leader adaptation for the complete leader erase window of another
 /// already-placed tag. This lives on the leader side: tags remain rigid, and the

@@ -616,10 +616,10 @@ public static partial class SecondaryLegalAreaFinder
         // The single sample supplies both bound pairs of each interval.
         SecondaryLegalCrossInterval[] legal =
             freeRun.Select(interval => new SecondaryLegalCrossInterval(
-                interval.Lo,
-                interval.Hi,
-                interval.Lo,
-                interval.Hi)).ToArray();
+                interval.Start,
+                interval.End,
+                interval.Start,
+                interval.End)).ToArray();
         PublishSlabLegalAreas(
             side,
             outwardAlongT,
@@ -784,7 +784,7 @@ public static partial class SecondaryLegalAreaFinder
             new(side, OutwardDistance(innerCoord, outerCoord, outwardSign), outerCoord, SecondarySweepEventKind.RegionOuter),
         };
 
-        AddVertexEvents(events, side, regionHost, outwardAlongT, outwardSign, innerCoord, outerCoord);
+        AddVertexEvents(events, side, regionHost, outwardAlongT, outwardSign, innerCoord, outerCoord, sourceIndex: null);
 
         foreach (var sourceIndex in sourceIndices)
         {

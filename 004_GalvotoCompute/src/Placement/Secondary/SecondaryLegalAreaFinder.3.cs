@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using Galvoto.Compute.Placement.Geometry;
 using Galvoto.Compute.Placement.Math;
 using Galvoto.Compute.Logging;
 

@@ -1,7 +1,5 @@
 using Galvoto.Compute.Elements;
-using Galvoto.Compute.Geometry.Workflow;
 using Galvoto.Compute.Logging;
-using Galvoto.Compute.Placement.Secondary.Frames;
 using Galvoto.Compute.Placement.Math;
 using System;
 using System.Collections.Generic;

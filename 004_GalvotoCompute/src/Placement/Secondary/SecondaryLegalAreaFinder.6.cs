@@ -563,7 +563,7 @@ public static partial class SecondaryLegalAreaFinder
         public IReadOnlyList<HostFrameEdge> Edges { get; }
     }
 
-    private readonly partial struct IndexedEdge : System.IEquatable<IndexedEdge>
+    private readonly partial record struct IndexedEdge : System.IEquatable<IndexedEdge>
     {
         private readonly HostFrameEdge _edge;
         private readonly double _crossMin;

@@ -160,7 +160,7 @@ public static partial class SecondaryLegalAreaFinder
         // Every ring, exit and edge below is transformed into this rectangle's frame. Scan
         // coordinates and event outward coordinates are in that frame.
         var host = model.HostInnerRectangle;
-        IReadOnlyList<SecondaryLegExit> exitOffsets;
+        ExitOffsets exitOffsets;
         IReadOnlyList<IReadOnlyList<Point2D>>[] sourcesHost;
         HostOriginalPolygon[] originalPolyHost;
         HostOriginalPolygonIndex originalIndex;
@@ -175,11 +175,10 @@ public static partial class SecondaryLegalAreaFinder
                 .ToArray();
             originalPolyHost = model.OriginalForbiddenPolygons
                 .Select(p => new HostOriginalPolygon(
-                    TransformRing(p.Outer, host),
-                    p))
+                    TransformRing(p.Polygon, host)))
                 .ToArray();
             originalIndex = new HostOriginalPolygonIndex(originalPolyHost, null);
-            safeEdgesHost = hostSafeEdges.Select(e => new HostFrameEdge(e)).ToArray();
+            safeEdgesHost = hostSafeEdges.Select(e => new HostFrameEdge(ToHost(host, e.Start), ToHost(host, e.End))).ToArray();
         }
 
         // The message is built inside a lambda, so the ring and hole sums are computed only if the
@@ -187,7 +186,6 @@ public static partial class SecondaryLegalAreaFinder
         SecondaryPlacementDiagnosticsLogger.WriteLazy(() =>
             $"SEARCH: sources={model.SourceForbiddenSpaces.Count} " +
             $"ring_edges={model.SourceForbiddenSpaces.Sum(s => s.UnionRings.Sum(r => r.Count))} " +
-            $"hole_rings={model.SourceForbiddenSpaces.Sum(s => s.HoleRings.Length)} " +
             $"safe_edges={safeEdgesHost.Length} " +
             $"original_polys={originalPolyHost.Length}");
 
@@ -219,11 +217,9 @@ public static partial class SecondaryLegalAreaFinder
                 minimumFirstLegMm,
                 sink,
                 crossingCache,
-                parallelHorizontalIndices: null,
-                parallelVerticalIndices: null,
-                ref processed,
-                cancellationToken: null,
-                memoryBudget: null);
+                shouldStopRemaining: null,
+                hasLeaderBound: null,
+                ref processed);
         }
 
         // 事件按 (side, outward 距离, kind, source, host-frame outward 坐标) 升序排列
@@ -247,9 +243,9 @@ public static partial class SecondaryLegalAreaFinder
         // Deferred results get candidates only through this factory, which is built with the same
         // validated minimum first leg.
         if (deferCandidateGeneration)
-            search.CandidateFactory = new SecondaryCandidateFactory(
+            search.CandidateFactory = CreateCandidateFactory(
                 model,
-                minimumFirstLegMm);
+                minimumFirstLegMm, exitOffsets, safeEdgesHost, originalIndex);
         return search;
     }
 
@@ -284,13 +280,12 @@ public static partial class SecondaryLegalAreaFinder
             .ToArray();
         var originalPolyHost = model.OriginalForbiddenPolygons
             .Select(p => new HostOriginalPolygon(
-                TransformRing(p.Outer, host),
-                p))
+                TransformRing(p.Polygon, host)))
             .ToArray();
         // Buffers go to the polygon index here, while the eager path passes null. The buffers may
         // be null here as well.
         var originalIndex = new HostOriginalPolygonIndex(originalPolyHost, buffers);
-        var safeEdgesHost = hostSafeEdges.Select(e => new HostFrameEdge(e)).ToArray();
+        var safeEdgesHost = hostSafeEdges.Select(e => new HostFrameEdge(ToHost(host, e.Start), ToHost(host, e.End))).ToArray();
         var crossingCache = new SourceCrossingCache(sourcesHost);
 
         // The shell carries empty event, slab, area and candidate tables. Candidates come from
@@ -303,13 +298,13 @@ public static partial class SecondaryLegalAreaFinder
             Array.Empty<SecondaryCandidateCenter>(),
             visualFrame)
         {
-            CandidateFactory = new SecondaryCandidateFactory(
+            CandidateFactory = CreateCandidateFactory(
                 model,
-                minimumFirstLegMm)
+                minimumFirstLegMm, exitOffsets, safeEdgesHost, originalIndex)
         };
         // The stream gets the same host-frame inputs the eager sweep builds, so it can run the
         // sweep later without the model being transformed again.
-        result.AreaStream = new SecondaryLegalAreaStream(
+        result.AreaStream = CreateAreaStream(
             model,
             minimumFirstLegMm,
             safeEdgesHost,

@@ -275,7 +275,7 @@ public static class SecondaryPlacementSolver
 			{
 				// stableOrder is passed by ref so candidate indices keep increasing across areas
 				// instead of restarting per batch.
-				generated = factory(area, Prune, ref stableOrder);
+				generated = factory.Generate(area, Prune, ref stableOrder);
 			}
 
 			if (evaluationMetrics is not null)
@@ -362,7 +362,7 @@ public static class SecondaryPlacementSolver
 
 		// The third callback reports whether any finite threshold exists, either an incumbent or a
 		// finite cap. Only then can bound-based pruning reject anything.
-		var search_stats = stream(EvaluateArea, Prune, () => !double.IsPositiveInfinity(
+		var search_stats = stream.Run(EvaluateArea, Prune, () => !double.IsPositiveInfinity(
 			LeaderLengthToBeat(best, limits)));
 		evaluationMetrics?.Write(
 			group.HostElementId,
@@ -854,7 +854,7 @@ public static class SecondaryPlacementSolver
 				using (SecondaryPlacementDiagnosticsLogger.BeginTiming(
 					"secondary.solver.candidate-generation"))
 				{
-					generated = factory(
+					generated = factory.Generate(
 						area,
 						bound => CannotBeat(bound, LeaderLengthToBeat(best, limits)),
 						ref stableOrder);
@@ -1181,7 +1181,7 @@ public static class SecondaryPlacementSolver
 			}
 			var blockingNativeEntries = model.OriginalForbiddenPolygons
 				.Where(polygon => PolygonUnion2D.ContainsPoint(
-					polygon.Polygon,
+					[polygon.Polygon],
 					proposedCenter))
 				.ToArray();
 			var blockingSources = string.Join(",", blockingNativeEntries

@@ -102,7 +102,7 @@ public static class SecondaryReviewContributionPlanner
 
         return new TaggingReviewNavigationTarget(
             HostElementId: hostElementId,
-            MemberTagElementId: memberTagElementId,
+            TagElementId: memberTagElementId,
             LeaderedTagElementIds: contribution.LeaderedTagElementIds,
             IntersectedTagElementIds: contribution.IntersectedTagElementIds);
     }

@@ -1,3 +1,4 @@
+using Galvoto.Compute.Configuration;
 using Galvoto.Compute.Elements;
 using Galvoto.Compute.Placement.Math;
 
@@ -123,7 +124,7 @@ public static class SecondarySpatialIndexBuilder
         // Only duct groups carry insulation. A missing thickness counts as 0.
         var chargesInsulation = element.ElementGroup
             is ElementGroup.Duct
-            or ElementGroup.RoundDuct
+            or ElementGroup.FabricationDuct
             or ElementGroup.FlexDuct;
         return chargesInsulation
             ? element.InsulationThicknessMm ?? 0d
@@ -133,9 +134,9 @@ public static class SecondarySpatialIndexBuilder
     private static void InsertVisibleLines(
         SpatialIndex index, ElementPlacementGeometry element)
     {
-        // Centerlines are indexed for Duct and RoundDuct only; FlexDuct is charged insulation but
+        // Centerlines are indexed for Duct and FabricationDuct only; FlexDuct is charged insulation but
         // gets no line entries.
-        if (element.ElementGroup is not (ElementGroup.Duct or ElementGroup.RoundDuct) ||
+        if (element.ElementGroup is not (ElementGroup.Duct or ElementGroup.FabricationDuct) ||
             element.VisibleLines is not { Count: > 0 })
         {
             return;

@@ -1,5 +1,4 @@
 using Galvoto.Compute.Configuration;
-using Galvoto.Compute.Placement.Fitting;
 using Galvoto.Compute.Placement.Math;
 using Galvoto.Compute.Placement.Overflow;
 
@@ -190,12 +189,12 @@ public abstract class CornerZoneBase : RectZoneBase, IVariableBandZone, IZoneDeb
         return new CornerBuild(
             new CardinalRectZoneBuilder.ZoneGeometry(
                 Anchor: profile.Anchor,
-                PrimaryAxisDirection: profile.PrimaryAxis,
-                SecondaryAxisDirection: profile.SecondaryAxis,
-                T_min: minCornerD,
-                T_max: maxCornerD,
-                D_min: profile.FirstCenterD,
-                D_max: lastCenterD,
+                PrimaryAxis: profile.PrimaryAxis,
+                SecondaryAxis: profile.SecondaryAxis,
+                TMin: minCornerD,
+                TMax: maxCornerD,
+                DMin: profile.FirstCenterD,
+                DMax: lastCenterD,
                 Region: aabb),
             LowerTAtDMin: profile.LowerTAtDMin,
             UpperTAtDMin: profile.UpperTAtDMin,
@@ -824,7 +823,7 @@ public abstract class CornerZoneBase : RectZoneBase, IVariableBandZone, IZoneDeb
         => !(x < Region.MinX - ContainmentEpsilon || x > Region.MaxX + ContainmentEpsilon
              || y < Region.MinY - ContainmentEpsilon || y > Region.MaxY + ContainmentEpsilon);
 
-    public IReadOnlyList<(double, double)> ResolveCenterRangesAtBand(double d, double tagExtentInT, double tagExtentInD)
+    public IReadOnlyList<(double Min, double Max)> ResolveCenterRangesAtBand(double d, double tagExtentInT, double tagExtentInD)
     {
         var halfT = tagExtentInT / 2.0;
         var (bandLower, bandUpper) = ResolveRawBandRange(d);

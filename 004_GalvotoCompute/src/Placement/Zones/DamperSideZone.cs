@@ -68,17 +68,17 @@ public static class DamperSideZoneBuilder
                 LateralSideZoneGeometry.Build(
                     body,
                     sideSign: +1,
-                    tagSpanMinMm: -tagSpanAlongBody,
-                    tagSpanMaxMm: tagSpanAlongBody,
-                    perpMaxMm: perpExtent),
+                    tMin: -tagSpanAlongBody,
+                    tMax: tagSpanAlongBody,
+                    dMax: perpExtent),
                 sideSign: +1));
             zones.Add(new DamperSideZone(
                 LateralSideZoneGeometry.Build(
                     body,
                     sideSign: -1,
-                    tagSpanMinMm: -tagSpanAlongBody,
-                    tagSpanMaxMm: tagSpanAlongBody,
-                    perpMaxMm: perpExtent),
+                    tMin: -tagSpanAlongBody,
+                    tMax: tagSpanAlongBody,
+                    dMax: perpExtent),
                 sideSign: -1));
         }
 
@@ -122,7 +122,7 @@ public static class DamperSideZoneBuilder
 
         // Only explicit or displayed-body axes also get the swapped-axis body, so those elements
         // get four zones instead of two.
-        if (geometry.PrimaryAxisSource != PlacementAxisSource.Explicit &&
+        if (geometry.PrimaryAxisSource != PlacementAxisSource.ExplicitAxis &&
             geometry.PrimaryAxisSource != PlacementAxisSource.DisplayedBody)
         {
             return new[] { preferred };

@@ -135,8 +135,8 @@ public abstract class ElbowInsideZoneBase : RectZoneBase, IZoneDebugBoundary, IV
                     dMax,
                     PolygonZoneBuilder.AabbOf(footprintPolygon)),
                 footprintPolygon,
-                interiorPolygon: occupiedRegions is null ? footprintPolygon : null,
-                interiorRegions: occupiedRegions);
+                InteriorPolygon: occupiedRegions is null ? footprintPolygon : null,
+                InteriorRegions: occupiedRegions);
         }
 
         // Fallback when no polygon of 3 or more points exists: an inset rectangle, with
@@ -156,7 +156,7 @@ public abstract class ElbowInsideZoneBase : RectZoneBase, IZoneDebugBoundary, IV
         return new PolygonZoneBuilder.PolygonZoneGeometry(
             fallbackGeometry,
             PolygonZoneBuilder.BuildBoundaryFromFrame(fallbackGeometry),
-            interiorPolygon: null);
+            InteriorPolygon: null);
     }
 
     private static Vector2D ResolvePrimaryAxis(ElementPlacementGeometry geometry)

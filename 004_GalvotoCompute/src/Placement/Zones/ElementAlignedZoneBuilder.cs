@@ -136,14 +136,14 @@ internal static class ElementAlignedZoneBuilder
         // than the band itself.
         DomainRect2D worldAabb = AabbOf(p0, p1, p2, p3);
         return new CardinalRectZoneBuilder.ZoneGeometry(
-            WorldMidpoint: faceMidpoint,
-            AlongFaceAxis: faceAxis,
-            PerpAxis: outward,
-            T_min: t_min,
-            T_max: t_max,
-            D_zoneMin: bandMin,
-            D_zoneMax: bandMax,
-            WorldAabb: worldAabb);
+            Anchor: faceMidpoint,
+            PrimaryAxis: faceAxis,
+            SecondaryAxis: outward,
+            TMin: t_min,
+            TMax: t_max,
+            DMin: bandMin,
+            DMax: bandMax,
+            Region: worldAabb);
     }
 
     /// <summary>

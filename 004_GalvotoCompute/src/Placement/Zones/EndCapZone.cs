@@ -75,13 +75,13 @@ public sealed class EndCapZone : RectZoneBase, IOutsideBandCountOverride
         double maxY = System.Math.Max(System.Math.Max(p0.Y, p1.Y), System.Math.Max(p2.Y, p3.Y));
 
         return new CardinalRectZoneBuilder.ZoneGeometry(
-            WorldMidpoint: cap,
-            AlongFaceAxis: lengthwiseDir,
-            PerpAxis: outward,
-            T_min: t_min,
-            T_max: t_max,
-            D_zoneMin: d_zoneMin,
-            D_zoneMax: d_zoneMax,
-            WorldAabb: new Rect2D(minX, minY, maxX, maxY));
+            Anchor: cap,
+            PrimaryAxis: lengthwiseDir,
+            SecondaryAxis: outward,
+            TMin: t_min,
+            TMax: t_max,
+            DMin: d_zoneMin,
+            DMax: d_zoneMax,
+            Region: new Rect2D(minX, minY, maxX, maxY));
     }
 }

@@ -152,8 +152,8 @@ public static class FlexDuctSegmentZoneBuilder
                     FlexDuctZoneAnchorKind.Middle,
                     sideSign: 1,
                     segmentIndex: segmentIndex,
-                    tagExtentT: tagExtents.ExtentT,
-                    tagExtentD: tagExtents.ExtentD,
+                    tagExtentInT: tagExtents.ExtentT,
+                    tagExtentInD: tagExtents.ExtentD,
                     segmentAngleRadians: normalizedTubeAngle,
                     normalizedPathPosition: normalizedPathPosition));
 
@@ -170,8 +170,8 @@ public static class FlexDuctSegmentZoneBuilder
                     FlexDuctZoneAnchorKind.Middle,
                     sideSign: -1,
                     segmentIndex: segmentIndex,
-                    tagExtentT: tagExtents.ExtentT,
-                    tagExtentD: tagExtents.ExtentD,
+                    tagExtentInT: tagExtents.ExtentT,
+                    tagExtentInD: tagExtents.ExtentD,
                     segmentAngleRadians: normalizedTubeAngle,
                     normalizedPathPosition: normalizedPathPosition));
             }
@@ -381,12 +381,12 @@ public static class FlexDuctSegmentZoneBuilder
 
         return new CardinalRectZoneBuilder.ZoneGeometry(
             Anchor: anchor,
-            PrimaryAxisDirection: primaryAxis,
-            SecondaryAxisDirection: secondaryAxis,
+            PrimaryAxis: primaryAxis,
+            SecondaryAxis: secondaryAxis,
             TMin: tMin,
             TMax: tMax,
             DMin: dMin,
             DMax: dMax,
-            ApproximateWorldAabb: aabb);
+            Region: aabb);
     }
 }

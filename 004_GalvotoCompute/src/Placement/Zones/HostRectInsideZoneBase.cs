@@ -81,13 +81,13 @@ public abstract class HostRectInsideZoneBase : RectZoneBase, IVariableBandZone, 
 
         var geometry = new CardinalRectZoneBuilder.ZoneGeometry(
             Anchor: host.Center,
-            PrimaryAxisDirection: aAxis,
-            SecondaryAxisDirection: bAxis,
+            PrimaryAxis: aAxis,
+            SecondaryAxis: bAxis,
             TMin: -halfAlongFace,
             TMax: halfAlongFace,
             DMin: -halfOutwardDepth,
             DMax: halfOutwardDepth,
-            ApproximateWorldAabb: AabbOf(corner00, corner10, corner11, corner01));
+            Region: AabbOf(corner00, corner10, corner11, corner01));
 
         // Stores the ungrown host half-sizes, which bound tag centres in ContainsTag and the range
         // resolvers.

@@ -22,8 +22,8 @@ public sealed class MiteredElbowInnerCornerZone : CornerZoneBase
             hostOffsetMm,
             interTagPaddingMm,
             visualFrame,
-            preferInnerCorner: true,
-            bisectorAngleRadians: System.Math.PI / 4.0)
+            isInnerCorner: true,
+            halfAngleRadians: System.Math.PI / 4.0)
     {
     }
 }

@@ -4,7 +4,6 @@ using System.Linq;
 using Galvoto.Compute.Placement.Math;
 using Galvoto.Compute.Placement.Overflow;
 using Galvoto.Compute.Configuration;
-using Galvoto.Compute.Placement.Config;
 
 namespace Galvoto.Compute.Placement.Zones;
 

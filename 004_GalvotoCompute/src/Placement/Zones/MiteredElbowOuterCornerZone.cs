@@ -1,7 +1,6 @@
 using System;
 using Galvoto.Compute.Placement.Math;
 using Galvoto.Compute.Placement.Overflow;
-using Galvoto.Compute.Placement.Config;
 
 namespace Galvoto.Compute.Placement.Zones;
 
@@ -24,8 +23,8 @@ public sealed class MiteredElbowOuterCornerZone : CornerZoneBase
             hostOffsetMm,
             interTagPaddingMm,
             visualFrame,
-            convex: false,
-            angleRad: System.Math.PI / 4d)
+            isInnerCorner: false,
+            halfAngleRadians: System.Math.PI / 4d)
     {
     }
 }

@@ -1,6 +1,5 @@
 using Galvoto.Compute.Placement.Math;
 using Galvoto.Compute.Placement.Overflow;
-using Galvoto.Compute.Placement.Config;
 
 namespace Galvoto.Compute.Placement.Zones;
 

@@ -271,8 +271,8 @@ internal static class PolygonZoneBuilder
             (point - anchor).DotProduct(secondaryAxis))).ToArray()).ToArray();
         var halfT = tagExtentInT / 2d;
         var halfD = tagExtentInD / 2d;
-        var innerRanges = PolygonUnion2D.Slice(localRegions, isHorizontalSlice: false, centerD - halfD);
-        var outerRanges = PolygonUnion2D.Slice(localRegions, isHorizontalSlice: false, centerD + halfD);
+        var innerRanges = PolygonUnion2D.Slice(localRegions, vertical: false, centerD - halfD);
+        var outerRanges = PolygonUnion2D.Slice(localRegions, vertical: false, centerD + halfD);
         var resolved = new List<(double Min, double Max)>();
         foreach (var inner in innerRanges)
         {
@@ -281,8 +281,8 @@ internal static class PolygonZoneBuilder
                 // Intersects a near-edge interval with a far-edge interval and pulls each end in
                 // by half the tag width. For example, [0,1000] ∩ [200,900] with a 300 mm tag gives
                 // [350,750].
-                var min = System.Math.Max(inner.Min, outer.Min) + halfT;
-                var max = System.Math.Min(inner.Max, outer.Max) - halfT;
+                var min = System.Math.Max(inner.Start, outer.Start) + halfT;
+                var max = System.Math.Min(inner.End, outer.End) - halfT;
                 // A range up to 0.1 mm too short is kept as the single point (min, min).
                 if (min <= max + GeometryEpsilonMm)
                 {

@@ -9,5 +9,5 @@ public sealed record SimpleZoneParams(
     double? CenterSpanFactor = null) : ZoneParams()
 {
     /// <summary>Canonical empty parameter record.</summary>
-    public static readonly SimpleZoneParams Default = new(null);
+    public static readonly SimpleZoneParams Default = new();
 }

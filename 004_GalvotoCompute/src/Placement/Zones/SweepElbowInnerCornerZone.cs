@@ -1,6 +1,5 @@
 using Galvoto.Compute.Placement.Math;
 using Galvoto.Compute.Placement.Overflow;
-using Galvoto.Compute.Api;
 
 namespace Galvoto.Compute.Placement.Zones;
 
@@ -23,8 +22,8 @@ public sealed class SweepElbowInnerCornerZone : CornerZoneBase
             hostOffsetMm,
             interTagPaddingMm,
             visualFrame,
-            useHalfChordDimension: true,
-            halfAngle: ResolveHalfAngle(candidate))
+            isInnerCorner: true,
+            halfAngleRadians: ResolveHalfAngle(candidate))
     {
     }
 

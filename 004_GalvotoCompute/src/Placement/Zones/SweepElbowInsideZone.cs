@@ -1,4 +1,3 @@
-using Galvoto.Compute.Api;
 
 namespace Galvoto.Compute.Placement.Zones;
 

@@ -93,7 +93,7 @@ public sealed class SweepElbowOuterZone
     /// </para>
     /// </summary>
     /// <inheritdoc />
-    public IReadOnlyList<(double UMin, double UMax)> ResolveCenterRangesAtBand(
+    public IReadOnlyList<(double Min, double Max)> ResolveCenterRangesAtBand(
         double d,
         double tagExtentInT,
         double tagExtentInD)

@@ -68,7 +68,7 @@ public static class SweepElbowOuterZoneBuilder
                 candidate,
                 tangent,
                 radial,
-                visualFrame).DExtent;
+                visualFrame).DAxisMm;
             // Depth is the host offset, plus the tag extent along the radial, plus a fixed 350 mm
             // allowance.
             var dMax = hostOffsetMm + requiredOuterExtent + 350.0;

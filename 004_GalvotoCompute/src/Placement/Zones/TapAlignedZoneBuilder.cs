@@ -56,8 +56,8 @@ internal static class TapAlignedZoneBuilder
 
             return new PolygonZoneBuilder.PolygonZoneGeometry(
                 zoneGeom,
-                debugBoundary: footprintPolygon,
-                interiorPolygon: footprintPolygon);
+                DebugBoundary: footprintPolygon,
+                InteriorPolygon: footprintPolygon);
         }
 
         // Half extents shrink by the offset and clamp at 0: an extent of 300 with an offset of 50

@@ -49,7 +49,7 @@ public sealed class TapInsideZone : RectZoneBase, IZoneDebugBoundary, IVariableB
         return PolygonZoneBuilder.ContainsPolygonCorners(_interiorPolygon, footprint.Corners);
     }
 
-    public IReadOnlyList<(double MinT, double MaxT)> ResolveCenterRangesAtBand(
+    public IReadOnlyList<(double Min, double Max)> ResolveCenterRangesAtBand(
         double d, double tagExtentInT, double tagExtentInD)
     {
         // Centers keep half the tag width from each T edge: T from -100 to 100 with a width of 60

@@ -62,7 +62,7 @@ public sealed class TransitionInsideZone : RectZoneBase, IZoneDebugBoundary, IVa
     /// Variable-band range tai band d: tra ve tam grid hop le trong
     /// [T_min + halfTagT, T_max - halfTagT], hoac theo polygon long neu co.
     /// </summary>
-    public IReadOnlyList<(double MinT, double MaxT)> ResolveCenterRangesAtBand(double d, double tagExtentInT, double tagExtentInD)
+    public IReadOnlyList<(double Min, double Max)> ResolveCenterRangesAtBand(double d, double tagExtentInT, double tagExtentInD)
     {
         // Rectangle case: the tag centre slides from T_min plus half the tag to T_max minus half
         // the tag. For example, a range of [-100,100] with a 60 mm tag gives [-70,70]. A tag
@@ -114,7 +114,7 @@ public sealed class TransitionInsideZone : RectZoneBase, IZoneDebugBoundary, IVa
                     maxT,
                     polygonAabb),
                 polygon,
-                interiorPolygon: polygon);
+                InteriorPolygon: polygon);
         }
 
         // Fallback: the profile box is inset by hostOffsetMm on every side, clamped to zero. For

@@ -71,7 +71,7 @@ public sealed class ZoneFactory(
                 $"expands to multiple zones. Use CreateMany instead.");
         }
 
-        if (reference.Type is ZoneTypeName.HostCornerAboveZone or ZoneTypeName.HostCornerBelowZone)
+        if (reference.Type is ZoneTypeName.ElementCornerZone or ZoneTypeName.WorldCornerZone)
         {
             throw new InvalidOperationException(
                 $"ZoneFactory.Create: zone type '{reference.Type}' expands to multiple zones. Use CreateMany instead.");
@@ -246,7 +246,7 @@ public sealed class ZoneFactory(
                 _visualFrame);
         }
 
-        if (reference.Type is ZoneTypeName.HostCornerAboveZone or ZoneTypeName.HostCornerBelowZone)
+        if (reference.Type is ZoneTypeName.ElementCornerZone or ZoneTypeName.WorldCornerZone)
         {
             double offset = _settings.ResolveOutsideHostOffsetMm(candidate);
             // Round air terminals map the corner request to WorldCornerZone and so get

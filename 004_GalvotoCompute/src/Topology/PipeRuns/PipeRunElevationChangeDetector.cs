@@ -135,7 +135,7 @@ public static class PipeRunElevationChangeDetector
          lines.Add("  pipes:");
          foreach (PipeRunMember member in run.Members)
          {
-            if (member.Kind != PipeRunMemberKind.PipeSegment
+            if (member.Kind != PipeRunNodeKind.Pipe
                || !members.TryGetValue(member.ElementId, out PipeRunInputNode? pipe))
                continue;
             (double Rise, double Slope)? riseAndSlope = RiseAndSlopeOf(pipe);
@@ -219,7 +219,7 @@ public static class PipeRunElevationChangeDetector
       List<PipeRunJoint> joints = new List<PipeRunJoint>();
       foreach (PipeRunMember member in run.Members)
       {
-         if (member.Kind == PipeRunMemberKind.PipeSegment
+         if (member.Kind == PipeRunNodeKind.Pipe
             && members.TryGetValue(member.ElementId, out PipeRunInputNode? node))
          {
             joints.AddRange(PipeRunJoints.From(node, members, pairings, softJoins));
@@ -312,7 +312,7 @@ public static class PipeRunElevationChangeDetector
       {
          // Only pipe segments can be flat. A fitting is never in the set, so a joint touching one
          // is never a head strut.
-         if (member.Kind == PipeRunMemberKind.PipeSegment
+         if (member.Kind == PipeRunNodeKind.Pipe
             && members.TryGetValue(member.ElementId, out PipeRunInputNode? node)
             && !node.IsSloped)
          {

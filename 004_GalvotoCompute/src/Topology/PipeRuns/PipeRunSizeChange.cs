@@ -71,7 +71,7 @@ public static class PipeRunSizeChangeDetector
             var pipes = new List<PipeRunInputNode>();
             foreach (var member in run.Members)
             {
-                if (member.Kind == PipeRunMemberKind.Pipe && nodes.TryGetValue(member.ElementId, out var pipe))
+                if (member.Kind == PipeRunNodeKind.Pipe && nodes.TryGetValue(member.ElementId, out var pipe))
                 {
                     pipes.Add(pipe);
                 }

@@ -127,8 +127,8 @@ public readonly record struct PipeRunStep
             var toExtent = PipeRunJoints.Extent(to);
             if (fromExtent is not null && toExtent is not null)
             {
-                var fromElevation = PipeRunElevationChangeDetector.ElevationAt(from, fromExtent.Value.start);
-                var toElevation = PipeRunElevationChangeDetector.ElevationAt(to, toExtent.Value.start);
+                var fromElevation = PipeRunElevationChangeDetector.ElevationAt(from, fromExtent.Value.From);
+                var toElevation = PipeRunElevationChangeDetector.ElevationAt(to, toExtent.Value.From);
                 elevation = PipeRunElevationChangeDetector.ElevationChanged(fromElevation, toElevation);
             }
         }

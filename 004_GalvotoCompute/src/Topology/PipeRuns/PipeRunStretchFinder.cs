@@ -37,7 +37,7 @@ public static class PipeRunStretchFinder
             {
                 // Members not found in the lookup are dropped. The pipes on either side of such a
                 // gap are then compared directly, so the gap does not split a stretch by itself.
-                if (member.Kind == PipeRunMemberKind.Pipe && byKey.TryGetValue(member.ElementId, out var node))
+                if (member.Kind == PipeRunNodeKind.Pipe && byKey.TryGetValue(member.ElementId, out var node))
                     pipes.Add(node);
             }
 

@@ -1,4 +1,3 @@
-using Galvoto.Compute.DuctSystemSelection;
 
 namespace Galvoto.Compute.Configuration.Validation.Rules;
 
@@ -50,7 +49,7 @@ public sealed class AtomicTriggerContentTypeRule : IMappingRule
                         "InvalidAtomicContentType",
                         Severity,
                         nodeId,
-                        ActualValue: atomicSettings.ContentType);
+                        RawValue: atomicSettings.ContentType);
                     continue;
                 }
 
@@ -82,7 +81,7 @@ public sealed class AtomicTriggerContentTypeRule : IMappingRule
                     "UnsupportedAtomicContentType",
                     Severity,
                     selectorNodeId with { ContentType = contentType.ToString() },
-                    SupportedValues: supportedContentTypes);
+                    RelatedValues: supportedContentTypes);
             }
         }
     }

@@ -1,4 +1,3 @@
-using Galvoto.Compute.DuctSystemSelection;
 
 namespace Galvoto.Compute.Configuration.Validation.Rules;
 
@@ -38,8 +37,8 @@ public sealed class CatalogInstanceNameRule : IMappingRule
                     "InvalidInstanceName",
                     Severity,
                     new MappingNodeId(group.ElementGroup, instance.InstanceName),
-                    ActualValue: instance.InstanceName,
-                    SupportedValues: supportedInstanceNames);
+                    RawValue: instance.InstanceName,
+                    RelatedValues: supportedInstanceNames);
             }
         }
     }

@@ -1,4 +1,3 @@
-using Galvoto.Compute.DuctSystemSelection;
 
 namespace Galvoto.Compute.Configuration.Validation.Rules;
 
@@ -29,7 +28,7 @@ public sealed class ConfigStructureRule : IMappingRule
                 "InvalidPlacementStyle",
                 Severity,
                 new MappingNodeId(RootElementGroup),
-                ActualValue: config.PlacementStyle);
+                RawValue: config.PlacementStyle);
         }
 
         if (config.Groups is not { } groups)
@@ -48,7 +47,7 @@ public sealed class ConfigStructureRule : IMappingRule
                     "InvalidElementGroup",
                     Severity,
                     new MappingNodeId(group.ElementGroup),
-                    ActualValue: group.ElementGroup);
+                    RawValue: group.ElementGroup);
                 // The instances of an unknown group are not inspected.
                 continue;
             }

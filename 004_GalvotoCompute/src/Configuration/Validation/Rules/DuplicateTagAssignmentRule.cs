@@ -1,4 +1,3 @@
-using Galvoto.Compute.DuctSystemSelection;
 
 namespace Galvoto.Compute.Configuration.Validation.Rules;
 
@@ -49,11 +48,11 @@ public sealed class DuplicateTagAssignmentRule : IMappingRule
                         MappingTraversal.FamilyLabel(context.Selector),
                         TagFamilyName: binding.TagFamilyName,
                         TagFamilyTypeName: binding.TagFamilyTypeName,
-                        SupportedValues: other
+                        RelatedValues: other
                             .SelectMany(other => other.CoveredContentTypes ?? [])
                             .Distinct()
                             .ToList(),
-                        RelatedNodes: other.Select(other => selectorNodeId with { BindingId = other.Id }).ToList());
+                        RelatedNodeIds: other.Select(other => selectorNodeId with { BindingId = other.Id }).ToList());
                 }
             }
         }

@@ -1,4 +1,3 @@
-using Galvoto.Compute.DuctSystemSelection;
 
 namespace Galvoto.Compute.Configuration.Validation.Rules;
 
@@ -62,7 +61,7 @@ public sealed class ElementFamilyPresenceRule : IMappingRule
                     Severity,
                     nodeId,
                     context.Family.ElementFamilyName,
-                    SupportedValues: WhitespaceVariantNames.Find(context.Family.ElementFamilyName, runtimeFamilyNames));
+                    RelatedValues: WhitespaceVariantNames.Find(context.Family.ElementFamilyName, runtimeFamilyNames));
             }
         }
     }

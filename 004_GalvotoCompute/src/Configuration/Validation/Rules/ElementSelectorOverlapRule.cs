@@ -1,4 +1,3 @@
-using Galvoto.Compute.DuctSystemSelection;
 using System.Diagnostics.CodeAnalysis;
 
 namespace Galvoto.Compute.Configuration.Validation.Rules;
@@ -92,7 +91,7 @@ public sealed class ElementSelectorOverlapRule : IMappingRule
                         Severity,
                         owner,
                         conflictFamilyName,
-                        RelatedNodes: new[] { nodeId });
+                        RelatedNodeIds: new[] { nodeId });
                 }
 
                 if (flaggedSelectors.Add(nodeId))
@@ -103,7 +102,7 @@ public sealed class ElementSelectorOverlapRule : IMappingRule
                         Severity,
                         nodeId,
                         conflictFamilyName,
-                        RelatedNodes: new[] { owner });
+                        RelatedNodeIds: new[] { owner });
                 }
             }
         }

@@ -37,17 +37,16 @@ public sealed class ElementTypePresenceRule : IMappingRule {
                     context.Group.ElementGroup,
                     context.Instance.InstanceName,
                     context.Selector.Id,
-                    FamilyKey: null,
                     BindingId: null);
                 foreach (string typeName in typeNames.Where(name =>
                              !string.IsNullOrWhiteSpace(name) && name != "*").ToArray()) {
                     yield return new Diagnostic(
                         RuleId: Id,
-                        Code: "MissingElementType",
+                        Kind: "MissingElementType",
                         Severity: ValidationSeverity.Unknown,
                         NodeId: unknownNodeId,
-                        FamilyLabel: context.Family.ElementFamilyName,
-                        TypeName: typeName);
+                        ElementFamilyName: context.Family.ElementFamilyName,
+                        ElementFamilyTypeName: typeName);
                 }
 
                 continue;
@@ -74,7 +73,6 @@ public sealed class ElementTypePresenceRule : IMappingRule {
                 context.Group.ElementGroup,
                 context.Instance.InstanceName,
                 context.Selector.Id,
-                FamilyKey: null,
                 BindingId: null);
             foreach (string typeName in typeNames) {
                 // The wildcard "*" and blank entries are never reported as missing.
@@ -102,12 +100,12 @@ public sealed class ElementTypePresenceRule : IMappingRule {
 
                 yield return new Diagnostic(
                     RuleId: Id,
-                    Code: "MissingElementType",
+                    Kind: "MissingElementType",
                     Severity: Severity,
                     NodeId: mappingNodeId,
-                    FamilyLabel: context.Family.ElementFamilyName,
-                    TypeName: typeName,
-                    CandidateNames: variants.Count == 0 ? null : variants);
+                    ElementFamilyName: context.Family.ElementFamilyName,
+                    ElementFamilyTypeName: typeName,
+                    RelatedValues: variants.Count == 0 ? null : variants);
             }
         }
     }

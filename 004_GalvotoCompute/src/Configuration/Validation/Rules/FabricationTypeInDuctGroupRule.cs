@@ -34,16 +34,15 @@ public sealed class FabricationTypeInDuctGroupRule : IMappingRule {
             if (fabricationEntry.TypeName is not null) {
                 yield return new Diagnostic(
                     RuleId: Id,
-                    Code: "FabricationTypeInDuctGroup",
+                    Kind: "FabricationTypeInDuctGroup",
                     Severity: Severity,
                     NodeId: new MappingNodeId(
                         context.Group.ElementGroup,
                         context.Instance.InstanceName,
                         context.Selector.Id,
-                        FamilyKey: null,
                         BindingId: null),
-                    FamilyLabel: fabricationEntry.FamilyName,
-                    TypeName: fabricationEntry.TypeName);
+                    ElementFamilyName: fabricationEntry.FamilyName,
+                    ElementFamilyTypeName: fabricationEntry.TypeName);
             }
         }
     }

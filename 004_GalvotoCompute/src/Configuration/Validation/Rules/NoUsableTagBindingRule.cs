@@ -30,17 +30,16 @@ public sealed class NoUsableTagBindingRule : IMappingRule {
                 context.Group.ElementGroup,
                 context.Instance.InstanceName,
                 context.Selector.Id,
-                FamilyKey: null,
                 BindingId: null);
             // An empty list gets its own code, and the loop then moves on, so a selector never
             // receives both diagnostics.
             if (bindings.Count == 0) {
                 yield return new Diagnostic(
                     RuleId: Id,
-                    Code: "EmptyPhysicalTagBindings",
+                    Kind: "EmptyPhysicalTagBindings",
                     Severity: Severity,
                     NodeId: mappingNodeId,
-                    FamilyLabel: MappingTraversal.FamilyLabel(context.Selector));
+                    ElementFamilyName: MappingTraversal.FamilyLabel(context.Selector));
                 continue;
             }
 
@@ -52,10 +51,10 @@ public sealed class NoUsableTagBindingRule : IMappingRule {
 
             yield return new Diagnostic(
                 RuleId: Id,
-                Code: "NoActiveTagBindings",
+                Kind: "NoActiveTagBindings",
                 Severity: Severity,
                 NodeId: mappingNodeId,
-                FamilyLabel: MappingTraversal.FamilyLabel(context.Selector));
+                ElementFamilyName: MappingTraversal.FamilyLabel(context.Selector));
         }
     }
 }

@@ -27,26 +27,25 @@ public sealed class PhysicalBindingCompletenessRule : IMappingRule {
                     context.Group.ElementGroup,
                     context.Instance.InstanceName,
                     context.Selector.Id,
-                    BindingId: binding.Id,
-                    FamilyKey: null);
+                    BindingId: binding.Id);
                 // Family and type are checked independently, so a binding with both blank yields
                 // two diagnostics on the same node.
                 if (string.IsNullOrWhiteSpace(binding.TagFamilyName)) {
                     yield return new Diagnostic(
                         RuleId: Id,
-                        Code: "EmptyTagFamily",
+                        Kind: "EmptyTagFamily",
                         Severity: Severity,
                         NodeId: bindingNodeId,
-                        FamilyLabel: MappingTraversal.FamilyLabel(context.Selector));
+                        ElementFamilyName: MappingTraversal.FamilyLabel(context.Selector));
                 }
 
                 if (string.IsNullOrWhiteSpace(binding.TagFamilyTypeName)) {
                     yield return new Diagnostic(
                         RuleId: Id,
-                        Code: "EmptyTagType",
+                        Kind: "EmptyTagType",
                         Severity: Severity,
                         NodeId: bindingNodeId,
-                        FamilyLabel: MappingTraversal.FamilyLabel(context.Selector));
+                        ElementFamilyName: MappingTraversal.FamilyLabel(context.Selector));
                 }
             }
         }

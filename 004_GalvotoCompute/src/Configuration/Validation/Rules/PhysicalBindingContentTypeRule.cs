@@ -40,8 +40,7 @@ public sealed class PhysicalBindingContentTypeRule : IMappingRule {
                     context.Group.ElementGroup,
                     context.Instance.InstanceName,
                     context.Selector.Id,
-                    BindingId: binding.Id,
-                    FamilyKey: null);
+                    BindingId: binding.Id);
 
                 // A null list is treated the same as an empty one.
                 IReadOnlyList<string> coveredTypes = binding.CoveredContentTypes ?? Array.Empty<string>();
@@ -50,10 +49,10 @@ public sealed class PhysicalBindingContentTypeRule : IMappingRule {
                 if (coveredTypes.Count == 0) {
                     yield return new Diagnostic(
                         RuleId: Id,
-                        Code: "EmptyCoveredContentTypes",
+                        Kind: "EmptyCoveredContentTypes",
                         Severity: Severity,
                         NodeId: bindingNodeId,
-                        FamilyLabel: null);
+                        ElementFamilyName: null);
                     continue;
                 }
 
@@ -67,11 +66,11 @@ public sealed class PhysicalBindingContentTypeRule : IMappingRule {
                         !Enum.TryParse(rawType, ignoreCase: true, out ContentType parsedContent)) {
                         yield return new Diagnostic(
                             RuleId: Id,
-                            Code: "InvalidCoveredContentType",
+                            Kind: "InvalidCoveredContentType",
                             Severity: Severity,
                             NodeId: entryNodeId,
-                            FamilyLabel: null,
-                            TypeName: null,
+                            ElementFamilyName: null,
+                            ElementFamilyTypeName: null,
                             null,
                             null,
                             rawType);
@@ -97,11 +96,11 @@ public sealed class PhysicalBindingContentTypeRule : IMappingRule {
                             .ToArray();
                         yield return new Diagnostic(
                             RuleId: Id,
-                            Code: "UnsupportedCoveredContentType",
+                            Kind: "UnsupportedCoveredContentType",
                             Severity: Severity,
                             NodeId: entryNodeId,
-                            FamilyLabel: null,
-                            CandidateNames: supported);
+                            ElementFamilyName: null,
+                            RelatedValues: supported);
                     }
                 }
             }

@@ -22,7 +22,6 @@ public sealed class PhysicalBindingIdentityRule : IMappingRule {
                 context.Group.ElementGroup,
                 context.Instance.InstanceName,
                 context.Selector.Id,
-                FamilyKey: null,
                 BindingId: null);
 
             // The set is fresh for each selector, so the same binding id under two selectors is
@@ -34,10 +33,10 @@ public sealed class PhysicalBindingIdentityRule : IMappingRule {
                 if (string.IsNullOrWhiteSpace(binding.Id)) {
                     yield return new Diagnostic(
                         RuleId: Id,
-                        Code: "EmptyPhysicalBindingId",
+                        Kind: "EmptyPhysicalBindingId",
                         Severity: Severity,
                         NodeId: selectorNodeId,
-                        FamilyLabel: null);
+                        ElementFamilyName: null);
                     continue;
                 }
 
@@ -46,11 +45,11 @@ public sealed class PhysicalBindingIdentityRule : IMappingRule {
                 if (!seenBindingIds.Add(binding.Id)) {
                     yield return new Diagnostic(
                         RuleId: Id,
-                        Code: "DuplicatePhysicalBindingId",
+                        Kind: "DuplicatePhysicalBindingId",
                         Severity: Severity,
                         NodeId: selectorNodeId with { BindingId = binding.Id },
-                        FamilyLabel: null,
-                        TypeName: null,
+                        ElementFamilyName: null,
+                        ElementFamilyTypeName: null,
                         null,
                         null,
                         binding.Id);

@@ -25,14 +25,13 @@ public sealed class SelectorIdentityRule : IMappingRule {
                 context.Group.ElementGroup,
                 context.Instance.InstanceName,
                 context.Selector.Id,
-                FamilyKey: null,
                 BindingId: null);
             // Blank ids never enter the set, so several blank ids each give EmptySelectorId and
             // never DuplicateSelectorId.
             if (string.IsNullOrWhiteSpace(context.Selector.Id)) {
                 yield return new Diagnostic(
                     RuleId: Id,
-                    Code: "EmptySelectorId",
+                    Kind: "EmptySelectorId",
                     Severity: Severity,
                     NodeId: mappingNodeId);
                 continue;
@@ -43,11 +42,11 @@ public sealed class SelectorIdentityRule : IMappingRule {
             if (!seenSelectorIds.Add(context.Selector.Id)) {
                 yield return new Diagnostic(
                     RuleId: Id,
-                    Code: "DuplicateSelectorId",
+                    Kind: "DuplicateSelectorId",
                     Severity: Severity,
                     NodeId: mappingNodeId,
-                    FamilyLabel: null,
-                    TypeName: null,
+                    ElementFamilyName: null,
+                    ElementFamilyTypeName: null,
                     null,
                     null,
                     context.Selector.Id);

@@ -27,27 +27,26 @@ public sealed class TagFamilyPresenceRule : IMappingRule {
                     context.Group.ElementGroup,
                     context.Instance.InstanceName,
                     context.Selector.Id,
-                    BindingId: binding.Id,
-                    FamilyKey: null);
+                    BindingId: binding.Id);
                 // Without project facts, presence cannot be decided. Each family is reported at
                 // Unknown severity instead of Error.
                 if (!facts.IsKnown) {
                     yield return new Diagnostic(
                         RuleId: Id,
-                        Code: "MissingTagFamily",
+                        Kind: "MissingTagFamily",
                         Severity: ValidationSeverity.Unknown,
                         NodeId: bindingNodeId,
-                        FamilyLabel: MappingTraversal.FamilyLabel(context.Selector),
-                        TypeName: null,
+                        ElementFamilyName: MappingTraversal.FamilyLabel(context.Selector),
+                        ElementFamilyTypeName: null,
                         binding.TagFamilyName);
                 } else if (!facts.LoadedTagFamilyNames.Contains(binding.TagFamilyName)) {
                     yield return new Diagnostic(
                         RuleId: Id,
-                        Code: "MissingTagFamily",
+                        Kind: "MissingTagFamily",
                         Severity: Severity,
                         NodeId: bindingNodeId,
-                        FamilyLabel: MappingTraversal.FamilyLabel(context.Selector),
-                        TypeName: null,
+                        ElementFamilyName: MappingTraversal.FamilyLabel(context.Selector),
+                        ElementFamilyTypeName: null,
                         binding.TagFamilyName);
                 }
             }

@@ -29,18 +29,17 @@ public sealed class TagTypePresenceRule : IMappingRule {
                     context.Group.ElementGroup,
                     context.Instance.InstanceName,
                     context.Selector.Id,
-                    BindingId: binding.Id,
-                    FamilyKey: null);
+                    BindingId: binding.Id);
                 // Without project facts, the binding is reported at Unknown severity and carries
                 // both the family and type names.
                 if (!facts.IsKnown) {
                     yield return new Diagnostic(
                         RuleId: Id,
-                        Code: "MissingTagType",
+                        Kind: "MissingTagType",
                         Severity: ValidationSeverity.Unknown,
                         NodeId: bindingNodeId,
-                        FamilyLabel: MappingTraversal.FamilyLabel(context.Selector),
-                        TypeName: null,
+                        ElementFamilyName: MappingTraversal.FamilyLabel(context.Selector),
+                        ElementFamilyTypeName: null,
                         binding.TagFamilyName,
                         binding.TagFamilyTypeName);
                     continue;
@@ -61,11 +60,11 @@ public sealed class TagTypePresenceRule : IMappingRule {
 
                 yield return new Diagnostic(
                     RuleId: Id,
-                    Code: "MissingTagType",
+                    Kind: "MissingTagType",
                     Severity: Severity,
                     NodeId: bindingNodeId,
-                    FamilyLabel: MappingTraversal.FamilyLabel(context.Selector),
-                    TypeName: null,
+                    ElementFamilyName: MappingTraversal.FamilyLabel(context.Selector),
+                    ElementFamilyTypeName: null,
                     binding.TagFamilyName,
                     binding.TagFamilyTypeName);
             }

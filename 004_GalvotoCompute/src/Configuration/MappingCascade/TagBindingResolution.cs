@@ -1,0 +1,7 @@
+namespace Galvoto.Compute.Configuration.MappingCascade;
+
+public enum TagBindingResolution
+{
+    PreferExistingTag,
+    WillBePlaced,
+}

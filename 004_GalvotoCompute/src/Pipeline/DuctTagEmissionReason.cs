@@ -1,0 +1,15 @@
+namespace Galvoto.Compute.Pipeline;
+
+public enum DuctTagEmissionReason
+{
+    ValueAtRunStart,
+    ValueChangedMidRun,
+    BeforeValueChange,
+    ValueAtRunEnd,
+    DirectionChanged,
+    BeforeDirectionChange,
+    SlopedDuct,
+    CutPlaneCrossing,
+    FrequencyFill,
+    OncePerRunFill,
+}

@@ -1,0 +1,7 @@
+namespace Galvoto.Compute.Pipeline;
+
+public enum PlacementObstacleCoordinateSpace
+{
+    TaggerMillimeters,
+    DrawingXy,
+}

@@ -1,0 +1,10 @@
+namespace Galvoto.Compute.Pipeline;
+
+public enum RawViewObstacleKind
+{
+    TextNote,
+    GenericAnnotation,
+    DimensionMarker,
+    DetailLine,
+    ViewMarker,
+}

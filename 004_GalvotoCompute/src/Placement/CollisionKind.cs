@@ -1,0 +1,9 @@
+namespace Galvoto.Compute.Placement;
+
+public enum CollisionKind
+{
+    Clear,
+    Blocked,
+    OutOfBounds,
+    Trapped,
+}

@@ -1,0 +1,8 @@
+namespace Galvoto.Compute.Placement;
+
+public enum CollisionPaddingMode
+{
+    Strict,
+    ZeroModelGeometry,
+    ZeroModelAndTag,
+}

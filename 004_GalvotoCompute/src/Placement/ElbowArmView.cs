@@ -1,0 +1,8 @@
+namespace Galvoto.Compute.Placement;
+
+public enum ElbowArmView
+{
+    InViewPlane,
+    AlongViewDepth,
+    AngledOutOfView,
+}

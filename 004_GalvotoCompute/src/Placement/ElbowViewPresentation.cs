@@ -1,0 +1,9 @@
+namespace Galvoto.Compute.Placement;
+
+public enum ElbowViewPresentation
+{
+    BothArmsInViewPlane,
+    OneArmInViewPlane,
+    BothArmsAlongViewDepth,
+    NoArmInViewPlane,
+}

@@ -1,0 +1,9 @@
+namespace Galvoto.Compute.Placement;
+
+public enum ElementCollisionLineKind
+{
+    OuterDuctBoundary,
+    InteriorFeature,
+    InteriorLeaderInput,
+    OperationArrow,
+}

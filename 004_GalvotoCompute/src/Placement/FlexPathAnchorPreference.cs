@@ -1,0 +1,10 @@
+namespace Galvoto.Compute.Placement;
+
+public enum FlexPathAnchorPreference
+{
+    None,
+    DefaultDensity,
+    PathCenter,
+    NearAirTerminalEnd,
+    NearDuctNetworkEnd,
+}

@@ -1,0 +1,13 @@
+namespace Galvoto.Compute.Placement;
+
+public enum OrientationPreference
+{
+    AlwaysHorizontal,
+    PreferHorizontal,
+    PreferVertical,
+    AlignedWithElementPrimaryAxis,
+    AlignedWithElementSecondaryAxis,
+    RunLine,
+    RunCrossAxis,
+    Custom,
+}

@@ -1,0 +1,7 @@
+namespace Galvoto.Compute.Placement.PipeLeaders;
+
+public enum PipeLeaderAlongSide
+{
+    PositiveAlong,
+    NegativeAlong,
+}

@@ -1,0 +1,7 @@
+namespace Galvoto.Compute.Placement.PipeLeaders;
+
+public enum PipeLeaderBlockSide
+{
+    PositiveSideways,
+    NegativeSideways,
+}

@@ -1,0 +1,8 @@
+namespace Galvoto.Compute.Placement.PipeLeaders;
+
+public enum PipeLeaderShape
+{
+    StraightComb,
+    TurnedComb,
+    ElbowedComb,
+}

@@ -1,0 +1,9 @@
+namespace Galvoto.Compute.Placement;
+
+public enum PlacementAxisSource
+{
+    BoundingBoxFallback,
+    DerivedFromOBB,
+    DisplayedBody,
+    ExplicitAxis,
+}

@@ -1,0 +1,9 @@
+namespace Galvoto.Compute.Placement.Secondary;
+
+public enum SecondaryCandidateCenterKind
+{
+    SafeInterior,
+    Event,
+    Boundary,
+    HostEdgeProjection,
+}

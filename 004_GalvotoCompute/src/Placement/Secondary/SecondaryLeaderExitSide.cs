@@ -1,0 +1,9 @@
+namespace Galvoto.Compute.Placement.Secondary;
+
+public enum SecondaryLeaderExitSide
+{
+    Left,
+    Right,
+    Top,
+    Bottom,
+}

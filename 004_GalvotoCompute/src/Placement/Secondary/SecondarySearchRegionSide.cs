@@ -1,0 +1,9 @@
+namespace Galvoto.Compute.Placement.Secondary;
+
+public enum SecondarySearchRegionSide
+{
+    Left,
+    Right,
+    Top,
+    Bottom,
+}

@@ -1,0 +1,10 @@
+namespace Galvoto.Compute.Placement;
+
+public enum TagOrientationPass
+{
+    Default,
+    Primary,
+    ScreenHorizontal,
+    ScreenVertical,
+    ResolvedFrame,
+}

@@ -1,0 +1,7 @@
+namespace Galvoto.Compute.Placement;
+
+public enum TagReadableAngleMode
+{
+    QuarterTurnReadableAxis,
+    UndirectedLineReadableAxis,
+}

@@ -1,0 +1,10 @@
+namespace Galvoto.Compute.Placement;
+
+public enum ZoneOrderingMode
+{
+    DefaultDensity,
+    ConventionOrder,
+    InsideFirstThenDensity,
+    FlexPath,
+    PenetrationRunAxis,
+}

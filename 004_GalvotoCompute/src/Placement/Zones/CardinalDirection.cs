@@ -1,0 +1,9 @@
+namespace Galvoto.Compute.Placement.Zones;
+
+public enum CardinalDirection
+{
+    Above,
+    Below,
+    Left,
+    Right,
+}

@@ -1,0 +1,8 @@
+namespace Galvoto.Compute.Placement.Zones;
+
+public enum FlexDuctZoneAnchorKind
+{
+    Middle,
+    StartEndpoint,
+    EndEndpoint,
+}

@@ -1,0 +1,14 @@
+namespace Galvoto.Compute.Placement.Zones;
+
+public enum VisualQuadrant
+{
+    Origin,
+    RightAxis,
+    UpRight,
+    UpAxis,
+    UpLeft,
+    LeftAxis,
+    DownLeft,
+    DownAxis,
+    DownRight,
+}

@@ -1,0 +1,9 @@
+namespace Galvoto.Compute.Progress;
+
+public enum StartupBoosterStage
+{
+    ClassifyingElements,
+    ResolvingLocally,
+    ClassifyingWithModel,
+    Assembling,
+}

@@ -1,0 +1,9 @@
+namespace Galvoto.Compute.Review;
+
+public enum TaggingReviewEntryType
+{
+    TagPlacement,
+    ParameterPlacement,
+    MeasurementPlacement,
+    PlacedButNeedsReview,
+}

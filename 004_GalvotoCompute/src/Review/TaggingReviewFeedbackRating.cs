@@ -1,0 +1,7 @@
+namespace Galvoto.Compute.Review;
+
+public enum TaggingReviewFeedbackRating
+{
+    Positive,
+    Negative,
+}

@@ -1,0 +1,9 @@
+namespace Galvoto.Compute.Review;
+
+public enum TaggingReviewStatus
+{
+    Pending,
+    Reviewed,
+    Skipped,
+    Resolved,
+}

@@ -1,0 +1,10 @@
+namespace Galvoto.Compute.Topology;
+
+public enum DuctTopologyRole
+{
+    RunDuct,
+    InlineBridge,
+    Splitter,
+    TapBranch,
+    Barrier,
+}

@@ -1,0 +1,8 @@
+namespace Galvoto.Compute.Topology.PipeGrouping;
+
+public enum PipeGroupKind
+{
+    Horizontal,
+    Riser,
+    ThroughView,
+}

@@ -1,0 +1,8 @@
+namespace Galvoto.Compute.Topology.PipeRuns;
+
+public enum PipeRunElevationSuppression
+{
+    None,
+    BelowTheNoiseFloor,
+    HeadStrut,
+}

@@ -1,0 +1,9 @@
+namespace Galvoto.Compute.Topology.PipeRuns;
+
+public enum PipeRunNodeKind
+{
+    Pipe,
+    Fitting,
+    Accessory,
+    Equipment,
+}

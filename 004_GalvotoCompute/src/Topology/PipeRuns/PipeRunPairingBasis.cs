@@ -1,0 +1,9 @@
+namespace Galvoto.Compute.Topology.PipeRuns;
+
+public enum PipeRunPairingBasis
+{
+    TwoConnectors,
+    OppositeDirections,
+    NearestEndToEnd,
+    NoThroughPath,
+}

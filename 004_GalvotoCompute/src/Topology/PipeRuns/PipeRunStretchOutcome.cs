@@ -1,0 +1,8 @@
+namespace Galvoto.Compute.Topology.PipeRuns;
+
+public enum PipeRunStretchOutcome
+{
+    Tagged,
+    NoCarrier,
+    NothingNew,
+}

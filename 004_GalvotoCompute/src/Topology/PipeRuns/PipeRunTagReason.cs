@@ -1,0 +1,9 @@
+namespace Galvoto.Compute.Topology.PipeRuns;
+
+public enum PipeRunTagReason
+{
+    RunStart,
+    SizeChange,
+    SizeUnreadable,
+    ElevationChange,
+}

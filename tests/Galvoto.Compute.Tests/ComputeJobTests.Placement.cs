@@ -1,0 +1,113 @@
+using System.Collections.Generic;
+using System.Linq;
+using Galvoto.Compute.Configuration;
+using Galvoto.Compute.Elements;
+using Galvoto.Compute.Pipeline;
+using Galvoto.Compute.Placement;
+using Galvoto.Compute.Placement.Math;
+using Galvoto.Compute.Placement.Zones;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace Galvoto.Compute.Tests;
+
+public sealed partial class ComputeJobTests
+{
+    // The equipment's box spans -200..200 mm; its 600 x 200 mm tag does not fit inside it.
+    private static readonly Rect2D Box = new(-200, -200, 200, 200);
+
+    [Fact]
+    public void Placement_PutsTheTagInAFreeZoneBesideTheHost_ClearOfAnObstacle()
+    {
+        // A text note covers everything above the box.
+        var note = new RawViewObstacle(ElementKey.Host(50), RawViewObstacleKind.TextNote,
+            new RawBoundingBox(new RawPoint(-3000, 250, 0), new RawPoint(3000, 3000, 0)));
+
+        var output = Place(new Rect2D(-20000, -20000, 20000, 20000), note);
+
+        var tag = Assert.Single(output.PlacedTags);
+        Assert.Empty(output.FailedCandidates);
+        Assert.NotEqual(ZoneTypeName.WorldAboveZone, tag.PlacedInZone);
+        var envelope = tag.Footprint.Envelope;
+        Assert.False(envelope.Intersects(new Rect2D(-3000, 250, 3000, 3000)));
+        Assert.False(envelope.Intersects(Box));
+        // Beside the host: within a tag length of the box.
+        Assert.True(envelope.Intersects(new Rect2D(-800, -800, 800, 800)));
+    }
+
+    [Fact]
+    public void Placement_WithEveryZoneBesideTheHostBlocked_PlacesTheTagBeyondTheObstacles()
+    {
+        // Four text notes ring the box out to 1500 mm.
+        Rect2D[] ring = [new(-1500, 250, 1500, 1500), new(-1500, -1500, 1500, -250), new(250, -250, 1500, 250), new(-1500, -250, -250, 250)];
+
+        var output = Place(new Rect2D(-20000, -20000, 20000, 20000), [.. ring.Select((rect, index) =>
+            new RawViewObstacle(ElementKey.Host(60 + index), RawViewObstacleKind.TextNote,
+                new RawBoundingBox(new RawPoint(rect.MinX, rect.MinY, 0), new RawPoint(rect.MaxX, rect.MaxY, 0))))]);
+
+        // No primary zone is free, so the secondary pass places the tag with a leader.
+        Assert.Empty(output.PlacedTags);
+        var member = Assert.Single(Assert.Single(output.SecondaryResults!, group => group.IsSuccess).PlacedMembers);
+        Assert.All(ring, rect => Assert.False(member.Footprint.Envelope.Intersects(rect)));
+    }
+
+    [Fact]
+    public void Placement_WithNoFreeZoneLeft_ReportsTheCandidateAsFailed()
+    {
+        // The crop leaves no room outside the box.
+        var output = Place(new Rect2D(-250, -250, 250, 250));
+
+        Assert.Empty(output.PlacedTags);
+        var failed = Assert.Single(output.FailedCandidates);
+        Assert.Equal(ElementKey.Host(1), failed.ElementId);
+        Assert.DoesNotContain(output.SecondaryResults!, group => group.IsSuccess);
+    }
+
+    [Fact]
+    public void PipeTags_AreLaidOutAsLeaderedCombsBesideTheirRuns()
+    {
+        const string pipeMapping = """
+            {"schemaVersion":2,"groups":[{"elementGroup":"Pipe","instances":[{"instanceName":"Pipe",
+              "elementFamilySelectors":[{"id":"s1","elementFamilies":[{"elementFamilyName":"Pipe Types","elementFamilyTypeNames":["Standard"]}],
+              "physicalTagBindings":[{"id":"b1","coveredContentTypes":["Size"],"tagFamilyName":"Pipe Tag","tagFamilyTypeName":"Size"}]}]}]}]}
+            """;
+        using var provider = Services(pipeMapping);
+        var config = provider.GetRequiredService<IConfigService>().Current;
+        // Two parallel pipes, 100 mm apart.
+        var model = provider.GetRequiredService<ICustomDataBuilder>().Build(
+            Raw(pipes: [Pipe(1, (0, 0), (4000, 0)), Pipe(2, (0, 100), (4000, 100))]), config);
+        var requirements = provider.GetRequiredService<TriggerRuleEngine>().Execute(model, config.TriggerRules, config, null);
+        var candidates = PipeCandidateStretchFanOut.Expand(
+            provider.GetRequiredService<IPhysicalTagConsolidator>().Consolidate(requirements, config), model.PipeRunTags);
+        var sizes = new TagSizeMap(candidates.ToDictionary(candidate => candidate.Id,
+            _ => new MeasuredTagProfile(new TagSize(400, 150), 0, new Vector2D(0, 0))));
+
+        var output = provider.GetRequiredService<PlacementEngine>().RunPlacement(candidates, model, [], [], [], sizes, config, 50,
+            PlacementCropBoundary.FromRect(new Rect2D(-20000, -20000, 20000, 20000)));
+
+        Assert.Empty(output.FailedCandidates);
+        Assert.Equal(2, output.PlacedTags.Count);
+        Assert.All(output.PlacedTags, tag =>
+        {
+            Assert.True(tag.HasLeader);
+            Assert.False(tag.Footprint.Envelope.Intersects(new Rect2D(0, -25, 4000, 125)));
+        });
+        Assert.False(output.PlacedTags[0].Footprint.Envelope.Intersects(output.PlacedTags[1].Footprint.Envelope));
+    }
+
+    private static PlacementOutput Place(Rect2D crop, params RawViewObstacle[] obstacles)
+    {
+        using var provider = Services(Mapping);
+        var config = provider.GetRequiredService<IConfigService>().Current;
+        var raw = Raw(equipment: [Equipment(1, "General", "Type A")]);
+        var model = provider.GetRequiredService<ICustomDataBuilder>().Build(raw, config);
+        var (_, candidates) = Evaluate(provider, Equipment(1, "General", "Type A"));
+        var sizes = new TagSizeMap(new Dictionary<string, MeasuredTagProfile>
+        {
+            [Assert.Single(candidates).Id] = new(new TagSize(600, 200), 0, new Vector2D(0, 0)),
+        });
+
+        return provider.GetRequiredService<PlacementEngine>().RunPlacement(
+            candidates, model, [], obstacles, [], sizes, config, 50, PlacementCropBoundary.FromRect(crop));
+    }
+}
