@@ -1,15 +1,21 @@
 using GalvotoExtensions = Galvoto.Compute.DependencyInjection.GalvotoComputeServiceCollectionExtensions;
 using Galvoto.Revit.Configuration;
+#if !PENDING_PIPELINE
 using Galvoto.Revit.Adapters.Geometry;
+#endif
 using Galvoto.Revit.Adapters.Documents;
 using Galvoto.Revit.Adapters.Families;
 using Galvoto.Revit.Adapters.Views;
 using Galvoto.Revit.Auth;
 using Galvoto.Revit.Chat;
+#if !PENDING_COMMANDS
 using Galvoto.Revit.Commands;
+#endif
 using Galvoto.Revit.Dimensioning;
 using Galvoto.Revit.Host.Abstractions;
+#if !PENDING_PIPELINE
 using Galvoto.Revit.Healthcheck;
+#endif
 using Galvoto.Revit.Infrastructure.Commands;
 using Galvoto.Revit.Infrastructure.Transactions;
 using Galvoto.Revit.Pipeline;
@@ -18,12 +24,13 @@ using Galvoto.Revit.Runtime;
 using Galvoto.Revit.Telemetry;
 using Galvoto.Revit.UI.ParameterSync;
 using Galvoto.Revit.UI.TaggingReview;
+#if !PENDING_PIPELINE
 using Galvoto.Revit.ViewNormalization;
+#endif
 using Galvoto.Revit.Validation;
 using Galvoto.Client.Api;
 using Galvoto.Client.Auth;
 using Galvoto.Client.Configuration;
-using Galvoto.Client.Logging;
 using Galvoto.Client.Licensing;
 using Galvoto.Client.Storage;
 using Galvoto.Client.Safety;
@@ -130,7 +137,9 @@ public static class CompositionRoot
         services.AddSingleton<IPresetApplicationService, PresetApplicationService>();
         services.AddSingleton<ITagMappingLocator, RevitTagMappingLocator>();
         services.AddSingleton<ITagMappingConfigurationReader, RevitTagMappingConfigurationReader>();
+#if !PENDING_PIPELINE
         services.AddSingleton<StartupBoosterConfigGenerator>();
+#endif
 
         // The accessor is registered once as a concrete type. Its two interfaces resolve through
         // it, so all three share one instance and one context state.
@@ -153,17 +162,23 @@ public static class CompositionRoot
         services.AddTransient<ParameterSyncDialogViewModel>();
         services.AddSingleton<IRevitTransactionRunner, RevitTransactionRunner>();
         services.AddSingleton<IRevitCommandScheduler, InlineRevitCommandScheduler>();
+#if !PENDING_PIPELINE
         services.AddSingleton<ViewTemplateOwnershipPolicy>();
         services.AddSingleton<ViewNormalizationService>();
         services.AddSingleton<HealthcheckRunner>();
+#endif
         services.AddSingleton<ProjectFactsReader>();
         services.AddSingleton<TagFamilyRotateWithComponentRepairOrchestrator>();
+#if !PENDING_PIPELINE
         services.AddSingleton<IPlanOutlineExtractor, ConvexHullOutlineExtractor>();
         services.AddSingleton<IPlanLineExtractor, RevitPlanLineExtractor>();
         services.AddSingleton<IRevitDataBuilder, RevitDataBuilder>();
+#endif
         services.AddSingleton<IDuctTopologyInputBuilder, DuctTopologyInputBuilder>();
         services.AddSingleton<IDuctTopologyEngine, DuctTopologyEngine>();
+#if !PENDING_COMMANDS
         services.AddSingleton<IDuctRunDebugVisualizationModelBuilder, DuctRunDebugVisualizationModelBuilder>();
         services.AddSingleton<IDuctRunDebugVisualizationWriter, DuctRunDebugVisualizationWriter>();
+#endif
     }
 }

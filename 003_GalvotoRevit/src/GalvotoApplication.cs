@@ -2,6 +2,9 @@ namespace Galvoto.Revit;
 
 public static class GalvotoApplication
 {
+    /// <summary>Title of the pack's own dialogs.</summary>
+    public const string CommandTitle = "Galvoto";
+
     /// <summary>
     /// Build sets this. BeforeUnload clears it only if it still holds the same provider, so it is
     /// null before load and after unload.

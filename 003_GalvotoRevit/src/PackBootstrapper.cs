@@ -15,14 +15,15 @@ using Galvoto.Revit.Telemetry.TagAftercare;
 using Galvoto.Revit.UI;
 using Galvoto.Revit.UI.Chat;
 using Galvoto.Revit.UI.ConfigEditor;
+#if !PENDING_UI
 using Galvoto.Revit.UI.ConfigEditor.Hosting;
+#endif
 using Galvoto.Revit.UI.Progress;
 using Galvoto.Revit.UI.TaggingReview;
 using Microsoft.Extensions.DependencyInjection;
 using System.Reflection;
 using Galvoto.Client.Auth;
 using Galvoto.Client.Api;
-using Galvoto.Client.Logging;
 using Galvoto.Client.Safety;
 using Galvoto.Client.Storage;
 using Galvoto.Client.Telemetry;
@@ -206,6 +207,7 @@ public static class PackBootstrapper
         // reflects the actual state.
         RibbonAccountButtonState.Refresh(authSessionManager);
 
+#if !PENDING_UI
         try
         {
             ConfigEditorWindowLauncher.WarmUp(services);
@@ -214,6 +216,7 @@ public static class PackBootstrapper
         {
             Logger.Warn($"Preparing Configure Auto-Tag failed: {ex}");
         }
+#endif
 
         // Start the chat polling loop once the ribbon has been built.
         services.GetRequiredService<ChatSync>().Start();

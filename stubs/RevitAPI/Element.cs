@@ -408,6 +408,7 @@ namespace Autodesk.Revit.DB
         internal Location(Element owner) { Owner = owner; }
 
         public bool Move(XYZ translation) { ElementTransformUtils.Translate(Owner, translation); return true; }
+        public bool Rotate(Line axis, double angle) { ElementTransformUtils.Rotate(Owner, axis, angle); return true; }
     }
 
     public class LocationCurve : Location

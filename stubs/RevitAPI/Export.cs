@@ -148,6 +148,7 @@ namespace Autodesk.Revit.DB
         public bool IsBold { get; internal set; }
         public bool IsItalic { get; internal set; }
         public bool IsUnderlined { get; internal set; }
+        public bool IsKeptReadable { get; internal set; } = true;
         public HorizontalTextAlignment HorizontalAlignment { get; internal set; } = HorizontalTextAlignment.Center;
         public VerticalTextAlignment VerticalAlignment { get; internal set; } = VerticalTextAlignment.Middle;
         public Color Color { get; internal set; } = new Color(0, 0, 0);
@@ -376,7 +377,7 @@ namespace Autodesk.Revit.DB
                         Text = te.Text, Position = Flat(view, te.Coord), BaseDirection = te.BaseDirection, UpDirection = te.UpDirection,
                         FontHeight = (te.TypeElement as LineAndTextAttrSymbol)?.TextSize ?? 2.5 / 304.8, Width = te.Width, Height = te.Height,
                         HorizontalAlignment = te.HorizontalAlignment, VerticalAlignment = te.VerticalAlignment,
-                        FontName = (te.TypeElement as LineAndTextAttrSymbol)?.TextFont ?? "Arial",
+                        FontName = (te.TypeElement as LineAndTextAttrSymbol)?.TextFont ?? "Arial", IsKeptReadable = J.Bool(te.Data, "keepReadable", true),
                     });
                     break;
                 case Dimension d:

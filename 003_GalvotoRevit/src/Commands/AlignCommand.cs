@@ -121,7 +121,7 @@ public sealed class AlignCommand : IExternalCommand
                         tx.Start();
                         switch (targetKind)
                         {
-                            case AlignTargetKind.IndependentTag:
+                            case AlignTargetKind.Tag:
                                 AlignTagApplier.Apply(doc, (IndependentTag)target, axis);
                                 break;
                             case AlignTargetKind.SectionBox:
@@ -189,7 +189,7 @@ public sealed class AlignCommand : IExternalCommand
     private static AlignTargetKind ClassifyTarget(Element target)
     {
         if (target is IndependentTag)
-            return AlignTargetKind.IndependentTag;
+            return AlignTargetKind.Tag;
 
         if (target.Category is { } c && c.GetBuiltInCategory() == BuiltInCategory.OST_SectionBox)
             return AlignTargetKind.SectionBox;

@@ -63,8 +63,8 @@ namespace Galvoto.Revit.Commands
                     Trail.Checkpoint("ApplyProjectPreset.Apply", "start");
                     var activationResult = presetApplicationService.ActivatePreset(new PresetApplicationRequest(
                         PresetId: assignment.PresetId,
-                        IssuePolicy: PresetProjectIssuePolicy.FailOnBlockingIssues,
-                        Assignment: new ProjectPresetAssignmentContext(
+                        ProjectIssuePolicy: PresetProjectIssuePolicy.FailOnBlockingIssues,
+                        AssignmentContext: new ProjectPresetAssignmentContext(
                             projectContext.ProjectKey,
                             projectContext.ProjectName)));
 

@@ -5,6 +5,7 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Galvoto.Compute.Configuration;
+using Galvoto.Compute.Configuration.Validation;
 using Galvoto.Compute.Placement;
 using Galvoto.Revit.Configuration;
 using Galvoto.Revit.Pipeline;
@@ -73,7 +74,7 @@ namespace Galvoto.Revit.Commands
                     ?? throw new InvalidOperationException("Active preset configuration is empty.");
                 var facts = projectFactsReader.Read(ProjectFactsReader.GroupsFrom(configuration));
                 var report = ConfigValidator.Validate(configuration, facts);
-                issues = report.ToConfigEditorIssues(domain);
+                issues = ConfigEditorIssueAdapter.ToConfigEditorIssues(report, domain);
                 // Non-blocking issues still return true, and the issues stay filled in for
                 // display.
                 return !report.HasBlocking;

@@ -19,6 +19,7 @@ using Galvoto.Revit.Telemetry;
 using Galvoto.Revit.UI;
 using Galvoto.Revit.UI.ConfigEditor;
 using Galvoto.Revit.UI.Progress;
+using AutoTagStartDialog = Galvoto.Revit.UI.AutoTagStartDialog;
 
 namespace Galvoto.Revit.Commands
 {
@@ -74,7 +75,7 @@ namespace Galvoto.Revit.Commands
             {
                 // Live progress is reset on every exit, including success. ExecutePipeline also
                 // resets it into live mode before the progress window opens.
-                AutoTagLiveProgress.Reset();
+                AutoTagLiveProgress.Reset(false);
             }
         }
 
@@ -314,7 +315,7 @@ namespace Galvoto.Revit.Commands
                                         profile.TrailCommandName +
                                         ": no active document. Ensure a Revit document is open before running " +
                                         profile.DisplayName + ".");
-                AutoTagLiveProgress.Reset(prepareLiveMode: true);
+                AutoTagLiveProgress.Reset(enabled: true);
                 // TryOpen may return null, so the window is disposed conditionally. The pipeline
                 // runs either way.
                 AutoTagProgressWindowSession progressWindowSession = AutoTagProgressWindowSession.TryOpen(profile.ProgressWindow);
@@ -398,7 +399,7 @@ namespace Galvoto.Revit.Commands
         /// EMZ accepts only merged presets; Place and Retag accept only separate ones.
         /// </summary>
         internal PlacementStyle RequiredPlacementStyle =>
-            IsEmz ? PlacementStyle.Merged : PlacementStyle.Separate;
+            IsEmz ? PlacementStyle.Emz : PlacementStyle.Standard;
 
         internal static PlacementStyle EffectivePresetStyle(
             TagMappingPresetDomain domain,
@@ -408,7 +409,7 @@ namespace Galvoto.Revit.Commands
             // whatever PlacementStylePolicy would return.
             if (domain == TagMappingPresetDomain.Piping || saved == null)
             {
-                return PlacementStyle.Separate;
+                return PlacementStyle.Standard;
             }
 
             return PlacementStylePolicy.Resolve(saved);

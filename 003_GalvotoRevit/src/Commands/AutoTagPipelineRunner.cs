@@ -184,7 +184,7 @@ internal static class AutoTagPipelineRunner
 
                     try
                     {
-                        using (PipelineStopwatch.BeginPhase(PhaseKind.Review))
+                        using (PipelineStopwatch.BeginPhase(PhaseKind.ReviewBuild))
                         {
                             TaggingReviewModel prepared = TaggingPostCommitService.BuildReviewModel(
                                 document,
@@ -462,7 +462,7 @@ internal static class AutoTagPipelineRunner
     {
         RawBuildResult rawData;
         ObstacleReadArea obstacleReadArea;
-        using (PipelineStopwatch.BeginPhase(PhaseKind.Extract))
+        using (PipelineStopwatch.BeginPhase(PhaseKind.ElementExtraction))
         {
             // Keep only the linked elements the view can draw.
             selection = KeepDrawnLinked(selection, drawnAmong, profile);
@@ -568,7 +568,7 @@ internal static class AutoTagPipelineRunner
         AutoTagPipelineProfile profile)
     {
         PipelineModel pipelineModel;
-        using (PipelineStopwatch.BeginPhase(PhaseKind.Transform))
+        using (PipelineStopwatch.BeginPhase(PhaseKind.PipelineTransform))
         {
             pipelineModel = services.GetRequiredService<ICustomDataBuilder>().Build(rawData.TaggingData, config);
             // The placement geometry comes from the raw data, not from the custom builder, so it
@@ -582,9 +582,9 @@ internal static class AutoTagPipelineRunner
             pipelineModel.Pipes.Count == 0
                 ? "ok"
                 : $"ok pipes={pipelineModel.Pipes.Count} " +
-                  $"tagged={pipelineModel.PipeRunLedger.Count(decision => decision.Outcome == PipeRunStretchOutcome.TaggedNewRun)} " +
-                  $"noCarrier={pipelineModel.PipeRunLedger.Count(decision => decision.Outcome == PipeRunStretchOutcome.SkippedNoCarrier)} " +
-                  $"nothingNew={pipelineModel.PipeRunLedger.Count(decision => decision.Outcome == PipeRunStretchOutcome.SkippedNothingNew)}");
+                  $"tagged={pipelineModel.PipeRunLedger.Count(decision => decision.Outcome == PipeRunStretchOutcome.Tagged)} " +
+                  $"noCarrier={pipelineModel.PipeRunLedger.Count(decision => decision.Outcome == PipeRunStretchOutcome.NoCarrier)} " +
+                  $"nothingNew={pipelineModel.PipeRunLedger.Count(decision => decision.Outcome == PipeRunStretchOutcome.NothingNew)}");
         AutoTagPerformanceDiagnosticsLogger.Write("TRANSFORM complete=true");
         return pipelineModel;
     }

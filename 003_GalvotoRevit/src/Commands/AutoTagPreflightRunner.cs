@@ -7,7 +7,6 @@ using Galvoto.Revit.Configuration;
 using Galvoto.Revit.Healthcheck;
 using Galvoto.Revit.Infrastructure;
 using Galvoto.Revit.Notifications;
-using Galvoto.Revit.Profiles;
 using Galvoto.Revit.Runtime;
 using Galvoto.Revit.UI;
 using Galvoto.Revit.UI.AutoTagStartDialog;
@@ -82,7 +81,7 @@ namespace Galvoto.Revit.Commands
 
             reportProgress(AutoTagLaunchStage.LoadingConfiguration, "Loading " + PreflightName + " configuration...");
             RuntimeGalvotoSettings config;
-            using (PipelineStopwatch.BeginPhase(PhaseKind.Configuration))
+            using (PipelineStopwatch.BeginPhase(PhaseKind.ConfigLoad))
             {
                 IConfigService configService = _services.GetRequiredService<IConfigService>();
                 configService.Reload();
@@ -189,7 +188,7 @@ namespace Galvoto.Revit.Commands
             }
 
             reportProgress(AutoTagLaunchStage.RunningHealthChecks, "Checking the active Revit view...");
-            using (PipelineStopwatch.BeginPhase(PhaseKind.Healthcheck))
+            using (PipelineStopwatch.BeginPhase(PhaseKind.HealthCheck))
             {
                 // Any result other than Succeeded cancels the run, whether the health check was
                 // cancelled or failed.
@@ -204,7 +203,7 @@ namespace Galvoto.Revit.Commands
 
             IntPtr revitWindowHandle;
             reportProgress(AutoTagLaunchStage.CheckingTagFamilies, "Checking configured tag families...");
-            using (PipelineStopwatch.BeginPhase(PhaseKind.FamilyCatalog))
+            using (PipelineStopwatch.BeginPhase(PhaseKind.TagFamilyRepair))
             {
                 // Turns off 'Rotate with Component' so tags stay horizontal.
                 revitWindowHandle = RevitWindowHandle.GetHandle();
@@ -253,11 +252,11 @@ namespace Galvoto.Revit.Commands
 
             // Only used as trail detail for the non-Piping refusals.
             PlacementStyle actualStyle = AutoTagPipelineProfile.EffectivePresetStyle(documentState, config.SavedTagMapping);
-            // WrongDiscipline must come first. Every other refusal is then split by whether this
+            // PipingPresetForEmz must come first. Every other refusal is then split by whether this
             // run is EMZ.
             var (mainInstruction, message, showStyle) = refusal switch
             {
-                PresetRefusal.WrongDiscipline => (
+                PresetRefusal.PipingPresetForEmz => (
                     "EMZ runs on HVAC presets only.",
                     "The active preset is a Piping preset. Pipes always use Standard placement, so run Auto Tag on it, "
                         + "or activate an HVAC EMZ preset.",

@@ -79,7 +79,7 @@ namespace Galvoto.Revit.Commands
                     IReadOnlyList<ConduitEndRay> firstEnds = pair.FirstEnds;
                     IReadOnlyList<ConduitEndRay> secondEnds = pair.SecondEnds;
                     bool hasCoupling = pair.HasCoupling;
-                    if (!JoinCaseDetector.TryDetect(firstEnds, secondEnds, ref detection, ref reason)
+                    if (!JoinCaseDetector.TryDetect(firstEnds, secondEnds, out detection, out reason)
                         || detection == null)
                         return Stop(reason);
                     // An in-line join can only be built with a coupling from the conduit type.

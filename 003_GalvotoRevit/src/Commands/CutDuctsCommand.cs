@@ -6,11 +6,8 @@ using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using Microsoft.Extensions.DependencyInjection;
-using Galvoto.Client.Services;
-using Galvoto.Compute.Duct;
 using Galvoto.Compute.Pipeline;
 using Galvoto.Revit.Auth;
-using Galvoto.Revit.CutDucts;
 using Galvoto.Revit.Infrastructure;
 using Galvoto.Revit.Runtime;
 using Galvoto.Revit.Telemetry;
@@ -332,7 +329,7 @@ namespace Galvoto.Revit.Commands
                     throw new ArgumentNullException(nameof(cutPoint));
                 }
 
-                if (sourceKind == DuctSourceKind.FabricationStraight)
+                if (sourceKind == DuctSourceKind.Fabrication)
                 {
                     if (!RevitApiObjectGuard.TryGetValidElement<FabricationPart>(doc, ductId, out var part))
                     {
@@ -717,7 +714,7 @@ namespace Galvoto.Revit.Commands
                 // share one path; only the cutter differs per kind.
                 if (element is Duct basicDuct)
                 {
-                    sourceKind = DuctSourceKind.BasicDuct;
+                    sourceKind = DuctSourceKind.Standard;
                     locCurve = basicDuct.Location as LocationCurve
                         ?? throw new InvalidOperationException(
                             $"Duct {id.GetIdValue()} has no LocationCurve.");
@@ -730,7 +727,7 @@ namespace Galvoto.Revit.Commands
                             $"Fabrication part {id.GetIdValue()} is not a straight; only fabrication straights can be cut.");
                     }
 
-                    sourceKind = DuctSourceKind.FabricationStraight;
+                    sourceKind = DuctSourceKind.Fabrication;
                     locCurve = fabricationPart.Location as LocationCurve
                         ?? throw new InvalidOperationException(
                             $"Fabrication part {id.GetIdValue()} has no LocationCurve.");
@@ -780,8 +777,8 @@ namespace Galvoto.Revit.Commands
 
                 CutGeometryCalibration geometryCalibration = sourceKind switch
                 {
-                    DuctSourceKind.BasicDuct => CalibrateBasicDuctCut(doc, id, plan.StartsAtOriginalStart ? ep1 : ep0, cutLengthFeet),
-                    DuctSourceKind.FabricationStraight => CalibrateFabricationDuctCut(doc, id, plan.StartsAtOriginalStart ? ep1 : ep0, cutLengthFeet),
+                    DuctSourceKind.Standard => CalibrateBasicDuctCut(doc, id, plan.StartsAtOriginalStart ? ep1 : ep0, cutLengthFeet),
+                    DuctSourceKind.Fabrication => CalibrateFabricationDuctCut(doc, id, plan.StartsAtOriginalStart ? ep1 : ep0, cutLengthFeet),
                     _ => CutGeometryCalibration.Zero,
                 };
 
@@ -955,7 +952,7 @@ namespace Galvoto.Revit.Commands
                     var preCurve = GetRemainingCurveOrientedTowardEnd(doc, ductId, axisEndXyz);
                     var probePoint = preCurve.Start.Add(preCurve.UnitDirection.Multiply(requestedCutLengthFeet));
 
-                    var newId = CutDuctCutter.CutOnce(doc, ductId, probePoint, DuctSourceKind.BasicDuct);
+                    var newId = CutDuctCutter.CutOnce(doc, ductId, probePoint, DuctSourceKind.Standard);
 
                     var upstreamFinalLengthFeet = GetLocationCurve(doc, ductId).Length;
                     var downstreamFinalLengthFeet = GetLocationCurve(doc, newId).Length;
@@ -1002,7 +999,7 @@ namespace Galvoto.Revit.Commands
                     var preCurve = GetRemainingCurveOrientedTowardEnd(doc, ductId, axisEndXyz);
                     var probePoint = preCurve.Start.Add(preCurve.UnitDirection.Multiply(requestedCutLengthFeet));
 
-                    var newId = CutDuctCutter.CutOnce(doc, ductId, probePoint, DuctSourceKind.FabricationStraight);
+                    var newId = CutDuctCutter.CutOnce(doc, ductId, probePoint, DuctSourceKind.Fabrication);
 
                     var upstreamFinalLengthFeet = GetLocationCurve(doc, ductId).Length;
                     var downstreamFinalLengthFeet = GetLocationCurve(doc, newId).Length;

@@ -87,7 +87,7 @@ namespace Galvoto.Revit.Commands
                         customData.Ducts
                             .Where(duct =>
                                 duct.SourceKind ==
-                                DuctSourceKind.FabricationDuct)
+                                DuctSourceKind.Fabrication)
                             .OrderBy(
                                 duct => duct.Run.RunId,
                                 StringComparer.Ordinal)

@@ -17,6 +17,7 @@ using Galvoto.Revit.Adapters.Views;
 using Microsoft.Extensions.DependencyInjection;
 using Galvoto.Compute.Elements;
 using Galvoto.Compute.Pipeline;
+using InvalidOperationException = System.InvalidOperationException;
 
 // Draws via Document.Create.NewDetailCurve(view, ...).
 // Open the intended view first; Ctrl+Z removes lines.

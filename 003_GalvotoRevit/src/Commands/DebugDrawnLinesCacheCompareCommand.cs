@@ -6,7 +6,7 @@ using Galvoto.Compute.Elements;
 using Galvoto.Compute.Placement;
 using Galvoto.Revit.Adapters.Geometry;
 using Galvoto.Revit.Adapters.Views;
-using Galvoto.Revit.Pipeline.RevitDataBuilder;
+using static Galvoto.Revit.Pipeline.RevitDataBuilder;
 using Galvoto.Revit.Pipeline.ViewVisuals;
 using System;
 using System.Collections.Generic;

@@ -317,7 +317,7 @@ public sealed class DebugElbowBackgroundProbeCommand : IExternalCommand
             var reportText = report.ToString();
             var copied = false;
             // Any clipboard exception is swallowed; the dialog appends the full report either way.
-            try { Clipboard.SetText(reportText); copied = true; } catch { /* clipboard may be locked */ }
+            try { DebugClipboard.SetText(reportText); copied = true; } catch { /* clipboard may be locked */ }
 
             TaskDialog.Show("Elbow Background Probe",
                 $"Drew {drawn} tagged footprint shape(s) + {backgroundDrawnTotal} background footprint shape(s).\n" +

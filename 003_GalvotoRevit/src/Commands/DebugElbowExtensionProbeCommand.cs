@@ -623,8 +623,8 @@ public sealed class DebugElbowExtensionProbeCommand : IExternalCommand
 
     private static ElementGroup ResolveGroup(Element e) =>
         e.Category?.Id?.GetIdValue() == -2008193L
-            ? ElementGroup.Fab_MitreTap_Kele
-            : ElementGroup.Offset;
+            ? ElementGroup.FabricationDuctFitting
+            : ElementGroup.DuctFitting;
 
     private static (string family, string typeName) GetFamilyAndTypeName(Element el, Document doc)
     {

@@ -19,6 +19,7 @@ using Galvoto.Compute.Placement.Overflow;
 using Galvoto.Compute.Placement.Zones;
 using Galvoto.Revit.Pipeline;
 using Galvoto.Revit.Runtime;
+using InvalidOperationException = System.InvalidOperationException;
 
 namespace Galvoto.Revit.Commands
 {
@@ -128,7 +129,7 @@ namespace Galvoto.Revit.Commands
                 var globalSettings = GlobalPlacementSettings.FromConfig(
                     settings.AutoTagMapping?.GlobalPlacementSettings,
                     plan.Scale,
-                    LeaderAttachmentSides.Left);
+                    LeaderAttachmentSides.LeftRightOnly);
 
                 // Projects the view's right and up axes onto XY, so overflow zones follow the view
                 // orientation in a rotated plan.
@@ -136,7 +137,7 @@ namespace Galvoto.Revit.Commands
                     new Vector2D(view.RightDirection.X, view.RightDirection.Y),
                     new Vector2D(view.UpDirection.X, view.UpDirection.Y));
 
-                var zoneFactory = new ZoneFactory(globalSettings, overflowFrame: screenFrame);
+                var zoneFactory = new ZoneFactory(globalSettings, visualFrame: screenFrame);
 
                 var smallestTextTypeId = GetSmallestTextNoteTypeId(doc);
 
@@ -174,15 +175,15 @@ namespace Galvoto.Revit.Commands
 
                     // One candidate per content type, so every zone referenced by any of these
                     // conventions gets built. The TOP and BOTTOM rankings read the
-                    // SpecCellDuctSize and SpecCellLevel entries.
+                    // TopExtension and BottomExtension entries.
                     var contentTypes = new[]
                     {
-                        ContentType.Tag,
-                        ContentType.SpecCellDesignation,
-                        ContentType.InsetHeader,
-                        ContentType.SpecCellDuctSize,
-                        ContentType.SpecCellLevel,
-                        ContentType.SpecCellNotes
+                        ContentType.Size,
+                        ContentType.Identifier,
+                        ContentType.SystemAbbreviation,
+                        ContentType.TopExtension,
+                        ContentType.BottomExtension,
+                        ContentType.Elevation
                     };
 
                     var candidateBatch = new List<PlacementCandidate>();
@@ -198,7 +199,7 @@ namespace Galvoto.Revit.Commands
                             ReadOnlySetHelper.Create<ContentType>(new HashSet<ContentType> { contentType }),
                             "ProbeTag",
                             "ProbeType",
-                            CanOwnLeader: true);
+                            IsEnabled: true);
                         candidateBatch.Add(new PlacementCandidate(
                             new PhysicalTagCandidate(
                                 geom.ElementId,
@@ -261,9 +262,9 @@ namespace Galvoto.Revit.Commands
                     // The flags are mutually exclusive, with oblique taking precedence over sweep
                     // and sweep over mitered. The geometry flag marks an elbow oblique even when
                     // no ObliqueElbowInside zone was created.
-                    bool isOblique = geom.UsesObliqueElbowZones || cands.Any(t => t.zone.TypeName == ZoneTypeName.ObliqueElbowInside);
-                    bool isSweep = !isOblique && cands.Any(t => t.zone.TypeName == ZoneTypeName.SweepElbowOuter || t.zone.TypeName == ZoneTypeName.SweepElbowInside);
-                    bool isMitered = !isOblique && !isSweep && cands.Any(t => t.zone.TypeName == ZoneTypeName.MiteredElbowInside || t.zone.TypeName == ZoneTypeName.MiteredElbowOuter);
+                    bool isOblique = geom.UsesObliqueElbowZones || cands.Any(t => t.zone.TypeName == ZoneTypeName.ObliqueElbowInsideZone);
+                    bool isSweep = !isOblique && cands.Any(t => t.zone.TypeName == ZoneTypeName.SweepElbowOuterZone || t.zone.TypeName == ZoneTypeName.SweepElbowInsideZone);
+                    bool isMitered = !isOblique && !isSweep && cands.Any(t => t.zone.TypeName == ZoneTypeName.MiteredElbowInsideZone || t.zone.TypeName == ZoneTypeName.MiteredElbowOuterCornerZone);
 
                     var conns = geom.Connectors ?? new List<ConnectorInfo>();
                     int topIdx = -1, botIdx = -1;
@@ -284,10 +285,10 @@ namespace Galvoto.Revit.Commands
                     var outerFiveRank = new Dictionary<IZone, int>();
                     if (isSweep)
                     {
-                        // The zone order produced by the SpecCellDuctSize candidate is the TOP
+                        // The zone order produced by the TopExtension candidate is the TOP
                         // ranking. The rank is the 1-based position in that order, and zones it
                         // never produces get no rank.
-                        var topCandOuter = candidateBatch.FirstOrDefault(c => c.PlacementContentType == ContentType.SpecCellDuctSize);
+                        var topCandOuter = candidateBatch.FirstOrDefault(c => c.PlacementContentType == ContentType.TopExtension);
                         if (topCandOuter is not null)
                         {
                             var topZones = ExpandCandidateZones(topCandOuter, zoneFactory);
@@ -301,9 +302,9 @@ namespace Galvoto.Revit.Commands
                             }
                         }
 
-                        // The SpecCellLevel candidate's zone order is the BOTTOM ranking, built
+                        // The BottomExtension candidate's zone order is the BOTTOM ranking, built
                         // the same way as TOP.
-                        var botCandOuter = candidateBatch.FirstOrDefault(c => c.PlacementContentType == ContentType.SpecCellLevel);
+                        var botCandOuter = candidateBatch.FirstOrDefault(c => c.PlacementContentType == ContentType.BottomExtension);
                         if (botCandOuter is not null)
                         {
                             var botZones = ExpandCandidateZones(botCandOuter, zoneFactory);
@@ -447,9 +448,9 @@ namespace Galvoto.Revit.Commands
             {
                 string numLabel = zone.TypeName switch
                 {
-                    ZoneTypeName.ObliqueElbowInside => "Number: #1 Inside first",
-                    ZoneTypeName.ObliqueElbowAbove => "Number: #2 Above",
-                    ZoneTypeName.ObliqueElbowBelow => "Number: #3 Below",
+                    ZoneTypeName.ObliqueElbowInsideZone => "Number: #1 Inside first",
+                    ZoneTypeName.ObliqueElbowAboveZone => "Number: #2 Above",
+                    ZoneTypeName.ObliqueElbowBelowZone => "Number: #3 Below",
                     _ => "Number: duct-like"
                 };
                 return $"{type}{arcInfo}\n{numLabel}";
@@ -459,13 +460,13 @@ namespace Galvoto.Revit.Commands
             {
                 string h = zone.TypeName switch
                 {
-                    ZoneTypeName.SweepElbowInside => "Angle/Num/BendR: #1 Inside first",
-                    ZoneTypeName.SweepElbowInner => "Angle/Num/BendR: #2 Inner second",
-                    ZoneTypeName.SweepElbowOuter => "Angle/Num/BendR: #3 Outer (any of 5)",
+                    ZoneTypeName.SweepElbowInsideZone => "Angle/Num/BendR: #1 Inside first",
+                    ZoneTypeName.SweepElbowInnerCornerZone => "Angle/Num/BendR: #2 Inner second",
+                    ZoneTypeName.SweepElbowOuterZone => "Angle/Num/BendR: #3 Outer (any of 5)",
                     _ => "Angle/Num/BendR: #3 Outer"
                 };
 
-                if (zone.TypeName == ZoneTypeName.SweepElbowOuter)
+                if (zone.TypeName == ZoneTypeName.SweepElbowOuterZone)
                 {
                     // TOP is checked first, so a zone ranked for both shows only its TOP rank.
                     string topNum = outerThreeRank.TryGetValue(zone, out int tr) ? $"TOP #{tr} only" : (outerFiveRank.TryGetValue(zone, out int fr) ? $"BOTTOM #{fr} only" : "TOP/BOTTOM: no");
@@ -478,8 +479,8 @@ namespace Galvoto.Revit.Commands
             {
                 string h = zone.TypeName switch
                 {
-                    ZoneTypeName.MiteredElbowInside => "Angle/Num/Throat: #1 Inside first",
-                    ZoneTypeName.MiteredElbowInner => "Angle/Num/Throat: #2 Inner second",
+                    ZoneTypeName.MiteredElbowInsideZone => "Angle/Num/Throat: #1 Inside first",
+                    ZoneTypeName.MiteredElbowInnerCornerZone => "Angle/Num/Throat: #2 Inner second",
                     _ => "Angle/Num/Throat: #3 Outer (any)"
                 };
                 return $"{type}{arcInfo}\n{h}";
@@ -562,15 +563,15 @@ namespace Galvoto.Revit.Commands
 
         private static Autodesk.Revit.DB.Color GetZoneColor(ZoneTypeName t) => t switch
         {
-            ZoneTypeName.SweepElbowInside => new Autodesk.Revit.DB.Color(0, 153, 255),
-            ZoneTypeName.SweepElbowInner => new Autodesk.Revit.DB.Color(153, 51, 204),
-            ZoneTypeName.SweepElbowOuter => new Autodesk.Revit.DB.Color(255, 102, 0),
-            ZoneTypeName.MiteredElbowInside => new Autodesk.Revit.DB.Color(0, 153, 255),
-            ZoneTypeName.MiteredElbowInner => new Autodesk.Revit.DB.Color(153, 51, 204),
-            ZoneTypeName.MiteredElbowOuter => new Autodesk.Revit.DB.Color(255, 102, 0),
-            ZoneTypeName.ObliqueElbowInside => new Autodesk.Revit.DB.Color(255, 0, 128),
-            ZoneTypeName.ObliqueElbowAbove => new Autodesk.Revit.DB.Color(0, 176, 255),
-            ZoneTypeName.ObliqueElbowBelow => new Autodesk.Revit.DB.Color(144, 64, 255),
+            ZoneTypeName.SweepElbowInsideZone => new Autodesk.Revit.DB.Color(0, 153, 255),
+            ZoneTypeName.SweepElbowInnerCornerZone => new Autodesk.Revit.DB.Color(153, 51, 204),
+            ZoneTypeName.SweepElbowOuterZone => new Autodesk.Revit.DB.Color(255, 102, 0),
+            ZoneTypeName.MiteredElbowInsideZone => new Autodesk.Revit.DB.Color(0, 153, 255),
+            ZoneTypeName.MiteredElbowInnerCornerZone => new Autodesk.Revit.DB.Color(153, 51, 204),
+            ZoneTypeName.MiteredElbowOuterCornerZone => new Autodesk.Revit.DB.Color(255, 102, 0),
+            ZoneTypeName.ObliqueElbowInsideZone => new Autodesk.Revit.DB.Color(255, 0, 128),
+            ZoneTypeName.ObliqueElbowAboveZone => new Autodesk.Revit.DB.Color(0, 176, 255),
+            ZoneTypeName.ObliqueElbowBelowZone => new Autodesk.Revit.DB.Color(144, 64, 255),
             _ => new Autodesk.Revit.DB.Color(136, 136, 136)
         };
 

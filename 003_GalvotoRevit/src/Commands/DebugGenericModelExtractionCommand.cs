@@ -8,10 +8,11 @@ using Galvoto.Revit.Runtime;
 using Galvoto.Compute.Logging;
 using Galvoto.Compute.Placement.Math;
 using Galvoto.Revit.Pipeline;
-using DB = Autodesk.Revit.DB;
-using UI = Autodesk.Revit.UI;
 
 namespace Galvoto.Revit.Commands;
+
+using DB = Autodesk.Revit.DB;
+using UI = Autodesk.Revit.UI;
 
 /// <summary>
 /// Selection-only debug command that draws every picked generic model as Detail Lines
@@ -401,7 +402,7 @@ public sealed class DebugGenericModelExtractionCommand : UI.IExternalCommand
     {
         return new RawPipelineData
         {
-            ViewContext = new RawViewContext(activeView.Id.GetIdValue(), "FloorPlan", activeView.Scale),
+            ViewContext = new RawViewContext(activeView.Id.GetIdValue(), "FloorPlan", activeView.Scale, false, null!, null),
             DuctSegments        = Array.Empty<RawDuctSegment>(),
             AirTerminals        = Array.Empty<RawAirTerminal>(),
             MechanicalEquipment = Array.Empty<RawMechanicalEquipment>(),

@@ -84,7 +84,7 @@ public sealed class DebugLinkDimensionReopenCommand : UI.IExternalCommand
                     File.WriteAllText(Path.Combine(dir, "after.json"), JsonSerializer.Serialize(after));
                     // Cases are grouped by the text before '['. A group counts as missing only
                     // when none of its variants got a dimension.
-                    var missingByType = report.Attempts.GroupBy(x => x.Case.Split('[', StringSplitOptions.TrimEntries)[0])
+                    var missingByType = report.Attempts.GroupBy(x => x.Case.Split('[')[0].Trim())
                         .Count(g => !g.Any(r => r.DimensionUniqueId is not null));
                     var msg = $"{after.Count(x => x.pass)}/{after.Length} dimensions verified after reopening; {missingByType} cases without dimensions. Found existing dimensions for {existingForLinkTypes} linked reference types using production capture. {dir}";
                     TaskDialog.Show("Galvoto Link Dimension Reopen", msg);

@@ -13,6 +13,7 @@ using Galvoto.Compute.Logging;
 using Galvoto.Compute.Pipeline;
 using Galvoto.Revit.Pipeline;
 using Galvoto.Revit.Runtime;
+using InvalidOperationException = System.InvalidOperationException;
 
 namespace Galvoto.Revit.Commands
 {
@@ -131,7 +132,7 @@ namespace Galvoto.Revit.Commands
 
                     try
                     {
-                        Clipboard.SetText(report);
+                        DebugClipboard.SetText(report);
                     }
                     catch
                     {

@@ -152,14 +152,14 @@ public sealed class DebugPipeAccessoryClassificationCommand : IExternalCommand
         // name.
         var nameMatchLabel = nameMatch is null
             ? "<none>"
-            : nameMatch.Outcome == NameMatchOutcome.Success
+            : nameMatch.Outcome == NameMatchOutcome.Bound
                 ? string.Join(",", nameMatch.MatchedInstanceNames)
                 : $"{nameMatch.Outcome.ToString()}:{string.Join(",", nameMatch.MatchedInstanceNames)}";
 
         // An explicit mapping always wins. A name match counts only on success with exactly one
         // name, so an ambiguous match gives no instance.
         var finalInstanceName = mappedName
-            ?? ((nameMatch?.Outcome == NameMatchOutcome.Success && nameMatch.MatchedInstanceNames.Count == 1)
+            ?? ((nameMatch?.Outcome == NameMatchOutcome.Bound && nameMatch.MatchedInstanceNames.Count == 1)
                 ? nameMatch.MatchedInstanceNames[0]
                 : null);
 

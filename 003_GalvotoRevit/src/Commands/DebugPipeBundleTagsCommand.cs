@@ -15,6 +15,7 @@ using Galvoto.Compute.Placement.PipeLeaders;
 using Galvoto.Compute.Topology.PipeGrouping;
 using Galvoto.Revit.Runtime;
 using OperationCanceledException = Autodesk.Revit.Exceptions.OperationCanceledException;
+using InvalidOperationException = System.InvalidOperationException;
 
 namespace Galvoto.Revit.Commands
 {
@@ -112,7 +113,7 @@ namespace Galvoto.Revit.Commands
                 var viewScale = view.Scale;
                 var settings = new PipeLeaderSettings
                 {
-                    Convention = PipeLeaderConvention.RaysketchForAutoCad,
+                    Convention = PipeLeaderConvention.OneLeaderPerGroup,
                 }.ScaleToView(viewScale);
                 var search = PipeLeaderPlacementSearchSettings.Default.ScaleToView(viewScale);
 
@@ -147,9 +148,9 @@ namespace Galvoto.Revit.Commands
                 for (var groupIndex = 0; groupIndex < grouping.Groups.Count; groupIndex++)
                 {
                     var group = grouping.Groups[groupIndex];
-                    // Isolated groups get no request and no colour, so they never appear in the
+                    // Through-view groups get no request and no colour, so they never appear in the
                     // plan or in the counts.
-                    if (group.Kind == PipeGroupKind.Isolated)
+                    if (group.Kind == PipeGroupKind.ThroughView)
                     {
                         continue;
                     }

@@ -16,6 +16,7 @@ using Galvoto.Compute.Topology.PipeGrouping;
 using Galvoto.Revit.Adapters.Geometry;
 using Galvoto.Revit.Runtime;
 using static System.RevitApiCompatibilityExtensions;
+using OperationCanceledException = Autodesk.Revit.Exceptions.OperationCanceledException;
 
 namespace Galvoto.Revit.Commands
 {
@@ -160,29 +161,29 @@ namespace Galvoto.Revit.Commands
 
                 // Only the horizontal pipes that did not end up grouped are reported.
                 var ungrouped = result.Notes
-                    .Where(note => note.Outcome != PipeGroupingOutcome.GroupedAlone
-                        && note.Kind == PipeGroupKind.HorizontalRun)
+                    .Where(note => note.Outcome != PipeGroupingOutcome.InAStretch
+                        && note.Kind == PipeGroupKind.Horizontal)
                     .ToList();
 
                 // The commit comes before the dialog, so the drawing is already in the view while
                 // the report is on screen.
                 transaction.Commit();
 
-                var groups = result.Groups.Where(g => g.Kind == PipeGroupKind.HorizontalRun).ToList();
+                var groups = result.Groups.Where(g => g.Kind == PipeGroupKind.Horizontal).ToList();
                 var stretchCount = groups.Sum(g => g.Stretches.Count);
-                // This counts every group whose kind is not HorizontalRun.
+                // This counts every group whose kind is not Horizontal.
                 var risersSkipped = result.Groups.Count - groups.Count;
-                // This count covers every note that is not GroupedAlone, riser notes included. It
+                // This count covers every note that is not InAStretch, riser notes included. It
                 // can therefore be larger than the ungrouped list that is logged below and shown
                 // in the dialog.
-                Logger.Info($"DebugPipeGroupingCommand: {pipes.Count} pipes in, {groups.Count} horizontal groups, {stretchCount} stretches, {risersSkipped} riser groups skipped, {result.Notes.Count(note => note.Outcome != PipeGroupingOutcome.GroupedAlone)} ungrouped.");
+                Logger.Info($"DebugPipeGroupingCommand: {pipes.Count} pipes in, {groups.Count} horizontal groups, {stretchCount} stretches, {risersSkipped} riser groups skipped, {result.Notes.Count(note => note.Outcome != PipeGroupingOutcome.InAStretch)} ungrouped.");
                 foreach (var note in ungrouped)
                 {
                     Logger.Info($"DebugPipeGroupingCommand: pipe {note.ElementId} {note.Outcome} — {note.Reason}");
                 }
 
                 // NoNeighbour is reported as unmatched, and every other outcome that is not
-                // GroupedAlone counts as dropped.
+                // InAStretch counts as dropped.
                 var unmatched = ungrouped.Count(n => n.Outcome == PipeGroupingOutcome.NoNeighbour);
                 var dropped = ungrouped.Count - unmatched;
 

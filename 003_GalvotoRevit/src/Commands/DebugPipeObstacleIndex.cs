@@ -11,7 +11,6 @@ using Galvoto.Compute.Pipeline;
 using Galvoto.Compute.Placement;
 using Galvoto.Compute.Topology.PipeGrouping;
 using Galvoto.Revit.Pipeline;
-using Galvoto.Revit.StandaloneCommands.CurrentViewPlan;
 
 namespace Galvoto.Revit.Commands;
 

@@ -11,7 +11,6 @@ using Galvoto.Compute.Pipeline;
 using Galvoto.Compute.Topology.PipeGrouping;
 using Galvoto.Revit.Adapters.Geometry;
 using Galvoto.Revit.Pipeline;
-using Galvoto.Revit.StandaloneCommands.CurrentViewPlan;
 
 namespace Galvoto.Revit.Commands;
 
@@ -31,10 +30,10 @@ internal static class DebugPipeReader
         // direction from this context.
         var vd = doc.ActiveView.ViewDirection;
         var viewContext = new RawViewContext(
-            ViewId: 0L, ViewName: "", Scale: doc.ActiveView.Scale, IsSection: false,
-            BoundingBox: null, CutPlaneOffsetMm: null,
+            ViewId: 0L, ViewType: "", Scale: doc.ActiveView.Scale, IsCropped: false,
+            CropBox: null!, CutPlaneElevation: null,
             ViewDirection: new RawPoint(vd.X, vd.Y, vd.Z),
-            UpDirection: null, RightDirection: null);
+            UpDirection: null!, RightDirection: null!);
 
         foreach (var r in pickedRefs)
         {
@@ -53,14 +52,13 @@ internal static class DebugPipeReader
 
             // A missing diameter parameter becomes 0 mm instead of failing the pick.
             inputs.Add(new PipeGroupingInput(
-                Key: Galvoto.Compute.Elements.ElementKey.Host(pipe.Id.GetIdValue()),
-                StartMm: ToMmPoint(start),
-                EndMm: ToMmPoint(end),
+                ElementId: Galvoto.Compute.Elements.ElementKey.Host(pipe.Id.GetIdValue()),
+                StartPoint: ToMmPoint(start),
+                EndPoint: ToMmPoint(end),
                 DiameterMm: RevitUnitConverter.ToMm(
                     pipe.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM)?.AsDouble() ?? 0d),
-                SystemType: pipe.get_Parameter(BuiltInParameter.RBS_PIPE_SYSTEM_TYPE_PARAM)?.AsString(),
-                SlopeDeg: RevitUnitConverter.ToMm(
-                    pipe.get_Parameter(BuiltInParameter.RBS_PIPE_SLOPE)?.AsDouble() ?? 0d))
+                SystemAbbreviation: pipe.get_Parameter(BuiltInParameter.RBS_PIPE_SYSTEM_TYPE_PARAM)?.AsString() ?? string.Empty,
+                CenterElevationMm: RevitUnitConverter.ToMm((start.Z + end.Z) / 2))
             {
                 // The riser flag depends on the active view's direction. The slope flag depends on
                 // the endpoints alone.

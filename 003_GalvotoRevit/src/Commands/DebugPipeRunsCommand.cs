@@ -211,7 +211,7 @@ public sealed class DebugPipeRunsCommand : IExternalCommand
             // The clipboard can refuse text, for example when another process holds it. The report
             // is already in the log, so the failure is ignored. This runs after Commit, so it
             // cannot affect the model.
-            try { System.Windows.Clipboard.SetText(report); } catch { }
+            try { DebugClipboard.SetText(report); } catch { }
 
             // This holds every run's member count sorted descending, not one length. First() is
             // the longest and cannot throw, because a result with zero runs has already returned.
@@ -229,8 +229,8 @@ public sealed class DebugPipeRunsCommand : IExternalCommand
                 $"Not on any run (uncoloured): {result.UnusedElementIds.Count}\n" +
                 $"Size changes: {sizeChanges.Count}\n" +
                 $"Elevation changes: {elevationChanges.Count(change => change.IsTaggable)} taggable, " +
-                $"{elevationChanges.Count(change => change.Suppression == PipeRunElevationSuppression.SlopingPair)} along a slope, " +
-                $"{elevationChanges.Count(change => change.Suppression == PipeRunElevationSuppression.BelowNoiseThreshold)} below the noise floor\n" +
+                $"{elevationChanges.Count(change => change.Suppression == PipeRunElevationSuppression.HeadStrut)} head struts, " +
+                $"{elevationChanges.Count(change => change.Suppression == PipeRunElevationSuppression.BelowTheNoiseFloor)} below the noise floor\n" +
                 $"Notes drawn: {drawnNotes}\n" +
                 $"Free ends soft-joined: {result.Diagnostics.Count(d => d.Code == "SoftJoinAdded")}\n" +
                 $"Connected to elements we never read: {result.OutOfScopeNeighbourIds.Count}\n" +

@@ -10,7 +10,7 @@ using Autodesk.Revit.UI.Selection;
 using Microsoft.Extensions.DependencyInjection;
 using Galvoto.Compute.Configuration;
 using Galvoto.Compute.Logging;
-using Galvoto.Revit.Pipeline.RevitDataBuilder;
+using static Galvoto.Revit.Pipeline.RevitDataBuilder;
 using Galvoto.Revit.Fabrication;
 using Galvoto.Revit.Runtime;
 
@@ -66,7 +66,7 @@ namespace Galvoto.Revit.Commands
                     // clipboard. The catch then shows the preview without the copied notice.
                     try
                     {
-                        System.Windows.Clipboard.SetText(report);
+                        DebugClipboard.SetText(report);
                         TaskDialog.Show(
                             "Galvoto Debug Element Parameters",
                             "Element parameter report copied to clipboard.\n\n" +

@@ -294,7 +294,7 @@ public sealed class DebugTagReadingDirectionProbeCommand : IExternalCommand
 				node.IsKeptReadable,
 				node.Width,
 				node.Height)));
-		var batch = exporter.Measure(doc, view, new[] { tagId });
+		var batch = exporter.Measure(doc, view, new[] { tagId }, null);
 		var tag = (IndependentTag)doc.GetElement(tagId);
 		report.AppendLine($"Stage={stage} actualOrientation={tag.TagOrientation} angleReadBack={Degrees(tag.RotationAngle)} textCount={texts.Count}");
 		if (batch.Measurements.TryGetValue(tagId, out var footprint))

@@ -13,6 +13,7 @@ using Galvoto.Compute.Logging;
 using Galvoto.Revit.Runtime;
 using Color = Autodesk.Revit.DB.Color;
 using LineSegment = Autodesk.Revit.DB.LineSegment;
+using FormattedText = System.Windows.Media.FormattedText;
 using Tf = System.Windows.Media.Typeface;
 
 namespace Galvoto.Revit.Commands

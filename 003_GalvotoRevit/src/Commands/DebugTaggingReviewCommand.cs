@@ -6,7 +6,7 @@ using Galvoto.Compute.Logging;
 using Galvoto.Compute.Review;
 using Galvoto.Revit.Runtime;
 using Galvoto.Revit.UI.TaggingReview;
-using System.RevitApiCompatibilityExtensions;
+using static System.RevitApiCompatibilityExtensions;
 using RevitOperationCanceledException = Autodesk.Revit.Exceptions.OperationCanceledException;
 
 namespace Galvoto.Revit.Commands;

@@ -11,11 +11,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Galvoto.Compute.Logging;
 using Galvoto.Compute.Placement.Math;
 using Galvoto.Revit.Adapters.Geometry;
-using Galvoto.Revit.Host.Abstractions.Commands;
 using Galvoto.Revit.Infrastructure;
-using Galvoto.Revit.Properties;
 using Galvoto.Revit.Runtime;
-using Galvoto.Revit.UI.Windows;
 
 namespace Galvoto.Revit.Commands
 {

@@ -336,7 +336,7 @@ public sealed class DebugViewVisualsExport2DCommand : IExternalCommand
         // gives 100.
         sb.AppendLine($"where export time goes ms: topLevelElements={capture.TopLevelElementMs:0} links={capture.LinkMs:0} outsideElements~={t.ExportMs - capture.TopLevelElementMs - capture.LinkMs:0}");
         sb.AppendLine($"  link cache: {(bypassed ? "bypassed (temporary hide/isolate)" : "on")}; cachedInView={cachedInView} reused={capture.LinkCacheReused} skippedVisits={capture.LinkCacheSkips} savedMs~={capture.LinkCacheSavedMs:0} linkVisitsWithoutInstance={capture.LinkVisitsWithoutInstance} nestedLinkElements={capture.LinkKeyMismatches}");
-        sb.AppendLine("  our callbacks ms: " + string.Join(", ", capture.CallbackTimes().Select(c => $"{c.Name}={c.Ms:0}")));
+        sb.AppendLine("  our callbacks ms: " + string.Join(", ", capture.CallbackTimes().Select(c => $"{c.Item1}={c.Item2:0}")));
         sb.AppendLine("  slowest categories (category / ms / elements / segments):");
         foreach (var g in capture.Elements.GroupBy(e => e.CategoryName).Select(g => (Category: g.Key, Ms: ViewVisualsExportContext.TicksToMs(g.Sum(e => e.Ticks)), Count: g.Count(), Segments: g.Sum(e => (long)e.Segments.SegmentCount))).OrderByDescending(g => g.Ms).Take(12))
         {

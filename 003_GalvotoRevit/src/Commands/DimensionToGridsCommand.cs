@@ -9,7 +9,6 @@ using Autodesk.Revit.UI.Selection;
 using Microsoft.Extensions.DependencyInjection;
 using Galvoto.Compute.Configuration;
 using Galvoto.Compute.Dimensioning;
-using Galvoto.Compute.Dimensioning.Sections;
 using Galvoto.Compute.Elements;
 using Galvoto.Compute.Emz;
 using Galvoto.Compute.Logging;
@@ -216,7 +215,7 @@ public sealed class DimensionToGridsCommand : IExternalCommand
             }
 
             // A fresh live strip and phase timeline per run.
-            AutoTagLiveProgress.Reset(acceptsRuns: true);
+            AutoTagLiveProgress.Reset(enabled: true);
             try
             {
                 using var vortexWindow = AutoTagProgressWindowSession.TryOpen(ProgressWindowProfile.ForAutoDimension(request.Types));
@@ -225,8 +224,8 @@ public sealed class DimensionToGridsCommand : IExternalCommand
             }
             finally
             {
-                AutoTagLiveProgress.MarkRunEnded(returnedToUser: false);
-                AutoTagLiveProgress.Reset(acceptsRuns: false);
+                AutoTagLiveProgress.MarkRunEnded(reviewFollows: false);
+                AutoTagLiveProgress.Reset(enabled: false);
             }
         }
         catch (Autodesk.Revit.Exceptions.OperationCanceledException)
@@ -344,7 +343,7 @@ public sealed class DimensionToGridsCommand : IExternalCommand
             services.GetRequiredService<ICustomDataBuilder>(), configService);
         var clock = Stopwatch.StartNew();
         stage.Name = "Capture";
-        AutoTagLiveProgress.OnPhaseBegin(PhaseKind.AnalyzeEnvironment);
+        AutoTagLiveProgress.OnPhaseBegin(PhaseKind.ElementExtraction);
         var frame = RevitViewContextReader.ReadCoordinateFrame(view);
         // Drawing, targets and members all come from the same open document: they agree by construction.
         var drawingClock = Stopwatch.StartNew();
@@ -468,7 +467,7 @@ public sealed class DimensionToGridsCommand : IExternalCommand
         // so the skips are shown, and the command reports Cancelled.
         if (!hasRequests && !hasPipeWork)
         {
-            AutoTagLiveProgress.MarkRunEnded(returnedToUser: false);
+            AutoTagLiveProgress.MarkRunEnded(reviewFollows: false);
             stage.Name = "Review";
             RecordCompleted(0, Array.Empty<DimensionAvoidanceObstacle>(), null);
             ShowReview(document, view, revitWindowHandle, DimensionReviewContent.From(ductRun, pipeRun, penoRun, request.MinimumMm, total.Elapsed, request.LinkInstanceId));
@@ -478,7 +477,7 @@ public sealed class DimensionToGridsCommand : IExternalCommand
         DimensionValueSizes textSize;
         using (AutoTagPerformanceDiagnosticsLogger.BeginTiming("dim.values.read"))
             textSize = DimensionValueSizes.Read(document, view);
-        var placement = GlobalPlacementSettings.FromConfig(configService.Current.AutoTagMapping?.GlobalPlacementSettings, scale, LeaderAttachmentSides.None);
+        var placement = GlobalPlacementSettings.FromConfig(configService.Current.AutoTagMapping?.GlobalPlacementSettings, scale, LeaderAttachmentSides.LeftRightOnly);
         var settings = DimensionLayoutSettings.ForScale(scale, textStyle, textSize.LengthMm) with
         {
             MaximumExtensionMm = request.MaximumExtensionMm
@@ -522,7 +521,7 @@ public sealed class DimensionToGridsCommand : IExternalCommand
 
         // Read the model where it is, so a dimension is held off what was drawn there.
         stage.Name = "Obstacles";
-        AutoTagLiveProgress.OnPhaseBegin(PhaseKind.ReadTagULocations);
+        AutoTagLiveProgress.OnPhaseBegin(PhaseKind.ViewDrawing);
         // A whole-view run has no PickedCount and passes no regions. A picked run passes the
         // regions that its requests and pipe bundles search.
         List<Rect2D>? searchRegions = null;
@@ -572,7 +571,7 @@ public sealed class DimensionToGridsCommand : IExternalCommand
         if (hasRequests)
         {
         stage.Name = "Layout";
-        AutoTagLiveProgress.OnPhaseBegin(PhaseKind.SuggestAvailableTags);
+        AutoTagLiveProgress.OnPhaseBegin(PhaseKind.Placement);
         var layoutInput = new DimensionLayoutInput(requests, obstacles, viewCrop, settings);
         var layout = DimensionLayoutPlanner.Plan(layoutInput);
         var layoutUnplaced = DimensionLayoutDiagnosis.Unplaced(layout);
@@ -595,7 +594,7 @@ public sealed class DimensionToGridsCommand : IExternalCommand
             "reasons=" + string.Join(",", layoutUnplaced.GroupBy(u => u.Reason).Select(g => $"{g.Key}:{g.Count()}")) +
             " blockedBy=" + string.Join(",", layoutUnplaced.SelectMany(u => u.Blockers.Select(b => b.Kind).Distinct()).GroupBy(kind => kind).Select(g => $"{g.Key}:{g.Count()}")) +
             " corridors=" + string.Join(",", layoutUnplaced.SelectMany(u => u.CorridorStatuses).GroupBy(pair => pair.Key).Select(g => $"{g.Key}:{g.Sum(pair => pair.Value)}")));
-        var noCorridor = layoutUnplaced.Where(u => u.Reason == DimensionUnplacedReason.NoClearCorridor)
+        var noCorridor = layoutUnplaced.Where(u => u.Reason == DimensionUnplacedReason.Obstructed)
             .Select(u => layout.Requests.First(r => r.Request.RequestId == u.RequestId).Request).ToArray();
         Trail.Checkpoint(
             "AutoDimension.NoLine",
@@ -605,7 +604,7 @@ public sealed class DimensionToGridsCommand : IExternalCommand
             $" anyFallbackWorks={noCorridor.Count(r => r.Alternatives.Take(4).Any(alt => r.MembersInOrder.All(m => DimensionLayoutDiagnosis.NoLineCause(m, alt) is null)))}" +
             $" withAlternatives={noCorridor.Count(r => r.Alternatives.Count > 0)}");
         stage.Name = "Write";
-        AutoTagLiveProgress.OnPhaseBegin(PhaseKind.WriteTags);
+        AutoTagLiveProgress.OnPhaseBegin(PhaseKind.WriteBack);
         var attempts = new DimensionPlacementAttempts(layout, settings);
         var outcomes = DimensionWriter.Write(document, view, frame, attempts, true, group is null, referencesByIdValue, linkedSource, textSize);
         var writeDuctMs = Lap();
@@ -703,7 +702,7 @@ public sealed class DimensionToGridsCommand : IExternalCommand
         {
             group?.Dispose();
         }
-        AutoTagLiveProgress.MarkRunEnded(returnedToUser: false);
+        AutoTagLiveProgress.MarkRunEnded(reviewFollows: false);
         stage.Name = "Review";
         var addedCount = Added(ductRun, pipeRun, penoRun);
         // From here, losing the bookkeeping below is not losing the run: the dimensions are in the model already.
@@ -789,7 +788,7 @@ public sealed class DimensionToGridsCommand : IExternalCommand
         }
 
         // A fresh live strip and phase timeline per run.
-        AutoTagLiveProgress.Reset(acceptsRuns: true);
+        AutoTagLiveProgress.Reset(enabled: true);
         try
         {
             using var vortexWindow = AutoTagProgressWindowSession.TryOpen(ProgressWindowProfile.ForAutoDimensionSection(types));
@@ -800,7 +799,7 @@ public sealed class DimensionToGridsCommand : IExternalCommand
             var result = SectionDimensionRunner.Run(
                 services, uiDocument, view, types, viewModel.MaximumExtension.Millimetres, minimumMm, pickedIds, classifier,
                 name => stage.Name = name);
-            AutoTagLiveProgress.MarkRunEnded(returnedToUser: false);
+            AutoTagLiveProgress.MarkRunEnded(reviewFollows: false);
             stage.Name = "Review";
 
             var added = result.Outcomes.Count(o => o.Status == DimensionWriteStatus.Created);
@@ -828,8 +827,8 @@ public sealed class DimensionToGridsCommand : IExternalCommand
         {
             // This runs even when the section run throws, so the live strip never stays open for
             // runs.
-            AutoTagLiveProgress.MarkRunEnded(returnedToUser: false);
-            AutoTagLiveProgress.Reset(acceptsRuns: false);
+            AutoTagLiveProgress.MarkRunEnded(reviewFollows: false);
+            AutoTagLiveProgress.Reset(enabled: false);
         }
     }
 

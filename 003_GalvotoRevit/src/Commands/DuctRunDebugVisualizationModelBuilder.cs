@@ -54,10 +54,7 @@ internal sealed class DuctRunDebugVisualizationModelBuilder : IDuctRunDebugVisua
         var configuration = _configService.Current;
         // Reads the whole model with no system filter and includes topology bridges, so bridge
         // elements can appear as topology nodes.
-        var rawData = _revitDataBuilder.BuildMappingFreeDuctRunData(
-            scopeSecondaryMepSystemUid: null,
-            specificSystemId: null,
-            includeDuctTopologyBridges: true);
+        var rawData = _revitDataBuilder.BuildMappingFreeDuctRunData(null, null, true);
         var pipeline = _customDataBuilder.Build(rawData, configuration);
         var topologyInput = _topologyInputBuilder.Build(pipeline);
         var topologyResult = _topologyEngine.Build(topologyInput);
@@ -160,8 +157,8 @@ internal sealed class DuctRunDebugVisualizationModelBuilder : IDuctRunDebugVisua
     {
         return scope switch
         {
-            DuctRunDebugScope.Standard => DuctSourceKind.StandardDuctSegment,
-            DuctRunDebugScope.Fabrication => DuctSourceKind.FabricationDuctSegment,
+            DuctRunDebugScope.Standard => DuctSourceKind.Standard,
+            DuctRunDebugScope.Fabrication => DuctSourceKind.Fabrication,
             _ => throw new ArgumentOutOfRangeException(nameof(scope), scope, "Unsupported debug scope.")
         };
     }
@@ -206,9 +203,9 @@ internal sealed class DuctRunDebugVisualizationModelBuilder : IDuctRunDebugVisua
         {
             DuctTopologyRole.RunDuct => runIds[0],
             DuctTopologyRole.InlineBridge => runIds[0],
-            DuctTopologyRole.BranchTrunk => null,
-            DuctTopologyRole.NoRunBridge => null,
-            DuctTopologyRole.Ignored => null,
+            DuctTopologyRole.Splitter => null,
+            DuctTopologyRole.TapBranch => null,
+            DuctTopologyRole.Barrier => null,
             _ => null
         };
     }

@@ -1,5 +1,4 @@
 using Autodesk.Revit.DB;
-using Galvoto.Compute.Geometry;
 
 namespace Galvoto.Revit.Commands;
 

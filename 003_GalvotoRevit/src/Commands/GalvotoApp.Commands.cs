@@ -167,7 +167,7 @@ namespace Galvoto.Revit.Commands
                     // exception only changes the dialog wording and does not fail the command.
                     try
                     {
-                        System.Windows.Clipboard.SetText(report);
+                        DebugClipboard.SetText(report);
                         copied = true;
                     }
                     catch { }
@@ -239,7 +239,7 @@ namespace Galvoto.Revit.Commands
                 Cid: Read(() => part.ItemCustomId.ToString()),
                 IsStraight: straight,
                 Description: Read(() => Galvoto.Revit.Fabrication.FabricationPartDisplayNameResolver.ResolveFittingDescription(part)),
-                Classification: Read(() => Galvoto.Revit.Pipeline.RevitDataBuilder.ElementClassifier.Classify(part, Galvoto.Compute.Configuration.ElementGroup.Fabrication)));
+                Classification: Read(() => Galvoto.Revit.Pipeline.RevitDataBuilder.ElementClassifier.Classify(part, straight == true ? Galvoto.Compute.Configuration.ElementGroup.FabricationDuct : Galvoto.Compute.Configuration.ElementGroup.FabricationDuctFitting)));
         }
 
         /// <summary>

@@ -95,7 +95,7 @@ namespace Galvoto.Revit.ConduitConnect
                 double? turn = Number(values, "Riser.turn", JoinLimits.RiserTurnDeg);
                 if (slope.HasValue && turn.HasValue)
                 {
-                    last[JoinCase.ConcentricRiser] = new RiserOptions
+                    last[JoinCase.Riser] = new RiserOptions
                     {
                         // Radius is the fallback only: a refused case is never written,
                         // and the radius by size above is the shared source of truth.
@@ -116,7 +116,7 @@ namespace Galvoto.Revit.ConduitConnect
                 double? kinkSetback = Number(values, "Kink.setback", JoinLimits.KinkSetbackMm);
                 if (kinkSlope.HasValue && kinkSetback.HasValue)
                 {
-                    last[JoinCase.ConcentricKink] = new KinkOptions
+                    last[JoinCase.Kink] = new KinkOptions
                     {
                         RadiusMm = 0,
                         Route = kinkRoute.Value,
@@ -142,16 +142,16 @@ namespace Galvoto.Revit.ConduitConnect
         /// <summary>
         /// Starts from copies of the previous maps, so sizes and cases not touched by this run are
         /// written back unchanged. The size key is the rounded diameter, e.g. 25.4 mm is stored as
-        /// "radius.25". A refused run (JoinCase.None) never updates a radius.
+        /// "radius.25". A refused run has no detection and never updates a radius.
         /// </summary>
         internal static void Save(RememberedJoinOptions previous, JoinPlan chosen, double diameterMm)
         {
             // Radius is shared across cases and kept per size; it is only taken from
             // a recognised case.
-            Dictionary<int, double> radii = new Dictionary<int, double>(previous.RadiusBySizeMm);
+            Dictionary<int, double> radii = previous.RadiusBySizeMm.ToDictionary(pair => pair.Key, pair => pair.Value);
             Dictionary<JoinCase, JoinOptions> last =
-                new Dictionary<JoinCase, JoinOptions>(previous.LastByCase);
-            if (chosen.Detection.Case != JoinCase.None)
+                previous.LastByCase.ToDictionary(pair => pair.Key, pair => pair.Value);
+            if (chosen.Detection is not null)
             {
                 radii[(int)Math.Round(diameterMm)] = chosen.Options.RadiusMm;
             }

@@ -106,9 +106,9 @@ namespace Galvoto.Revit.ConduitConnect
                         MeasuredRadiusMm = radiusMm,
                     };
                     Logger.Info(FormattableString.Invariant(
-                        $"Connect Conduits elbow probe: {measured.Family}, radius {radiusMm:0.#} mm, "
-                        + $"angle {measured.AngleDegrees.Value:0.##}, centre to end {fullTangentMm:0.#} mm, "
-                        + $"stub {sizing.StubMm:0.#} mm, settable {sizing.RadiusIsSettable}."));
+                        $"Connect Conduits elbow probe: {measured.Family}, radius {radiusMm:0.#} mm, ")
+                        + FormattableString.Invariant($"angle {measured.AngleDegrees.Value:0.##}, centre to end {fullTangentMm:0.#} mm, ")
+                        + FormattableString.Invariant($"stub {sizing.StubMm:0.#} mm, settable {sizing.RadiusIsSettable}."));
                     refusal = string.Empty;
                     return true;
                 }

@@ -99,15 +99,15 @@ public sealed class CascadeEvidenceReader
         // correlation steps.
         StartupBoosterLiveProgress.OnPhaseBegin(
             StartupBoosterStage.ClassifyingElements,
-            unitsTotal: targetGroups.Count + 6);
+            stepsTotal: targetGroups.Count + 6);
         var progressStep = 0;
         var fabricationIdentityContext = new FabricationIdentityNameContext();
         // Fabrication names must be registered and finalized before ReadGroup, because ReadGroup
         // resolves fabrication type names through this context.
         StartupBoosterLiveProgress.BeginPhaseStep(
             progressStep++,
-            unitsInStep: 1,
-            activity: "Reading fabrication parts");
+            unitsTotal: 1,
+            stepName: "Reading fabrication parts");
         RegisterFabricationIdentities(
             document, targetGroups, fabricationIdentityContext);
         StartupBoosterLiveProgress.ReportUnitDone();
@@ -119,8 +119,8 @@ public sealed class CascadeEvidenceReader
         cancellationToken.ThrowIfCancellationRequested();
         StartupBoosterLiveProgress.BeginPhaseStep(
             progressStep++,
-            unitsInStep: 1,
-            activity: "Collecting active-view elements");
+            unitsTotal: 1,
+            stepName: "Collecting active-view elements");
         var activeViewResult = ReadActiveViewElements(
             document, activeView, targetGroups);
         StartupBoosterLiveProgress.ReportUnitDone();
@@ -165,7 +165,7 @@ public sealed class CascadeEvidenceReader
         // ReadPlacedTagCounts begins this same step again with the real count. If there are no tag
         // categories it returns first, and the step stays at zero units.
         StartupBoosterLiveProgress.BeginPhaseStep(
-            countingStep, unitsInStep: 0, activity: "Counting placed tags");
+            countingStep, unitsTotal: 0, stepName: "Counting placed tags");
         var (placedTagCounts, placedTagCountsByView, orphanedTagCount) = ReadPlacedTagCounts(
             document, tagCategories, countingStep);
         // The note appears only when at least one placed tag was skipped.
@@ -179,7 +179,7 @@ public sealed class CascadeEvidenceReader
         cancellationToken.ThrowIfCancellationRequested();
         var loadedTypesStep = progressStep++;
         StartupBoosterLiveProgress.BeginPhaseStep(
-            loadedTypesStep, unitsInStep: 1, activity: "Reading loaded tag types");
+            loadedTypesStep, unitsTotal: 1, stepName: "Reading loaded tag types");
         var tagTypesByGroup = _projectTagTypeReader.Read(targetGroups);
         StartupBoosterLiveProgress.ReportUnitDone();
         // Each loaded tag type carries its placed count, summed over its own group's tag
@@ -205,8 +205,8 @@ public sealed class CascadeEvidenceReader
         var surfaceStep = progressStep;
         StartupBoosterLiveProgress.BeginPhaseStep(
             correlationStep,
-            unitsInStep: 1,
-            activity: "Reading rendered tag text");
+            unitsTotal: 1,
+            stepName: "Reading rendered tag text");
         var (tagCorrelations, tagHostUsages) = ReadCorrelations(
             document,
             fabricationIdentityContext,
@@ -323,7 +323,7 @@ public sealed class CascadeEvidenceReader
                 // part, which is why ReadGroup has to pad its step.
                 progressElementCounts[group]++;
                 if (group is ElementGroup.FabricationDuct
-                    or ElementGroup.FabricationFitting)
+                    or ElementGroup.FabricationDuctFitting)
                 {
                     var part = element as FabricationPart;
                     if (part is null)
@@ -353,7 +353,7 @@ public sealed class CascadeEvidenceReader
                     // FabricationDuct keeps only straights and FabricationFitting keeps only
                     // non-straights, so each part lands in exactly one of them.
                     if ((group == ElementGroup.FabricationDuct && isStraight.Value) ||
-                        (group == ElementGroup.FabricationFitting && !isStraight.Value))
+                        (group == ElementGroup.FabricationDuctFitting && !isStraight.Value))
                     {
                         elementsByGroup[group].Add(element);
                     }
@@ -505,7 +505,7 @@ public sealed class CascadeEvidenceReader
         FabricationIdentityNameContext fabricationIdentityContext)
     {
         var readStraights = targetGroups.Contains(ElementGroup.FabricationDuct);
-        var readFittings = targetGroups.Contains(ElementGroup.FabricationFitting);
+        var readFittings = targetGroups.Contains(ElementGroup.FabricationDuctFitting);
         if (readStraights || readFittings)
         {
             // Scans the whole document, not just the active view, so fabrication names are settled
@@ -750,8 +750,8 @@ public sealed class CascadeEvidenceReader
         // Re-begins the counting step, now that the tags are collected, with one unit per tag.
         StartupBoosterLiveProgress.BeginPhaseStep(
             progressStep,
-            unitsInStep: tags.Count,
-            activity: "Counting placed tags");
+            unitsTotal: tags.Count,
+            stepName: "Counting placed tags");
         foreach (var element in tags)
         {
             StartupBoosterLiveProgress.ReportUnitDone();
@@ -879,7 +879,7 @@ public sealed class CascadeEvidenceReader
         // Fabrication parts take their identity from the service name and the
         // resolved type name; a part on the other straight/non-straight side of
         // the group has no identity here.
-        if (group is ElementGroup.FabricationDuct or ElementGroup.FabricationFitting &&
+        if (group is ElementGroup.FabricationDuct or ElementGroup.FabricationDuctFitting &&
             element is FabricationPart part)
         {
             // Reuses the flag stored by the active-view scan, and queries the part only when it is
@@ -894,7 +894,7 @@ public sealed class CascadeEvidenceReader
                 return (string.Empty, string.Empty);
             }
 
-            if (group == ElementGroup.FabricationFitting && isStraight)
+            if (group == ElementGroup.FabricationDuctFitting && isStraight)
             {
                 return (string.Empty, string.Empty);
             }
@@ -936,12 +936,12 @@ public sealed class CascadeEvidenceReader
     {
         ElementGroup.Duct => new[] { BuiltInCategory.OST_DuctCurves },
         ElementGroup.FabricationDuct => new[] { BuiltInCategory.OST_FabricationDuctwork },
-        ElementGroup.FabricationFitting => new[] { BuiltInCategory.OST_FabricationDuctwork },
+        ElementGroup.FabricationDuctFitting => new[] { BuiltInCategory.OST_FabricationDuctwork },
         ElementGroup.FlexDuct => new[] { BuiltInCategory.OST_FlexDuctCurves },
         ElementGroup.DuctFitting => new[] { BuiltInCategory.OST_DuctFitting },
         ElementGroup.DuctAccessory => new[] { BuiltInCategory.OST_DuctAccessory },
         ElementGroup.AirTerminal => new[] { BuiltInCategory.OST_DuctTerminal },
-        ElementGroup.Mechanical => new[] { BuiltInCategory.OST_MechanicalEquipment },
+        ElementGroup.MechanicalEquipment => new[] { BuiltInCategory.OST_MechanicalEquipment },
         ElementGroup.GenericModel => new[] { BuiltInCategory.OST_GenericModel },
         ElementGroup.Pipe => new[] { BuiltInCategory.OST_PipeCurves },
         ElementGroup.PipeFitting => new[] { BuiltInCategory.OST_PipeFitting },

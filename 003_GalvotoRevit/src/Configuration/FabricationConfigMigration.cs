@@ -12,7 +12,7 @@ namespace Galvoto.Revit.Configuration;
 /// </summary>
 internal static class FabricationConfigMigration
 {
-    private static readonly ElementGroup[] FabricationGroups = { ElementGroup.Replace, ElementGroup.Insert };
+    private static readonly ElementGroup[] FabricationGroups = { ElementGroup.FabricationDuct, ElementGroup.FabricationDuctFitting, ElementGroup.FabricationDuctAccessory };
 
     public static TagMappingConfiguration? ExpandLegacyRows(
         TagMappingConfiguration? config,
@@ -75,13 +75,13 @@ internal static class FabricationConfigMigration
 
     private static List<ProjectElementTypeFact> ReadFabricationCensus(IProjectElementTypeReader reader) =>
         FabricationFacts(
-                reader.Read(FabricationGroups, includeCategoryFallback: true));
+                reader.Read(FabricationGroups));
 
     private static List<ProjectElementTypeFact> FabricationFacts(
         IReadOnlyDictionary<ElementGroup, IReadOnlyList<ProjectElementType>> elementTypesByGroup)
     {
         var facts = new List<ProjectElementTypeFact>();
-        // Only Replace and Insert groups are read, in that order; groups absent from the
+        // Only the fabrication groups are read, in that order; groups absent from the
         // dictionary are skipped.
         foreach (var group in FabricationGroups)
         {

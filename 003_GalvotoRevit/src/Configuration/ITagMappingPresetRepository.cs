@@ -9,6 +9,7 @@ public interface ITagMappingPresetRepository
     void WarmUp();
     IReadOnlyList<TagMappingPresetSummary> ListPresets();
     string GetActivePresetId();
+    TagMappingPresetDomain GetActivePresetDomain();
     void SetActivePreset(string presetId);
     void RestoreActivePreset(string presetId);
     /// <summary>

@@ -187,7 +187,7 @@ public sealed partial class PresetActivationJournal : IDisposable
             {
                 Logger.Error($"Recording the state before activating '{targetPresetId}' failed: {ex}");
                 return new ConfigurationFileFailure(
-                    ConfigurationFileFailureKind.StorageUnavailable,
+                    ConfigurationFileFailureKind.NotWritable,
                     JournalPath,
                     "The preset was not applied because Galvoto could not record the current configuration for recovery.",
                     "No activation writes were made. Check that the Galvoto folder is writable, then try again.");
@@ -288,7 +288,7 @@ public sealed partial class PresetActivationJournal : IDisposable
     private ConfigurationFileFailure ExclusiveAccessFailure()
     {
         return new ConfigurationFileFailure(
-            ConfigurationFileFailureKind.AccessDenied,
+            ConfigurationFileFailureKind.NotWritable,
             _lockPath,
             "Galvoto could not get exclusive access to the active configuration.",
             "Another Revit session may be changing presets. Wait for it to finish and retry. If this persists, check access to Galvoto's temporary lock folder.");
@@ -345,6 +345,35 @@ public sealed partial class PresetActivationJournal : IDisposable
         return !string.IsNullOrWhiteSpace(value)
             && value is not ("." or "..")
             && value.IndexOfAny(['/', '\\']) < 0;
+    }
+
+    /// <summary>
+    /// A record is usable only as a whole: this format version, a known phase, valid preset ids,
+    /// a rooted config path, and before-bytes present exactly when a config existed. Anything
+    /// else gives null.
+    /// </summary>
+    private static RecoveryRecord? Validate(JournalRecord record)
+    {
+        if (record.FormatVersion != FormatVersion
+            || record.Phase is not (PendingPhase or CommittedPhase)
+            || !IsPresetId(record.TargetPresetId)
+            || (record.PreviousActivePresetId is not null && !IsPresetId(record.PreviousActivePresetId))
+            || string.IsNullOrWhiteSpace(record.ActiveConfigPath)
+            || !Path.IsPathRooted(record.ActiveConfigPath)
+            || record.HadActiveConfig != (record.PreviousActiveConfigBase64 is not null))
+            return null;
+
+        if (!record.HadActiveConfig)
+            return new RecoveryRecord(record, null);
+
+        try
+        {
+            return new RecoveryRecord(record, Convert.FromBase64String(record.PreviousActiveConfigBase64!));
+        }
+        catch (FormatException)
+        {
+            return null;
+        }
     }
 
     private ConfigurationFileFailure? Restore(RecoveryRecord recovery)
@@ -407,7 +436,7 @@ public sealed partial class PresetActivationJournal : IDisposable
     private ConfigurationFileFailure RecoveryFailure(string source, string message)
     {
         return new ConfigurationFileFailure(
-            ConfigurationFileFailureKind.InvalidContract,
+            ConfigurationFileFailureKind.ActivationRecoveryRequired,
             source,
             message,
             "Auto-Tag is paused so it does not run on a half-applied configuration. Open Configure Auto-Tag and use a preset to recover, or restore a file from '"

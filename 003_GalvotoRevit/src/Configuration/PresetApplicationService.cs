@@ -137,7 +137,7 @@ namespace Galvoto.Revit.Configuration
                 presetId,
                 presetId,
                 new ConfigurationFileFailure(
-                    ConfigurationFileFailureKind.PresetUnavailable,
+                    ConfigurationFileFailureKind.Missing,
                     presetId,
                     $"Preset '{presetId}' was not found.",
                     "Refresh the preset list and choose a preset that is listed."));
@@ -184,7 +184,7 @@ namespace Galvoto.Revit.Configuration
             {
                 Logger.Error($"Preparing preset '{summary.Id}' failed: {ex}");
                 return NotAppliedBecause(summary.Id, summary.Name, new ConfigurationFileFailure(
-                    ConfigurationFileFailureKind.InvalidConfig,
+                    ConfigurationFileFailureKind.InvalidContent,
                     summary.FilePath,
                     $"Preset '{summary.Name}' could not be prepared. {ex.Message}",
                     "Open the preset in Configure Auto-Tag to repair it, or choose another preset."));
@@ -208,7 +208,7 @@ namespace Galvoto.Revit.Configuration
                     summary.Id,
                     summary.Name,
                     new ConfigurationFileFailure(
-                        ConfigurationFileFailureKind.UnsafeToReplace,
+                        ConfigurationFileFailureKind.NotWritable,
                         activeConfigPath,
                         $"Preset '{summary.Name}' was not applied because the active configuration could not be backed up or created.",
                         "Nothing was changed. Make sure the Galvoto folder is writable, then try again."));
@@ -236,7 +236,7 @@ namespace Galvoto.Revit.Configuration
 
                 // Reload is the real acceptance test. A reported load failure is rethrown as
                 // ConfigurationFileException so Undo can keep its failure details rather than wrap
-                // them as UnsafeToReplace.
+                // them as NotWritable.
                 var reloadResult = _configService.Reload();
                 if (reloadResult.TagMappingFailure is { } reloadFailure)
                 {
@@ -278,12 +278,12 @@ namespace Galvoto.Revit.Configuration
                 return new PresetActivationOutcome.RecoveryRequired(summary.Id, summary.Name, rollbackFailure);
             }
 
-            // Unexpected exceptions become UnsafeToReplace with the raw message and a generic
+            // Unexpected exceptions become NotWritable with the raw message and a generic
             // file-lock hint.
             var failure = cause is ConfigurationFileException configurationException
                 ? configurationException.Failure
                 : new ConfigurationFileFailure(
-                    ConfigurationFileFailureKind.UnsafeToReplace,
+                    ConfigurationFileFailureKind.NotWritable,
                     activeConfigPath,
                     cause.Message,
                     "Make sure the file is not read-only or locked by another program, then try again.");

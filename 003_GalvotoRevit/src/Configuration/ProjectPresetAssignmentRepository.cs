@@ -72,7 +72,7 @@ public sealed class ProjectPresetAssignmentRepository : IProjectPresetAssignment
         JsonFileStore.WriteAtomic(
             path,
             new ProjectPresetAssignmentsDocument(1, merged),
-            writeOperation: "WriteProjectPresetAssignments",
+            operation: "WriteProjectPresetAssignments",
             recovery: "Ensure the preset assignment store is writable.");
     }
 

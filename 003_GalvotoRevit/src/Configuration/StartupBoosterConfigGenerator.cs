@@ -89,7 +89,7 @@ public sealed class StartupBoosterConfigGenerator
         var evidence = local.Evidence;
 
         // ----- Local decisions: no network, no API key -------------------
-        StartupBoosterLiveProgress.OnPhaseBegin(StartupBoosterStage.ResolvingLocally, stepCount: 1);
+        StartupBoosterLiveProgress.OnPhaseBegin(StartupBoosterStage.ResolvingLocally, stepsTotal: 1);
         StartupBoosterLiveProgress.BeginPhaseStep(0, 1, "Resolving mappings locally");
         // The residual holds exactly the questions local rules could not answer. Only it is ever
         // sent to the model.
@@ -110,7 +110,7 @@ public sealed class StartupBoosterConfigGenerator
             // which only runs when new binding questions appear.
             StartupBoosterLiveProgress.OnPhaseBegin(
                 StartupBoosterStage.ClassifyingWithModel,
-                stepCount: 3);
+                stepsTotal: 3);
             StartupBoosterLiveProgress.BeginPhaseStep(0, 1, "Connecting to Galvoto");
             var accessToken = await _sessionManager.GetAccessTokenAsync(cancellationToken)
                 .ConfigureAwait(false);
@@ -134,7 +134,7 @@ public sealed class StartupBoosterConfigGenerator
         }
 
         // ----- Assemble: config assembly and structural validation -------
-        StartupBoosterLiveProgress.OnPhaseBegin(StartupBoosterStage.Assembling, stepCount: 5);
+        StartupBoosterLiveProgress.OnPhaseBegin(StartupBoosterStage.Assembling, stepsTotal: 5);
         StartupBoosterLiveProgress.BeginPhaseStep(0, 1, "Assembling generated config");
         var generatedConfig = new CascadeConfigurationBuilder().Build(resolution);
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Galvoto.Compute.Configuration;
 using Galvoto.Compute.Configuration.MappingCascade;
-using Galvoto.Compute.Schema;
 
 namespace Galvoto.Revit.Configuration;
 

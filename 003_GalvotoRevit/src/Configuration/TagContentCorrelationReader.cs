@@ -31,19 +31,19 @@ public static class TagContentCorrelationReader
     public static readonly IReadOnlyDictionary<BuiltInParameter, ContentType> ParameterContentTypes =
         new Dictionary<BuiltInParameter, ContentType>
         {
-            [(BuiltInParameter)(-1114240L)] = ContentType.Id,
-            [(BuiltInParameter)(-1114103L)] = ContentType.Id,
-            [(BuiltInParameter)(-1114101L)] = ContentType.Id,
-            [(BuiltInParameter)(-1114102L)] = ContentType.Id,
-            [(BuiltInParameter)(-1150468L)] = ContentType.Dimension,
+            [(BuiltInParameter)(-1114240L)] = ContentType.Identifier,
+            [(BuiltInParameter)(-1114103L)] = ContentType.Identifier,
+            [(BuiltInParameter)(-1114101L)] = ContentType.Identifier,
+            [(BuiltInParameter)(-1114102L)] = ContentType.Identifier,
+            [(BuiltInParameter)(-1150468L)] = ContentType.Size,
             [(BuiltInParameter)(-1140324L)] = ContentType.Length,
-            [(BuiltInParameter)(-1013405L)] = ContentType.MaterialSpecification,
-            [(BuiltInParameter)(-1001203L)] = ContentType.Brand,
-            [(BuiltInParameter)(-1001405L)] = ContentType.Brand,
+            [(BuiltInParameter)(-1013405L)] = ContentType.ModelType,
+            [(BuiltInParameter)(-1001203L)] = ContentType.ModelType,
+            [(BuiltInParameter)(-1001405L)] = ContentType.ModelType,
             [(BuiltInParameter)(-1004005L)] = ContentType.Angle,
-            [(BuiltInParameter)(-1114358L)] = ContentType.Height,
-            [(BuiltInParameter)(-1114360L)] = ContentType.Width,
-            [(BuiltInParameter)(-1114132L)] = ContentType.DesignationCode,
+            [(BuiltInParameter)(-1114358L)] = ContentType.Size,
+            [(BuiltInParameter)(-1114360L)] = ContentType.Size,
+            [(BuiltInParameter)(-1114132L)] = ContentType.Identifier,
         };
 
     /// <summary>

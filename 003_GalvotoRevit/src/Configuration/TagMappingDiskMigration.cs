@@ -54,7 +54,7 @@ internal static class TagMappingDiskMigration
             // safer than writing a half-converted configuration back to disk.
             Logger.Error($"Upgrading '{filePath}' failed: {ex}");
             return new TagMappingReadResult.Unavailable(new ConfigurationFileFailure(
-                ConfigurationFileFailureKind.ParseFailure,
+                ConfigurationFileFailureKind.InvalidContent,
                 filePath,
                 $"'{filePath}' was saved by an older version of GalvoTo and its content could not be upgraded.",
                 "Fix or replace the file, or apply a different preset in Configure Auto-Tag."));
@@ -100,7 +100,7 @@ internal static class TagMappingDiskMigration
     private static ConfigurationFileFailure NotPersisted(string filePath, string whatFailed)
     {
         return new ConfigurationFileFailure(
-            ConfigurationFileFailureKind.UpgradeNotPersisted,
+            ConfigurationFileFailureKind.MigrationNotPersisted,
             filePath,
             $"'{filePath}' was saved by an older version of GalvoTo and needs an upgrade, but GalvoTo " +
             $"could not {whatFailed}. The file was left as it was.",

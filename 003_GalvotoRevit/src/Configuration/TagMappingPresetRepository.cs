@@ -58,7 +58,7 @@ public sealed class TagMappingPresetRepository : ITagMappingPresetRepository
             Logger.Error($"Opening the presets folder '{_pathService.PresetDirectoryPath}' failed: {exception}");
             return new PresetLibraryReadResult.Unavailable(
                 new ConfigurationFileFailure(
-                    ConfigurationFileFailureKind.AccessDenied,
+                    ConfigurationFileFailureKind.Unreadable,
                     _pathService.PresetDirectoryPath,
                     $"GalvoTo could not open the presets folder '{_pathService.PresetDirectoryPath}'.",
                     "Check that the folder exists and that you can read and write it, then retry."));
@@ -210,6 +210,16 @@ public sealed class TagMappingPresetRepository : ITagMappingPresetRepository
     /// Persists the presentational applied-preset pointer.
     /// </summary>
     /// <param name="presetId">The applied preset id.</param>
+    /// <summary>The applied preset's domain; HVAC when no preset is applied.</summary>
+    public TagMappingPresetDomain GetActivePresetDomain()
+    {
+        string? activePresetId = GetActivePresetId();
+        return activePresetId is null
+            ? TagMappingPresetDomain.HVAC
+            : ListPresets().FirstOrDefault(preset => string.Equals(preset.Id, activePresetId, StringComparison.OrdinalIgnoreCase))?.Domain
+              ?? TagMappingPresetDomain.HVAC;
+    }
+
     public void SetActivePreset(string presetId)
     {
         if (string.IsNullOrWhiteSpace(presetId))
@@ -719,14 +729,14 @@ public sealed class TagMappingPresetRepository : ITagMappingPresetRepository
             throw couldNotBeRead
                 ? new ConfigurationFileException(
                     new ConfigurationFileFailure(
-                        ConfigurationFileFailureKind.AccessDenied,
+                        ConfigurationFileFailureKind.Unreadable,
                         filePath,
                         $"GalvoTo could not read the preset '{filePath}'. The file is locked or access to it is denied.",
                         "Close any program using the file and retry. If it stays locked, delete the preset or restore it from the backups folder."),
                     exception)
                 : new ConfigurationFileException(
                     new ConfigurationFileFailure(
-                        ConfigurationFileFailureKind.Corrupted,
+                        ConfigurationFileFailureKind.InvalidContent,
                         filePath,
                         $"The preset '{filePath}' is not valid preset JSON.",
                         "Fix the file, or delete the preset and import a good copy."),
@@ -739,7 +749,7 @@ public sealed class TagMappingPresetRepository : ITagMappingPresetRepository
         {
             throw new ConfigurationFileException(
                 new ConfigurationFileFailure(
-                    ConfigurationFileFailureKind.Corrupted,
+                    ConfigurationFileFailureKind.InvalidContent,
                     filePath,
                     $"The preset '{filePath}' is missing its name or its configuration.",
                     "Fix the file, or delete the preset and import a good copy."));

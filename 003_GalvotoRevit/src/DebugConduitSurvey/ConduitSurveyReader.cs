@@ -112,14 +112,14 @@ internal static class ConduitSurveyReader
     }
 
     /// <summary>The run's terminal nodes that have nothing else attached there - the open ends, with their segment and heading.</summary>
-    private static List<FreeEndBrief> FreeEnds(ConduitRun run, ConduitNetwork network)
+    internal static List<FreeEndBrief> FreeEnds(ConduitRun run, ConduitNetwork network)
     {
         var result = new List<FreeEndBrief>();
-        // Only this run's nodes marked as unconnected conduit ends are read. Only ports with
+        // Only this run's conduit nodes are read. Only ports with
         // neither a neighbour nor an external category count as open, and one node can yield more
         // than one end.
         foreach (var node in network.Nodes.Where(node =>
-                     node.Kind == NetworkNodeKind.UnconnectedConduitEnd && run.NodeIds.Contains(node.Id)))
+                     node.Kind == NetworkNodeKind.Conduit && run.NodeIds.Contains(node.Id)))
         {
             foreach (var port in node.Ports.Where(port => port.NeighborId == null && port.ExternalCategory == null))
             {
@@ -144,7 +144,7 @@ internal static class ConduitSurveyReader
         element.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.AsString()?.Trim() ?? "";
 
     /// <summary>Circuit comments on a run, conduit first: a circuit can be drawn on a single fitting.</summary>
-    private static IReadOnlyList<string> RunComments(
+    internal static IReadOnlyList<string> RunComments(
         ConduitRun run,
         ConduitNetwork network,
         IReadOnlyDictionary<long, string> comments)

@@ -112,7 +112,7 @@ namespace Galvoto.Revit.Dimensioning
 				obstacles.Add(new DimensionAvoidanceObstacle($"Tag {tag.TagElementId}", DimensionObstacleKind.Tag, tag.TagRect));
 				foreach (LeaderSegment2D segment in tag.LeaderSegments)
 				{
-					AddSegment($"Tag {tag.TagElementId} leader", DimensionObstacleKind.AnnotationLine, segment.Start, segment.End);
+					AddSegment($"Tag {tag.TagElementId} leader", DimensionObstacleKind.LineSegment, segment.Start, segment.End);
 				}
 			}
 			long tagsMs = stopwatch.ElapsedMilliseconds;
@@ -184,9 +184,9 @@ namespace Galvoto.Revit.Dimensioning
 					Point2D[] array4 = points4.Select(ToPoint).ToArray();
 					// Text corners become an axis-aligned box in drawing space, so rotated text
 					// takes its whole bounding rectangle.
-					obstacles.Add(new DimensionAvoidanceObstacle(baseId + " text", isDimension ? DimensionObstacleKind.DimensionInk : DimensionObstacleKind.AnnotationInk, new Rect2D(array4.Min((Point2D p) => p.X), array4.Min((Point2D p) => p.Y), array4.Max((Point2D p) => p.X), array4.Max((Point2D p) => p.Y))));
+					obstacles.Add(new DimensionAvoidanceObstacle(baseId + " text", isDimension ? DimensionObstacleKind.DimensionValue : DimensionObstacleKind.Text, new Rect2D(array4.Min((Point2D p) => p.X), array4.Min((Point2D p) => p.Y), array4.Max((Point2D p) => p.X), array4.Max((Point2D p) => p.Y))));
 				}
-				DimensionObstacleKind strokeKind = ((!isDimension) ? DimensionObstacleKind.AnnotationLine : DimensionObstacleKind.DimensionLine);
+				DimensionObstacleKind strokeKind = ((!isDimension) ? DimensionObstacleKind.LineSegment : DimensionObstacleKind.DimensionStroke);
 				foreach (var (xyz, xyz2) in strokes)
 				{
 					addStrokes(baseId, strokeKind, ToPoint(xyz), ToPoint(xyz2));
@@ -275,8 +275,8 @@ namespace Galvoto.Revit.Dimensioning
 			// Only pairs whose second element is in the selection survive. The result holds the
 			// planner id and the bare element id, so any link instance id is dropped.
 			return ReadOnlySetHelper.Create((from p in capture.ExistingPairs
-			where selected.Contains(p.Second)
-			select (capture.PlannerIds[p.First], p.Second.ElementId)).ToHashSet());
+			where selected.Contains(p.Element)
+			select (capture.PlannerIds[p.Target], p.Element.ElementId)).ToHashSet());
 		}
 
 		private (Document document, ViewPlan view) ActivePlan()

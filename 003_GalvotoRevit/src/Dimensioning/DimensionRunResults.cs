@@ -25,7 +25,7 @@ public sealed record DuctDimensionRunResult(DimensionRequestPlan Plan,
             // Any outcome counts here, whatever its status; outcomes whose request is not in the
             // layout are skipped.
             return Outcomes.Count(o => shortlists.TryGetValue(o.RequestId, out var sl)
-                                       && sl.Any(c => c.Candidate.PastEnd));
+                                       && sl.Any(c => c.TextPastGrid));
         }
     }
 }

@@ -19,7 +19,7 @@ internal sealed record DimensionTargetCapture(
     internal IReadOnlyDictionary<DimensionTargetKey, long> PlannerIds { get; } = Targets
         .OrderBy(t => t.Key.Element)
         .ThenBy(t => t.Key.ReferenceIndex)
-        .Select((t, i) => (t.Key, Id: t.Kind is DimensionTargetKind.Element ? t.Key.Element.ElementId : -(1L + i)))
+        .Select((t, i) => (t.Key, Id: t.Kind is DimensionTargetKind.Grid ? t.Key.Element.ElementId : -(1L + i)))
         .ToDictionary(t => t.Key, t => t.Id);
 
     /// <summary>Reads the offered targets, their references, and the pairs the view's existing dimensions already cover.</summary>
@@ -73,7 +73,7 @@ internal sealed record DimensionTargetCapture(
                 // The path is built with the kind of the first target offered on that element.
                 var representation = counterparts.First().Target;
                 // A whole-element target has no path to match, so only its own key is paired.
-                var candidateKeys = representation.Kind is not DimensionTargetKind.Element
+                var candidateKeys = representation.Kind is not DimensionTargetKind.Grid
                     ? byPath[(representation.Key.Element, PathOf(reference, host, representation.Kind))]
                     : new[] { representation.Key };
 

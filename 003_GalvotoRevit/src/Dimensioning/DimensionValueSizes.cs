@@ -247,8 +247,7 @@ internal sealed class DimensionValueSizes
                 _samples.Measured[text] = ink;
                 if (verify)
                     Verify(text, ink, drawnText, dimension.TextPosition, view);
-                AutoTagPerformanceDiagnosticsLogger.WriteLazy(() => string.Create(
-                    CultureInfo.InvariantCulture,
+                AutoTagPerformanceDiagnosticsLogger.WriteLazy(() => FormattableString.Invariant(
                     $"VALUE_INK text=\"{text}\" widthMm={ink.WidthMm:R} heightMm={ink.HeightMm:R} bottomMm={ink.BottomMm:R} centerMm={ink.CenterAlongMm:R} fontWidthMm={_font?.Ink(text)?.WidthMm:R} box={string.Join(";", drawnText.Box.Select(p => $"{(p - dimension.TextPosition).DotProduct(right) * MmPerFoot:R},{(p - dimension.TextPosition).DotProduct(up) * MmPerFoot:R}"))}"));
                 var bottom = along + ink.BottomMm;
                 _samples.NearEdgeMm = Math.Min(_samples.NearEdgeMm, bottom);
@@ -265,7 +264,7 @@ internal sealed class DimensionValueSizes
                 }
             }
             if (verify)
-                AutoTagPerformanceDiagnosticsLogger.Write(string.Create(CultureInfo.InvariantCulture,
+                AutoTagPerformanceDiagnosticsLogger.Write(FormattableString.Invariant(
                     $"VALUE_VERIFY compared={_verified} maxWidthDiffMm={_verifyMax.Width:R} maxHeightDiffMm={_verifyMax.Height:R} maxBottomDiffMm={_verifyMax.Bottom:R} maxCenterDiffMm={_verifyMax.Center:R} over1e-6={_verifyOver}"));
             return $"measured={created.Count - missing - mismatched}/{wanted.Count} " +
                    $"probes={created.Count} derived={derived} shapes={shapes.Count} missing={missing} " +

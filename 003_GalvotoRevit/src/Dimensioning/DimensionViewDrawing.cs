@@ -118,7 +118,7 @@ internal sealed class DimensionViewDrawing
                 if (regions is not null && !regions.Touches(Rect2D.FromPoints(start, end)))
                     continue;
                 foreach (DimensionAvoidanceObstacle part in DimensionObstacleShapes.Segment(id,
-                             DimensionObstacleKind.SegmentLine, start, end, maximumPieceMm))
+                             DimensionObstacleKind.LineSegment, start, end, maximumPieceMm))
                     yield return part;
             }
         }

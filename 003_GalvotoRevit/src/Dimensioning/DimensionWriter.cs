@@ -467,7 +467,7 @@ internal static class DimensionWriter
         var measuredMm = feet * MmPerFoot;
         // For example, 1002.5 mm measured against 1000 mm planned is 2.5 mm off and fails. 1001.9
         // mm passes.
-        return double.Abs(measuredMm - expectedMm) > ValueToleranceMm
+        return Math.Abs(measuredMm - expectedMm) > ValueToleranceMm
             ? $"measures {measuredMm:0.#} mm, planned {expectedMm:0.#} mm"
             : null;
     }
@@ -525,7 +525,7 @@ internal static class DimensionWriter
         // This only warns and never blocks the move. For example, 21.5 mm drawn against 20 mm
         // reserved is 1.5 mm off, more than 5% of 1 mm, so it warns.
         if (assumed is { } width && planned.TextLengthMm is { } reserved &&
-            double.Abs(width.WidthMm - reserved) > reserved * 0.05)
+            Math.Abs(width.WidthMm - reserved) > reserved * 0.05)
         {
             Logger.Warn(
                 $"DimensionWriter: value '{text}' is {width.WidthMm:0} mm long; the layout reserved {reserved:0} mm.");
@@ -558,9 +558,9 @@ internal static class DimensionWriter
 
         return members.Faces(duct, view)
             .Where(face => face.Normal.DotProduct(toward) > 0.99)
-            .Select(face => (face.Reference, Coordinate: face.ReferenceAt(axisPoint + toward * 10)))
+            .Select(face => (face.Reference, Coordinate: face.OnPlane(axisPoint + toward * 10)))
             .Where(static x => x.Coordinate is not null)
-            .Select(x => (x.Reference, Offset: double.Abs(Flat(x.Coordinate! - axisPoint).GetLength() - halfWidth)))
+            .Select(x => (x.Reference, Offset: Math.Abs(Flat(x.Coordinate! - axisPoint).GetLength() - halfWidth)))
             .OrderBy(static x => x.Offset)
             .FirstOrDefault() is var (reference, offset) && reference is not null &&
                    offset * MmPerFoot <= ValueToleranceMm

@@ -125,7 +125,7 @@ internal static partial class PenoDimensionCapture
 
             if (vertical)
             {
-                mounting = PenoMounting.Vertical;
+                mounting = PenoMounting.Floor;
             }
 
             // A rising device runs along Z, so its axis in plan is whichever of its orientations lies flat.
@@ -146,7 +146,7 @@ internal static partial class PenoDimensionCapture
             var across = XYZ.BasisZ.CrossProduct(axis).Normalize();
 
             // XBox devices skip the face search, so both sizes come from the bounding box.
-            var faces = kind is PenoKind.XBox ? [] : VerticalFaces(instance, view).ToArray();
+            var faces = kind is PenoKind.Penetration ? [] : VerticalFaces(instance, view).ToArray();
 
             var (depth, onAcross) = Axis(instance, faces, axis, feet);
             var (width, off) = Axis(instance, faces, across, feet);

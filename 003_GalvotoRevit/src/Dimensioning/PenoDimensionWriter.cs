@@ -165,7 +165,7 @@ internal static class PenoDimensionWriter
         if (tail is DimensionChainTail chainTail)
         {
             PlaceChainText(dimension, frame, footprint, chainTail, gridPoint, profile, font,
-                showLeader: candidate.TextPastGrid || chainTail.Slot == DimensionChainTextSlot.OutboardPast);
+                showLeader: candidate.TextPastGrid || chainTail.Slot == DimensionChainTextSlot.PastFarFace);
         }
         else
         {
@@ -249,7 +249,7 @@ internal static class PenoDimensionWriter
 
         // The width value is placed against the chain tail: from the grid to the
         // tail's far point, around the tail's text centre and text length.
-        DimensionFootprint innermostPlanned = new(gridMm, tail.FarPointMm, tail.TextCenterMm, LengthMm: tail.TextLengthMm);
+        DimensionFootprint innermostPlanned = new(gridMm, tail.FarPointMm, tail.TextCenterMm, TextLengthMm: tail.TextLengthMm);
         pair.Value.innermost.TextPosition =
             DimensionWriter.TextPosition(pair.Value.innermost.TextPosition, Value(pair.Value.innermost, format),
                 frame, innermostPlanned, profile, font);

@@ -11,7 +11,7 @@ public sealed record PipeDimensionRunResult(PipeDimensionPlan Plan,
                                             PipeDimensionLayoutResult? Layout,
                                             IReadOnlyList<PipeDimensionWriteOutcome> Outcomes)
 {
-    /// <summary>Counts outcomes with status <see cref="PipeDimensionWriteStatus.Written"/> whose placement
+    /// <summary>Counts outcomes with status <see cref="DimensionWriteStatus.Created"/> whose placement
     /// matches the given predicate, joining the layout's placements to outcomes by <c>{LegId, GridId}</c>.</summary>
     public int Added(Func<PipeDimensionPlacement, bool> where)
     {
@@ -24,10 +24,10 @@ public sealed record PipeDimensionRunResult(PipeDimensionPlan Plan,
                 .Select(placement => (placement.LegId, placement.GridId)));
         // Only Written outcomes count, each on its own: two Written outcomes for one matching pair
         // count as two.
-        return Outcomes.Count(outcome => outcome.Status == PipeDimensionWriteStatus.Written
+        return Outcomes.Count(outcome => outcome.Status == DimensionWriteStatus.Created
                                          && matching.Contains((outcome.LegId, outcome.GridId)));
     }
 
     /// <summary>Written pipe dimensions placed past the grid's model end.</summary>
-    public int AddedPastEnd => Added(static p => p.TodayEnd);
+    public int AddedPastEnd => Added(static p => p.TextPastGrid);
 }

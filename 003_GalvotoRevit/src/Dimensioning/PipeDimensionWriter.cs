@@ -244,7 +244,7 @@ internal static class PipeDimensionWriter
                 // goes on with the next placement.
                 document.Delete(created.Id);
             }
-            return Result(DimensionWriteStatus.FailedValidation, detail: problem);
+            return Result(DimensionWriteStatus.ValidationFailed, detail: problem);
         }
 
         using (AutoTagPerformanceDiagnosticsLogger.BeginTiming("dim.pipeWrite.placeText"))

@@ -14,7 +14,7 @@ namespace Galvoto.Revit.Dimensioning;
 /// </summary>
 internal static class VisibleBuildingReferences
 {
-    internal static IEnumerable<(DimensionTarget Target, Reference Face)> Read(
+    internal static IEnumerable<(DimensionTarget Target, Reference Reference)> Read(
         Document host,
         ViewPlan view,
         ViewCoordinateFrame frame,
@@ -23,9 +23,9 @@ internal static class VisibleBuildingReferences
         ICollection<(long Layer, long Element)>? drawn = null)
     {
         var categories = new List<BuiltInCategory>();
-        if (walls != WallMeasureTo.None)
+        if (walls != WallMeasureTo.Off)
             categories.Add(BuiltInCategory.OST_Walls);
-        if (columns != ColumnMeasureTo.None)
+        if (columns != ColumnMeasureTo.Off)
             categories.AddRange(new[]
             {
                 BuiltInCategory.OST_Columns,

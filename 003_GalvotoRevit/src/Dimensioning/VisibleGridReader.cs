@@ -85,7 +85,7 @@ internal static class VisibleGridReader
                 : Reference.ParseFromStableRepresentation(
                     host, $"{linkInstance.UniqueId}:0:RVTLINK:{g.Id.GetIdValue()}:0:LINEAR");
             yield return (new DimensionTarget(
-                key, DimensionTargetKind.OpeningEdge, $"grid {g.Name}", lane), reference);
+                key, DimensionTargetKind.Grid, $"grid {g.Name}", lane), reference);
         }
     }
 }

@@ -63,7 +63,7 @@ internal static class EmzSessionCapture
         // A drawing failure is held rather than thrown so that the pipeline context exists to
         // carry it. A cancellation or an empty candidate list is still reported ahead of it.
         EmzViewDrawingException? drawingFailure = null;
-        using (PipelineStopwatch.BeginPhase(PhaseKind.EmzCapture))
+        using (PipelineStopwatch.BeginPhase(PhaseKind.ViewDrawing))
         {
             try { drawing = EmzViewDrawingCapture.Capture(document, view); }
             catch (EmzViewDrawingException exception) { drawingFailure = exception; }

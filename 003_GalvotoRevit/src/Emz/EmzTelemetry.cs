@@ -83,9 +83,9 @@ internal sealed class EmzTelemetry
     /// <summary>Records the committed write's outcome per Site.</summary>
     public void WriteBack(EmzWriteBackSiteCounts written, int unplaced, long writeBackMs)
     {
-        _data["emzWrittenPlaced"] = written.PlacedSites;
-        _data["emzWrittenAutoHandled"] = written.AutoHandledSites;
-        _data["emzWrittenFailed"] = written.FailedSites;
+        _data["emzWrittenPlaced"] = written.AutoTagged;
+        _data["emzWrittenAutoHandled"] = written.AutoAssigned;
+        _data["emzWrittenFailed"] = written.Failed;
         // Taken from the caller rather than derived from the written counts, so it need not equal
         // any difference of them.
         _data["emzUnplaced"] = unplaced;

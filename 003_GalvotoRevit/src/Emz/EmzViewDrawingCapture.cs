@@ -159,7 +159,7 @@ namespace Galvoto.Revit.Emz;
 	{
 		var layers = new Dictionary<string, EmzViewDrawingLayer>(StringComparer.Ordinal)
 		{
-			[HostLayerId] = new(HostLayerId, document.Title, isLinked: false, isHalftone: false),
+			[HostLayerId] = new(HostLayerId, document.Title, IsLink: false, IsHalftone: false),
 		};
 
 		var layerHidden = false;
@@ -189,7 +189,7 @@ namespace Galvoto.Revit.Emz;
 			// link instance is halftone. If the instance is not found, only the category check
 			// applies.
 			var isHalftone = layerHidden || link != null && HalftoneOverrideReader.IsLinkHalftone(document, view, link);
-			layers[layerId] = new(layerId, name, isLinked: true, isHalftone);
+			layers[layerId] = new(layerId, name, IsLink: true, isHalftone);
 		}
 
 		return layers;

@@ -68,7 +68,7 @@ internal static class EmzWriteBackService
         var autoTagged = 0;
         var autoAssigned = 0;
         var failed = 0;
-        using (PipelineStopwatch.BeginPhase(PhaseKind.TagWrite))
+        using (PipelineStopwatch.BeginPhase(PhaseKind.WriteBack))
         using (var transaction = new Transaction(doc, "Galvoto: Write EMZ Tags"))
         {
             // Require throws InvalidOperationException, but it runs outside the per-block catches.
@@ -119,8 +119,8 @@ internal static class EmzWriteBackService
                             // First pass creates at the anchor without a leader; the leader is settled in the second pass.
                             var hostReference = RevitElementKeyResolver.TryResolveReference(doc, member.ElementId)
                                 ?? throw new InvalidOperationException($"Host {member.ElementId} is missing.");
-                            return IndependentTag.Create(doc, symbolId, view.Id, hostReference, hasLeader: false,
-                                TagOrientation.Horizontal, TagPositionWriter.ToRevitPoint(member.AnchorPosition, drawingFrame));
+                            return IndependentTag.Create(doc, symbolId, view.Id, hostReference, addLeader: false,
+                                Autodesk.Revit.DB.TagOrientation.Horizontal, TagPositionWriter.ToRevitPoint(member.AnchorPosition, drawingFrame));
                         })];
                     }
                     catch (Exception ex) when (IsCandidateFailure(ex))
@@ -256,8 +256,8 @@ internal static class EmzWriteBackService
         // only through the skipped candidates and the failure count.
         var outcome = new TaggingPipelineOutcome(
             Autodesk.Revit.UI.Result.Succeeded,
-            TimedOut: false,
-            FailureMessage: null,
+            IsFailure: false,
+            UserMessage: null,
             CompletedRun: new CompletedTaggingRun(
                 [.. snapshot.StandardCandidates.Concat(snapshot.EmzCandidates)],
                 measurement,
@@ -271,7 +271,7 @@ internal static class EmzWriteBackService
                     WrittenTagElementIds = writtenTagElementIds
                 },
                 new SecondaryWriteBatchResult(secondaryResults),
-                JoinGroupsWritten: 0));
+                TagsDeleted: 0));
         return (
             new AtomicTaggingWorkResult<TaggingPipelineOutcome>(outcome, AtomicTaggingDecision.Assimilate),
             new EmzWriteBackSiteCounts(autoTagged, autoAssigned, failed));

@@ -29,7 +29,7 @@ internal sealed class RevitTradeClassifier
         // A null category is not cached, since there is no id to key it by.
         if (category is null)
         {
-            return EmzTrade.Unknown;
+            return EmzTrade.Other;
         }
 
         long id = category.Id.GetIdValue();
@@ -62,7 +62,7 @@ internal sealed class RevitTradeClassifier
         // Root categories that are neither annotation nor model map to Unknown, not Other.
         if (root.CategoryType != CategoryType.Model)
         {
-            return EmzTrade.Unknown;
+            return EmzTrade.Other;
         }
 
         // Only built-in categories carry negative ids within Int32's range: any other id is never cast into a match
@@ -85,7 +85,7 @@ internal sealed class RevitTradeClassifier
     {
         // Keys come from nameof, so an ordinal match against the enum's ToString name is enough.
         var map = new Dictionary<string, EmzTrade>(StringComparer.Ordinal);
-        Add(EmzTrade.Hvac,
+        Add(EmzTrade.Mechanical,
         [
             nameof(BuiltInCategory.OST_DuctCurves), nameof(BuiltInCategory.OST_DuctFitting),
             nameof(BuiltInCategory.OST_DuctAccessory), nameof(BuiltInCategory.OST_DuctTerminal),
@@ -116,7 +116,7 @@ internal sealed class RevitTradeClassifier
             nameof(BuiltInCategory.OST_AudioVisualDevices), nameof(BuiltInCategory.OST_FabricationContainment),
             nameof(BuiltInCategory.OST_Wire)
         ]);
-        Add(EmzTrade.Structural,
+        Add(EmzTrade.Structure,
         [
             nameof(BuiltInCategory.OST_StructuralColumns), nameof(BuiltInCategory.OST_StructuralFraming),
             nameof(BuiltInCategory.OST_StructuralFoundation), nameof(BuiltInCategory.OST_StructuralTruss),

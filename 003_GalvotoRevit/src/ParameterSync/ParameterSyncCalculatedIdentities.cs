@@ -173,7 +173,7 @@ internal static class ParameterSyncCalculatedIdentities
         return new ParameterSyncParameterValueSnapshot(
             ParameterSyncParameterStorageKind.Integer,
             digits,
-            Blank: false,
+            IsBlank: false,
             display,
             roundedProjectUnits,
             null,
@@ -192,7 +192,7 @@ internal static class ParameterSyncCalculatedIdentities
         => new(
             ParameterSyncParameterStorageKind.Integer,
             string.Empty,
-            Blank: true,
+            IsBlank: true,
             null,
             null,
             null,

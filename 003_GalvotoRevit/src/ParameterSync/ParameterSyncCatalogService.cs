@@ -151,7 +151,7 @@ internal sealed class ParameterSyncCatalogService : IParameterSyncCatalogService
         // Fabrication ductwork types are read from both the duct and pipe groups, without
         // families. A group absent from the result adds nothing, and Distinct drops repeats.
         var groups = new[] { ElementGroup.Duct, ElementGroup.Pipe };
-        var elementTypesByGroup = _projectElementTypeReader.Read(groups, includeFamilies: false);
+        var elementTypesByGroup = _projectElementTypeReader.Read(groups);
         return groups
             .SelectMany(group => elementTypesByGroup.TryGetValue(group, out var elementTypes)
                 ? elementTypes

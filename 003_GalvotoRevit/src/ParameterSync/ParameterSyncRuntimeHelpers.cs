@@ -27,18 +27,18 @@ internal static partial class ParameterSyncRuntimeHelpers
 			ParameterSyncParameterIdentity baseId = BuildIdentity(primaryLevel);
 			string text = primaryLevel.Definition?.Name ?? baseId.DefinitionName;
 			ParameterSyncParameterIdentity elevationId = ParameterSyncCalculatedIdentities.BuildLevelElevationIdentity(baseId, text);
-			yield return new ParameterSyncParameterOption(elevationId, elevationId.DefinitionName, elevationId.DefinitionName, isShared: false, isWritable: false, "Elevation of the referenced Level");
+			yield return new ParameterSyncParameterOption(elevationId, elevationId.DefinitionName, elevationId.DefinitionName, IsShared: false, IsWritable: false, "Elevation of the referenced Level");
 			ParameterSyncParameterIdentity nameId = ParameterSyncCalculatedIdentities.BuildLevelNameIdentity(baseId, text);
-			yield return new ParameterSyncParameterOption(nameId, nameId.DefinitionName, nameId.DefinitionName, isShared: false, isWritable: false, "Name of the referenced Level");
+			yield return new ParameterSyncParameterOption(nameId, nameId.DefinitionName, nameId.DefinitionName, IsShared: false, IsWritable: false, "Name of the referenced Level");
 		}
 		bool flag = FindElevationFromLevelParameter(element) != null;
 		if (primaryLevel != null && flag)
 		{
-			yield return new ParameterSyncParameterOption(ParameterSyncCalculatedIdentities.BuildAbsoluteElevationIdentity(), "Absolute Elevation", "Absolute Elevation (Level elev + Elev from Level)", isShared: false, isWritable: false, "Level elev + Elev from Level");
+			yield return new ParameterSyncParameterOption(ParameterSyncCalculatedIdentities.BuildAbsoluteElevationIdentity(), "Absolute Elevation", "Absolute Elevation (Level elev + Elev from Level)", IsShared: false, IsWritable: false, "Level elev + Elev from Level");
 		}
 		if (ParameterSyncCalculatedIdentities.SupportsBottomElevation(revitGroup) && flag && FindHeightParameter(element) != null)
 		{
-			yield return new ParameterSyncParameterOption(ParameterSyncCalculatedIdentities.BuildBottomElevationIdentity(), "Bottom Elevation from Level", "Bottom Elevation from Level (Elev from Level − Height/2 (rounded integer, center origin))", isShared: false, isWritable: false, "Elev from Level − Height/2 (rounded integer, center origin)");
+			yield return new ParameterSyncParameterOption(ParameterSyncCalculatedIdentities.BuildBottomElevationIdentity(), "Bottom Elevation from Level", "Bottom Elevation from Level (Elev from Level − Height/2 (rounded integer, center origin))", IsShared: false, IsWritable: false, "Elev from Level − Height/2 (rounded integer, center origin)");
 		}
 	}
 
@@ -130,7 +130,7 @@ internal static partial class ParameterSyncRuntimeHelpers
 		// The result is converted to project units before rounding, so the integer is in the
 		// project's length unit. With millimetres, 762.4 becomes 762.
 		double snappedExpr = ConvertInternalValueToProjectValue(internalValue, projectLengthUnitTypeId);
-		long num = ParameterSyncCalculatedIdentities.RoundProjectLengthToInteger(snappedExpr);
+		int num = ParameterSyncCalculatedIdentities.RoundProjectLengthToInteger(snappedExpr);
 		return ParameterSyncCalculatedIdentities.BuildBottomElevationIntegerSnapshot(num, dataTypeId, projectLengthUnitTypeId, TryGetUnitDisplayLabel(projectLengthUnitTypeId));
 	}
 
@@ -179,6 +179,15 @@ internal static partial class ParameterSyncRuntimeHelpers
 		// ids.
 		long value = (long)builtIn;
 		return value == -1002062L || value == -1001952L || value == -1001365L || (value >= -1001352L && value <= -1001350L);
+	}
+
+	/// <summary>
+	/// The element's first level built-in parameter (reference, start or schedule level) that holds
+	/// a value; null when it has none.
+	/// </summary>
+	private static Parameter FindPrimaryLevelParameter(Element element)
+	{
+		return element.Parameters.Cast<Parameter>().FirstOrDefault((Parameter parameter) => parameter != null && IsKnownLevelBuiltInParameter(parameter) && parameter.HasValue);
 	}
 
 	private static Parameter FindBaseLevelParameter(Element element, ParameterSyncParameterIdentity identity, ParameterSyncParameterLookup lookup)
@@ -421,7 +430,7 @@ internal static partial class ParameterSyncRuntimeHelpers
 		double projectValue = ConvertInternalValueToProjectValue(internalValue, projectLengthUnitTypeId);
 		// The snapshot keeps both the internal value and the project-unit value; the canonical
 		// text comes from the project value.
-		return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.Double, NormalizeDouble(projectValue), isBlank: false, null, null, internalValue, null, SpecTypeId.Length.TypeId, projectValue, projectLengthUnitTypeId);
+		return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.Double, NormalizeDouble(projectValue), IsBlank: false, null, null, internalValue, null, SpecTypeId.Length.TypeId, projectValue, projectLengthUnitTypeId);
 	}
 
 	private static string ResolveProjectLengthUnitTypeId(Document document)
@@ -444,7 +453,7 @@ internal static partial class ParameterSyncRuntimeHelpers
 
 	private static ParameterSyncParameterValueSnapshot BuildBlankLengthSnapshot(string lengthUnitTypeId)
 	{
-		return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.Double, string.Empty, isBlank: true, null, null, null, null, SpecTypeId.Length.TypeId, null, lengthUnitTypeId);
+		return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.Double, string.Empty, IsBlank: true, null, null, null, null, SpecTypeId.Length.TypeId, null, lengthUnitTypeId);
 	}
 
 	public static IEnumerable<ParameterSyncParameterOption> ReadConnectorPropertyOptions(Element element)
@@ -458,7 +467,7 @@ internal static partial class ParameterSyncRuntimeHelpers
 		for (int connectorNumber = 1; connectorNumber <= connectorCount; connectorNumber++)
 		{
 			ParameterSyncParameterIdentity connectorId = ParameterSyncConnectorIdentities.BuildValueIdentity(connectorNumber);
-			yield return new ParameterSyncParameterOption(connectorId, connectorId.DefinitionName, connectorId.DefinitionName, isShared: false, isWritable: false, null);
+			yield return new ParameterSyncParameterOption(connectorId, connectorId.DefinitionName, connectorId.DefinitionName, IsShared: false, IsWritable: false, null);
 		}
 	}
 
@@ -542,8 +551,8 @@ internal static partial class ParameterSyncRuntimeHelpers
 		// Any group without a mapping throws ArgumentOutOfRangeException.
 		return group switch
 		{
-			ParameterSyncRevitElementGroup.Duct => ElementGroup.Ductwork, 
-			ParameterSyncRevitElementGroup.FabricationDuctwork => ElementGroup.FabricationDuctwork, 
+			ParameterSyncRevitElementGroup.Duct => ElementGroup.Duct, 
+			ParameterSyncRevitElementGroup.FabricationDuctwork => ElementGroup.FabricationDuct, 
 			ParameterSyncRevitElementGroup.FlexDuct => ElementGroup.FlexDuct, 
 			ParameterSyncRevitElementGroup.DuctFitting => ElementGroup.DuctFitting, 
 			ParameterSyncRevitElementGroup.DuctAccessory => ElementGroup.DuctAccessory, 
@@ -662,7 +671,7 @@ internal static partial class ParameterSyncRuntimeHelpers
 			string dimensionName = dimension.Name?.Trim();
 			if (!string.IsNullOrWhiteSpace(dimensionName) && seen.Add(dimensionName))
 			{
-				yield return new ParameterSyncParameterOption(BuildFabricationDimensionIdentity(dimensionName), dimensionName + " (Fab Dim)", dimensionName + " (Fab Dim)", isShared: false, IsFabricationDimensionWritable(part, dimension), null);
+				yield return new ParameterSyncParameterOption(BuildFabricationDimensionIdentity(dimensionName), dimensionName + " (Fab Dim)", dimensionName + " (Fab Dim)", IsShared: false, IsFabricationDimensionWritable(part, dimension), null);
 			}
 		}
 	}
@@ -863,7 +872,7 @@ internal static partial class ParameterSyncRuntimeHelpers
 			double value = part.GetDimensionValue(dimension);
 			string fabricationDimensionUnitTypeId = ResolveFabricationDimensionUnitTypeId(document, dimension);
 			double projectValue = ConvertInternalValueToProjectValue(value, fabricationDimensionUnitTypeId);
-			return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.Double, NormalizeDouble(projectValue), isBlank: false, null, null, value, null, ResolveFabricationDimensionDataTypeId(dimension), projectValue, fabricationDimensionUnitTypeId);
+			return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.Double, NormalizeDouble(projectValue), IsBlank: false, null, null, value, null, ResolveFabricationDimensionDataTypeId(dimension), projectValue, fabricationDimensionUnitTypeId);
 		}
 		catch
 		{
@@ -1121,7 +1130,7 @@ internal static partial class ParameterSyncRuntimeHelpers
 		// Null, empty and whitespace-only strings all become the same blank snapshot.
 		if (string.IsNullOrWhiteSpace(value))
 		{
-			return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.String, string.Empty, isBlank: true, value, null, null, null, null, null, null);
+			return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.String, string.Empty, IsBlank: true, value, null, null, null, null, null, null);
 		}
 		// The trimmed text is tried as a long first, then as an invariant-culture double. So " 007
 		// " becomes "7" and "1.50" becomes "1.5", while "1,5" parses as neither and is kept as
@@ -1129,23 +1138,23 @@ internal static partial class ParameterSyncRuntimeHelpers
 		string text = value!.Trim();
 		if (long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var result))
 		{
-			return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.String, result.ToString(CultureInfo.InvariantCulture), isBlank: false, value, null, null, null, null, result, null);
+			return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.String, result.ToString(CultureInfo.InvariantCulture), IsBlank: false, value, null, null, null, null, result, null);
 		}
 		if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var result2))
 		{
-			return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.String, NormalizeDouble(result2), isBlank: false, value, null, null, null, null, result2, null);
+			return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.String, NormalizeDouble(result2), IsBlank: false, value, null, null, null, null, result2, null);
 		}
-		return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.String, text, isBlank: false, value, null, null, null, null, null, null);
+		return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.String, text, IsBlank: false, value, null, null, null, null, null, null);
 	}
 
 	private static ParameterSyncParameterValueSnapshot BuildIntegerSnapshot(int value)
 	{
-		return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.Integer, value.ToString(CultureInfo.InvariantCulture), isBlank: false, null, value, null, null, null, value, null);
+		return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.Integer, value.ToString(CultureInfo.InvariantCulture), IsBlank: false, null, value, null, null, null, value, null);
 	}
 
 	private static ParameterSyncParameterValueSnapshot BuildBlankIntegerSnapshot()
 	{
-		return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.Integer, string.Empty, isBlank: true, null, null, null, null, null, null, null);
+		return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.Integer, string.Empty, IsBlank: true, null, null, null, null, null, null, null);
 	}
 
 	private static ParameterSyncParameterValueSnapshot BuildDoubleSnapshot(Document document, Parameter parameter)
@@ -1154,14 +1163,14 @@ internal static partial class ParameterSyncRuntimeHelpers
 		string dataTypeId = ResolveDoubleDataTypeId(parameter);
 		string unitTypeId = ResolveDoubleUnitTypeId(document, parameter);
 		double projectValue = ConvertInternalValueToProjectValue(value, unitTypeId);
-		return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.Double, NormalizeDouble(projectValue), isBlank: false, null, null, value, null, dataTypeId, projectValue, unitTypeId);
+		return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.Double, NormalizeDouble(projectValue), IsBlank: false, null, null, value, null, dataTypeId, projectValue, unitTypeId);
 	}
 
 	private static ParameterSyncParameterValueSnapshot BuildElementIdSnapshot(ElementId value)
 	{
 		// A null id is recorded as -1. This snapshot is never blank, even for an invalid id.
 		long num = ((value != null) ? value.GetIdValue() : (-1));
-		return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.ElementId, num.ToString(CultureInfo.InvariantCulture), isBlank: false, null, null, null, num, null, num, null);
+		return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.ElementId, num.ToString(CultureInfo.InvariantCulture), IsBlank: false, null, null, null, num, null, num, null);
 	}
 
 	private static string ResolveDoubleDataTypeId(Parameter parameter)

@@ -50,7 +50,7 @@ internal sealed class ParameterSyncSectionRunner : IParameterSyncSectionRunner
             // Pending means the source differs from the target. Verify never writes, so
             // MatchedCount is always 0 here.
             int pendingCount = rows.Count(static row => !ParameterSyncRuntimeHelpers.AreEqual(row.SourceValue, row.TargetValue));
-            mappingResults.Add(new ParameterSyncMappingResult(mapping.MappingId, rows.Count, MatchedCount: 0, pendingCount));
+            mappingResults.Add(new ParameterSyncMappingResult(mapping.MappingId, rows.Count, ChangedElementCount: 0, pendingCount));
         }
 
         return new ParameterSyncVerifyOutcome(new ParameterSyncVerifyResult(section.SectionId, mappingResults), null);
@@ -142,7 +142,7 @@ internal sealed class ParameterSyncSectionRunner : IParameterSyncSectionRunner
         // count with zero matched and zero pending.
         if (plannedWrites.Count == 0)
         {
-            ParameterSyncMappingResult[] zeroCountResults = mappingScanCounts.Select(static entry => new ParameterSyncMappingResult(entry.mappingId, entry.eligibleElementCount, MatchedCount: 0, PendingCount: 0)).ToArray();
+            ParameterSyncMappingResult[] zeroCountResults = mappingScanCounts.Select(static entry => new ParameterSyncMappingResult(entry.mappingId, entry.eligibleElementCount, ChangedElementCount: 0, UnmatchedElementCount: 0)).ToArray();
             return new ParameterSyncChangeOutcome(new ParameterSyncChangeResult(section.SectionId, zeroCountResults), null);
         }
 
@@ -223,7 +223,7 @@ internal sealed class ParameterSyncSectionRunner : IParameterSyncSectionRunner
             .Select(vr => new ParameterSyncMappingResult(
                 vr.MappingId,
                 vr.EligibleElementCount,
-                MatchedCount: plannedWrites.Count(w => w.MappingId == vr.MappingId),
+                ChangedElementCount: plannedWrites.Count(w => w.MappingId == vr.MappingId),
                 vr.UnmatchedElementCount))
             .ToArray();
 

@@ -1,9 +1,9 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Microsoft.Extensions.DependencyInjection;
+using Galvoto.Compute;
 using Galvoto.Compute.Configuration;
 using Galvoto.Compute.Elements;
-using Galvoto.Compute.Licensing;
 using Galvoto.Compute.Logging;
 using Galvoto.Compute.Placement;
 using Galvoto.Compute.Placement.Math;
@@ -56,7 +56,7 @@ internal static class AtomicTaggingPipeline
         if (candidates is null)
         {
             // A blocked license, not "no candidates": the two are treated very differently.
-            return RollBack(new TaggingPipelineOutcome(Result.Cancelled, BlockHostTransaction: false, dialogMessage: null, completedRun: null));
+            return RollBack(new TaggingPipelineOutcome(Result.Cancelled, IsFailure: false, UserMessage: null, CompletedRun: null));
         }
 
         // Pipe tagging groups are not supported in section views, so those candidates are skipped there.
@@ -113,9 +113,9 @@ internal static class AtomicTaggingPipeline
 
         TaggingPipelineOutcome completed = new(
             Result.Succeeded,
-            BlockHostTransaction: false,
-            dialogMessage: null,
-            completedRun: new CompletedTaggingRun(
+            IsFailure: false,
+            UserMessage: null,
+            CompletedRun: new CompletedTaggingRun(
                 candidates,
                 measurementResult,
                 placementOutput,
@@ -145,7 +145,7 @@ internal static class AtomicTaggingPipeline
             int deleted;
             int ownedCurvesDeleted;
             int reviewMarkersDeleted;
-            using (PipelineStopwatch.BeginPhase(PhaseKind.ExistingTagDelete))
+            using (PipelineStopwatch.BeginPhase(PhaseKind.RetagDeleteTags))
             {
                 deleted = RetagTagDeletionService.DeleteTags(context.Document, context.PlannedDeleteTagIds);
 
@@ -244,13 +244,12 @@ internal static class AtomicTaggingPipeline
 
     private static bool IsPipeTaggingGroup(ElementGroup group) =>
         group is ElementGroup.Pipe
-            or ElementGroup.PipeOuterInsulation
-            or ElementGroup.PipeFullyInsulated;
+            or ElementGroup.PipeInsulation;
 
     internal static IReadOnlyList<PreExistingTagObstacle> CollectPreExistingTags(AtomicTaggingPipelineContext context)
     {
         IReadOnlyList<PreExistingTagObstacle> preExistingTagObstacles;
-        using (PipelineStopwatch.BeginPhase(PhaseKind.PreExistingTagCollect))
+        using (PipelineStopwatch.BeginPhase(PhaseKind.PreExistingTagScan))
         {
             preExistingTagObstacles = PreExistingTagObstacleCollector.CollectForAutoTag(
                 context.Document,
@@ -272,7 +271,7 @@ internal static class AtomicTaggingPipeline
         // Nothing placed, so a cancelled window here only has to roll back.
         AutoTagLiveProgress.ThrowIfCancelRequested();
         Trail.Checkpoint(context.Profile.TrailCommandName + ".Done", "no-candidates");
-        return new TaggingPipelineOutcome(Result.Succeeded, BlockHostTransaction: false, dialogMessage: null, completedRun: null);
+        return new TaggingPipelineOutcome(Result.Succeeded, IsFailure: false, UserMessage: null, CompletedRun: null);
     }
 
     /// <summary>The shared rule-evaluation stage: split-aware requirements, then consolidation.</summary>
@@ -330,7 +329,7 @@ internal static class AtomicTaggingPipeline
         int tagsDeleted,
         bool measureNativeLeaderBoxes)
     {
-        using (PipelineStopwatch.BeginPhase(PhaseKind.TagMeasurement))
+        using (PipelineStopwatch.BeginPhase(PhaseKind.Measurement))
         {
         TagMeasurementResult measurementResult = new TagMeasurementOrchestrator().MeasureAndPlace(
             candidates,
@@ -364,9 +363,9 @@ internal static class AtomicTaggingPipeline
             // Failed with BlockHostTransaction set. Execute rolls this back and shows the message.
             return (null, new TaggingPipelineOutcome(
                 Autodesk.Revit.UI.Result.Failed,
-                BlockHostTransaction: true,
-                dialogMessage: noMeasurementMessage,
-                completedRun: null));
+                IsFailure: true,
+                UserMessage: noMeasurementMessage,
+                CompletedRun: null));
         }
 
         return (measurementResult, null);
@@ -479,7 +478,7 @@ internal static class AtomicTaggingPipeline
         if (!context.LicenseGate.EnsureLicensed(PlacementLicenseStage))
         {
             Trail.Fail(context.Profile.TrailCommandName + ".Placement", "license blocked");
-            return (null, new TaggingPipelineOutcome(Autodesk.Revit.UI.Result.Cancelled, BlockHostTransaction: false, dialogMessage: null, completedRun: null));
+            return (null, new TaggingPipelineOutcome(Autodesk.Revit.UI.Result.Cancelled, IsFailure: false, UserMessage: null, CompletedRun: null));
         }
 
         PlacementCropBoundary cropBoundary;
@@ -539,7 +538,7 @@ internal static class AtomicTaggingPipeline
         catch (OperationCanceledException)
         {
             Trail.Checkpoint(context.Profile.TrailCommandName + ".Cancelled", "placement-rolled-back");
-            return (null, new TaggingPipelineOutcome(Autodesk.Revit.UI.Result.Cancelled, BlockHostTransaction: false, dialogMessage: null, completedRun: null));
+            return (null, new TaggingPipelineOutcome(Autodesk.Revit.UI.Result.Cancelled, IsFailure: false, UserMessage: null, CompletedRun: null));
         }
         }
     }
@@ -552,7 +551,7 @@ internal static class AtomicTaggingPipeline
         TagPositionWriter primaryWriter,
         SecondaryGroupWriter secondaryWriter)
     {
-        using (PipelineStopwatch.BeginPhase(PhaseKind.ElementWrite))
+        using (PipelineStopwatch.BeginPhase(PhaseKind.WriteBack))
         {
         // Returned as a failure before the final write, so Execute chooses rollback. That rollback
         // also covers anything written ahead during placement.
@@ -567,9 +566,9 @@ internal static class AtomicTaggingPipeline
                 null,
                 new TaggingPipelineOutcome(
                     Result.Failed,
-                    BlockHostTransaction: true,
-                    dialogMessage: "Grouped pipe annotation drawings are not supported in section views.",
-                    completedRun: null));
+                    IsFailure: true,
+                    UserMessage: "Grouped pipe annotation drawings are not supported in section views.",
+                    CompletedRun: null));
         }
 
         // Only members of successful secondary groups are listed. The primary writer receives this
@@ -637,10 +636,10 @@ internal static class AtomicTaggingPipeline
                 null,
                 new TaggingPipelineOutcome(
                     Result.Failed,
-                    BlockHostTransaction: true,
-                    dialogMessage: "Secondary tag write could not complete safely and was rolled back. " +
+                    IsFailure: true,
+                    UserMessage: "Secondary tag write could not complete safely and was rolled back. " +
                         "Please try again or contact support if this persists.",
-                    completedRun: null));
+                    CompletedRun: null));
         }
 
         AutoTagLiveProgress.ThrowIfCancelRequested();

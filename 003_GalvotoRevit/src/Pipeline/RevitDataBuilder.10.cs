@@ -132,7 +132,7 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
                 todo,
                 linkedPlan.Collect,
                 boxFilter,
-                isRootDocument: false);
+                includeLining: false);
             var readCaches = new RevitExtractionReadCaches();
             var emitted = 0;
 
@@ -153,9 +153,9 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
                         resolutionContext,
                         typeIdentityCache);
                     var resolvedInstanceName = NameResolver.ResolveResolvedInstanceName(
-                        ResolveSelectedTaggingGroup(group.Value, element, names.FamilyName, names.TypeName, config.MappingIndex),
-                        names.FamilyName,
-                        names.TypeName,
+                        ResolveSelectedTaggingGroup(group.Value, element, names.familyName, names.typeName, config.MappingIndex),
+                        names.familyName,
+                        names.typeName,
                         element,
                         config.MappingIndex);
                     var raw = ExtractForCollision(

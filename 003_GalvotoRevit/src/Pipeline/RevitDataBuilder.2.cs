@@ -1,3 +1,14 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Mechanical;
+using Galvoto.Compute.Configuration;
+using Galvoto.Compute.Elements;
+using Galvoto.Compute.Logging;
+using Galvoto.Compute.Pipeline;
+using Galvoto.Compute.Placement;
+using Galvoto.Revit.Adapters.Geometry;
+using Galvoto.Revit.Fabrication;
+using Galvoto.Revit.Runtime;
+
 namespace Galvoto.Revit.Pipeline;
 
 /// <summary>
@@ -29,11 +40,10 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder {
         DrawnViewBodyCapture viewBody;
         try {
             // The cached capture is tried first and a fresh capture runs only when it returns
-            // null. The cache is told not to promote its last good frame, so this read does not
-            // alter what later reads treat as current.
+            // null.
             viewBody = CachedDrawnViewBody.TryRead(
                            doc, activeView, candidateIds, placementContext.CoordinateFrame,
-                           "drawn section bodies", promoteLastGoodFrame: false)
+                           "drawn section bodies")
                        ?? RevitDrawnViewBodyExporter.CaptureDrawnPoints(
                            doc, activeView, candidateIds, placementContext.CoordinateFrame);
         } catch (Autodesk.Revit.Exceptions.OperationCanceledException) {
@@ -130,7 +140,7 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder {
             // A linked read always builds topology bridges because picked elements are required
             // for it, whereas a host read builds them only when a scope is given.
             PopulateConnectedDuctTopologyBridges(
-                linkedTagging, linkedBridges, selected, preExtracted: null, linkDoc, linkPlan,
+                linkedTagging, linkedBridges, selected, mappingIndex: null, linkDoc, linkPlan,
                 viewContext.Scale, fabricationIdentityContext, typeIdentityCache, readCaches);
             tagging.DuctSegments.AddRange(linkedTagging.DuctSegments.Select(
                 item => ToLinkedDuctSegment(item, linkId, toHost)));
@@ -156,7 +166,7 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder {
             (Dictionary<long, (double, string)> insulationByHostId,
                 Dictionary<long, (double, string)> airDuctLiningByHostId) insulation;
             using (var timing = AutoTagPerformanceDiagnosticsLogger.BeginTiming("extract.mf.insulation-lining")) {
-                insulation = CollectDuctInsulationAndLiningByHostId(doc, activeView, collisions, preExtracted: null);
+                insulation = CollectDuctInsulationAndLiningByHostId(doc, activeView, collisions, viewCollector: null);
             }
 
             IReadOnlyList<Element> selected;
@@ -196,7 +206,7 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder {
             if (scope is not null) {
                 using var timing = AutoTagPerformanceDiagnosticsLogger.BeginTiming("extract.mf.topology-bridges");
                 PopulateConnectedDuctTopologyBridges(
-                    tagging, bridges, selected, preExtracted: null, doc, activeView, viewContext.Scale,
+                    tagging, bridges, selected, mappingIndex: null, doc, activeView, viewContext.Scale,
                     fabricationIdentityContext, typeIdentityCache, readCaches);
             }
 
@@ -259,7 +269,7 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder {
                 "extract.mf.build." + group.Value);
             // Groups not listed here add nothing.
             switch (group.Value) {
-                case ElementGroup.DuctSegment:
+                case ElementGroup.Duct:
                     if (element is Duct duct) {
                         tagging.DuctSegments.Add(BuildDuctSegment(
                             duct, name, family, type, doc, view, viewScale, insulation, lining, readCaches));

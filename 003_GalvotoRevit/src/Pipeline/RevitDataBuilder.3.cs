@@ -12,7 +12,6 @@ using Galvoto.Compute.Elements;
 using Galvoto.Compute.Pipeline;
 using Galvoto.Compute.Placement;
 using Galvoto.Compute.Placement.Math;
-using Galvoto.Revit.Adapters.Extractors;
 using Galvoto.Revit.Adapters.Geometry;
 using Galvoto.Revit.Pipeline.ReviewMarkers;
 using Galvoto.Revit.Runtime;
@@ -41,10 +40,10 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
             var group = ElementGroupResolver.GetGroup(element);
             // An element with no resolved group fails this pattern and is skipped, so group.Value
             // below is never null.
-            if (group is not (ElementGroup.PipeSegment
+            if (group is not (ElementGroup.Pipe
                 or ElementGroup.PipeFitting
                 or ElementGroup.PipeAccessory
-                or ElementGroup.EquipmentInTags))
+                or ElementGroup.MechanicalEquipment))
                 continue;
 
             var (familyName, typeName) = NameResolver.GetFamilyAndTypeName(element, doc, null, typeIdentityCache);
@@ -52,7 +51,7 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
 
             switch (group.Value)
             {
-                case ElementGroup.PipeSegment:
+                case ElementGroup.Pipe:
                     // If the runtime type does not match the group, the element is silently
                     // dropped rather than failing.
                     if (element is not Pipe pipe) break;
@@ -72,7 +71,7 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
                         pipeAccessory, instanceName, familyName, typeName, doc, view, viewScale, readCaches));
                     break;
 
-                case ElementGroup.EquipmentInTags:
+                case ElementGroup.MechanicalEquipment:
                     if (element is not FamilyInstance eq) break;
                     accumulator.MechanicalEquipment.Add(BuildMechanicalEquipment(
                         eq, instanceName, familyName, typeName, doc, view, viewScale, readCaches));
@@ -105,7 +104,7 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
             var group = ElementGroupResolver.GetGroup(result[i]);
             // Only pipe elements pass connections on; equipment or ducts in the selection are kept
             // but not expanded.
-            if (group is not (ElementGroup.PipeSegment or ElementGroup.PipeFitting or ElementGroup.PipeAccessory))
+            if (group is not (ElementGroup.Pipe or ElementGroup.PipeFitting or ElementGroup.PipeAccessory))
                 continue;
 
             ConnectorManager? manager = result[i] switch
@@ -128,7 +127,7 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
                 // cannot act as a bridge.
                 if (bridge?.get_BoundingBox(visibilityView) is null) continue;
                 var classification = ElementGroupResolver.GetGroup(bridge);
-                if (classification is not (ElementGroup.PipeSegment or ElementGroup.PipeFitting or ElementGroup.PipeAccessory))
+                if (classification is not (ElementGroup.Pipe or ElementGroup.PipeFitting or ElementGroup.PipeAccessory))
                     continue;
                 result.Add(bridge);
             }
@@ -164,7 +163,7 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
     internal static ElementGroup ResolveSelectedTaggingGroup(
         ElementGroup resolvedGroup,
         Element element)
-        => resolvedGroup == ElementGroup.DuctSegment
+        => resolvedGroup == ElementGroup.Duct
            && element is FabricationPart { } unresolvedPart
            && !unresolvedPart.IsAStraight()
             ? ElementGroup.FabricationDuctFitting
@@ -213,9 +212,9 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
         return new RawViewContext(
             ViewId: activeView.Id.GetIdValue(),
             ViewType: activeView.ViewType.ToString(),
-            ViewScale: activeView.Scale,
-            IsCropRegionActive: activeView.CropBoxActive,
-            CropRegionVisible: cropRegion,
+            Scale: activeView.Scale,
+            IsCropped: activeView.CropBoxActive,
+            CropBox: cropRegion,
             CutPlaneElevation: cutPlaneElevation,
             ViewDirection: ToRawDirection(activeView.ViewDirection),
             RightDirection: ToRawDirection(activeView.RightDirection),
@@ -368,17 +367,17 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
         var boundingBox = BuildBoundingBox(lineSegments);
 
         return new RawViewObstacle(
-            OwnerKey: ElementKey.Host(detailCurve.Id.GetIdValue()),
+            ElementId: ElementKey.Host(detailCurve.Id.GetIdValue()),
             Kind: RawViewObstacleKind.DetailLine,
             BoundingBox: boundingBox,
-            BlockingLineSegments: lineSegments,
-            Vertices: null)
+            BlockingLines: lineSegments,
+            BlockingPolygon: null)
         {
             // With a drawing frame the points are projected into drawing-view mm; without one they
             // stay in model mm.
             CoordinateSpace = drawingFrame is null
-                ? PlacementObstacleCoordinateSpace.SelectedViewport
-                : PlacementObstacleCoordinateSpace.DrawingView
+                ? PlacementObstacleCoordinateSpace.TaggerMillimeters
+                : PlacementObstacleCoordinateSpace.DrawingXy
         };
     }
 
@@ -580,7 +579,7 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
         // error.
         switch (group)
         {
-            case ElementGroup.DuctSegment:
+            case ElementGroup.Duct:
                 if (element is Duct duct)
                 {
                     accumulator.DuctSegments.Add(BuildDuctSegment(
@@ -618,7 +617,7 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
                 }
                 break;
 
-            case ElementGroup.DuctFlexible:
+            case ElementGroup.FlexDuct:
                 if (element is FlexDuct flexDuct)
                 {
                     // Flex ducts receive insulation but not lining; only rigid ducts take lining.
@@ -628,7 +627,7 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
                 }
                 break;
 
-            case ElementGroup.PipeSegment:
+            case ElementGroup.Pipe:
                 if (element is Pipe pipe)
                 {
                     accumulator.PipeSegments.Add(BuildPipeSegment(
@@ -653,7 +652,7 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
                 }
                 break;
 
-            case ElementGroup.DuctTerminal:
+            case ElementGroup.AirTerminal:
                 if (element is FamilyInstance airTerminal)
                 {
                     accumulator.AirTerminals.Add(BuildAirTerminal(
@@ -661,7 +660,7 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
                 }
                 break;
 
-            case ElementGroup.EquipmentInTags:
+            case ElementGroup.MechanicalEquipment:
                 if (element is FamilyInstance mechanicalEquip)
                 {
                     accumulator.MechanicalEquipment.Add(BuildMechanicalEquipment(
@@ -669,7 +668,7 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
                 }
                 break;
 
-            case ElementGroup.CableTray:
+            case ElementGroup.GenericModel:
                 // Cable trays are accepted only as family instances and are stored with generic
                 // models.
                 if (element is FamilyInstance cableTray)

@@ -7,10 +7,8 @@ using Galvoto.Compute.Elements;
 using Galvoto.Compute.Pipeline;
 using Galvoto.Revit.Adapters.Geometry;
 using Galvoto.Revit.Fabrication;
-using Galvoto.Revit.Extraction;
 using Galvoto.Revit.Host.Abstractions;
 using Galvoto.Revit.Runtime;
-using Galvoto.Revit.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -125,11 +123,11 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
             return true;
         }
 
-        if (group == ElementGroup.Fitting &&
+        if (group == ElementGroup.Duct &&
             element is FabricationPart fabricationPart &&
             !fabricationPart.IsAStraight())
         {
-            bridgeGroup = ElementGroup.Fitting;
+            bridgeGroup = ElementGroup.FabricationDuctFitting;
             return true;
         }
 
@@ -153,7 +151,7 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
         // of the expected type adds nothing, without an error.
         switch (group)
         {
-            case ElementGroup.Fitting:
+            case ElementGroup.FabricationDuctFitting:
                 if (element is FabricationPart fabricationPart && !fabricationPart.IsAStraight())
                 {
                     var fittingFromFabrication = BuildFabricationDuctFitting(
@@ -249,7 +247,7 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
             var cableTrayHeight = cableTray.Height;
             return new RawCollisionElement(
                 ElementKey.Host(cableTray.Id.GetIdValue()),
-                ElementGroup.OtherTrade,
+                ElementGroup.GenericModel,
                 categoryName,
                 cableTrayLine.GetEndPoint(0).ToMmPoint(),
                 cableTrayLine.GetEndPoint(1).ToMmPoint(),
@@ -265,7 +263,7 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
             var conduitDiameter = conduit.Diameter;
             return new RawCollisionElement(
                 ElementKey.Host(conduit.Id.GetIdValue()),
-                ElementGroup.OtherTrade,
+                ElementGroup.GenericModel,
                 categoryName,
                 conduitLine.GetEndPoint(0).ToMmPoint(),
                 conduitLine.GetEndPoint(1).ToMmPoint(),
@@ -285,7 +283,7 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
             var polyline = flexPipeCurve.Curve.Tessellate().Select(p => p.ToMmPoint()).ToList();
             return new RawCollisionElement(
                 ElementKey.Host(flexPipe.Id.GetIdValue()),
-                ElementGroup.FlexPipe,
+                ElementGroup.Pipe,
                 categoryName,
                 flexPipeCurve.Curve.GetEndPoint(0).ToMmPoint(),
                 flexPipeCurve.Curve.GetEndPoint(1).ToMmPoint(),
@@ -321,7 +319,7 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
             {
                 return new RawCollisionElement(
                     ElementKey.Host(familyInstance.Id.GetIdValue()),
-                    ElementGroup.OtherTrade,
+                    ElementGroup.GenericModel,
                     categoryName,
                     sampledPath[0],
                     sampledPath[^1],
@@ -343,10 +341,10 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
                 activeView,
                 viewScale ?? activeView.Scale,
                 readCaches.PlanLines);
-            var instancePolyline = ExtractPlanOutline(familyInstance, activeView, readCaches, suppressInsulation: true);
+            var instancePolyline = ExtractPlanOutline(familyInstance, activeView, readCaches);
             return new RawCollisionElement(
                 ElementKey.Host(familyInstance.Id.GetIdValue()),
-                ElementGroup.OtherTrade,
+                ElementGroup.GenericModel,
                 categoryName,
                 null,
                 null,
@@ -365,10 +363,10 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
         }
 
         // Generic fallback: only the outline and bounding box describe the element.
-        var outline = ExtractPlanOutline(element, activeView, readCaches, suppressInsulation: true);
+        var outline = ExtractPlanOutline(element, activeView, readCaches);
         return new RawCollisionElement(
             ElementKey.Host(element.Id.GetIdValue()),
-            ElementGroup.OtherTrade,
+            ElementGroup.GenericModel,
             categoryName,
             null,
             null,

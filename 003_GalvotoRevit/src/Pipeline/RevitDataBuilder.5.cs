@@ -329,8 +329,8 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
             Autodesk.Revit.DB.Document host,
             Autodesk.Revit.DB.View hostView,
             Autodesk.Revit.DB.ElementId instanceId,
-            bool checkExpectedLinkedView,
-            Autodesk.Revit.DB.ElementId expectedLinkedViewId)
+            bool checkExpectedLinkedView = false,
+            Autodesk.Revit.DB.ElementId? expectedLinkedViewId = null)
     {
         // Casting to Element? turns a missing linked view into null, which fails the expected-id
         // check.

@@ -10,13 +10,6 @@ using Galvoto.Compute.Elements;
 using Galvoto.Compute.Pipeline;
 using Galvoto.Revit.Fabrication;
 using Galvoto.Revit.Runtime;
-using Galvoto.Revit.Tagging;
-using Galvoto.Revit.Tagging.DuctFabrication;
-using Galvoto.Revit.Tagging.AirTerminal;
-using Galvoto.Revit.Tagging.MechanicalEquipment;
-using Galvoto.Revit.Tagging.GenericModels;
-using Galvoto.Revit.Tagging.PipeFabrication;
-using Galvoto.Revit.Tagging.Pipes;
 
 namespace Galvoto.Revit.Pipeline
 {

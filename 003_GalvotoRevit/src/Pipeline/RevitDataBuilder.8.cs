@@ -3,10 +3,8 @@ using Galvoto.Compute.Configuration;
 using Galvoto.Compute.Elements;
 using Galvoto.Compute.Logging;
 using Galvoto.Compute.Pipeline;
-using Galvoto.Revit.Adapters.Context;
 using Galvoto.Revit.Adapters.Geometry;
 using Galvoto.Revit.Runtime;
-using IRevitDataBuilder = Galvoto.Revit.Host.Abstractions.Extraction.IRevitDataBuilder;
 using OperationCanceledException = System.OperationCanceledException;
 
 namespace Galvoto.Revit.Pipeline;
@@ -32,7 +30,8 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
         // part. The same id set also filters the capture.
         var sectionInteriorCandidates = hosts
             .Where(host =>
-                host.Group == ElementGroup.LinearHvac
+                host.Group is ElementGroup.Duct or ElementGroup.FabricationDuct or ElementGroup.FlexDuct or ElementGroup.DuctFitting
+                    or ElementGroup.FabricationDuctFitting or ElementGroup.DuctAccessory or ElementGroup.FabricationDuctAccessory
                 && ElementPlacementSemanticsResolver.Resolve(host.Group, host.CategoryName).HasSectionInteriorLines)
             .Select(host => host.Element.Id.GetIdValue())
             .ToHashSet();
@@ -266,16 +265,16 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
                 result.Add(new RawConnector(
                     Id: conn.Id,
                     IsConnected: connected,
-                    ConnectedElementKeys: connectedIds.Select(ElementKey.Host).ToArray(),
-                    FlowConfiguration: flowName,
+                    ConnectedToElementIds: connectedIds.Select(ElementKey.Host).ToArray(),
+                    FlowDirection: flowName,
                     Origin: origin,
-                    WidthMm: ReadWidth(conn),
-                    HeightMm: ReadHeight(conn),
-                    DiameterMm: ReadDiameter(conn),
+                    Width: ReadWidth(conn),
+                    Height: ReadHeight(conn),
+                    Diameter: ReadDiameter(conn),
                     Direction: direction,
                     ConnectedElementGroups: connectedGroups,
-                    DomainType: conn.ConnectorType.ToString(),
-                    ShapeKind: TryReadShape(conn)?.ToString()));
+                    ConnectorType: conn.ConnectorType.ToString(),
+                    ConnectorShape: TryReadShape(conn)?.ToString()));
             }
 
             // Dangling refs are counted across all connectors and noted once per element.

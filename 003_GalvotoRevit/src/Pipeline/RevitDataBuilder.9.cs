@@ -3,7 +3,6 @@ using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 using Galvoto.Compute.Configuration;
 using Galvoto.Compute.Elements;
-using Galvoto.Compute.Elements.Taggable;
 using Galvoto.Compute.Pipeline;
 using Galvoto.Revit.Fabrication;
 using Galvoto.Revit.Adapters.Families;
@@ -29,19 +28,19 @@ namespace Galvoto.Revit.Pipeline
             private static readonly IReadOnlyDictionary<BuiltInCategory, ElementGroup> CategoryToGroup =
                 new Dictionary<BuiltInCategory, ElementGroup>
                 {
-                    [BuiltInCategory.OST_DuctCurves] = ElementGroup.Ducts,
-                    [BuiltInCategory.OST_FabricationDuctwork] = ElementGroup.Ducts,
-                    [BuiltInCategory.OST_FlexDuctCurves] = ElementGroup.FlexDucts,
-                    [BuiltInCategory.OST_DuctFitting] = ElementGroup.DuctFittings,
-                    [BuiltInCategory.OST_DuctAccessory] = ElementGroup.DuctAccessories,
-                    [BuiltInCategory.OST_DuctTerminal] = ElementGroup.AirTerminals,
+                    [BuiltInCategory.OST_DuctCurves] = ElementGroup.Duct,
+                    [BuiltInCategory.OST_FabricationDuctwork] = ElementGroup.Duct,
+                    [BuiltInCategory.OST_FlexDuctCurves] = ElementGroup.FlexDuct,
+                    [BuiltInCategory.OST_DuctFitting] = ElementGroup.DuctFitting,
+                    [BuiltInCategory.OST_DuctAccessory] = ElementGroup.DuctAccessory,
+                    [BuiltInCategory.OST_DuctTerminal] = ElementGroup.AirTerminal,
                     [BuiltInCategory.OST_MechanicalEquipment] = ElementGroup.MechanicalEquipment,
-                    [BuiltInCategory.OST_PipeCurves] = ElementGroup.PipeSegments,
-                    [BuiltInCategory.OST_DuctInsulations] = ElementGroup.DuctInsulations,
-                    [BuiltInCategory.OST_PipeFitting] = ElementGroup.PipeFittings,
-                    [BuiltInCategory.OST_PipeAccessory] = ElementGroup.PipeAccessories,
-                    [BuiltInCategory.OST_PipeInsulations] = ElementGroup.PipeInsulations,
-                    [BuiltInCategory.OST_GenericModel] = ElementGroup.GenericModels
+                    [BuiltInCategory.OST_PipeCurves] = ElementGroup.Pipe,
+                    [BuiltInCategory.OST_DuctInsulations] = ElementGroup.DuctInsulation,
+                    [BuiltInCategory.OST_PipeFitting] = ElementGroup.PipeFitting,
+                    [BuiltInCategory.OST_PipeAccessory] = ElementGroup.PipeAccessory,
+                    [BuiltInCategory.OST_PipeInsulations] = ElementGroup.PipeInsulation,
+                    [BuiltInCategory.OST_GenericModel] = ElementGroup.GenericModel
                 };
 
             /// <summary>
@@ -292,17 +291,17 @@ namespace Galvoto.Revit.Pipeline
                 ElementGroup group,
                 bool? knownFabricationStraight = null) => group switch
                 {
-                    ElementGroup.Ducts => ClassifyDuct(element),
-                    ElementGroup.FabricationWeldlessStraights => ClassifyFabricationStraight(element, knownFabricationStraight),
-                    ElementGroup.FabricationWeldlessFittings => ClassifyFabricationFitting(element),
-                    ElementGroup.FlexDucts => ClassifyFlexDuct(element),
-                    ElementGroup.DuctFittings => ClassifyDuctFitting(element),
-                    ElementGroup.PipeFittings => ClassifyPipeFitting(element),
-                    ElementGroup.PipeSegments => ClassifyPipe(element),
-                    ElementGroup.PipeInsulations => ClassifyPipeInsulation(element),
-                    ElementGroup.DuctAccessories => ClassifyDuctAccessory(element),
+                    ElementGroup.Duct => ClassifyDuct(element),
+                    ElementGroup.FabricationDuct => ClassifyFabricationStraight(element, knownFabricationStraight),
+                    ElementGroup.FabricationDuctFitting => ClassifyFabricationFitting(element),
+                    ElementGroup.FlexDuct => ClassifyFlexDuct(element),
+                    ElementGroup.DuctFitting => ClassifyDuctFitting(element),
+                    ElementGroup.PipeFitting => ClassifyPipeFitting(element),
+                    ElementGroup.Pipe => ClassifyPipe(element),
+                    ElementGroup.PipeInsulation => ClassifyPipeInsulation(element),
+                    ElementGroup.DuctAccessory => ClassifyDuctAccessory(element),
                     ElementGroup.MechanicalEquipment => ClassifyMechanicalEquipment(element),
-                    ElementGroup.GenericModels => ClassifyGenericModel(element),
+                    ElementGroup.GenericModel => ClassifyGenericModel(element),
                     _ => null
                 };
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
+using Galvoto.Compute.Configuration;
 using Galvoto.Compute.Elements;
 using Galvoto.Compute.Pipeline;
 using Galvoto.Revit.Adapters.Geometry;
@@ -11,8 +12,7 @@ namespace Galvoto.Revit.Pipeline;
 public sealed partial class RevitDataBuilder
 {
     /// <summary>
-    /// Unlike fittings, the plan outline here is requested with requirePlanMetric set. The plan
-    /// orientation angle is passed as null.
+    /// The plan orientation angle is passed as null.
     /// </summary>
     private RawDuctAccessory BuildDuctAccessory(
         FamilyInstance accessory, string instanceName, string familyName, string typeName,
@@ -27,7 +27,7 @@ public sealed partial class RevitDataBuilder
         // Accessories that are not point-based fall back to the model origin.
         var location = (accessory.Location as LocationPoint)?.Point ?? XYZ.Zero;
         var boundingBox = GetElementBoundingBox(accessory, activeView);
-        var planOutline = ExtractPlanOutline(accessory, activeView, readCaches, requirePlanMetric: true);
+        var planOutline = ExtractPlanOutline(accessory, activeView, readCaches);
         var planLines = ExtractPlanLines(doc, accessory, activeView, viewScale, readCaches);
         var connectors = ConnectorExtractor.Extract(accessory.MEPModel?.ConnectorManager, accessory.Id);
 
@@ -43,7 +43,12 @@ public sealed partial class RevitDataBuilder
             null,
             planOutline,
             planLines,
-            mark);
+            mark)
+        {
+            SourceKind = DuctSourceKind.Standard,
+            DiagnosticItemCustomId = null,
+            DiagnosticAlias = null
+        };
     }
 
     private RawAirTerminal BuildAirTerminal(

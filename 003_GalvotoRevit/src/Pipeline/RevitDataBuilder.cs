@@ -6,9 +6,6 @@ using Galvoto.Compute.Logging;
 using Galvoto.Compute.Pipeline;
 using Galvoto.Compute.Placement;
 using Galvoto.Compute.Progress;
-using Galvoto.Compute.Tagging;
-using Galvoto.Compute.Units;
-using Galvoto.Compute.ViewFeatures;
 using Galvoto.Revit.Adapters.Geometry;
 using Galvoto.Revit.Adapters.Views;
 using Galvoto.Revit.Fabrication;
@@ -442,7 +439,7 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
                 {
                     // Loaded/visible semantic markers that cannot produce a
                     // useful tag payload must not enter CAD collisions.
-                    if (group is ElementGroup.GenericModel or ElementGroup.DemolishedMechanicalEquipment)
+                    if (group is ElementGroup.GenericModel)
                     {
                         Timed(
                             $"extract.tagging.{selectedTaggingGroup}",
@@ -458,8 +455,7 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
                                 viewContext.Scale,
                                 insulationByHostId,
                                 liningByHostId,
-                                readCaches,
-                                omitCollisionAfterTagSkip: true));
+                                readCaches));
                     }
                     else
                     {
@@ -525,14 +521,14 @@ public sealed partial class RevitDataBuilder : IRevitDataBuilder
         }
         else if (activeView is ViewPlan)
         {
-            // Plan views require the full union of drawn lines for each tagged element.
+            // Plan views read the kept drawing of the tagged elements first.
             AttachDrawnPlanLines(
                 doc,
                 activeView,
                 drawnTaggedElements,
                 viewContext.Scale,
                 taggingAccumulator,
-                requireFullUnion: true);
+                readKeptDrawing: true);
         }
 
         var bridgeTiming = AutoTagPerformanceDiagnosticsLogger.BeginTiming(

@@ -125,14 +125,9 @@ public sealed partial class RevitDataBuilder
         => connectors
             .Select(connector => connector with
             {
-                ElementId = ElementKey.Linked(linkInstanceId, connector.ElementId.ElementId),
-                Origin = ToLinkedHostPoint(toHost, connector.Origin),
-                PressureFlowCurve = connector.PressureFlowCurve is null
-                    ? null
-                    : ToLinkedHostPolyline(toHost, connector.PressureFlowCurve),
-                SourceElementId = connector.SourceElementId is null
-                    ? null
-                    : ElementKey.Linked(linkInstanceId, connector.SourceElementId.Value.ElementId)
+                ConnectedToElementIds = connector.ConnectedToElementIds
+                    .Select(id => ElementKey.Linked(linkInstanceId, id.ElementId)).ToArray(),
+                Origin = ToLinkedHostPoint(toHost, connector.Origin)
             }).ToArray();
 
     private static RawBoundingBox? ToLinkedHostBounds(RawBoundingBox? box, Transform toHost)
@@ -185,14 +180,9 @@ public sealed partial class RevitDataBuilder
             Connectors = source.Connectors?
                 .Select(connector => connector with
                 {
-                    ElementId = ElementKey.Linked(key.LinkInstanceId, connector.ElementId.ElementId),
-                    Origin = ToLinkedHostPoint(toHost, connector.Origin),
-                    PressureFlowCurve = connector.PressureFlowCurve is null
-                        ? null
-                        : ToLinkedHostPolyline(toHost, connector.PressureFlowCurve),
-                    SourceElementId = connector.SourceElementId is null
-                        ? null
-                        : ElementKey.Linked(key.LinkInstanceId, connector.SourceElementId.Value.ElementId)
+                    ConnectedToElementIds = connector.ConnectedToElementIds
+                        .Select(id => ElementKey.Linked(key.LinkInstanceId, id.ElementId)).ToArray(),
+                    Origin = ToLinkedHostPoint(toHost, connector.Origin)
                 }).ToArray(),
             SymbolicGraphics = ToLinkedSymbolicGraphics(source.SymbolicGraphics, toHost)
         };
@@ -354,30 +344,30 @@ public sealed partial class RevitDataBuilder
             InstanceName: instanceName,
             FamilyName: familyName,
             TypeName: typeName,
-            WidthMm: width.HasValue ? RevitUnitConverter.ToMm(width.Value) : null,
-            HeightMm: height.HasValue ? RevitUnitConverter.ToMm(height.Value) : null,
-            DiameterMm: diameter.HasValue ? RevitUnitConverter.ToMm(diameter.Value) : null,
-            LengthMm: RevitUnitConverter.ToMm(lengthFeet),
-            CenterElevationMm: tierElevationMm,
-            ZMinMm: tierElevationMm - effectiveDiameterMm / 2.0,
-            ZMaxMm: tierElevationMm + effectiveDiameterMm / 2.0,
+            Width: width.HasValue ? RevitUnitConverter.ToMm(width.Value) : null,
+            Height: height.HasValue ? RevitUnitConverter.ToMm(height.Value) : null,
+            Diameter: diameter.HasValue ? RevitUnitConverter.ToMm(diameter.Value) : null,
+            Length: RevitUnitConverter.ToMm(lengthFeet),
+            CenterElevation: tierElevationMm,
+            BottomElevation: tierElevationMm - effectiveDiameterMm / 2.0,
+            TopElevation: tierElevationMm + effectiveDiameterMm / 2.0,
             SystemAbbreviation: systemAbbreviation,
-            InsulationThicknessMm: insulationThicknessMm,
-            InsulationMaterial: insulationMaterial,
-            LiningThicknessMm: liningThicknessMm,
-            LiningMaterial: liningMaterial,
+            InsulationThickness: insulationThicknessMm,
+            InsulationTypeName: insulationMaterial,
+            LiningThickness: liningThicknessMm,
+            LiningTypeName: liningMaterial,
             Connectors: connectors,
             StartPoint: RevitUnitConverter.ToMmPoint(startPoint),
             EndPoint: RevitUnitConverter.ToMmPoint(endPoint),
             BoundingBox: RevitUnitConverter.ToMmBoundingBox(bb),
             PlanLines: planLines,
             SourceKind: DuctSourceKind.Standard,
-            IsAStraight: null,
-            IsATap: null,
-            IsBoughtOut: null,
-            ItemCustomId: null,
-            Alias: null,
-            RevitMark: revitMark);
+            IsFabricationStraight: null,
+            IsFabricationTap: null,
+            IsFabricationBoughtOut: null,
+            DiagnosticItemCustomId: null,
+            DiagnosticAlias: null,
+            Mark: revitMark);
     }
 
     private RawDuctSegment BuildFabricationDuctSegment(
@@ -418,34 +408,34 @@ public sealed partial class RevitDataBuilder
             InstanceName: instanceName,
             FamilyName: familyName,
             TypeName: typeName,
-            WidthMm: dimensions.WidthMm,
-            HeightMm: dimensions.HeightMm,
-            DiameterMm: dimensions.DiameterMm,
-            LengthMm: RevitUnitConverter.ToMm(part.CenterlineLength),
-            CenterElevationMm: tierElevationMm,
-            ZMinMm: tierElevationMm - effectiveDiameterMm / 2.0,
-            ZMaxMm: tierElevationMm + effectiveDiameterMm / 2.0,
+            Width: dimensions.WidthMm,
+            Height: dimensions.HeightMm,
+            Diameter: dimensions.DiameterMm,
+            Length: RevitUnitConverter.ToMm(part.CenterlineLength),
+            CenterElevation: tierElevationMm,
+            BottomElevation: tierElevationMm - effectiveDiameterMm / 2.0,
+            TopElevation: tierElevationMm + effectiveDiameterMm / 2.0,
             SystemAbbreviation: systemAbbreviation,
-            InsulationThicknessMm: part.HasInsulation
+            InsulationThickness: part.HasInsulation
                 ? RevitUnitConverter.ToMm(part.InsulationThickness)
                 : null,
-            InsulationMaterial: null,
-            LiningThicknessMm: part.HasLining
+            InsulationTypeName: null,
+            LiningThickness: part.HasLining
                 ? RevitUnitConverter.ToMm(part.LiningThickness)
                 : null,
-            LiningMaterial: null,
+            LiningTypeName: null,
             Connectors: connectors,
             StartPoint: RevitUnitConverter.ToMmPoint(location.Curve.GetEndPoint(0)),
             EndPoint: RevitUnitConverter.ToMmPoint(location.Curve.GetEndPoint(1)),
             BoundingBox: RevitUnitConverter.ToMmBoundingBox(bb),
             PlanLines: planLines,
             SourceKind: DuctSourceKind.Fabrication,
-            IsAStraight: part.IsAStraight(),
-            IsATap: part.IsATap(),
-            IsBoughtOut: part.IsBoughtOut,
-            ItemCustomId: part.ItemCustomId.ToString(),
-            Alias: part.Alias,
-            RevitMark: revitMark);
+            IsFabricationStraight: part.IsAStraight(),
+            IsFabricationTap: part.IsATap(),
+            IsFabricationBoughtOut: part.IsBoughtOut,
+            DiagnosticItemCustomId: part.ItemCustomId.ToString(),
+            DiagnosticAlias: part.Alias,
+            Mark: revitMark);
     }
 
     /// <summary>

@@ -63,15 +63,12 @@ internal static class TagHeadPositionResolver
         Vector2D visualRightAxis,
         Vector2D visualUpAxis)
     {
-        // The final view rotation turns only the measured offset. Offset distance is zero and
-        // leader repositioning is off so that nothing else shifts it.
+        // The final view rotation turns only the measured offset.
         Vector2D rotatedMeasuredOffset =
             TagAnchorOffsetTransform.ResolveWorldTagCenterToAnchorOffset(
                 measuredOffsetInViewFrame,
                 TagOrientation.AnyModelDirection,
-                finalViewRotationRadians,
-                tagOffsetDistance: 0.0,
-                repositionTagWithLeader: false);
+                finalViewRotationRadians);
 
         return ProjectViewFrameOffsetToModel(
             rotatedMeasuredOffset,

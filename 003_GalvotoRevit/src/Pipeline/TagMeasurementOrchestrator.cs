@@ -1,5 +1,6 @@
 using Autodesk.Revit.DB;
 using System.Runtime.CompilerServices;
+using Galvoto.Compute;
 using Galvoto.Compute.Configuration;
 using Galvoto.Compute.Elements;
 using Galvoto.Compute.Logging;
@@ -14,6 +15,7 @@ using Galvoto.Revit.Adapters.Geometry;
 using Galvoto.Revit.Configuration;
 using Galvoto.Revit.Pipeline.PipeLeaders;
 using Galvoto.Revit.Runtime;
+using TagOrientation = Galvoto.Compute.Placement.TagOrientation;
 
 namespace Galvoto.Revit.Pipeline;
 
@@ -57,7 +59,7 @@ public class TagMeasurementOrchestrator
                 doc,
                 resolvedTagAttempts.Values
                     .Where(attempt =>
-                        attempt.ElementGroup == ElementGroup.Pipes &&
+                        attempt.ElementGroup == ElementGroup.Pipe &&
                         attempt.AttemptedTagFamilyName != null &&
                         attempt.AttemptedTagTypeName != null)
                     .Select(attempt => symbolLookup.TryGetValue(
@@ -182,7 +184,7 @@ public class TagMeasurementOrchestrator
                     // model direction and has its rotation calibrated from the
                     // measured footprint.
                     var attemptOrientationCalibration =
-                        candidate.ElementGroup != ElementGroup.Pipes;
+                        candidate.ElementGroup != ElementGroup.Pipe;
                     var rawOrientation = attemptOrientationCalibration ? TagOrientation.AnyModelDirection : TagOrientation.Horizontal;
                     bool createdRawTag;
                     long? createdTagElementId;
@@ -195,11 +197,11 @@ public class TagMeasurementOrchestrator
                     }
                     if (createdRawTag && createdTagElementId.HasValue)
                     {
-                        if (candidate.ElementGroup == ElementGroup.Pipes)
+                        if (candidate.ElementGroup == ElementGroup.Pipe)
                         {
                             using (AutoTagPerformanceDiagnosticsLogger.BeginTiming("measure.raw-tags.pipe-extras"))
                             {
-                                if (model.PipeLeaderConvention == PipeLeaderConvention.CombDrawing)
+                                if (model.PipeLeaderConvention == PipeLeaderConvention.OneLeaderPerGroup)
                                 {
                                     // The reading-note type is resolved and prepared once per tag
                                     // type. Later candidates of the same type reuse it.
@@ -579,7 +581,7 @@ public class TagMeasurementOrchestrator
                 : doc.GetElement(view.ViewTemplateId)?.Name ?? "unresolved";
             Trail.Checkpoint(
                 "Measure.MissingFootprint.View",
-                FormattableString.Invariant(
+                string.Concat(
                     $"count={missingFootprintReasons.Count} view={view.Id.GetIdValue()} template='{templateName}'" +
                     $" annotationsHidden={view.AreAnnotationCategoriesHidden} tempHideIsolate={view.IsTemporaryHideIsolateActive()}" +
                     $" filters={view.GetFilters().Count} cropActive={view.CropBoxActive}"));
@@ -607,7 +609,7 @@ public class TagMeasurementOrchestrator
                 var firstReason = missingFootprintReasons[group.First().Candidate.Id];
                 Trail.Checkpoint(
                     "Measure.MissingFootprint",
-                    FormattableString.Invariant(
+                    string.Concat(
                         $"family='{group.Key.AttemptedTagFamilyName}' type='{group.Key.AttemptedTagTypeName}'" +
                         $" count={group.Count()} category='{category?.Name}' categoryHidden={categoryHidden}" +
                         $" elementHidden={tags.Count(tag => tag is not null && tag.IsHidden(view))} gone={tags.Count(tag => tag is null)}" +

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Galvoto.Compute;
 using Galvoto.Compute.Configuration;
 using Galvoto.Compute.Pipeline;
 using Galvoto.Compute.Placement;
@@ -109,7 +110,7 @@ public sealed class TagMeasurementResult
     /// Candidate ids are compared ordinally, so ids that differ only by case are distinct entries.
     /// </summary>
     public IReadOnlySet<string> MissingFootprintCandidateIds { get; init; }
-        = new HashSet<string>(StringComparer.Ordinal);
+        = ReadOnlySetHelper.Create(new HashSet<string>(StringComparer.Ordinal));
 
     /// <summary>
     /// Keys are candidate ids compared ordinally, with the reason text as the value.
@@ -121,5 +122,5 @@ public sealed class TagMeasurementResult
     /// Ordinal comparison, matching the other candidate-id sets in this result.
     /// </summary>
     public IReadOnlySet<string> UnresolvedRenderedTagCandidateIds { get; init; }
-        = new HashSet<string>(StringComparer.Ordinal);
+        = ReadOnlySetHelper.Create(new HashSet<string>(StringComparer.Ordinal));
 }

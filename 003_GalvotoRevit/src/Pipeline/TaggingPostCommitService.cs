@@ -176,7 +176,7 @@ internal static class TaggingPostCommitService
         var settings = GlobalPlacementSettings.FromConfig(
             context.Config.AutoTagMapping?.GlobalPlacementSettings,
             context.View.Scale,
-            LeaderAttachmentSides.Left);
+            LeaderAttachmentSides.LeftRightOnly);
         // Debug zones are drawn after the review launch is queued, which waits for Revit to go
         // idle.
         if (settings.DebugDrawZones)
@@ -265,7 +265,7 @@ internal static class TaggingPostCommitService
         TaggingReviewModel reviewModel)
     {
         // The phase timer wraps the error path too, so a failed launch is still timed.
-        using var _ = PipelineStopwatch.BeginPhase(PhaseKind.TagPostRevitApply);
+        using var _ = PipelineStopwatch.BeginPhase(PhaseKind.ReviewBuild);
         try
         {
             // Both host ids and the related and intersected keys are gathered, duplicates
@@ -294,7 +294,7 @@ internal static class TaggingPostCommitService
                 reviewModel,
                 source,
                 revitWindowHandle,
-                onShown: AutoTagLiveProgress.MarkReviewShown);
+                onScreen: AutoTagLiveProgress.MarkReviewShown);
         }
         catch (Exception ex)
         {

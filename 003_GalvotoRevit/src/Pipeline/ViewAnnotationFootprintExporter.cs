@@ -85,7 +85,7 @@ internal static class ViewAnnotationFootprintExporter
         // through.
         try
         {
-            var markerHeadBatch = ViewMarkerHeadFootprintExporter.BuildMeasurements(view, markerIds, markerContext, stopwatch, progress, allowStoredDrawings: false);
+            var markerHeadBatch = ViewMarkerHeadFootprintExporter.BuildMeasurements(view, markerIds, markerContext, stopwatch, progress, coordinatesAreDrawingMillimetres: false);
             markerObstacles = BuildMarkerObstacles(markerHeadBatch.Footprints, progress);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
@@ -128,12 +128,12 @@ internal static class ViewAnnotationFootprintExporter
                 markerIds,
                 markers,
                 System.Diagnostics.Stopwatch.StartNew(),
-                allowStoredDrawings: drawingFrame != null);
+                coordinatesAreDrawingMillimetres: drawingFrame != null);
             return BuildMarkerObstacles(
                 batch.Footprints,
                 coordinateSpace: drawingFrame == null
-                    ? PlacementObstacleCoordinateSpace.ModelMillimeters
-                    : PlacementObstacleCoordinateSpace.ViewDrawingMillimeters);
+                    ? PlacementObstacleCoordinateSpace.TaggerMillimeters
+                    : PlacementObstacleCoordinateSpace.DrawingXy);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -144,7 +144,7 @@ internal static class ViewAnnotationFootprintExporter
     internal static IReadOnlyList<RawViewObstacle> BuildMarkerObstacles(
         IReadOnlyDictionary<ElementId, ViewMarkerHeadFootprint> footprints,
         AnnotationScanProgress? progress = null,
-        PlacementObstacleCoordinateSpace coordinateSpace = PlacementObstacleCoordinateSpace.ModelMillimeters)
+        PlacementObstacleCoordinateSpace coordinateSpace = PlacementObstacleCoordinateSpace.TaggerMillimeters)
     {
         var markerObstacles = new List<RawViewObstacle>();
         foreach (var (id, footprint) in footprints)

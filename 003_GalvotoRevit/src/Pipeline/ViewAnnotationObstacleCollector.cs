@@ -30,8 +30,8 @@ internal static class ViewAnnotationObstacleCollector
         // This must agree with ProjectPoint, which projects into the drawing pane only when a
         // frame is given.
         var coordinateSpace = drawingFrame == null
-            ? PlacementObstacleCoordinateSpace.ViewModelMm2
-            : PlacementObstacleCoordinateSpace.ViewDrawingPane2;
+            ? PlacementObstacleCoordinateSpace.TaggerMillimeters
+            : PlacementObstacleCoordinateSpace.DrawingXy;
 
         // Null when the stored drawings are absent or unreadable; elements then fall back
         // to their bounding boxes.
@@ -168,7 +168,7 @@ internal static class ViewAnnotationObstacleCollector
                     box,
                     sourceView.Scale > 0 ? sourceView.Scale : hostViewScale,
                     lineThicknessMm,
-                    PlacementObstacleCoordinateSpace.ViewModelMm2,
+                    PlacementObstacleCoordinateSpace.TaggerMillimeters,
                     drawingFrame: null,
                     toHost,
                     reader,
@@ -203,7 +203,7 @@ internal static class ViewAnnotationObstacleCollector
                     sourceView,
                     box,
                     lineThicknessMm,
-                    PlacementObstacleCoordinateSpace.ViewModelMm2,
+                    PlacementObstacleCoordinateSpace.TaggerMillimeters,
                     drawingFrame: null,
                     toHost,
                     reader);

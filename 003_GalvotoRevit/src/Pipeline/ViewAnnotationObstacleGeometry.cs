@@ -76,7 +76,7 @@ internal static class ViewAnnotationObstacleGeometry
         {
             var polygon = convexPolygons[i];
             result.Add(new RawViewObstacle(
-                elementId, kind, BuildBoundingBox(polygon, lines: null), lines: null, polygon)
+                elementId, kind, BuildBoundingBox(polygon, lines: null), BlockingLines: null, polygon)
             { CoordinateSpace = coordinateSpace });
         }
 

@@ -46,13 +46,13 @@ namespace Galvoto.Revit.Telemetry
                 // With no open document, the document and view are passed as null.
                 UIDocument? uiDocument = commandData.Application.ActiveUIDocument;
                 reporter.RecordError(
-                    kind: "error",
+                    severity: "error",
                     exception,
                     pipelineStage: pipelineStage,
                     application: commandData.Application,
                     document: uiDocument?.Document,
                     view: uiDocument?.ActiveView,
-                    settings: settings);
+                    config: settings);
             }
             catch (Exception)
             {

@@ -16,7 +16,8 @@ namespace Galvoto.Revit.Telemetry;
 public sealed class GlobalExceptionReporter : IDisposable
 {
     private readonly RevitTelemetryReporter _telemetryReporter;
-    private Application? _subscribedApplication;
+    /// <summary>The WPF Application subscribed to, kept as object so the class loads where WPF is absent.</summary>
+    private object? _subscribedApplication;
     private int _installed;
 
     public GlobalExceptionReporter(RevitTelemetryReporter telemetryReporter)
@@ -38,12 +39,26 @@ public sealed class GlobalExceptionReporter : IDisposable
 
         // With no WPF Application, dispatcher failures are not hooked. The instance is stored so
         // Dispose detaches from the same object it subscribed to.
+        try
+        {
+            _subscribedApplication = SubscribeDispatcher();
+        }
+        catch (Exception ex) when (ex is FileNotFoundException or TypeLoadException)
+        {
+            // No WPF in this runtime, so no WPF Application either.
+        }
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private object? SubscribeDispatcher()
+    {
         var application = Application.Current;
         if (application is not null)
         {
             application.DispatcherUnhandledException += OnDispatcherUnhandledException;
-            _subscribedApplication = application;
         }
+
+        return application;
     }
 
     public void Dispose()
@@ -60,9 +75,15 @@ public sealed class GlobalExceptionReporter : IDisposable
 
         if (_subscribedApplication is not null)
         {
-            _subscribedApplication.DispatcherUnhandledException -= OnDispatcherUnhandledException;
+            UnsubscribeDispatcher();
             _subscribedApplication = null;
         }
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UnsubscribeDispatcher()
+    {
+        ((Application)_subscribedApplication!).DispatcherUnhandledException -= OnDispatcherUnhandledException;
     }
 
     private void OnUnhandledException(object sender, UnhandledExceptionEventArgs e)

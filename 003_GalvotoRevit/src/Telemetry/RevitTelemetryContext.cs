@@ -85,6 +85,7 @@ public static class RevitTelemetryContext
             return null;
         }
 
-        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value.Trim()))).ToLowerInvariant();
+        using var sha256 = SHA256.Create();
+        return BitConverter.ToString(sha256.ComputeHash(Encoding.UTF8.GetBytes(value.Trim()))).Replace("-", string.Empty).ToLowerInvariant();
     }
 }

@@ -9,6 +9,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Autodesk.Revit.DB;
 using Galvoto.Compute.Configuration;
+using Galvoto.Compute;
 using Galvoto.Compute.Configuration.Validation;
 using Galvoto.Revit.Adapters.Families;
 
@@ -80,7 +81,7 @@ public sealed class ProjectFactsReader
         // below is still called.
         var element = selectedGroups.Length == 0
             ? new Dictionary<ElementGroup, IReadOnlyList<ProjectElementType>>()
-            : _projectElementTypeReader.Read(selectedGroups, loadableOnly: true);
+            : _projectElementTypeReader.Read(selectedGroups);
 
         foreach (var group in selectedGroups)
         {
@@ -113,11 +114,11 @@ public sealed class ProjectFactsReader
 
         return new ProjectSnapshot(
             new ProjectFacts(
-                IsApplicableForValidation: true,
-                ElementFamilyNamesPerGroup: elementFamilyNamesPerGroup,
-                TagFamilyTypesPerGroup: tagFamilyTypesPerGroup,
-                LoadableFamilyNames: ReadOnlySetHelper.Create(loadedFamilies.LoadedFamilyNames),
-                AvailableTypes: ReadOnlySetHelper.Create(loadedFamilies.AvailableTypes)),
+                IsKnown: true,
+                ElementFamilyNamesByGroup: elementFamilyNamesPerGroup,
+                ElementFamilyTypesByGroup: tagFamilyTypesPerGroup,
+                LoadedTagFamilyNames: ReadOnlySetHelper.Create(loadedFamilies.LoadedFamilyNames),
+                LoadedTagFamilyTypes: ReadOnlySetHelper.Create(loadedFamilies.AvailableTypes)),
             elementTypesPerGroup,
             tagTypesPerGroup);
     }

@@ -17,8 +17,8 @@ public sealed class CategoryHalftoneRule
         string id,
         string displayName,
         BuiltInCategory parentCategory,
-        string subcategoryName,
-        bool halftone)
+        string subcategoryName = "",
+        bool halftone = false)
     {
         Id = id;
         DisplayName = displayName;

@@ -16,8 +16,8 @@ public sealed class CategoryVisibilityRule
         string id,
         string displayName,
         BuiltInCategory parentCategory,
-        string subcategoryName,
-        bool hidden)
+        string subcategoryName = "",
+        bool hidden = false)
     {
         Id = id;
         DisplayName = displayName;

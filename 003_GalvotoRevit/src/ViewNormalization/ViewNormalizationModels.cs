@@ -11,9 +11,7 @@ public enum ViewNormalizationRuleStatus
     /// Check also reports Changed for a change that is needed but not yet made.
     /// </summary>
     Changed,
-    /// <summary>
-    /// AlreadyCorrect and Changed take 0 and 1; no member has the value 2.
-    /// </summary>
+    BlockedByTemplate = 2,
     NotSupported = 3,
     Failed = 4
 }
@@ -32,7 +30,15 @@ public enum ViewNormalizationTargetKind
     CreateTemplate,
     ApplySelectedTemplate,
     CreateAndApplyTemplate,
-    Cancelled
+    Cancelled,
+    ActiveView,
+    Blocked,
+    GalvotoTemplate,
+    CreatedGalvotoTemplate,
+    ReusedGalvotoTemplate,
+    DuplicatedGalvotoTemplate,
+    DuplicatedExistingTemplate,
+    ExistingTemplateAlreadyCorrect
 }
 
 public sealed record ViewNormalizationTarget(

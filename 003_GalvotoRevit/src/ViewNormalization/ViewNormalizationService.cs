@@ -33,7 +33,7 @@ public sealed class ViewNormalizationService
         // Fixed rule list, evaluated in this order on every view or template.
         _visibilityRules =
         [
-            new("duct.center_line.hidden", "Ducts > Center line hidden", BuiltInCategory.OST_DuctCurves, "Center line", ChildVisible: true)
+            new("duct.center_line.hidden", "Ducts > Center line hidden", BuiltInCategory.OST_DuctCurves, "Center line", hidden: true)
         ];
     }
 

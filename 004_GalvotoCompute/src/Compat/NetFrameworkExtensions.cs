@@ -70,6 +70,9 @@ public static class NetFrameworkExtensions
     public static TValue GetValueOrDefault<TKey, TValue>(this Dictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue)
         => dictionary.TryGetValue(key, out var value) ? value : defaultValue;
 
+    public static TValue? GetValueOrDefault<TKey, TValue>(this IReadOnlyDictionary<TKey, TValue> dictionary, TKey key)
+        => dictionary.TryGetValue(key, out var value) ? value : default;
+
     public static string[] Split(this string text, char separator, StringSplitOptions options = StringSplitOptions.None)
         => text.Split(new[] { separator }, options);
 

@@ -1,7 +1,7 @@
 // net48 has no PriorityQueue<TElement, TPriority>; this is a binary min-heap with the members the code calls.
 namespace System.Collections.Generic;
 
-internal sealed class PriorityQueue<TElement, TPriority>
+public sealed class PriorityQueue<TElement, TPriority>
 {
     private readonly List<(TElement Element, TPriority Priority)> _heap = new();
     private readonly IComparer<TPriority> _comparer = Comparer<TPriority>.Default;
@@ -27,6 +27,20 @@ internal sealed class PriorityQueue<TElement, TPriority>
         if (_heap.Count == 0)
             throw new InvalidOperationException("Queue empty.");
         return _heap[0].Element;
+    }
+
+    public bool TryDequeue(out TElement element, out TPriority priority)
+    {
+        if (_heap.Count == 0)
+        {
+            element = default!;
+            priority = default!;
+            return false;
+        }
+
+        priority = _heap[0].Priority;
+        element = Dequeue();
+        return true;
     }
 
     public TElement Dequeue()

@@ -4,24 +4,6 @@ using Galvoto.Compute.Configuration;
 namespace Galvoto.Revit.Adapters.Families;
 
 /// <summary>
-/// Standard is the default source when a ProjectElementType gives none.
-/// </summary>
-public enum ProjectElementTypeSource
-{
-    Standard,
-    RuntimeSaved
-}
-
-/// <summary>
-/// Standard is the default source when a ProjectTagType gives none.
-/// </summary>
-public enum ProjectTagTypeSource
-{
-    Standard,
-    RuntimeSaved
-}
-
-/// <summary>
 /// Identifies a system family type by both its Revit family name and displayed type name,
 /// together with its share of active views.
 /// </summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
+using Galvoto.Compute;
 using Galvoto.Compute.Configuration;
 using Galvoto.Revit.Runtime;
 
@@ -96,7 +97,7 @@ public sealed class RevitLoadedFamilyReader : ILoadedFamilyReader
                 // sources under different groups.
                 ProjectTagTypeSource source = FabricationTypeNames.IsFabricationGroup(group)
                     ? ProjectTagTypeSource.Fabrication
-                    : ProjectTagTypeSource.Rpc;
+                    : ProjectTagTypeSource.Standard;
                 HashSet<ProjectTagType> groupTypes = tagTypes[group];
                 foreach (string typeName in loaded.TypeNames)
                 {

@@ -1,4 +1,5 @@
 using Autodesk.Revit.DB;
+using Galvoto.Compute;
 using Galvoto.Compute.Configuration;
 using Galvoto.Revit.Fabrication;
 using Galvoto.Revit.Runtime;
@@ -263,8 +264,8 @@ public sealed class RevitProjectElementTypeReader : IProjectElementTypeReader
 
         var rows = group switch
         {
-            ElementGroup.StraightDuctsFabrication => fabricationCensus!.Rows(true),
-            ElementGroup.FittingsFabrication or ElementGroup.AccessoriesFabrication =>
+            ElementGroup.FabricationDuct => fabricationCensus!.Rows(true),
+            ElementGroup.FabricationDuctFitting or ElementGroup.FabricationDuctAccessory =>
                 fabricationCensus!.Rows(false),
             _ => Array.Empty<FabricationRow>(),
         };
@@ -324,8 +325,8 @@ public sealed class RevitProjectElementTypeReader : IProjectElementTypeReader
 
         return new StandardTypeCensus(
             values,
-            typeIds,
-            standardCategories.Select(category => category.GetIdValue()).ToHashSet());
+            ReadOnlySetHelper.Create(typeIds),
+            ReadOnlySetHelper.Create(standardCategories.Select(category => category.GetIdValue()).ToHashSet()));
     }
 
     /// <summary>
@@ -351,33 +352,33 @@ public sealed class RevitProjectElementTypeReader : IProjectElementTypeReader
     {
         return group switch
         {
-            ElementGroup.StraightDuctsStandard =>
+            ElementGroup.Duct =>
                 [BuiltInCategory.OST_DuctCurves],
-            ElementGroup.StraightDuctsFabrication or
-            ElementGroup.FittingsFabrication or
-            ElementGroup.AccessoriesFabrication =>
+            ElementGroup.FabricationDuct or
+            ElementGroup.FabricationDuctFitting or
+            ElementGroup.FabricationDuctAccessory =>
                 [BuiltInCategory.OST_FabricationDuctwork],
-            ElementGroup.FlexDuctsStandard =>
+            ElementGroup.FlexDuct =>
                 [BuiltInCategory.OST_FlexDuctCurves],
-            ElementGroup.FittingsStandard =>
+            ElementGroup.DuctFitting =>
                 [BuiltInCategory.OST_DuctFitting],
-            ElementGroup.AccessoriesStandard =>
+            ElementGroup.DuctAccessory =>
                 [BuiltInCategory.OST_DuctAccessory],
-            ElementGroup.TerminalsStandard =>
+            ElementGroup.AirTerminal =>
                 [BuiltInCategory.OST_DuctTerminal],
-            ElementGroup.EquipmentStandard =>
+            ElementGroup.MechanicalEquipment =>
                 [BuiltInCategory.OST_MechanicalEquipment],
-            ElementGroup.GenericModelsStandard =>
+            ElementGroup.GenericModel =>
                 [BuiltInCategory.OST_GenericModel],
-            ElementGroup.InsulationStandard =>
+            ElementGroup.DuctInsulation =>
                 [BuiltInCategory.OST_DuctInsulations],
-            ElementGroup.StraightPipesStandard =>
+            ElementGroup.Pipe =>
                 [BuiltInCategory.OST_PipeCurves],
-            ElementGroup.FittingsPipesStandard =>
+            ElementGroup.PipeFitting =>
                 [BuiltInCategory.OST_PipeFitting],
-            ElementGroup.AccessoriesPipesStandard =>
+            ElementGroup.PipeAccessory =>
                 [BuiltInCategory.OST_PipeAccessory],
-            ElementGroup.InsulationPipesStandard =>
+            ElementGroup.PipeInsulation =>
                 [BuiltInCategory.OST_PipeInsulations],
             _ => Array.Empty<BuiltInCategory>()
         };
@@ -445,7 +446,7 @@ public sealed class RevitProjectElementTypeReader : IProjectElementTypeReader
         {
             if (fabricationIdentityContext is null ||
                 !fabricationIdentityContext.TryGetRegisteredPart(fabricationPart.Id, out var descriptor) ||
-                descriptor.IsStraight != (group == ElementGroup.StraightDuctsFabrication))
+                descriptor.IsStraight != (group == ElementGroup.FabricationDuct))
             {
                 // Empty names tell the caller to skip this element.
                 return (string.Empty, string.Empty, ProjectElementTypeSource.Fabrication);

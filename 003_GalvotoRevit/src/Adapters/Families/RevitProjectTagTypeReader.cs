@@ -45,20 +45,19 @@ public sealed class RevitProjectTagTypeReader : IProjectTagTypeReader
     {
         return group switch
         {
-            ElementGroup.Ducts => [BuiltInCategory.OST_DuctTags],
-            ElementGroup.FabricationDuctwork => [BuiltInCategory.OST_FabricationDuctworkTags],
-            ElementGroup.FabricationDuctFittings => [BuiltInCategory.OST_FabricationDuctworkTags],
-            ElementGroup.FabricationDuctAccessories => [BuiltInCategory.OST_FabricationDuctworkTags],
-            ElementGroup.FlexDucts => [BuiltInCategory.OST_FlexDuctTags],
-            ElementGroup.DuctFittings => [BuiltInCategory.OST_DuctFittingTags],
-            ElementGroup.DuctAccessories => [BuiltInCategory.OST_DuctAccessoryTags],
-            ElementGroup.AirTerminals => [BuiltInCategory.OST_DuctTerminalTags],
-            ElementGroup.PlumbingFixtures => [BuiltInCategory.OST_PlumbingFixtureTags],
+            ElementGroup.Duct => [BuiltInCategory.OST_DuctTags],
+            ElementGroup.FabricationDuct => [BuiltInCategory.OST_FabricationDuctworkTags],
+            ElementGroup.FabricationDuctFitting => [BuiltInCategory.OST_FabricationDuctworkTags],
+            ElementGroup.FabricationDuctAccessory => [BuiltInCategory.OST_FabricationDuctworkTags],
+            ElementGroup.FlexDuct => [BuiltInCategory.OST_FlexDuctTags],
+            ElementGroup.DuctFitting => [BuiltInCategory.OST_DuctFittingTags],
+            ElementGroup.DuctAccessory => [BuiltInCategory.OST_DuctAccessoryTags],
+            ElementGroup.AirTerminal => [BuiltInCategory.OST_DuctTerminalTags],
             ElementGroup.MechanicalEquipment => [BuiltInCategory.OST_MechanicalEquipmentTags],
             ElementGroup.DuctInsulation => [BuiltInCategory.OST_DuctInsulationsTags],
-            ElementGroup.Pipes => [BuiltInCategory.OST_PipeTags],
-            ElementGroup.PipeFittings => [BuiltInCategory.OST_PipeFittingTags],
-            ElementGroup.PipeAccessories => [BuiltInCategory.OST_PipeAccessoryTags],
+            ElementGroup.Pipe => [BuiltInCategory.OST_PipeTags],
+            ElementGroup.PipeFitting => [BuiltInCategory.OST_PipeFittingTags],
+            ElementGroup.PipeAccessory => [BuiltInCategory.OST_PipeAccessoryTags],
             ElementGroup.PipeInsulation => [BuiltInCategory.OST_PipeInsulationsTags],
             _ => []
         };

@@ -14,18 +14,18 @@ public static class RevitUnitConverter
     private const double FeetPerMillimetre = 1.0 / 304.8;
 
     /// <summary>Convert a scalar from decimal feet (Revit API) to millimetres.</summary>
-    public static double ToMm(double decimalFeet) => decimalFeet / FeetPerMillimetre;
+    public static double ToMm(this double decimalFeet) => decimalFeet / FeetPerMillimetre;
 
     /// <summary>Convert millimetres to decimal feet for Revit API calls (e.g. SetRadius).</summary>
     public static double ToInternalLength(double mm) =>
         UnitUtils.ConvertToInternalUnits(mm, UnitTypeId.Millimeters);
 
     /// <summary>Convert an (x, y, z) triple from decimal feet to millimetres.</summary>
-    public static RawPoint ToMmPoint(XYZ pt) =>
+    public static RawPoint ToMmPoint(this XYZ pt) =>
         new(ToMm(pt.X), ToMm(pt.Y), ToMm(pt.Z));
 
     /// <summary>Convert a Revit bounding box from decimal feet to millimetres.</summary>
-    public static RawBoundingBox? ToMmBoundingBox(BoundingBoxXYZ? bbox) =>
+    public static RawBoundingBox? ToMmBoundingBox(this BoundingBoxXYZ? bbox) =>
         bbox == null ? null : new RawBoundingBox(ToMmPoint(bbox.Min), ToMmPoint(bbox.Max));
 
     /// <summary>Convert a flow value stored in cubic-feet-per-second internally to litres per second.</summary>

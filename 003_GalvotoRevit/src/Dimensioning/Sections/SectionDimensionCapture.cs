@@ -94,7 +94,7 @@ namespace Galvoto.Revit.Dimensioning.Sections
 
                 var wants = kind.Value == SectionElementKind.Equipment
                     ? types.HasFlag(DimensionElementTypes.Equipment)
-                    : types.HasFlag(DimensionElementTypes.Duct);
+                    : types.HasFlag(DimensionElementTypes.Ducts);
                 // When a selection is given it alone decides, and the type flags are ignored.
                 // Unselected elements still stay in the element list.
                 if (selection_ids is null ? wants : selection_ids.Contains(elementId))
@@ -218,7 +218,7 @@ namespace Galvoto.Revit.Dimensioning.Sections
                 // For a round duct the underside is the projected height of the centreline at the
                 // run's midpoint. It spans the whole drawn outline width.
                 var middle = DrawingSpaceObstacleProjection.ProjectModelFeet(line.Evaluate(0.5, true), frame);
-                return [new SectionUnderside(outline.MinX, outline.MaxX, middle.Y, SectionReferenceTarget.RunMiddle)];
+                return [new SectionUnderside(outline.MinX, outline.MaxX, middle.Y, SectionReferenceTarget.Centreline)];
             }
             if (shape != ConnectorProfileType.Rectangular)
                 return [];
@@ -232,10 +232,10 @@ namespace Galvoto.Revit.Dimensioning.Sections
             var part = (fitting.MEPModel as MechanicalFitting)?.PartType ?? (PartType)(-1);
             return part switch
             {
-                (PartType)13 => SectionFittingPart.Tee,
-                (PartType)7 => SectionFittingPart.Elbow,
+                (PartType)13 => SectionFittingPart.Union,
+                (PartType)7 => SectionFittingPart.Transition,
                 (PartType)6 or (PartType)8 or (PartType)10 or (PartType)11 or (PartType)21
-                    or (PartType)22 or (PartType)24 or (PartType)25 or (PartType)26 => SectionFittingPart.Straight,
+                    or (PartType)22 or (PartType)24 or (PartType)25 or (PartType)26 => SectionFittingPart.Branch,
                 _ => SectionFittingPart.Other,
             };
         }

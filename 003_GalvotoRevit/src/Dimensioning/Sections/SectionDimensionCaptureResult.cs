@@ -2,7 +2,6 @@ using Autodesk.Revit.DB;
 using Galvoto.Compute.Dimensioning;
 using Galvoto.Compute.Placement;
 using Galvoto.Compute.Placement.Math;
-using Galvoto.Revit.Adapters.Context;
 using Galvoto.Revit.Adapters.Geometry;
 
 namespace Galvoto.Revit.Dimensioning.Sections;

@@ -6,7 +6,6 @@ using Galvoto.Compute.Dimensioning;
 using Galvoto.Compute.Logging;
 using Galvoto.Compute.Pipeline;
 using Galvoto.Compute.Progress;
-using Galvoto.Revit.Dimensioning.Annotation;
 using Galvoto.Revit.Pipeline;
 using Galvoto.Revit.Runtime;
 using System.Diagnostics;
@@ -55,7 +54,7 @@ internal static class SectionDimensionRunner
 		}
 
 		setStage("Capture");
-		AutoTagLiveProgress.OnPhaseBegin(PhaseKind.Data);
+		AutoTagLiveProgress.OnPhaseBegin(PhaseKind.ElementExtraction);
 		var capture = new SectionDimensionCapture(revitContext, fanClassifier).Capture(types, selection);
 		var captureMs = Lap();
 
@@ -78,24 +77,24 @@ internal static class SectionDimensionRunner
 		var settings = SectionDimensionPlanner.LayoutSettings(capture.ViewScale, textStyle, maximumExtensionMm);
 
 		setStage("Obstacles");
-		AutoTagLiveProgress.OnPhaseBegin(PhaseKind.Obstacles);
+		AutoTagLiveProgress.OnPhaseBegin(PhaseKind.ViewDrawing);
 		var obstacleProvider = new DimensionCapture(
 			revitContext, services.GetRequiredService<IRevitDataBuilder>(),
 			services.GetRequiredService<ICustomDataBuilder>(), configService);
 		var drawing = DimensionViewDrawing.Read(uiDocument.Document, view, capture.ViewFrame);
 		var obstacles = obstacleProvider.CaptureObstacles(
-			capture.ViewFrame, null, settings.Profile.TextHeightMm, drawing, DimensionAvoid.Default, new HashSet<Galvoto.Compute.Emz.EmzTrade>());
+			capture.ViewFrame, null, settings.Profile.TextHeightMm, drawing, DimensionAvoid.Default, new HashSet<Galvoto.Compute.Emz.EmzTrade>(), runLink: null);
 		var obstaclesMs = Lap();
 
 		setStage("Layout");
-		AutoTagLiveProgress.OnPhaseBegin(PhaseKind.LabelLayout);
+		AutoTagLiveProgress.OnPhaseBegin(PhaseKind.Placement);
 		var layout = DimensionLayoutPlanner.Plan(
 			new DimensionLayoutInput([.. plan.Runs.Select(run => run.Request)], obstacles, capture.CropMm, settings));
 		var unplaced = DimensionLayoutDiagnosis.Unplaced(layout);
 		var layoutMs = Lap();
 
 		setStage("Write");
-		AutoTagLiveProgress.OnPhaseBegin(PhaseKind.Geometry);
+		AutoTagLiveProgress.OnPhaseBegin(PhaseKind.WriteBack);
 		var attempts = new DimensionPlacementAttempts(layout, settings);
 		var outcomes = SectionDimensionWriter.Write(
 			uiDocument.Document, view, capture.ViewFrame, plan, attempts,

@@ -1,7 +1,5 @@
 using Autodesk.Revit.DB;
-using Galvoto.Compute.Abstractions;
 using Galvoto.Compute.Dimensioning;
-using Galvoto.Revit.Dimensioning.Annotation;
 using Galvoto.Compute.Elements;
 using Galvoto.Compute.Placement;
 using Galvoto.Compute.Placement.Math;
@@ -32,7 +30,7 @@ internal static class SectionDimensionWriter
 		var runsById = plan.Runs.ToDictionary(run => run.Request.RequestId, StringComparer.Ordinal);
 		return DimensionWriter.WriteBatch(
 			document, view, TransactionName, attempts,
-			rawViewCoordinates: true, lockCancelBeforeCommit,
+			commit: true, lockCancelBeforeCommit,
 			(type, font, request, candidate) => WriteOne(document, view, frame, type, font, attempts.Profile, runsById[request.RequestId], candidate));
 	}
 
@@ -56,7 +54,7 @@ internal static class SectionDimensionWriter
 		var levelReference = level.GetPlaneReference() ?? new Reference(level);
 		// An ItemBottom target references the whole element; other targets need a downward face
 		// found at the candidate's station.
-		var face = piece.Underside.Target == SectionReferenceTarget.ItemBottom
+		var face = piece.Underside.Target == SectionReferenceTarget.UndersideFace
 			? new(element)
 			: SectionFaceResolver.FindMatchingFace(element, view, frame, piece.Underside, candidate.StationMm);
 		if (face is null)
@@ -106,9 +104,9 @@ internal static class SectionDimensionWriter
 			// Deleting inside the open transaction keeps the rejected dimension out of the commit.
 			document.Delete(dimension.Id);
 			Galvoto.Compute.Logging.Logger.Warn($"SectionDimensionWriter: {run.Request.RequestId} element {piece.ElementId} → level {gridId}: {rejection}");
-			return WriteRejected(DimensionWriteStatus.ValidationRejected, retry: true, detail: rejection);
+			return WriteRejected(DimensionWriteStatus.ValidationFailed, retry: true, detail: rejection);
 		}
-		DimensionWriter.PlaceText(dimension, frame, DimensionFootprint.Of(candidate), profile, font, verticalValue: false);
+		DimensionWriter.PlaceText(dimension, frame, DimensionFootprint.Of(candidate), profile, font, showLeader: false);
 		// The tuple follows WriteRejected's order: status, dimension id, detail, then the final
 		// flag.
 		return (DimensionWriteStatus.Created, dimension.Id.GetIdValue(), null, true);

@@ -1,6 +1,5 @@
 using Autodesk.Revit.DB;
 using Galvoto.Compute.Dimensioning;
-using Galvoto.Compute.NamedValues;
 using Galvoto.Compute.Placement;
 using Galvoto.Compute.Placement.Math;
 

@@ -185,10 +185,7 @@ internal static class DebugRibbonMenu
             try
             {
                 if (TryQueue(_buttonId)) return;
-                System.Windows.MessageBox.Show(
-                    "Galvoto could not start that debug command. Try again when Revit is idle.",
-                    "Galvoto", System.Windows.MessageBoxButton.OK,
-                    System.Windows.MessageBoxImage.Warning);
+                ShowWarning("Galvoto could not start that debug command. Try again when Revit is idle.");
             }
             catch (Exception ex)
             {
@@ -253,8 +250,7 @@ internal static class DebugRibbonMenu
                 }
             }
             if (firstError is not null)
-                System.Windows.MessageBox.Show("Galvoto debug command failed: " + firstError, "Galvoto",
-                    System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+                ShowWarning("Galvoto debug command failed: " + firstError);
         }
 
         private void RunCommand(string buttonId, Autodesk.Revit.UI.UIApplication app)
@@ -393,6 +389,13 @@ internal static class DebugRibbonMenu
             public List<DebugMenuButton>? StackedButtons { get; set; }
         }
     }
+
+    /// <summary>
+    /// The menu's one WPF call, in its own method: where WPF is absent (Mono) only this call fails,
+    /// not the click and event handlers around it.
+    /// </summary>
+    private static void ShowWarning(string text) =>
+        System.Windows.MessageBox.Show(text, "Galvoto", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
 
     /// <summary>
     /// Checks run in order and the first match wins. For example, "Debug_PipeClassification" lands

@@ -238,7 +238,7 @@ internal static class ViewVisualsCache
     private static string Overrides(OverrideGraphicSettings? o)
     {
         if (o is null) return "";
-        const char c = ',';
+        const string c = ",";
         var s = string.Join(c,
             o.Halftone ? "H" : "",
             Rgb(o.ProjectionLineColor),
@@ -634,7 +634,7 @@ internal static class ViewVisualsCache
             {
                 var total = link.GetTotalTransform();
                 var linkedDoc = link.GetLinkDocument();
-                s = string.Join('|',
+                s = string.Join("|",
                     link.GetTypeId().GetIdValue().ToString(CultureInfo.InvariantCulture),
                     Xyz(total.Origin),
                     Xyz(total.BasisX),

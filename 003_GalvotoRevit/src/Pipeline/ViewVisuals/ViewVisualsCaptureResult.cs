@@ -1,8 +1,4 @@
 using Autodesk.Revit.DB;
-using Galvoto.LookupEngine.Primitives.Graphics;
-using Galvoto.Revit.Applications.Abstractions.Visualization;
-using Galvoto.Revit.Primitives.Graphics.Shared;
-using Galvoto.Revit.Registrants;
 using System.Collections.Generic;
 
 namespace Galvoto.Revit.Pipeline.ViewVisuals;

@@ -1,14 +1,5 @@
-using Galvoto.Compute.Abstractions.ValueObjects;
 using Autodesk.Revit.DB;
 using Microsoft.Extensions.DependencyInjection;
-using Galvoto.LookupEngine.Pretty.Imaging;
-using Galvoto.LookupEngine.Primitives.Graphics;
-using Galvoto.Revit.Applications.Abstractions.Visualization;
-using Galvoto.Revit.Contracts;
-using Galvoto.Revit.Primitives;
-using Galvoto.Revit.Primitives.Graphics;
-using Galvoto.Revit.Primitives.Graphics.Shared;
-using Galvoto.Revit.Registrants;
 using System.Collections.Generic;
 
 namespace Galvoto.Revit.Pipeline.ViewVisuals;

@@ -169,8 +169,8 @@ namespace Galvoto.Revit.UI.AutoDimension
                         ? new DimensionGridSource.Host()
                         : new DimensionGridSource.Link(GridLinkInstanceId))
                     : null,
-                !UseWalls ? WallMeasureTo.None : WallCenter ? WallMeasureTo.WallCenterLine : WallMeasureTo.WallFace,
-                !UseColumns ? ColumnMeasureTo.None : ColumnFace ? ColumnMeasureTo.ColumnFace : ColumnMeasureTo.ColumnCenterLine);
+                !UseWalls ? WallMeasureTo.Off : WallCenter ? WallMeasureTo.Centerline : WallMeasureTo.NearestFace,
+                !UseColumns ? ColumnMeasureTo.Off : ColumnFace ? ColumnMeasureTo.NearestFace : ColumnMeasureTo.Center);
 
         /// <summary>The categories the dimensions avoid, kept across runs.</summary>
         public bool AvoidMechanical { get; set; }

@@ -77,6 +77,8 @@ namespace Galvoto.Revit.UI.AutoDimension
 
         public bool HasValidationError => ValidationError != null;
 
+        public bool IsValid => !HasValidationError;
+
         // Accepted range: [0, 100 000] mm.
         internal static bool IsAccepted(int millimetres) => millimetres is >= 0 and <= LargestMm;
 

@@ -1,3 +1,4 @@
+using Galvoto.Compute;
 using Galvoto.Compute.Configuration;
 using Galvoto.Compute.Pipeline;
 using System;

@@ -9,37 +9,39 @@ namespace Galvoto.Revit.UI.ConfigEditor
     internal static class ConfigEditorMappingScope
     {
         /// <summary>
-        /// Despite the name, this includes pipe groups and Other. It must list the same groups that
-        /// IsHvacElementGroup accepts.
+        /// Despite the name, this includes pipe groups and generic models. IsHvacElementGroup
+        /// accepts exactly these.
         /// </summary>
         private static readonly ElementGroup[] HvacGroups =
         {
-            ElementGroup.Other,
-            ElementGroup.VerticalPipe,
-            ElementGroup.GenericPipe,
-            ElementGroup.SanitaryPipe,
-            ElementGroup.FireProtectionPipe,
-            ElementGroup.PlumbingPipe,
-            ElementGroup.SupplyDuct,
-            ElementGroup.ReturnDuct,
-            ElementGroup.ExhaustDuct,
-            ElementGroup.SmokeDuct,
+            ElementGroup.Duct,
+            ElementGroup.FabricationDuct,
+            ElementGroup.FabricationDuctFitting,
+            ElementGroup.FabricationDuctAccessory,
+            ElementGroup.FlexDuct,
+            ElementGroup.DuctFitting,
+            ElementGroup.DuctAccessory,
+            ElementGroup.AirTerminal,
+            ElementGroup.MechanicalEquipment,
+            ElementGroup.DuctInsulation,
+            ElementGroup.Pipe,
+            ElementGroup.PipeFitting,
+            ElementGroup.PipeAccessory,
+            ElementGroup.PipeInsulation,
+            ElementGroup.GenericModel,
         };
 
         /// <summary>
-        /// SmokeDuct can be shown and read but is never offered for generation.
+        /// Every HVAC group is offered for generation.
         /// </summary>
-        private static readonly ElementGroup[] HvacGenerateGroups = HvacGroups
-            .Where(group => group != ElementGroup.SmokeDuct)
-            .ToArray();
+        private static readonly ElementGroup[] HvacGenerateGroups = HvacGroups;
 
         private static readonly ElementGroup[] PipingGroups = EnumHelper.GetValues<ElementGroup>()
             .Where(IsPipingElementGroup)
             .ToArray();
 
         /// <summary>
-        /// Stormwater and gas pipe groups are added to the HVAC list. Distinct drops the second
-        /// copy of the fire-protection and plumbing groups, which both lists hold.
+        /// Distinct drops the second copy of the pipe groups, which both lists hold.
         /// </summary>
         private static readonly ElementGroup[] ProjectReadGroups = HvacGroups
             .Concat(PipingGroups)
@@ -94,29 +96,17 @@ namespace Galvoto.Revit.UI.ConfigEditor
             };
         }
 
-        /// <summary>
-        /// Keep in step with HvacGroups.
-        /// </summary>
         private static bool IsHvacElementGroup(ElementGroup group)
         {
-            return group is ElementGroup.Other
-                or ElementGroup.VerticalPipe
-                or ElementGroup.GenericPipe
-                or ElementGroup.SanitaryPipe
-                or ElementGroup.FireProtectionPipe
-                or ElementGroup.PlumbingPipe
-                or ElementGroup.SupplyDuct
-                or ElementGroup.ReturnDuct
-                or ElementGroup.ExhaustDuct
-                or ElementGroup.SmokeDuct;
+            return Array.IndexOf(HvacGroups, group) >= 0;
         }
 
         private static bool IsPipingElementGroup(ElementGroup group)
         {
-            return group is ElementGroup.FireProtectionPipe
-                or ElementGroup.StormPipe
-                or ElementGroup.GasPipe
-                or ElementGroup.PlumbingPipe;
+            return group is ElementGroup.Pipe
+                or ElementGroup.PipeFitting
+                or ElementGroup.PipeAccessory
+                or ElementGroup.PipeInsulation;
         }
 
         /// <summary>

@@ -1524,7 +1524,7 @@ public sealed class ConfigEditorViewModel : ObservableObject, IDisposable
         _startupBoosterProgressWindow = null;
         StartupBoosterLiveProgress.MarkRunEnded();
         progressWindow?.Dispose();
-        StartupBoosterLiveProgress.Reset();
+        StartupBoosterLiveProgress.Reset(enabled: false);
         // Dispose ends the run too; a disposed editor keeps its state.
         if (!_isDisposed)
         {
@@ -1594,10 +1594,10 @@ public sealed class ConfigEditorViewModel : ObservableObject, IDisposable
                 return null;
             }
             RibbonAccountButtonState.Refresh(_sessionManager);
-            // Progress is reset with its run total before the progress window opens, and the run
+            // Progress is reset and enabled before the progress window opens, and the run
             // is marked started only once the window exists. EndStartupBoosterRun undoes these
             // steps in reverse order.
-            StartupBoosterLiveProgress.Reset(resetRunTotal: true);
+            StartupBoosterLiveProgress.Reset(enabled: true);
             _startupBoosterProgressWindow = StartupBoosterProgressWindowSession.TryOpen(operation);
             StartupBoosterLiveProgress.MarkRunStarted();
 
@@ -1834,7 +1834,7 @@ public sealed class ConfigEditorViewModel : ObservableObject, IDisposable
                 StartupBoosterGenerationOutcomeKind.NothingMapped => StartupBoosterSummaryKind.NothingMapped,
                 StartupBoosterGenerationOutcomeKind.GeneratedNotSaved => StartupBoosterSummaryKind.GeneratedNotSaved,
                 StartupBoosterGenerationOutcomeKind.Failed => StartupBoosterSummaryKind.Failed,
-                _ => StartupBoosterSummaryKind.Generated
+                _ => StartupBoosterSummaryKind.Completed
             };
             var window = new StartupBoosterGenerationSummaryWindow(
                 kind,
@@ -1871,7 +1871,7 @@ public sealed class ConfigEditorViewModel : ObservableObject, IDisposable
         _elementSetupViewModel.ShowGenerationSummaryBanner(
             mappedCount,
             unclassified.TotalCount,
-            saved: !draftSaved);
+            draftUnsaved: !draftSaved);
         return new StartupBoosterGenerationOutcome(
             StartupBoosterGenerationOutcomeKind.Generated,
             mappedCount,

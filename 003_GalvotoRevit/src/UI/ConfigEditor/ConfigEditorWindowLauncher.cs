@@ -135,7 +135,7 @@ internal static class ConfigEditorWindowLauncher
                     project,
                     sessionManager,
                     authenticationGate,
-                    currentProjectMappingFailure: activeMappingFailure,
+                    activeMappingFailure: activeMappingFailure,
                     elementSetupPreviews: previews);
             }
             catch
@@ -173,14 +173,14 @@ internal static class ConfigEditorWindowLauncher
         {
             Logger.Error($"Configure Auto-Tag: reloading the configuration failed: {ex}");
             failure = new ConfigurationFileFailure(
-                ConfigurationFileFailureKind.ReadFailed,
+                ConfigurationFileFailureKind.Unreadable,
                 string.Empty,
                 "GalvoTo could not load its configuration.",
                 "Apply a preset in Configure Auto-Tag, or restart Revit and try again.");
         }
 
         // A missing mapping file counts as no failure. Only other failure kinds reach the editor.
-        return failure is { Kind: not ConfigurationFileFailureKind.NotFound }
+        return failure is { Kind: not ConfigurationFileFailureKind.Missing }
             ? failure
             : null;
     }

@@ -358,8 +358,8 @@ public sealed record DuctChangeTagsOption(DuctChangeTags Value, string Label)
 	/// <summary>Every choice, in the order the dialog shows them.</summary>
 	public static IReadOnlyList<DuctChangeTagsOption> All { get; } =
 	[
-		new(DuctChangeTags.None, "Don't tag"),
-		new(DuctChangeTags.TagAfter, "Tag after"),
-		new(DuctChangeTags.TagBeforeAndAfter, "Tag before and after")
+		new(DuctChangeTags.Off, "Don't tag"),
+		new(DuctChangeTags.After, "Tag after"),
+		new(DuctChangeTags.BeforeAndAfter, "Tag before and after")
 	];
 }

@@ -1,13 +1,10 @@
 using System.Windows;
 using Galvoto.Compute;
 using Galvoto.Compute.Configuration;
-using Galvoto.Revit.Catalog;
 using Galvoto.Revit.Adapters.Families;
-using Galvoto.Revit.Mapping;
 using Galvoto.Revit.UI.ConfigEditor.Previews;
 using Galvoto.Revit.Validation;
 using MessageBox = System.Windows.MessageBox;
-using Galvoto.Revit.UI.Shared;
 
 namespace Galvoto.Revit.UI.ConfigEditor;
 
@@ -54,7 +51,7 @@ public sealed partial class ElementSetupViewModel : ObservableObject
         // Except also drops duplicates, and the result is sorted ordinally.
         return expanded.Contains("*")
             ? expanded
-            : expanded.Except(removed, StringComparer.Ordinal).Order(StringComparer.Ordinal).ToArray();
+            : expanded.Except(removed, StringComparer.Ordinal).OrderBy(name => name, StringComparer.Ordinal).ToArray();
     }
 
     private IReadOnlyList<ElementFamilyTypeOptionViewModel> ProjectTypeOptions(string groupName, string familyName)

@@ -4,16 +4,9 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using Galvoto.Compute.Configuration;
 using Galvoto.Compute.Configuration.Validation;
-using Galvoto.Compute.Placement.Clearance;
 using Galvoto.Compute.Placement.PipeLeaders;
 using Galvoto.Revit.Adapters.Families;
-using Galvoto.Revit.Abstractions.LookupEngine;
 using Galvoto.Revit.Configuration;
-using Galvoto.Revit.Infrastructure.ElementSetup;
-using Galvoto.Revit.Placement.Context;
-using Galvoto.Revit.Services.Loading;
-using Galvoto.Revit.Services.Placement;
-using Galvoto.Revit.UI.ConfigEditor.Issues;
 
 namespace Galvoto.Revit.UI.ConfigEditor;
 
@@ -98,7 +91,7 @@ public sealed partial class ElementSetupViewModel : ObservableObject
             new ElementFamilySelector(
                 new[] { new ElementFamilyTypes(familyName, new[] { typeName }) },
                 Array.Empty<PhysicalTagBindingJson>(),
-                selectorId: Guid.NewGuid().ToString()));
+                Id: Guid.NewGuid().ToString()));
     }
 
     private void LoadGroups(string? preferredGroupName = null, string? preferredInstanceName = null)
@@ -187,11 +180,11 @@ public sealed partial class ElementSetupViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Hides "Unclassified" only under OtherElements. An instance with that name in any other group
+    /// Hides "Unclassified" only under MechanicalEquipment. An instance with that name in any other group
     /// is still shown.
     /// </summary>
     private static bool ShouldShowCatalogInstance(ElementGroup group, string instanceName) =>
-        group != ElementGroup.OtherElements || !string.Equals(instanceName, "Unclassified", StringComparison.Ordinal);
+        group != ElementGroup.MechanicalEquipment || !string.Equals(instanceName, "Unclassified", StringComparison.Ordinal);
 
     public ObservableCollection<GroupNode> Groups { get; }
 
@@ -309,7 +302,7 @@ public sealed partial class ElementSetupViewModel : ObservableObject
     {
         // The names are sorted ordinally so the note text does not depend on registry order.
         string[] supportedTags = InstanceBehaviorRegistry
-            .GetSupportedContentTypes(group, instanceName, PipeFlow.Straight)
+            .GetSupportedContentTypes(group, instanceName, PipeFlow.Pressurized)
             .Select(CatalogDisplayNames.ForContentType)
             .OrderBy(name => name, StringComparer.Ordinal)
             .ToArray();
@@ -375,7 +368,7 @@ public sealed partial class ElementSetupViewModel : ObservableObject
     }
 
     public bool IsEmzPlacement => _config is not null &&
-                                  PlacementStylePolicy.Resolve(_config) == PlacementStyle.EMZ;
+                                  PlacementStylePolicy.Resolve(_config) == PlacementStyle.Emz;
 
     private void CommitDraftEdit(TagMappingConfiguration draft)
     {
@@ -454,7 +447,7 @@ public sealed partial class ElementSetupViewModel : ObservableObject
             : new MappingNodeId(groupName, instanceName, null, null, null);
         IReadOnlyList<Diagnostic> diagnostics = CurrentReport.Under(nodeId);
         // Blocking takes precedence over any number of warnings.
-        if (diagnostics.Any(diagnostic => diagnostic.Severity == ValidationSeverity.Blocking))
+        if (diagnostics.Any(diagnostic => diagnostic.Severity == ValidationSeverity.Error))
         {
             return SidebarIssueSeverity.Blocking;
         }

@@ -21,7 +21,7 @@ public sealed partial class ElementSetupViewModel : ObservableObject
         {
             // Only a true write acts; the false write from the radio being unchecked is ignored,
             // so the other button's selection decides.
-            if (value) SetPlacementStyle(PlacementStyle.StandardUnitElement);
+            if (value) SetPlacementStyle(PlacementStyle.Standard);
         }
     }
 
@@ -30,7 +30,7 @@ public sealed partial class ElementSetupViewModel : ObservableObject
         get => IsEmzPlacement;
         set
         {
-            if (value) SetPlacementStyle(PlacementStyle.EmzUnitElement);
+            if (value) SetPlacementStyle(PlacementStyle.Emz);
         }
     }
 

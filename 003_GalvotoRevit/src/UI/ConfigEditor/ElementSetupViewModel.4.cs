@@ -5,7 +5,6 @@ using Galvoto.Revit.Adapters;
 using Galvoto.Compute;
 using Galvoto.Compute.Configuration;
 using Galvoto.Revit.Host.Abstractions;
-using Galvoto.LookupEngine.UI.Common;
 using Galvoto.Revit.UI.ConfigEditor.Previews;
 using Galvoto.Revit.Validation;
 using Galvoto.Revit.Adapters.Families;
@@ -356,19 +355,20 @@ namespace Galvoto.Revit.UI.ConfigEditor
                 true,
                 HasUnusedFamilyTypeOption,
                 false,
-                group == ElementGroup.Combustible,
+                group == ElementGroup.Pipe,
                 PipeFlowValue.Parse(selector.PipeFlow),
                 IsEmzPlacement,
                 ResolveRowTypeLinesForDisplay(group, familyTypes, FamilyTypeOptions),
                 familyTypes.Length == 1 ? EnumerateConcreteTypeNamesForFamily(familyTypes[0].ElementFamilyName).Count : 0,
+                inlineIssueText: null,
                 setPipeFlow: SetFamilyPipeFlow,
                 setUseStandardPlacement: SetFamilyUseStandardPlacement,
                 setEnabled: SetFamilyEnabled,
                 selectFamily: family => SelectedFamily = family,
                 duplicateFamily: DuplicateFamily,
                 deleteFamily: DeleteFamily,
-                moveFamilyTo: MoveFamilyTo,
-                targetInstanceOptions: familyTypes.Length == 0
+                moveFamily: MoveFamilyTo,
+                targetInstances: familyTypes.Length == 0
                     ? GetTargetInstanceOptions()
                     : [.. GetTargetInstanceOptions(), new IgnoredMoveTarget()]);
             family.ReplaceContentTypes(BuildContentTypes(family));
@@ -485,7 +485,7 @@ namespace Galvoto.Revit.UI.ConfigEditor
                         typeName,
                         0,
                         0,
-                        referencedInProject: true)))
+                        isMissing: true)))
                 .DistinctBy(option => (option.FamilyName, option.TypeName))
                 .OrderBy(option => option.FamilyName, StringComparer.Ordinal)
                 .ThenBy(option => option.TypeName == "*" ? 0 : 1)

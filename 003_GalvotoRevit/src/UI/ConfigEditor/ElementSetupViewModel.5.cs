@@ -295,21 +295,21 @@ public sealed partial class ElementSetupViewModel : ObservableObject
         var settingsByContentType = BuildAtomicTriggerSettingsMap(selector);
         return selector.PhysicalTagBindings.SelectMany<PhysicalTagBindingJson, EditorBindingCard>(physicalBinding =>
         {
-            if (physicalBinding.ComponentTypes.Count > 0)
+            if (physicalBinding.CoveredContentTypes.Count > 0)
             {
                 return [new EditorBindingCard(
                     physicalBinding.Id,
                     physicalBinding.TagFamilyName,
                     physicalBinding.TagFamilyTypeName,
                     physicalBinding.IsEnabled,
-                    physicalBinding.ComponentTypes.Select(contentType =>
+                    physicalBinding.CoveredContentTypes.Select(contentType =>
                         new EditorCardContent(
                             contentType,
-                            settingsByContentType.GetValueOrDefault(contentType))).ToArray())];
+                            settingsByContentType.GetValueOrDefault(contentType))).ToArray())
+                    { AllowIncompleteTag = physicalBinding.AllowIncompleteTag == true }];
             }
 
-            var contentCards = physicalBinding.ContentTypeBindings
-                .Select(binding => binding.ContentType)
+            var contentCards = physicalBinding.CoveredContentTypes
                 .OrderBy(contentType => string.Equals(
                     contentType, DuctContentTypes.StraightDuct, StringComparison.OrdinalIgnoreCase) ? 0 : 1)
                 .ThenBy(contentType => contentType, StringComparer.Ordinal)
@@ -499,23 +499,14 @@ public sealed partial class ElementSetupViewModel : ObservableObject
         var physicalBindings = cards
             .Where(card => card.TagFamilyName.Length > 0 && card.TagFamilyTypeName.Length > 0)
             .Select(card => new PhysicalTagBindingJson(
+                card.BindingId,
                 card.ContentTypes.Select(content => content.ContentType).ToArray(),
                 card.TagFamilyName,
                 card.TagFamilyTypeName,
-                card.IsEnabled,
-                card.ContentTypes.Count > 1
-                    ? card.ContentTypes
-                        .Where(content => content.TriggerSettings is not null)
-                        .Select(content => new PhysicalTagBindingJson(
-                            [content.ContentType],
-                            card.TagFamilyName,
-                            card.TagFamilyTypeName,
-                            card.IsEnabled,
-                            TriggerSettings: content.TriggerSettings!))
-                        .ToArray()
-                    : null,
-                card.BindingMode,
-                card.Preference))
+                card.IsEnabled)
+            {
+                AllowIncompleteTag = card.AllowIncompleteTag ? true : null
+            })
             .ToArray();
 
         // Three sources write into this map in turn, each overwriting the one before. Existing
@@ -541,10 +532,10 @@ public sealed partial class ElementSetupViewModel : ObservableObject
                 settingsByContentType[contentType] = settings;
         }
 
-        // Only content types that PipeFlowSwitch supports are kept. An empty result is stored as
+        // Only known content type names are kept. An empty result is stored as
         // null rather than an empty array.
         var atomicSettings = settingsByContentType
-            .Where(item => PipeFlowSwitch.IsSupportedAtomicTriggerContent(item.Key))
+            .Where(item => Enum.TryParse<ContentType>(item.Key, true, out _))
             .Select(item => new AtomicContentTriggerSettingsJson(
                 item.Key,
                 item.Value))

@@ -8,16 +8,10 @@ using System.Windows;
 using ClosedXML.Excel;
 using Microsoft.Win32;
 using Galvoto.Compute.Configuration;
-using Galvoto.Compute.Configuration.Converters;
 using Galvoto.Compute.Configuration.Validation;
 using Galvoto.Revit.Adapters.Families;
-using Galvoto.Revit.Adapters.Registries;
-using Galvoto.Revit.Host.Abstractions.Interfaces;
 using Galvoto.Revit.Infrastructure;
-using Dcom = Galvoto.Revit.Dialogs.Reference;
 using Galvoto.Revit.UI.ConfigEditor.Validation;
-using Galvoto.Revit.UI.Wpf.Components;
-using Galvoto.Revit.UI.Wpf.Panels;
 
 namespace Galvoto.Revit.UI.ConfigEditor;
 
@@ -44,7 +38,7 @@ public sealed partial class ElementSetupViewModel : ObservableObject
             .SelectMany(EnumerateEditableContentBindings)
             .Where(binding => binding.IsActive && IsMissingTagFamilyType(binding, projectTagFamilyTypes))
             .Select(binding => new TagTypeOptionViewModel(
-                binding.TagFamilyName, binding.TagFamilyTypeName, IsMissing: true))
+                binding.TagFamilyName, binding.TagFamilyTypeName, isMissing: true))
             .DistinctBy(option => (option.TagFamilyName, option.TagTypeName))
             .OrderBy(option => option.TagFamilyName, StringComparer.Ordinal)
             .ThenBy(option => option.TagTypeName, StringComparer.Ordinal)
@@ -99,8 +93,8 @@ public sealed partial class ElementSetupViewModel : ObservableObject
         return contentTypeNames.Select(name =>
         {
             editableBindings.TryGetValue(name, out var editableBinding);
-            // Segment and tie rod groups are exempt for every content type. Duct and pipe fittings
-            // are exempt only for TopExtension and BottomExtension.
+            // Straight ducts and pipes take trigger settings for every content type. Duct and pipe
+            // fittings take them only for TopExtension and BottomExtension.
             return new ContentTypeViewModel(
                 family,
                 name,
@@ -108,12 +102,12 @@ public sealed partial class ElementSetupViewModel : ObservableObject
                 editableBinding,
                 orderedIndexByName[name],
                 editableBinding?.IsActive ?? false,
-                IsTemporarilyEnabled: false,
-                IsTemporaryRemovalLimitExempt: group is ElementGroup.DuctSegment or ElementGroup.PipeSegment or ElementGroup.TieRod ||
+                hasMissingTagType: false,
+                supportsBindingTriggerSettings: group is ElementGroup.Duct or ElementGroup.FabricationDuct or ElementGroup.Pipe ||
                                             (group is ElementGroup.DuctFitting or ElementGroup.PipeFitting &&
                                              name is "TopExtension" or "BottomExtension"),
-                InlineIssue: FindContentInlineIssue(family, name),
-                ToggleAction: ToggleContentType);
+                inlineIssue: FindContentInlineIssue(family, name),
+                toggleContentType: ToggleContentType);
         }).ToArray();
     }
 

@@ -10,11 +10,9 @@ using System.Windows.Input;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Galvoto.Compute.Configuration;
-using Galvoto.Compute.Checks;
 using Galvoto.Revit.Adapters.Families;
 using Galvoto.Revit.Infrastructure;
 using Galvoto.Revit.Validation;
-using Galvoto.Revit.UI.Common.Views;
 
 namespace Galvoto.Revit.UI.ConfigEditor;
 

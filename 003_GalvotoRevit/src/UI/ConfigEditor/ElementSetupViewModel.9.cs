@@ -5,12 +5,8 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
-using Galvoto.Client.Host;
 using Galvoto.Compute.Configuration;
-using Galvoto.Compute.Services;
 using Galvoto.Revit.Infrastructure;
-using Galvoto.Revit.Models;
-using Galvoto.Revit.Services;
 
 namespace Galvoto.Revit.UI.ConfigEditor;
 

@@ -6,7 +6,6 @@ using System.Windows.Threading;
 using Galvoto.Compute.Configuration;
 using Galvoto.Revit.Adapters.Families;
 using Galvoto.Revit.Infrastructure;
-using Galvoto.Revit.UI.Interop;
 
 namespace Galvoto.Revit.UI.ConfigEditor;
 
@@ -29,7 +28,7 @@ public sealed partial class ElementSetupViewModel
             .Where(instance => !string.Equals(instance.Name, currentName, StringComparison.Ordinal))
             .Where(instance => group == null
                 || InstanceBehaviorRegistry
-                    .GetSupportedContentTypes(group.Value, instance.Name, PipeFlow.Supply).Count > 0)
+                    .GetSupportedContentTypes(group.Value, instance.Name, PipeFlow.Pressurized).Count > 0)
             .Select(instance => new InstanceMoveTarget(instance.Name, instance.DisplayName))
             .ToList();
     }
@@ -144,10 +143,10 @@ public sealed partial class ElementSetupViewModel
         // With no runtime group, bindings pass through unfiltered.
         if (group == null || bindings.Count == 0) return bindings;
 
-        // PipeFlow.Supply matches the check in GetTargetInstanceOptions, so the offered targets
+        // PipeFlow.Pressurized matches the check in GetTargetInstanceOptions, so the offered targets
         // and the filtering agree.
         var supportedContent = Galvoto.Compute.Configuration.InstanceBehaviorRegistry
-            .GetSupportedContentTypes(group.Value, targetInstanceName, PipeFlow.Supply)
+            .GetSupportedContentTypes(group.Value, targetInstanceName, PipeFlow.Pressurized)
             .Select(ct => ct.ToString())
             .ToHashSet(StringComparer.Ordinal);
         // A target that supports no content for the group drops every binding.

@@ -559,9 +559,9 @@ namespace Galvoto.Revit.UI.ConfigEditor
         public ObservableCollection<ElementFamilyTypeOptionViewModel> IgnoredPickerOptions { get; } = new();
         private string _ignoredSearchText = string.Empty;
         /// <summary>
-        /// Keys are (family name, type name) pairs. Each set holds instance names.
+        /// Keys are (group name, family name) pairs. Each set holds type names.
         /// </summary>
-        private readonly Dictionary<(string FamilyName, string TypeName), HashSet<string>> _pendingIgnoredTypes = new();
+        private readonly Dictionary<(string GroupName, string FamilyName), HashSet<string>> _pendingIgnoredTypes = new();
         private readonly HashSet<(string FamilyName, string TypeName, string InstanceName)> _ignoredPickerKeptTypes = new();
         private CancellationTokenSource? _ignoredSearchDebounceCts;
         private bool _isIgnoredSelected;

@@ -145,12 +145,12 @@ public sealed class GlobalSettingsViewModel : ObservableObject, IProfilePickerHo
 
     public bool IsAllSidesSelected
     {
-        get => SelectedLeaderAttachmentSides == LeaderAttachmentSides.AllSides;
+        get => SelectedLeaderAttachmentSides == LeaderAttachmentSides.All;
         set
         {
             if (value)
             {
-                SelectedLeaderAttachmentSides = LeaderAttachmentSides.AllSides;
+                SelectedLeaderAttachmentSides = LeaderAttachmentSides.All;
             }
         }
     }

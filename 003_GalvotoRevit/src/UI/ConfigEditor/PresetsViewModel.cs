@@ -128,7 +128,7 @@ namespace Galvoto.Revit.UI.ConfigEditor
             // The two navigation commands above must already exist here. LoadPresets calls
             // NotifyUnreadablePresetNavigation, which casts and calls them, and a null there is
             // not caught by the InvalidOperationException handler.
-            LoadPresets(useOpenActiveConfigState: true, initialLibrary: initialLibrary);
+            LoadPresets(useOpenActiveConfigState: true, library: initialLibrary);
 
             _searchDebounce = new DispatcherTimer { Interval = SearchDebounceDelay };
             _searchDebounce.Tick += SearchDebounce_OnTick;
@@ -367,12 +367,12 @@ namespace Galvoto.Revit.UI.ConfigEditor
                         domain: preset.Domain,
                         isActive: isActive,
                         activeHealth: isActive ? openActiveConfigHealth : null,
-                        activate: ApplyPreset,
+                        applyPreset: ApplyPreset,
                         editSetup: EditSetup,
                         openIssues: OpenIssues,
                         editPreset: EditPreset,
                         exportPreset: ExportPreset,
-                        duplicateAs: DuplicatePreset,
+                        duplicatePreset: DuplicatePreset,
                         deletePreset: DeletePreset));
                 }
 
@@ -508,11 +508,11 @@ namespace Galvoto.Revit.UI.ConfigEditor
                 var projectIssues = _projectValidator(activeConfig);
                 var blockingCount = projectIssues.Count(
                     issue => issue.Severity == ConfigIssueSeverity.Blocking);
-                // A health built here never has needsAttention set; only the blocking count
+                // A health built here never has CannotRead set; only the blocking count
                 // varies.
                 return new ActiveConfigHealth(
-                    needsAttention: false,
-                    blockingCount: blockingCount);
+                    CannotRead: false,
+                    BlockingIssueCount: blockingCount);
             }
             catch (InvalidOperationException)
             {
@@ -639,8 +639,8 @@ namespace Galvoto.Revit.UI.ConfigEditor
                 // deleted depends on the active id.
                 RefreshDeleteEligibility();
                 preset.ActiveHealth = new ActiveConfigHealth(
-                    needsAttention: false,
-                    blockingCount: blockingCount);
+                    CannotRead: false,
+                    BlockingIssueCount: blockingCount);
 
                 _activePresetConfigChanged(preset.Id, preset.Name, presetSetup);
 

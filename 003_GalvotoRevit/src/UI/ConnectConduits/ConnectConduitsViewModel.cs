@@ -223,9 +223,9 @@ public sealed class ConnectConduitsViewModel : ObservableObject
     /// <summary>What the two conduits will be connected by.</summary>
     public string CaseTitle => _detection.Case switch
     {
-        JoinCase.Collinear => "In line",
-        JoinCase.TouchingLines => "Lines meet",
-        JoinCase.ParallelLines => "Parallel offset",
+        JoinCase.InLine => "In line",
+        JoinCase.LinesMeet => "Lines meet",
+        JoinCase.ParallelOffset => "Parallel offset",
         JoinCase.UTurn => "U-turn",
         JoinCase.Riser => "Riser",
         JoinCase.Kink => "Kink",
@@ -238,9 +238,9 @@ public sealed class ConnectConduitsViewModel : ObservableObject
     /// <summary>Why this shape.</summary>
     public string CaseDetail => _detection.Case switch
     {
-        JoinCase.Collinear => "Both conduits lie on one axis. They are extended to meet and joined with a coupling.",
-        JoinCase.TouchingLines => "The axes cross. One elbow sits on the crossing.",
-        JoinCase.ParallelLines => "Same heading, axes apart. Two equal elbows with a straight between them.",
+        JoinCase.InLine => "Both conduits lie on one axis. They are extended to meet and joined with a coupling.",
+        JoinCase.LinesMeet => "The axes cross. One elbow sits on the crossing.",
+        JoinCase.ParallelOffset => "Same heading, axes apart. Two equal elbows with a straight between them.",
         JoinCase.UTurn => "Opposite headings, axes apart. Two 90 degree elbows.",
         JoinCase.Riser => "One vertical and one horizontal conduit whose axes miss.",
         JoinCase.Kink => "Both horizontal with a new heading and a new elevation.",
@@ -255,7 +255,7 @@ public sealed class ConnectConduitsViewModel : ObservableObject
             List<string> notes = new();
             // A collinear join uses a coupling and has no elbow, so the fixed-radius note would
             // not apply.
-            if (!_sizing.RadiusIsSettable && _detection.Case != JoinCase.Collinear)
+            if (!_sizing.RadiusIsSettable && _detection.Case != JoinCase.InLine)
             {
                 notes.Add($"This elbow family has a fixed radius of {Mm(_sizing.MeasuredRadiusMm)}.");
             }
@@ -354,7 +354,7 @@ public sealed class ConnectConduitsViewModel : ObservableObject
     {
         // The radius can only be adjusted when the family allows it, and a collinear join has no
         // elbow to size.
-        if (_detection.Case != JoinCase.Collinear && _sizing.RadiusIsSettable)
+        if (_detection.Case != JoinCase.InLine && _sizing.RadiusIsSettable)
         {
             yield return Slider(
                 "Bend radius", JoinLimits.RadiusMm.Min, JoinLimits.RadiusMm.Max, 10, "mm",
@@ -406,10 +406,10 @@ public sealed class ConnectConduitsViewModel : ObservableObject
                     "Route",
                     new (string, KinkRoute)[]
                     {
-                        ("Climb with the turn", KinkRoute.SlopedPiece),
+                        ("Climb with the turn", KinkRoute.ClimbWithTurn),
                         ("Climb, then turn", KinkRoute.ClimbThenTurn),
                         ("Flat turn, then kink", KinkRoute.FlatTurnThenKink),
-                        ("Split the turn", KinkRoute.SplitTurn)
+                        ("Split the turn", KinkRoute.Split)
                     },
                     o => ((KinkOptions)o).Route,
                     (o, route) => (KinkOptions)o with { Route = route });
@@ -417,7 +417,7 @@ public sealed class ConnectConduitsViewModel : ObservableObject
                     "Slope", JoinLimits.KinkSlopeDeg.Min, JoinLimits.KinkSlopeDeg.Max, 0.5, "°",
                     o => ((KinkOptions)o).SlopeDeg,
                     (o, v) => (KinkOptions)o with { SlopeDeg = v },
-                    o => ((KinkOptions)o).Route != KinkRoute.SplitTurn);
+                    o => ((KinkOptions)o).Route != KinkRoute.Split);
                 yield return Slider(
                     "Setback from crossing", JoinLimits.KinkSetbackMm.Min, JoinLimits.KinkSetbackMm.Max, 50, "mm",
                     o => ((KinkOptions)o).SetbackMm,
@@ -425,7 +425,7 @@ public sealed class ConnectConduitsViewModel : ObservableObject
                     o =>
                     {
                         KinkRoute route = ((KinkOptions)o).Route;
-                        return route is KinkRoute.FlatTurnThenKink or KinkRoute.SplitTurn;
+                        return route is KinkRoute.FlatTurnThenKink or KinkRoute.Split;
                     });
                 break;
 

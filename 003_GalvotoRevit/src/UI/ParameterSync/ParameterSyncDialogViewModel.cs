@@ -927,7 +927,7 @@ public sealed class ParameterSyncDialogViewModel : ObservableObject, IParameterS
 
             // These are only the sections above this one, so the first section always gets no
             // claims.
-            var earlier = claims[..index];
+            var earlier = claims.Take(index).ToArray();
             var targetClaims = new Dictionary<string, int>(StringComparer.Ordinal);
             foreach (var stableKey in earlier.SelectMany(claim => claim.TargetStableKeys).Distinct(StringComparer.Ordinal))
             {

@@ -15,11 +15,11 @@ internal sealed class ProgressWindowProfile
     // shows that as a section too.
     private static (PhaseKind First, PhaseKind Last)[] TaggingSpans => new[]
     {
-        (PhaseKind.CollectTagInputs, PhaseKind.CollectTagInputs),
-        (PhaseKind.PrepareTagData, PhaseKind.CollectConnectors),
-        (PhaseKind.MeasureTags, PhaseKind.MeasureTags),
-        (PhaseKind.CalculateTagPositions, PhaseKind.CalculateTagPositions),
-        (PhaseKind.PlaceTags, PhaseKind.Skip),
+        (PhaseKind.ElementExtraction, PhaseKind.ElementExtraction),
+        (PhaseKind.PipelineTransform, PhaseKind.PreExistingTagScan),
+        (PhaseKind.Measurement, PhaseKind.Measurement),
+        (PhaseKind.Placement, PhaseKind.Placement),
+        (PhaseKind.WriteBack, PhaseKind.ReviewBuild),
     };
 
     public static ProgressWindowProfile AutoTag { get; } = ForTagging(
@@ -49,60 +49,60 @@ internal sealed class ProgressWindowProfile
     {
         var stageNames = new Dictionary<PhaseKind, string>
         {
-            [PhaseKind.DrawView] = "Drawing the view",
-            [PhaseKind.Initialize] = "Preparing...",
-            [PhaseKind.LoadSettings] = "Preparing...",
-            [PhaseKind.ResolveView] = "Preparing...",
-            [PhaseKind.CollectTagInputs] = "Reading elements",
-            [PhaseKind.PrepareTagData] = "Preparing data",
-            [PhaseKind.ReadExisting] = "Removing existing tags",
-            [PhaseKind.PrepareTags] = "Applying tag rules",
-            [PhaseKind.CollectConnectors] = "Reading drawing annotations",
-            [PhaseKind.MeasureTags] = "Measuring tags",
-            [PhaseKind.CalculateTagPositions] = "Calculating tag positions",
-            [PhaseKind.PlaceTags] = "Finishing tags",
-            [PhaseKind.Skip] = "Finishing tags",
+            [PhaseKind.ViewDrawing] = "Drawing the view",
+            [PhaseKind.ConfigLoad] = "Preparing...",
+            [PhaseKind.HealthCheck] = "Preparing...",
+            [PhaseKind.TagFamilyRepair] = "Preparing...",
+            [PhaseKind.ElementExtraction] = "Reading elements",
+            [PhaseKind.PipelineTransform] = "Preparing data",
+            [PhaseKind.RetagDeleteTags] = "Removing existing tags",
+            [PhaseKind.RuleEvaluation] = "Applying tag rules",
+            [PhaseKind.PreExistingTagScan] = "Reading drawing annotations",
+            [PhaseKind.Measurement] = "Measuring tags",
+            [PhaseKind.Placement] = "Calculating tag positions",
+            [PhaseKind.WriteBack] = "Finishing tags",
+            [PhaseKind.ReviewBuild] = "Finishing tags",
         };
-        // Without the view drawing, these weights add up to 1.00, and EMZ adds 0.10 for DrawView
-        // on top. Initialize, LoadSettings and ResolveView have names but no weights, so they fill
+        // Without the view drawing, these weights add up to 1.00, and EMZ adds 0.10 for ViewDrawing
+        // on top. ConfigLoad, HealthCheck and TagFamilyRepair have names but no weights, so they fill
         // no part of any section.
         var stageWeights = new Dictionary<PhaseKind, double>
         {
-            [PhaseKind.DrawView] = drawsViewFirst ? 0.10 : 0,
-            [PhaseKind.CollectTagInputs] = 0.16,
-            [PhaseKind.PrepareTagData] = 0.01,
-            [PhaseKind.ReadExisting] = 0.02,
-            [PhaseKind.PrepareTags] = 0.02,
-            [PhaseKind.CollectConnectors] = 0.04,
-            [PhaseKind.MeasureTags] = 0.19,
-            [PhaseKind.CalculateTagPositions] = 0.49,
-            [PhaseKind.PlaceTags] = 0.06,
-            [PhaseKind.Skip] = 0.01,
+            [PhaseKind.ViewDrawing] = drawsViewFirst ? 0.10 : 0,
+            [PhaseKind.ElementExtraction] = 0.16,
+            [PhaseKind.PipelineTransform] = 0.01,
+            [PhaseKind.RetagDeleteTags] = 0.02,
+            [PhaseKind.RuleEvaluation] = 0.02,
+            [PhaseKind.PreExistingTagScan] = 0.04,
+            [PhaseKind.Measurement] = 0.19,
+            [PhaseKind.Placement] = 0.49,
+            [PhaseKind.WriteBack] = 0.06,
+            [PhaseKind.ReviewBuild] = 0.01,
         };
         // Each stage's shares add up to 1.00, and the array length is its step count. For example,
-        // MeasureTags' first step takes 0.55 of its 0.19, which is 0.1045.
+        // Measurement's first step takes 0.55 of its 0.19, which is 0.1045.
         var stageStepShares = new Dictionary<PhaseKind, double[]>
         {
-            [PhaseKind.CollectConnectors] = new[] { 0.35, 0.15, 0.25, 0.15, 0.10 },
-            [PhaseKind.MeasureTags] = new[] { 0.55, 0.05, 0.25, 0.10, 0.05 },
-            [PhaseKind.CalculateTagPositions] = new[] { 0.55, 0.25, 0.14, 0.06 },
-            [PhaseKind.PlaceTags] = new[] { 0.65, 0.10, 0.05, 0.15, 0.05 },
-            [PhaseKind.Skip] = new[] { 0.40, 0.40, 0.20 },
+            [PhaseKind.PreExistingTagScan] = new[] { 0.35, 0.15, 0.25, 0.15, 0.10 },
+            [PhaseKind.Measurement] = new[] { 0.55, 0.05, 0.25, 0.10, 0.05 },
+            [PhaseKind.Placement] = new[] { 0.55, 0.25, 0.14, 0.06 },
+            [PhaseKind.WriteBack] = new[] { 0.65, 0.10, 0.05, 0.15, 0.05 },
+            [PhaseKind.ReviewBuild] = new[] { 0.40, 0.40, 0.20 },
         };
-        // CollectConnectors runs before PrepareTags, though the names list them the other way
-        // round. DrawView stays in the order even when it weighs 0.
+        // PreExistingTagScan runs before RuleEvaluation, though the names list them the other way
+        // round. ViewDrawing stays in the order even when it weighs 0.
         var executionOrder = new[]
         {
-            PhaseKind.DrawView, PhaseKind.CollectTagInputs, PhaseKind.PrepareTagData,
-            PhaseKind.ReadExisting, PhaseKind.CollectConnectors, PhaseKind.PrepareTags,
-            PhaseKind.MeasureTags, PhaseKind.CalculateTagPositions,
-            PhaseKind.PlaceTags, PhaseKind.Skip,
+            PhaseKind.ViewDrawing, PhaseKind.ElementExtraction, PhaseKind.PipelineTransform,
+            PhaseKind.RetagDeleteTags, PhaseKind.PreExistingTagScan, PhaseKind.RuleEvaluation,
+            PhaseKind.Measurement, PhaseKind.Placement,
+            PhaseKind.WriteBack, PhaseKind.ReviewBuild,
         };
 
-        // TaggingSpans builds a new array on every read, so putting DrawView in front never alters
+        // TaggingSpans builds a new array on every read, so putting ViewDrawing in front never alters
         // AutoTag's spans.
         var spans = drawsViewFirst
-            ? new[] { (PhaseKind.DrawView, PhaseKind.DrawView) }.Concat(TaggingSpans).ToArray()
+            ? new[] { (PhaseKind.ViewDrawing, PhaseKind.ViewDrawing) }.Concat(TaggingSpans).ToArray()
             : TaggingSpans;
         // Both tagging profiles show the same discard text.
         return new ProgressWindowProfile(title, runningText, "No tags will be kept.",
@@ -144,7 +144,7 @@ internal sealed class ProgressWindowProfile
         for (var I = 0; I < executionOrder.Length; I++)
         {
             // If a stage is listed twice, its later position wins. A stage left out keeps -1, as
-            // Initialize does in the tagging runs.
+            // ConfigLoad does in the tagging runs.
             index[(int)executionOrder[I]] = I;
         }
 
@@ -194,11 +194,11 @@ internal sealed class ProgressWindowProfile
     {
         DimensionElementTypes.Ducts => AutoDimension,
         DimensionElementTypes.Pipes => AutoDimensionPipes,
-        DimensionElementTypes.DuctsAndPipes => AutoDimensionDuctsAndPipes,
+        DimensionElementTypes.Ducts | DimensionElementTypes.Pipes => AutoDimensionDuctsAndPipes,
         DimensionElementTypes.Penetrations => Dimension("Reading penetrations and grids"),
-        DimensionElementTypes.DuctsAndPenetrations => Dimension("Reading ducts, penetrations and grids"),
-        DimensionElementTypes.PenetrationsAndPipes => ThenPipes("penetrations", "penetration"),
-        DimensionElementTypes.DuctsPipesAndPenetrations => ThenPipes("ducts, penetrations", "duct and penetration"),
+        DimensionElementTypes.Ducts | DimensionElementTypes.Penetrations => Dimension("Reading ducts, penetrations and grids"),
+        DimensionElementTypes.Penetrations | DimensionElementTypes.Pipes => ThenPipes("penetrations", "penetration"),
+        DimensionElementTypes.Ducts | DimensionElementTypes.Pipes | DimensionElementTypes.Penetrations => ThenPipes("ducts, penetrations", "duct and penetration"),
         _ => throw new ArgumentOutOfRangeException(nameof(types), types, "A run reads ducts, pipes, penetrations or a mix."),
     };
 
@@ -206,46 +206,46 @@ internal sealed class ProgressWindowProfile
     // penetrations are dimensioned first, otherwise the positioning and placing stages.
     public static (PhaseKind First, PhaseKind Last) AutoDimensionPipePhases(DimensionElementTypes types)
         => types.HasFlag(DimensionElementTypes.Ducts) || types.HasFlag(DimensionElementTypes.Penetrations)
-            ? (PhaseKind.Skip, PhaseKind.Skip)
-            : (PhaseKind.CalculateTagPositions, PhaseKind.PlaceTags);
+            ? (PhaseKind.ReviewBuild, PhaseKind.ReviewBuild)
+            : (PhaseKind.Placement, PhaseKind.WriteBack);
 
     private static ProgressWindowProfile Dimension(string readingStage)
     {
         var stageNames = new Dictionary<PhaseKind, string>
         {
-            [PhaseKind.CollectTagInputs] = readingStage,
-            [PhaseKind.CollectConnectors] = "Finding tags and linework in the way",
-            [PhaseKind.CalculateTagPositions] = "Choosing dimension positions",
-            [PhaseKind.PlaceTags] = "Placing dimensions",
+            [PhaseKind.ElementExtraction] = readingStage,
+            [PhaseKind.ViewDrawing] = "Finding tags and linework in the way",
+            [PhaseKind.Placement] = "Choosing dimension positions",
+            [PhaseKind.WriteBack] = "Placing dimensions",
         };
         // These add up to 1.00. With one stage per section, each section weighs what its stage
         // does: 0.12, 0.70, 0.08 and 0.10.
         var stageWeights = new Dictionary<PhaseKind, double>
         {
-            [PhaseKind.CollectTagInputs] = 0.12,
-            [PhaseKind.CollectConnectors] = 0.70,
-            [PhaseKind.CalculateTagPositions] = 0.08,
-            [PhaseKind.PlaceTags] = 0.10,
+            [PhaseKind.ElementExtraction] = 0.12,
+            [PhaseKind.ViewDrawing] = 0.70,
+            [PhaseKind.Placement] = 0.08,
+            [PhaseKind.WriteBack] = 0.10,
         };
         // Only the connector stage has unequal steps; its first takes 0.30 of 0.70, which is 0.21.
         var stageStepShares = new Dictionary<PhaseKind, double[]>
         {
-            [PhaseKind.CollectConnectors] = new[] { 0.30, 0.65, 0.05 },
+            [PhaseKind.ViewDrawing] = new[] { 0.30, 0.65, 0.05 },
         };
         var executionOrder = new[]
         {
-            PhaseKind.CollectTagInputs, PhaseKind.CollectConnectors,
-            PhaseKind.CalculateTagPositions, PhaseKind.PlaceTags,
+            PhaseKind.ElementExtraction, PhaseKind.ViewDrawing,
+            PhaseKind.Placement, PhaseKind.WriteBack,
         };
         return new ProgressWindowProfile("Galvoto Auto Dimension", "Auto Dimension is running...",
             "No dimensions will be added.", stageNames, stageWeights,
             stageStepShares, executionOrder,
             new[]
             {
-                (PhaseKind.CollectTagInputs, PhaseKind.CollectTagInputs),
-                (PhaseKind.CollectConnectors, PhaseKind.CollectConnectors),
-                (PhaseKind.CalculateTagPositions, PhaseKind.CalculateTagPositions),
-                (PhaseKind.PlaceTags, PhaseKind.PlaceTags),
+                (PhaseKind.ElementExtraction, PhaseKind.ElementExtraction),
+                (PhaseKind.ViewDrawing, PhaseKind.ViewDrawing),
+                (PhaseKind.Placement, PhaseKind.Placement),
+                (PhaseKind.WriteBack, PhaseKind.WriteBack),
             });
     }
 
@@ -253,45 +253,45 @@ internal sealed class ProgressWindowProfile
     private static ProgressWindowProfile ThenPipes(string reading, string first)
     {
         // `first` goes into the positioning and placing names, so "duct" gives "Placing duct
-        // dimensions". The pipes are reported under Skip.
+        // dimensions". The pipes are reported under ReviewBuild.
         var stageNames = new Dictionary<PhaseKind, string>
         {
-            [PhaseKind.CollectTagInputs] = $"Reading {reading}, pipes and grids",
-            [PhaseKind.CollectConnectors] = "Finding tags and linework in the way",
-            [PhaseKind.CalculateTagPositions] = $"Choosing {first} dimension positions",
-            [PhaseKind.PlaceTags] = $"Placing {first} dimensions",
-            [PhaseKind.Skip] = "Dimensioning pipes",
+            [PhaseKind.ElementExtraction] = $"Reading {reading}, pipes and grids",
+            [PhaseKind.ViewDrawing] = "Finding tags and linework in the way",
+            [PhaseKind.Placement] = $"Choosing {first} dimension positions",
+            [PhaseKind.WriteBack] = $"Placing {first} dimensions",
+            [PhaseKind.ReviewBuild] = "Dimensioning pipes",
         };
-        // These also add up to 1.00. Skip's 0.11 is the pipes' own stage, split evenly over its
+        // These also add up to 1.00. ReviewBuild's 0.11 is the pipes' own stage, split evenly over its
         // two steps.
         var stageWeights = new Dictionary<PhaseKind, double>
         {
-            [PhaseKind.CollectTagInputs] = 0.12,
-            [PhaseKind.CollectConnectors] = 0.62,
-            [PhaseKind.CalculateTagPositions] = 0.07,
-            [PhaseKind.PlaceTags] = 0.08,
-            [PhaseKind.Skip] = 0.11,
+            [PhaseKind.ElementExtraction] = 0.12,
+            [PhaseKind.ViewDrawing] = 0.62,
+            [PhaseKind.Placement] = 0.07,
+            [PhaseKind.WriteBack] = 0.08,
+            [PhaseKind.ReviewBuild] = 0.11,
         };
         var stageStepShares = new Dictionary<PhaseKind, double[]>
         {
-            [PhaseKind.CollectConnectors] = new[] { 0.30, 0.65, 0.05 },
-            [PhaseKind.Skip] = new[] { 0.50, 0.50 },
+            [PhaseKind.ViewDrawing] = new[] { 0.30, 0.65, 0.05 },
+            [PhaseKind.ReviewBuild] = new[] { 0.50, 0.50 },
         };
         var executionOrder = new[]
         {
-            PhaseKind.CollectTagInputs, PhaseKind.CollectConnectors, PhaseKind.CalculateTagPositions,
-            PhaseKind.PlaceTags, PhaseKind.Skip,
+            PhaseKind.ElementExtraction, PhaseKind.ViewDrawing, PhaseKind.Placement,
+            PhaseKind.WriteBack, PhaseKind.ReviewBuild,
         };
         return new ProgressWindowProfile("Galvoto Auto Dimension", "Auto Dimension is running...",
             "No dimensions will be added.", stageNames, stageWeights,
             stageStepShares, executionOrder,
             new[]
             {
-                (PhaseKind.CollectTagInputs, PhaseKind.CollectTagInputs),
-                (PhaseKind.CollectConnectors, PhaseKind.CollectConnectors),
-                (PhaseKind.CalculateTagPositions, PhaseKind.CalculateTagPositions),
-                (PhaseKind.PlaceTags, PhaseKind.PlaceTags),
-                (PhaseKind.Skip, PhaseKind.Skip),
+                (PhaseKind.ElementExtraction, PhaseKind.ElementExtraction),
+                (PhaseKind.ViewDrawing, PhaseKind.ViewDrawing),
+                (PhaseKind.Placement, PhaseKind.Placement),
+                (PhaseKind.WriteBack, PhaseKind.WriteBack),
+                (PhaseKind.ReviewBuild, PhaseKind.ReviewBuild),
             });
     }
 
@@ -300,7 +300,7 @@ internal sealed class ProgressWindowProfile
     {
         DimensionElementTypes.Ducts => Dimension("Reading ducts and levels"),
         DimensionElementTypes.Equipment => Dimension("Reading equipment and levels"),
-        DimensionElementTypes.DuctsAndEquipment => Dimension("Reading ducts, equipment and levels"),
+        DimensionElementTypes.Ducts | DimensionElementTypes.Equipment => Dimension("Reading ducts, equipment and levels"),
         _ => throw new ArgumentOutOfRangeException(nameof(types), types, "A section run reads ducts, equipment or both."),
     };
 }

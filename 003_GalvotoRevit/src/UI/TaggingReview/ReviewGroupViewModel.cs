@@ -41,8 +41,8 @@ public sealed class ReviewGroupViewModel : ObservableObject
         foreach (var finding in findings)
         {
             finding.OmitGroupText(
-                omitReason: groupsReason,
-                omitMetadata: groupsMetadata);
+                sharedReason: groupsReason,
+                sharedDetails: groupsMetadata);
         }
         InitiallyExpanded = group.InitiallyExpanded;
         _isExpanded = group.InitiallyExpanded;

@@ -176,7 +176,7 @@ public sealed class ReviewPanelViewModel : ObservableObject, IDisposable
 
         if (!this.HasGroups)
         {
-            rows.AddRange(this.ReviewEntries.Select(entry => new ReviewFindingRow(entry)));
+            rows.AddRange(this.ReviewEntries.Select(entry => new ReviewFindingRow(entry, inGroup: false, endsGroup: false)));
             return new ObservableCollection<object>(rows);
         }
 

@@ -3,7 +3,6 @@ using Galvoto.Client.Auth;
 using Galvoto.Client.Telemetry;
 using Galvoto.Compute.Logging;
 using Galvoto.Compute.Review;
-using Galvoto.Compute.Telemetry;
 
 namespace Galvoto.Revit.UI.TaggingReview;
 

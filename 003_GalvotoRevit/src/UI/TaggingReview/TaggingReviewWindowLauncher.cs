@@ -155,7 +155,7 @@ internal static class TaggingReviewWindowLauncher
         var elementKeys = elementUniqueIds.ToDictionary(kv => ElementKey.Host(kv.Key), kv => kv.Value);
         var reviewWindow = Construct(Panel(
             new TaggingReviewExternalEventNavigator(source, elementKeys),
-            navigator => new ReviewPanelViewModel(content, navigator, saveResolved: saveResolved)));
+            navigator => new ReviewPanelViewModel(content, navigator, tagging: null, saveResolved: saveResolved)));
         // This window is never registered with the session store, so failure only disposes it.
         try
         {

@@ -93,7 +93,7 @@ public readonly record struct TagPreviewSubject(
 /// with an optional caption.</summary>
 public sealed record PreviewDrawing(PreviewSketch? Sketch, string? Message, string? Caption)
 {
-    public static PreviewDrawing Of(PreviewSketch sketch, string? caption) => new(sketch, null, caption);
+    public static PreviewDrawing Of(PreviewSketch sketch, string? caption = null) => new(sketch, null, caption);
 
     /// <summary>Nothing to draw, with the user-facing reason.</summary>
     public static PreviewDrawing None(string message) => new(null, message, null);

@@ -99,6 +99,9 @@ namespace Galvoto.Revit.UI.ConfigEditor.Previews {
         }
 
         readonly partial record struct Side(MeshVector Normal, MeshVector? FromNormal,
-            MeshVector? ToNormal);
+            MeshVector? ToNormal)
+        {
+            public bool HasCornerNormals => FromNormal.HasValue && ToNormal.HasValue;
+        }
     }
 }

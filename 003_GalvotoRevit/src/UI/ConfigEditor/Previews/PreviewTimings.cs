@@ -14,7 +14,7 @@ internal sealed class PreviewTimings
 
     public bool HasReads => _byKind.Count > 0;
 
-    public void Add(PreviewReadKind kind, long startedTimestamp, int items)
+    public void Add(PreviewReadKind kind, long startedTimestamp, int items = 1)
     {
         // Stopwatch ticks are converted to milliseconds: 25,000 ticks at a frequency of 10,000,000
         // give 2.5 ms.
@@ -62,7 +62,7 @@ internal sealed class PreviewTimings
             // Until the buffer wraps, only the first Reads slots hold data, and slot order stops
             // mattering once they are sorted. With an even count the upper middle wins: four reads
             // give index 2.
-            var sorted = _recent[..Math.Min(Reads, RecentReads)].OrderBy(ms => ms).ToArray();
+            var sorted = _recent.Take(Math.Min(Reads, RecentReads)).OrderBy(ms => ms).ToArray();
             return sorted.Length == 0 ? 0 : sorted[sorted.Length / 2];
         }
     }

@@ -215,6 +215,37 @@ internal sealed partial class RevitElementSetupPreviewSource : IDisposable
         return bitmap is null ? null : ToFrozenImage(bitmap);
     }
 
+    /// <summary>The part's own mesh painted shaded from the front-top-right; null when it has none.</summary>
+    private static ImageSource? ShadedPicture(FabricationPart part, int pixelSize)
+    {
+        var triangles = new MeshTriangles();
+        triangles.Add(part.get_Geometry(new Autodesk.Revit.DB.Options { DetailLevel = ViewDetailLevel.Fine }));
+        var picture = ShadedModelPicture.Paint(triangles.Points, triangles.Facets, pixelSize, PictureMargin);
+        if (picture.IsEmpty)
+        {
+            return null;
+        }
+
+        using var bitmap = new Bitmap(pixelSize, pixelSize, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
+        using (var graphics = Graphics.FromImage(bitmap))
+        using (var outline = new System.Drawing.Pen(System.Drawing.Color.FromArgb(255, 60, 60, 60), 1f))
+        {
+            graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            foreach (var step in picture.Steps)
+            {
+                var shade = (int)Math.Round(255 * Math.Max(0, Math.Min(1, step.Facet.Brightness)));
+                using var fill = new SolidBrush(System.Drawing.Color.FromArgb(255, shade, shade, shade));
+                graphics.FillPolygon(fill, [ToPixel(step.Facet.A), ToPixel(step.Facet.B), ToPixel(step.Facet.C)]);
+                foreach (var (start, end) in step.Edges)
+                {
+                    graphics.DrawLine(outline, ToPixel(start), ToPixel(end));
+                }
+            }
+        }
+
+        return ToFrozenImage(bitmap);
+    }
+
     private static PointF ToPixel(PreviewPoint point) => new((float)point.X, (float)point.Y);
 
     public PreviewDrawing ReadElementInView(ElementPreviewSubject subject, double aspect)

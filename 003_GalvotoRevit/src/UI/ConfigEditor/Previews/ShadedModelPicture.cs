@@ -187,7 +187,7 @@ public static class ShadedModelPicture
             points,
             kept.Select(item => item.Facet).ToList(),
             toward,
-            includeHidden: false))
+            smoothSurface: false))
         {
             // Only edges whose pair matches an anchor key, smaller index first, are attached to a
             // step.

@@ -37,7 +37,7 @@ public static class ConfigEditorIssueAdapter
         ValidationReport report,
         TagMappingPresetDomain domain)
     {
-        // Rows are only Error or Warning because IssuePresenter drops Info, so everything else
+        // Rows are only Error or Warning because IssuePresenter drops Unknown, so everything else
         // maps to Warning.
         var severity = row.Severity == ValidationSeverity.Error
             ? ConfigIssueSeverity.Error

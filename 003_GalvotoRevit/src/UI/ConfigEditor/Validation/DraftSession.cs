@@ -2,6 +2,7 @@ using System;
 
 using Galvoto.Compute.Configuration;
 using Galvoto.Compute.Configuration.Validation;
+using Galvoto.Revit.Configuration;
 using Galvoto.Revit.Validation;
 
 namespace Galvoto.Revit.UI.ConfigEditor.Validation;

@@ -7,7 +7,7 @@ using Galvoto.Compute.Configuration.Validation;
 namespace Galvoto.Revit.UI.ConfigEditor.Validation;
 
 /// <summary>
-/// Turns a report into display rows in report order. Info findings are dropped. Incomplete-selector
+/// Turns a report into display rows in report order. Unknown-severity findings are dropped. Incomplete-selector
 /// kinds and incomplete-tag-rule kinds each merge into one row per node. Every other diagnostic
 /// gets a row of its own.
 /// </summary>
@@ -39,7 +39,7 @@ public static class IssuePresenter
         // The list is built once because each grouped row rescans it for siblings on the same
         // node.
         var diagnostics = report.All
-            .Where(diagnostic => diagnostic.Severity != ValidationSeverity.Info)
+            .Where(diagnostic => diagnostic.Severity != ValidationSeverity.Unknown)
             .ToArray();
 
         // The two sets are kept apart, so one node can yield both a selector row and a tag-rule

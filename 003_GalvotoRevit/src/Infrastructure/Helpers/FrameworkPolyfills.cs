@@ -1,0 +1,17 @@
+namespace Galvoto.Revit.Helpers;
+
+/// <summary>net48 lacks Array.Fill.</summary>
+internal static class ArrayPolyfill
+{
+    public static void Fill<T>(T[] array, T value)
+    {
+        for (var i = 0; i < array.Length; i++)
+            array[i] = value;
+    }
+}
+
+/// <summary>Math.Clamp, which compute supplies on net48 (004 Compat).</summary>
+internal static class FrameworkCompatibility
+{
+    public static double Clamp(double value, double min, double max) => Math.Clamp(value, min, max);
+}
