@@ -1,21 +1,15 @@
 using GalvotoExtensions = Galvoto.Compute.DependencyInjection.GalvotoComputeServiceCollectionExtensions;
 using Galvoto.Revit.Configuration;
-#if !PENDING_PIPELINE
 using Galvoto.Revit.Adapters.Geometry;
-#endif
 using Galvoto.Revit.Adapters.Documents;
 using Galvoto.Revit.Adapters.Families;
 using Galvoto.Revit.Adapters.Views;
 using Galvoto.Revit.Auth;
 using Galvoto.Revit.Chat;
-#if !PENDING_COMMANDS
 using Galvoto.Revit.Commands;
-#endif
 using Galvoto.Revit.Dimensioning;
 using Galvoto.Revit.Host.Abstractions;
-#if !PENDING_PIPELINE
 using Galvoto.Revit.Healthcheck;
-#endif
 using Galvoto.Revit.Infrastructure.Commands;
 using Galvoto.Revit.Infrastructure.Transactions;
 using Galvoto.Revit.Pipeline;
@@ -24,9 +18,7 @@ using Galvoto.Revit.Runtime;
 using Galvoto.Revit.Telemetry;
 using Galvoto.Revit.UI.ParameterSync;
 using Galvoto.Revit.UI.TaggingReview;
-#if !PENDING_PIPELINE
 using Galvoto.Revit.ViewNormalization;
-#endif
 using Galvoto.Revit.Validation;
 using Galvoto.Client.Api;
 using Galvoto.Client.Auth;
@@ -137,9 +129,7 @@ public static class CompositionRoot
         services.AddSingleton<IPresetApplicationService, PresetApplicationService>();
         services.AddSingleton<ITagMappingLocator, RevitTagMappingLocator>();
         services.AddSingleton<ITagMappingConfigurationReader, RevitTagMappingConfigurationReader>();
-#if !PENDING_PIPELINE
         services.AddSingleton<StartupBoosterConfigGenerator>();
-#endif
 
         // The accessor is registered once as a concrete type. Its two interfaces resolve through
         // it, so all three share one instance and one context state.
@@ -162,23 +152,17 @@ public static class CompositionRoot
         services.AddTransient<ParameterSyncDialogViewModel>();
         services.AddSingleton<IRevitTransactionRunner, RevitTransactionRunner>();
         services.AddSingleton<IRevitCommandScheduler, InlineRevitCommandScheduler>();
-#if !PENDING_PIPELINE
         services.AddSingleton<ViewTemplateOwnershipPolicy>();
         services.AddSingleton<ViewNormalizationService>();
         services.AddSingleton<HealthcheckRunner>();
-#endif
         services.AddSingleton<ProjectFactsReader>();
         services.AddSingleton<TagFamilyRotateWithComponentRepairOrchestrator>();
-#if !PENDING_PIPELINE
         services.AddSingleton<IPlanOutlineExtractor, ConvexHullOutlineExtractor>();
         services.AddSingleton<IPlanLineExtractor, RevitPlanLineExtractor>();
         services.AddSingleton<IRevitDataBuilder, RevitDataBuilder>();
-#endif
         services.AddSingleton<IDuctTopologyInputBuilder, DuctTopologyInputBuilder>();
         services.AddSingleton<IDuctTopologyEngine, DuctTopologyEngine>();
-#if !PENDING_COMMANDS
         services.AddSingleton<IDuctRunDebugVisualizationModelBuilder, DuctRunDebugVisualizationModelBuilder>();
         services.AddSingleton<IDuctRunDebugVisualizationWriter, DuctRunDebugVisualizationWriter>();
-#endif
     }
 }

@@ -15,9 +15,7 @@ using Galvoto.Revit.Telemetry.TagAftercare;
 using Galvoto.Revit.UI;
 using Galvoto.Revit.UI.Chat;
 using Galvoto.Revit.UI.ConfigEditor;
-#if !PENDING_UI
 using Galvoto.Revit.UI.ConfigEditor.Hosting;
-#endif
 using Galvoto.Revit.UI.Progress;
 using Galvoto.Revit.UI.TaggingReview;
 using Microsoft.Extensions.DependencyInjection;
@@ -207,7 +205,6 @@ public static class PackBootstrapper
         // reflects the actual state.
         RibbonAccountButtonState.Refresh(authSessionManager);
 
-#if !PENDING_UI
         try
         {
             ConfigEditorWindowLauncher.WarmUp(services);
@@ -216,7 +213,6 @@ public static class PackBootstrapper
         {
             Logger.Warn($"Preparing Configure Auto-Tag failed: {ex}");
         }
-#endif
 
         // Start the chat polling loop once the ribbon has been built.
         services.GetRequiredService<ChatSync>().Start();

@@ -70,17 +70,21 @@ namespace Autodesk.Revit.DB
         public static Reference ParseFromStableRepresentation(Document document, string representation)
         {
             if (string.IsNullOrEmpty(representation)) throw new Autodesk.Revit.Exceptions.ArgumentException("The representation is empty.");
-            var link = representation.IndexOf(":0:RVTLINK/", StringComparison.Ordinal);
+            var link = representation.IndexOf(":0:RVTLINK", StringComparison.Ordinal);
             if (link >= 0)
             {
+                // "<link uid>:0:RVTLINK/<linked uid>:<key>" (as written here) or "<link uid>:0:RVTLINK:<linked id>:<key>".
                 var hostUid = representation.Substring(0, link);
-                var rest = representation.Substring(link + ":0:RVTLINK/".Length);
+                var rest = representation.Substring(link + ":0:RVTLINK".Length);
+                var byId = rest.StartsWith(":", StringComparison.Ordinal);
+                rest = rest.Substring(1);
                 var sep = rest.IndexOf(':');
-                var linkedUid = sep < 0 ? rest : rest.Substring(0, sep);
+                var linkedKey = sep < 0 ? rest : rest.Substring(0, sep);
                 var key = sep < 0 ? "" : rest.Substring(sep + 1);
                 var inst = document.GetElement(hostUid) as RevitLinkInstance ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The link instance was not found.");
                 var linkDoc = inst.GetLinkDocument() ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The link is not loaded.");
-                var linked = linkDoc.GetElement(linkedUid) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The linked element was not found.");
+                var linked = (byId && long.TryParse(linkedKey, out var linkedId) ? linkDoc.GetElement(new ElementId(linkedId)) : linkDoc.GetElement(linkedKey))
+                    ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The linked element was not found.");
                 return Resolve(linked, key).CreateLinkReference(inst);
             }
             var s = representation.IndexOf(':');
@@ -95,6 +99,26 @@ namespace Autodesk.Revit.DB
         {
             if (string.IsNullOrEmpty(key)) return new Reference(e);
             if (key == "plane" && e is Level level) return level.GetPlaneReference();
+            // Revit's own forms: "<n>:SURFACE" / "<n>:LINEAR" name geometry n of the element; a negative n
+            // ("-9999:1", "0:LINEAR" of a curve element) names one of the element's own reference planes or its centre.
+            var parts = key.Split(':');
+            if (parts.Length == 2 && int.TryParse(parts[0], out var n))
+            {
+                if (n >= 0 && (parts[1] == "SURFACE" || parts[1] == "LINEAR"))
+                {
+                    var k = (parts[1] == "SURFACE" ? "face:" : "edge:") + n;
+                    if (e.get_Geometry(new Options { ComputeReferences = true }) is GeometryElement g
+                        && g.Flatten().OfType<Solid>().SelectMany(x => x.Faces.Cast<Face>().Select(f => f.Reference).Concat(x.Edges.Cast<Edge>().Select(ed => ed.Reference)))
+                            .FirstOrDefault(r => r?.Key == k) is Reference found)
+                        return found;
+                }
+                if (n < 0 || (n == 0 && parts[1] == "LINEAR" && e.LocationCurveValue != null) || (n >= 0 && parts[1] != "SURFACE" && parts[1] != "LINEAR"))
+                {
+                    var center = new Reference(e);
+                    center.Key = key;
+                    return center;
+                }
+            }
             if (key.StartsWith("ref:") && e is FamilyInstance fi && Enum.TryParse<FamilyInstanceReferenceType>(key.Substring(4), out var rt))
                 return fi.GetReferences(rt).FirstOrDefault() ?? throw new Autodesk.Revit.Exceptions.ArgumentException("No such reference.");
             var geo = e.get_Geometry(new Options { ComputeReferences = true });
@@ -122,6 +146,9 @@ namespace Autodesk.Revit.DB
                 case Grid g when g.Curve is Line gl:
                     normal = XYZ.BasisZ.CrossProduct(gl.Direction).Normalize();
                     return gl.GetEndPoint(0);
+                case Wall w when w.LocationCurveValue is Line wl:
+                    normal = XYZ.BasisZ.CrossProduct(wl.Direction).Normalize();
+                    return wl.Evaluate(0.5, true);
             }
             if (e.LocationPointValue is XYZ p) return p;
             if (e.LocationCurveValue is Curve c) return c.Evaluate(0.5, true);

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using Autodesk.Windows;
 using Galvoto.Revit.Infrastructure.Ribbon;
 using Xunit;
@@ -29,9 +30,18 @@ public sealed class DebugCommandTests
         }, categories);
     }
 
-    /// <summary>The Galvoto tab's Debug panel with one button per id, as the host builds it from the manifest.</summary>
+    /// <summary>
+    /// The Galvoto tab's Debug panel with one button per id, as the host builds it from the manifest, and the menu's
+    /// state as a freshly loaded pack has it (another test's BeforeUnload latches it, as the unloaded pack would be).
+    /// </summary>
     internal static RibbonPanelSource DebugPanel(params string[] ids)
     {
+        foreach (var field in new[] { "_unloaded", "_bridgeFailed", "_externalEvent", "_eventHandler" })
+        {
+            var info = typeof(DebugRibbonMenu).GetField(field, BindingFlags.NonPublic | BindingFlags.Static)!;
+            info.SetValue(null, info.FieldType == typeof(bool) ? false : null);
+        }
+
         var tabs = ComponentManager.Ribbon.Tabs;
         foreach (var old in tabs.Where(tab => tab.Id == "Galvoto").ToList())
             tabs.Remove(old);

@@ -32,7 +32,7 @@ public class ManifestTests
         Assert.Empty(unresolved);
 
         var commands = LoadableTypes()
-            .Where(type => !type.IsAbstract && typeof(IExternalCommand).IsAssignableFrom(type))
+            .Where(type => !type.IsAbstract && IsCommand(type))
             .Select(type => type.FullName!);
         Assert.Empty(commands.Except(named, StringComparer.Ordinal));
     }
@@ -83,6 +83,19 @@ public class ManifestTests
         catch (ReflectionTypeLoadException ex)
         {
             return ex.Types.OfType<Type>();
+        }
+    }
+
+    /// <summary>A type holding a WPF value (e.g. a review row's Thickness) cannot be checked under Mono; it is no command.</summary>
+    private static bool IsCommand(Type type)
+    {
+        try
+        {
+            return typeof(IExternalCommand).IsAssignableFrom(type);
+        }
+        catch (TypeLoadException)
+        {
+            return false;
         }
     }
 }

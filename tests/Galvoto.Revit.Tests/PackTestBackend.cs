@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -9,8 +11,10 @@ using System.Threading.Tasks;
 using Galvoto.Client.Storage;
 using Galvoto.Revit.Host;
 
-// The pack publishes its provider, presenter and ribbon through process-wide statics, so its tests run one at a time.
+// The pack publishes its provider, presenter and ribbon through process-wide statics, so its tests run one at a time,
+// in class-name order (PackCoreTests unloads the pack, which the debug menu does not come back from).
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+[assembly: Xunit.TestCollectionOrderer("Galvoto.Revit.Tests.ByNameCollectionOrderer", "Galvoto.Revit.Tests")]
 
 namespace Galvoto.Revit.Tests;
 
@@ -111,4 +115,10 @@ internal sealed class PackTestBackend : IDisposable
         _listener.Close();
         try { Directory.Delete(AppDataDirectory, recursive: true); } catch (IOException) { }
     }
+}
+
+public sealed class ByNameCollectionOrderer : Xunit.ITestCollectionOrderer
+{
+    public IEnumerable<Xunit.Abstractions.ITestCollection> OrderTestCollections(IEnumerable<Xunit.Abstractions.ITestCollection> testCollections) =>
+        testCollections.OrderBy(collection => collection.DisplayName, StringComparer.Ordinal);
 }

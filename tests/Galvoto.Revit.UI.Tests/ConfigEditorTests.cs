@@ -29,7 +29,6 @@ public sealed class ConfigEditorTests : IDisposable
             ]),
         ]);
 
-#if CONFIG_EDITOR_VALIDATION // until the pack builds UI/ConfigEditor/Validation/{DraftSession,ConfigEditorContentRepair}.cs
     [Fact]
     public void A_row_binding_an_unsupported_content_is_reported_and_fixed_in_place()
     {
@@ -61,7 +60,6 @@ public sealed class ConfigEditorTests : IDisposable
         // A repair that no longer applies leaves the draft alone.
         Assert.Null(ConfigEditorContentRepair.RemoveContent(session.Draft, unsupported.Target));
     }
-#endif
 
     [Theory]
     [InlineData(true)]

@@ -11,6 +11,29 @@ namespace Galvoto.Revit.Pipeline;
 public sealed partial class RevitDataBuilder
 {
     /// <summary>
+    /// The categories read for tagging (those <see cref="ElementGroupResolver"/> groups, insulation aside, which is read
+    /// per host), and the other trades read only as obstacles.
+    /// </summary>
+    static RevitDataBuilder()
+    {
+        SupportedMEPCategories =
+        [
+            BuiltInCategory.OST_DuctCurves, BuiltInCategory.OST_FabricationDuctwork, BuiltInCategory.OST_FlexDuctCurves,
+            BuiltInCategory.OST_DuctFitting, BuiltInCategory.OST_DuctAccessory, BuiltInCategory.OST_DuctTerminal,
+            BuiltInCategory.OST_MechanicalEquipment, BuiltInCategory.OST_PipeCurves, BuiltInCategory.OST_PipeFitting,
+            BuiltInCategory.OST_PipeAccessory, BuiltInCategory.OST_GenericModel
+        ];
+        CollisionOnlyMEPCategories =
+        [
+            BuiltInCategory.OST_CableTray, BuiltInCategory.OST_CableTrayFitting, BuiltInCategory.OST_Conduit,
+            BuiltInCategory.OST_ConduitFitting, BuiltInCategory.OST_FlexPipeCurves, BuiltInCategory.OST_PlumbingFixtures,
+            BuiltInCategory.OST_Sprinklers, BuiltInCategory.OST_FabricationPipework, BuiltInCategory.OST_FabricationContainment
+        ];
+        CollisionOnlyCategoryIds = CollisionOnlyMEPCategories.Select(static category => (long)category).ToHashSet();
+        AllCollisionMEPCategories = [.. SupportedMEPCategories, .. CollisionOnlyMEPCategories];
+    }
+
+    /// <summary>
     /// A tagged-group element as a collision body: curve-based elements (ducts, pipes, flex ducts, straight
     /// fabrication parts) by their run, size and hosted insulation; everything else by its plan outline and
     /// insertion point. Elements without a model bounding box are left out.

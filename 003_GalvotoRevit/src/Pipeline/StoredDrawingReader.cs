@@ -63,9 +63,18 @@ internal sealed class StoredDrawingReader
             // The flag is set before loading so a failed load is not retried. Every later call
             // gets the same cached failure text.
             _nativesLoaded = true;
-            if (!Natives.TryLoad(out _cachedNatives, out _cachedFailure))
+            try
             {
+                if (!Natives.TryLoad(out _cachedNatives, out _cachedFailure))
+                {
+                    _cachedNatives = null;
+                }
+            }
+            catch (DllNotFoundException exception)
+            {
+                // No Windows loader in this process (the Revit stand-in under Mono): nothing stored can be read.
                 _cachedNatives = null;
+                _cachedFailure = "native loader unavailable: " + exception.Message;
             }
         }
         if (_cachedNatives == null)

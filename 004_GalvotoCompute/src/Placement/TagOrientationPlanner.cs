@@ -357,9 +357,10 @@ internal static class TagOrientationPlanner
                 visualFrame.ScreenUpAxis)];
         }
 
-        // Any preference other than the two run preferences is resolved through
+        // Any preference other than the run and element-axis preferences is resolved through
         // ScreenOrientations. Preferences it does not list throw there.
-        if (preference is not (OrientationPreference.RunLine or OrientationPreference.RunCrossAxis))
+        if (preference is not (OrientationPreference.RunLine or OrientationPreference.RunCrossAxis
+            or OrientationPreference.AlignedWithElementPrimaryAxis or OrientationPreference.AlignedWithElementSecondaryAxis))
         {
             return ScreenOrientations(preference)
                 .Select(o => ResolvedTagOrientation.ForOrientation(o, visualFrame))
@@ -384,11 +385,11 @@ internal static class TagOrientationPlanner
                 visualFrame.ScreenUpAxis);
         }
 
-        // RunCrossAxis reads along the secondary axis. For example, reading (1, 0) with secondary
+        // RunCrossAxis (and AlignedWithElementSecondaryAxis) reads along the secondary axis. For example, reading (1, 0) with secondary
         // (0, 1) gives a cross frame reading (0, 1) with secondary (-1, 0).
         return preference switch
         {
-            OrientationPreference.RunLine =>
+            OrientationPreference.RunLine or OrientationPreference.AlignedWithElementPrimaryAxis =>
                 [ResolvedTagOrientation.ExplicitModelFrame(
                     TagOrientation.AnyModelDirection,
                     readingAxis,

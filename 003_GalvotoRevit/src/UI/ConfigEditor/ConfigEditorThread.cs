@@ -16,7 +16,7 @@ internal static class ConfigEditorThread
     private static readonly object Gate = new();
     private static Dispatcher? _dispatcher;
 
-    public static void ShowModal<TViewModel>(IntPtr owner, RevitGateway gateway, Func<(Window Window, TViewModel ViewModel)> create)
+    public static void ShowModal(IntPtr owner, RevitGateway gateway, Func<(Window Window, ConfigEditorViewModel ViewModel)> create)
     {
         if (gateway is null) throw new ArgumentNullException(nameof(gateway));
         if (create is null) throw new ArgumentNullException(nameof(create));

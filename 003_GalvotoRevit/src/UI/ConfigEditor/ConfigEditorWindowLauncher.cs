@@ -234,6 +234,11 @@ internal static class ConfigEditorWindowLauncher
     /// </summary>
     private static void CompileAhead()
     {
+        // Without WPF (Mono) there is nothing to compile ahead, and reflecting over signatures that name WPF types
+        // inside generics crashes that runtime.
+        if (Type.GetType("System.Windows.Window, PresentationFramework", throwOnError: false) is null)
+            return;
+
         var started = Stopwatch.GetTimestamp();
         var compiled = 0;
         foreach (var type in AheadOfUseTypes())

@@ -19,11 +19,11 @@ internal static class TaggingReviewSampleData
 		List<TaggingReviewBreakdownRow> breakdownRows = new List<TaggingReviewBreakdownRow>
 		{
 			new TaggingReviewBreakdownRow(ElementGroup.Duct, 8, 8, 8, 0),
-			new TaggingReviewBreakdownRow(ElementGroup.Beam, 16, 12, 64, 2),
-			new TaggingReviewBreakdownRow(ElementGroup.Room, 4, 2, 2, 0),
+			new TaggingReviewBreakdownRow(ElementGroup.FabricationDuct, 16, 12, 64, 2),
+			new TaggingReviewBreakdownRow(ElementGroup.AirTerminal, 4, 2, 2, 0),
 			new TaggingReviewBreakdownRow(ElementGroup.Pipe, 13, 13, 16, 2),
-			new TaggingReviewBreakdownRow(ElementGroup.Conduit, 8, 8, 16, 0),
-			new TaggingReviewBreakdownRow(ElementGroup.CableTray, 9, 9, 8, 0)
+			new TaggingReviewBreakdownRow(ElementGroup.PipeFitting, 8, 8, 16, 0),
+			new TaggingReviewBreakdownRow(ElementGroup.MechanicalEquipment, 9, 9, 8, 0)
 		};
 		List<TaggingReviewEntry> reviewEntries = new List<TaggingReviewEntry>();
 		// sizeEntries, systemEntries, lengthEntries and copiedEntries all alias reviewEntries, so
@@ -36,13 +36,13 @@ internal static class TaggingReviewSampleData
 		TaggingReviewStatus status = TaggingReviewStatus.Skipped;
 		string candidateId = "2323772_size";
 		PhysicalBindingId physicalId = new PhysicalBindingId("duct-size");
-		ElementGroup elementGroup = ElementGroup.Beam;
+		ElementGroup elementGroup = ElementGroup.FabricationDuct;
 		ElementKey hostElementId = ElementKey.Host(2323772L);
-		IReadOnlySet<ContentType> sizeRequested = ReadOnlySetHelper.Create(new HashSet<ContentType> { ContentType.ParameterSize });
-		IReadOnlySet<ContentType> sizeAllowed = ReadOnlySetHelper.Create(new HashSet<ContentType> { ContentType.ParameterSize });
+		IReadOnlySet<ContentType> sizeRequested = ReadOnlySetHelper.Create(new HashSet<ContentType> { ContentType.Size });
+		IReadOnlySet<ContentType> sizeAllowed = ReadOnlySetHelper.Create(new HashSet<ContentType> { ContentType.Size });
 		// Message and FindingKind come from the same reason, so the shown text and the kind stay
 		// paired.
-		sizeEntries.Add(new TaggingReviewEntry(reviewEntryId, entryType, status, candidateId, physicalId, elementGroup, hostElementId, sizeRequested, sizeAllowed, ContentType.ParameterSize, "Galvoto_Duct_Rectangular_Size_Tag", "Size", null, TaggingReviewReasons.NoFreeSpace.Message, new TaggingReviewNavigationTarget(ElementKey.Host(2323772L)))
+		sizeEntries.Add(new TaggingReviewEntry(reviewEntryId, entryType, status, candidateId, physicalId, elementGroup, hostElementId, sizeRequested, sizeAllowed, ContentType.Size, "Galvoto_Duct_Rectangular_Size_Tag", "Size", null, TaggingReviewReasons.NoFreeSpace.Message, new TaggingReviewNavigationTarget(ElementKey.Host(2323772L), null))
 		{
 			FindingKind = TaggingReviewReasons.NoFreeSpace.Kind
 		});
@@ -52,11 +52,11 @@ internal static class TaggingReviewSampleData
 		TaggingReviewStatus status2 = TaggingReviewStatus.Skipped;
 		string candidateId2 = "3041184_system";
 		PhysicalBindingId physicalId2 = new PhysicalBindingId("duct-system");
-		ElementGroup elementGroup2 = ElementGroup.Beam;
+		ElementGroup elementGroup2 = ElementGroup.FabricationDuct;
 		ElementKey hostElementId2 = ElementKey.Host(3041184L);
-		IReadOnlySet<ContentType> systemRequested = ReadOnlySetHelper.Create(new HashSet<ContentType> { ContentType.ParameterValue });
+		IReadOnlySet<ContentType> systemRequested = ReadOnlySetHelper.Create(new HashSet<ContentType> { ContentType.SystemAbbreviation });
 		// Only this entry carries 3255347, passed both to the entry and to its navigation target.
-		TaggingReviewEntry systemEntry = new TaggingReviewEntry(reviewEntryId2, entryType2, status2, candidateId2, physicalId2, elementGroup2, hostElementId2, systemRequested, ReadOnlySetHelper.Create(new HashSet<ContentType> { ContentType.ParameterValue }), ContentType.ParameterValue, "Galvoto_Duct_System_Tag", "SystemAbbreviation", 3255347L, TaggingReviewReasons.LeaderCrossesTag.Message, new TaggingReviewNavigationTarget(ElementKey.Host(3041184L), 3255347L))
+		TaggingReviewEntry systemEntry = new TaggingReviewEntry(reviewEntryId2, entryType2, status2, candidateId2, physicalId2, elementGroup2, hostElementId2, systemRequested, ReadOnlySetHelper.Create(new HashSet<ContentType> { ContentType.SystemAbbreviation }), ContentType.SystemAbbreviation, "Galvoto_Duct_System_Tag", "SystemAbbreviation", 3255347L, TaggingReviewReasons.LeaderCrossesTag.Message, new TaggingReviewNavigationTarget(ElementKey.Host(3041184L), 3255347L))
 		{
 			FindingKind = TaggingReviewReasons.LeaderCrossesTag.Kind
 		};
@@ -69,9 +69,9 @@ internal static class TaggingReviewSampleData
 		PhysicalBindingId physicalId3 = new PhysicalBindingId("fitting-length");
 		ElementGroup elementGroup3 = ElementGroup.Pipe;
 		ElementKey hostElementId3 = ElementKey.Host(2355345L);
-		IReadOnlySet<ContentType> lengthRequested = ReadOnlySetHelper.Create(new HashSet<ContentType> { ContentType.ParameterMeasurement });
-		IReadOnlySet<ContentType> lengthAllowed = ReadOnlySetHelper.Create(new HashSet<ContentType> { ContentType.ParameterMeasurement });
-		lengthEntries.Add(new TaggingReviewEntry(reviewEntryId3, entryType3, status3, candidateId3, physicalId3, elementGroup3, hostElementId3, lengthRequested, lengthAllowed, ContentType.ParameterMeasurement, "Galvoto_Duct_Length_Tag", "Length", null, TaggingReviewReasons.MissingValues.Message, new TaggingReviewNavigationTarget(ElementKey.Host(2355345L)))
+		IReadOnlySet<ContentType> lengthRequested = ReadOnlySetHelper.Create(new HashSet<ContentType> { ContentType.Length });
+		IReadOnlySet<ContentType> lengthAllowed = ReadOnlySetHelper.Create(new HashSet<ContentType> { ContentType.Length });
+		lengthEntries.Add(new TaggingReviewEntry(reviewEntryId3, entryType3, status3, candidateId3, physicalId3, elementGroup3, hostElementId3, lengthRequested, lengthAllowed, ContentType.Length, "Galvoto_Duct_Length_Tag", "Length", null, TaggingReviewReasons.MissingValues.Message, new TaggingReviewNavigationTarget(ElementKey.Host(2355345L), null))
 		{
 			FindingKind = TaggingReviewReasons.MissingValues.Kind
 		});
@@ -85,7 +85,7 @@ internal static class TaggingReviewSampleData
 			ReviewEntryId = "2355346_length:measurement",
 			CandidateId = "2355346_length",
 			HostElementId = hostElementId4,
-			NavigationTarget = new TaggingReviewNavigationTarget(hostElementId4)
+			NavigationTarget = new TaggingReviewNavigationTarget(hostElementId4, null)
 		});
 		return new TaggingReviewModel(TimeSpan.FromSeconds(43.7), summary, breakdownRows, reviewEntries);
 	}

@@ -1,0 +1,153 @@
+using System;
+using System.IO;
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Galvoto.Compute.Configuration;
+using Galvoto.Compute.Pipeline;
+using Galvoto.Compute.Placement;
+using Galvoto.Revit.Commands;
+using Galvoto.Revit.Configuration;
+using Galvoto.Revit.Pipeline;
+using Galvoto.Revit.Runtime;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace Galvoto.Revit.Tests;
+
+/// <summary>
+/// Auto Tag on the stand-in's sample plan, started behind its licence gates: the code the pipeline runs once
+/// AutoTag.Startup, AutoTag.TriggerRules and AutoTag.PlacementComputation have let it through.
+/// </summary>
+public sealed class AutoTagPipelineTests
+{
+    // Rectangular ducts, pipes and the air handling unit are mapped to the sample's duct, pipe and equipment tags; the damper
+    // to a tag family the project does not have.
+    private const string Mapping = """
+        {"schemaVersion":2,"groups":[
+          {"elementGroup":"Duct","instances":[{"instanceName":"StraightRectangular","elementFamilySelectors":[{"id":"d1",
+            "elementFamilies":[{"elementFamilyName":"Rectangular Duct","elementFamilyTypeNames":["*"]}],
+            "physicalTagBindings":[{"id":"db","coveredContentTypes":["Size"],"tagFamilyName":"M_Duct Size Tag","tagFamilyTypeName":"Size"}]}]}]},
+          {"elementGroup":"Pipe","instances":[{"instanceName":"Pipe","elementFamilySelectors":[{"id":"p1",
+            "elementFamilies":[{"elementFamilyName":"Pipe Types","elementFamilyTypeNames":["Standard"]}],
+            "physicalTagBindings":[{"id":"pb","coveredContentTypes":["Size"],"tagFamilyName":"M_Pipe Size Tag","tagFamilyTypeName":"Size"}]}]}]},
+          {"elementGroup":"DuctAccessory","instances":[{"instanceName":"Damper","elementFamilySelectors":[{"id":"a1",
+            "elementFamilies":[{"elementFamilyName":"M_Damper","elementFamilyTypeNames":["Standard"]}],
+            "physicalTagBindings":[{"id":"ab","coveredContentTypes":["Identifier"],"tagFamilyName":"M_Duct Accessory Tag","tagFamilyTypeName":"Standard"}]}]}]},
+          {"elementGroup":"MechanicalEquipment","instances":[{"instanceName":"General","elementFamilySelectors":[{"id":"m1",
+            "elementFamilies":[{"elementFamilyName":"M_Air Handling Unit","elementFamilyTypeNames":["AHU-1"]}],
+            "physicalTagBindings":[{"id":"mb","coveredContentTypes":["Identifier"],"tagFamilyName":"M_Mechanical Equipment Tag","tagFamilyTypeName":"Type Mark"}]}]}]}]}
+        """;
+
+    [Fact]
+    public void Auto_tag_places_the_mapped_tags_on_free_spots_reports_the_element_it_cannot_tag_and_does_not_duplicate_on_a_rerun()
+    {
+        using var backend = new PackTestBackend();
+        var services = PackBootstrapper.Build(backend.NewHost(), "1.0.0-test");
+        var paths = services.GetRequiredService<IRevitTagMappingPathService>();
+        Directory.CreateDirectory(Path.GetDirectoryName(paths.ActiveUserConfigPath)!);
+        File.WriteAllText(paths.ActiveUserConfigPath, Mapping);
+        var document = Document.Open(AutoTagConfigurationTests.SampleModelPath(), new Autodesk.Revit.ApplicationServices.Application());
+        var application = new UIApplication(document.Application);
+        typeof(UIApplication).GetProperty(nameof(UIApplication.ActiveUIDocument))!.GetSetMethod(nonPublic: true)!
+            .Invoke(application, [new UIDocument(document)]);
+        var view = document.ActiveView;
+        var before = Tags(document, view).Select(tag => tag.Id).ToHashSet();
+
+        using (services.GetRequiredService<IRevitContextScopeFactory>().BeginScope(new RevitCommandContext(application)))
+        {
+            var review = RunBehindTheGates(services, document, view);
+            var added = Tags(document, view).Where(tag => !before.Contains(tag.Id)).ToList();
+
+            // Duct 200, pipe 220 and the air handling unit get their tags (duct 201 keeps the one it has, pipe 221 shares 220's run);
+            // the damper's tag family is not in the project.
+            Assert.Equal([200L, 220L, 250L], added.SelectMany(tag => tag.GetTaggedLocalElementIds()).Select(id => id.Value).OrderBy(id => id));
+            var boxes = Tags(document, view).Select(tag => tag.get_BoundingBox(view)).ToList();
+            Assert.All(added, tag => Assert.Single(boxes, box => Overlap(box, tag.get_BoundingBox(view))));
+            var entry = Assert.Single(review.ReviewEntries);
+            Assert.Equal((240L, "M_Duct Accessory Tag"), (entry.HostElementId.ElementId, entry.TagFamilyName));
+            Assert.False(string.IsNullOrWhiteSpace(entry.Reason));
+
+            // Run again (as Retag, the profile that redoes a host's tags): no host ends up with two tags.
+            RunBehindTheGates(services, document, view, AutoTagPipelineProfile.Retag);
+            var hostsOfTags = Tags(document, view).SelectMany(tag => tag.GetTaggedLocalElementIds()).Select(id => id.Value).ToList();
+            Assert.Equal(hostsOfTags.Distinct().OrderBy(id => id), hostsOfTags.OrderBy(id => id));
+            Assert.Contains(200L, hostsOfTags);
+            Assert.Contains(220L, hostsOfTags);
+            Assert.Contains(250L, hostsOfTags);
+        }
+    }
+
+    [Fact]
+    public void Preflight_stops_on_a_configuration_the_project_cannot_satisfy_with_the_reason()
+    {
+        using var backend = new PackTestBackend();
+        var services = PackBootstrapper.Build(backend.NewHost(), "1.0.0-test");
+        var paths = services.GetRequiredService<IRevitTagMappingPathService>();
+        Directory.CreateDirectory(Path.GetDirectoryName(paths.ActiveUserConfigPath)!);
+        File.WriteAllText(paths.ActiveUserConfigPath, Mapping);
+        var document = Document.Open(AutoTagConfigurationTests.SampleModelPath(), new Autodesk.Revit.ApplicationServices.Application());
+        var application = new UIApplication(document.Application);
+        typeof(UIApplication).GetProperty(nameof(UIApplication.ActiveUIDocument))!.GetSetMethod(nonPublic: true)!
+            .Invoke(application, [new UIDocument(document)]);
+
+        // AutoTagPreflightRunner.Run past AutoTag.Startup: the configuration load and the preset validation.
+        using (services.GetRequiredService<IRevitContextScopeFactory>().BeginScope(new RevitCommandContext(application)))
+        {
+            var config = services.GetRequiredService<IConfigService>().Reload();
+            Assert.True(AutoTagCommand.HasUsableTagMapping(config));
+            var valid = AutoTagCommand.TryValidateActiveConfigurationForCurrentDocument(config,
+                services.GetRequiredService<ITagMappingPresetRepository>(),
+                services.GetRequiredService<Galvoto.Revit.Validation.ProjectFactsReader>(), out _, out var issues);
+
+            Assert.False(valid);
+            var issue = Assert.Single(issues);
+            Assert.Equal("Missing tag family", issue.Title);
+            Assert.Contains("Load tag family 'M_Duct Accessory Tag' into this project", issue.Description);
+        }
+    }
+
+    /// <summary>
+    /// AtomicTaggingPipeline.Execute's stages on a Place run of the selection, taking up after AutoTag.TriggerRules
+    /// (rules and consolidation) and AutoTag.PlacementComputation (placement and write); returns the run's review.
+    /// </summary>
+    private static Galvoto.Compute.Review.TaggingReviewModel RunBehindTheGates(
+        IServiceProvider services, Document document, View view, AutoTagPipelineProfile? rerun = null)
+    {
+        var config = services.GetRequiredService<IConfigService>().Reload();
+        var selection = ElementSelection.FromHostIds([.. new long[] { 200, 201, 220, 221, 240, 250 }.Select(id => new ElementId(id))]);
+        var profile = rerun ?? AutoTagPipelineProfile.Place;
+        var (raw, area) = AutoTagPipelineRunner.ExtractRawData(services, config, document, view, selection, profile, null);
+        var model = AutoTagPipelineRunner.BuildPipelineModel(services, raw, config, profile);
+        if (profile.RemovesExistingTagsOnConfiguredHosts)
+        {
+            // As AutoTagPipelineRunner plans it and AtomicTaggingPipeline deletes it, before any gate.
+            RetagTagDeletionService.DeleteTags(document, RetagTagDeletionPlanner.SelectTagElementIdsToDelete(
+                RetagTagDeletionPlanner.ResolveEligibleHostIds(raw.TaggingData), RetagTagDeletionService.CollectViewTagMemberships(document, view)));
+        }
+
+        var context = new AtomicTaggingPipelineContext(profile, services, services.GetRequiredService<Galvoto.Revit.Auth.LicenseGate>(),
+            config, document, view, raw, model, selection.HostElementIds, area, [], [], []);
+        var obstacles = AtomicTaggingPipeline.CollectPreExistingTags(context);
+        var requirements = services.GetRequiredService<TriggerRuleEngine>().Execute(model, config.TriggerRules, config,
+            new DuctHostSpaceScorer(model, raw.CollisionElements, raw.ViewObstacles, obstacles, config, viewScale: view.Scale));
+        var candidates = PipeCandidateStretchFanOut.Expand(
+            services.GetRequiredService<IPhysicalTagConsolidator>().Consolidate(requirements, config), model.PipeRunTags);
+        var (measured, failure) = AtomicTaggingPipeline.Measure(context, candidates, 0, false);
+        Assert.True(failure is null, failure?.UserMessage);
+        var (crop, frame) = AtomicTaggingPipeline.ResolvePlacementFrame(context);
+        var placement = services.GetRequiredService<PlacementEngine>().RunPlacement(
+            candidates, model, raw.CollisionElements, raw.ViewObstacles, obstacles, measured!.TagSizes, config, view.Scale, crop,
+            overflowVisualFrame: frame);
+        var written = new TagPositionWriter().UpdatePositions(placement.PlacedTags, measured.RawTagRecords,
+            measured.MissingFootprintCandidateIds, document, view, null, placement.PipeCombDrawings, measured.ReadingNotes);
+        return new TaggingReviewModelBuilder().Build(model, measured, placement, written,
+            new Galvoto.Revit.Pipeline.Secondary.SecondaryWriteBatchResult([]));
+    }
+
+    private static System.Collections.Generic.List<IndependentTag> Tags(Document document, View view) =>
+        new FilteredElementCollector(document, view.Id).OfClass(typeof(IndependentTag)).Cast<IndependentTag>().ToList();
+
+    private static bool Overlap(BoundingBoxXYZ a, BoundingBoxXYZ b) =>
+        a.Min.X < b.Max.X && b.Min.X < a.Max.X && a.Min.Y < b.Max.Y && b.Min.Y < a.Max.Y;
+}
