@@ -1,5 +1,3 @@
-// Compiled once the pack builds src/Commands and Pipeline/: the test project then defines DEBUG_COMMAND_RUNS.
-#if DEBUG_COMMAND_RUNS
 using System;
 using System.IO;
 using System.Linq;
@@ -151,4 +149,3 @@ public sealed class DebugCommandRunTests : IDisposable
         throw new FileNotFoundException("stubs/Revit/models/sample.json");
     }
 }
-#endif
