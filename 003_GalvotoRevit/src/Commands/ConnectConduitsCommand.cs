@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
@@ -102,15 +103,7 @@ namespace Galvoto.Revit.Commands
                     ConnectConduitsViewModel model = new ConnectConduitsViewModel(detection, scene, elbowSizing,
                         JoinOptions.DefaultsFor(detection, pair.DiameterMm, remembered),
                         JoinOptions.DefaultsFor(detection, pair.DiameterMm, new RememberedJoinOptions()));
-                    bool? accepted;
-                    // The rendering hold is released as soon as the dialog closes.
-                    using (GpuRendering.Hold())
-                    {
-                        ConnectConduitsWindow dialog = new ConnectConduitsWindow(model);
-                        RevitDialogHelper.SetOwner(dialog, RevitWindowHandle.GetHandle(commandData.Application),
-                            RevitWindowChrome.BlockingDialog);
-                        accepted = dialog.ShowDialog();
-                    }
+                    bool? accepted = ShowWindow(model, RevitWindowHandle.GetHandle(commandData.Application));
                     // Closing without accepting, or accepting without a plan, cancels before any
                     // settings are saved.
                     if (accepted != true || model.ChosenPlan == null)
@@ -163,6 +156,21 @@ namespace Galvoto.Revit.Commands
                 message = exception.Message;
                 TaskDialog.Show(Title, exception.Message);
                 return Result.Failed;
+            }
+        }
+
+        /// <summary>
+        /// Kept apart so a runtime without WPF fails on this call, inside the caller's catch.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static bool? ShowWindow(ConnectConduitsViewModel model, IntPtr owner)
+        {
+            // The rendering hold is released as soon as the dialog closes.
+            using (GpuRendering.Hold())
+            {
+                ConnectConduitsWindow dialog = new ConnectConduitsWindow(model);
+                RevitDialogHelper.SetOwner(dialog, owner, RevitWindowChrome.BlockingDialog);
+                return dialog.ShowDialog();
             }
         }
 

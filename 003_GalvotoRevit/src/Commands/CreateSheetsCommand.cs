@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
@@ -72,10 +73,7 @@ public sealed class CreateSheetsCommand : IExternalCommand
             }
 
             CreateSheetsViewModel viewModel = new(titleBlocks);
-            Window window = new CreateSheetsWindow(viewModel);
-            RevitDialogHelper.SetOwner(window, Galvoto.Revit.Runtime.RevitWindowHandle.GetHandle(commandData.Application), RevitWindowChrome.BlockingDialog);
-
-            bool? dialogResult = window.ShowDialog();
+            bool? dialogResult = ShowWindow(viewModel, Galvoto.Revit.Runtime.RevitWindowHandle.GetHandle(commandData.Application));
             // Closing the dialog without a request returns Succeeded, not Cancelled.
             if (dialogResult != true || viewModel.Request is null)
             {
@@ -139,5 +137,16 @@ public sealed class CreateSheetsCommand : IExternalCommand
                 "Galvoto - Create Sheets",
                 "Create Sheets failed: " + ex.Message);
         }
+    }
+
+    /// <summary>
+    /// Kept apart so a runtime without WPF fails on this call, inside the caller's catch.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static bool? ShowWindow(CreateSheetsViewModel viewModel, IntPtr owner)
+    {
+        Window window = new CreateSheetsWindow(viewModel);
+        RevitDialogHelper.SetOwner(window, owner, RevitWindowChrome.BlockingDialog);
+        return window.ShowDialog();
     }
 }

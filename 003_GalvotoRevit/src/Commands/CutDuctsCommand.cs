@@ -106,11 +106,7 @@ namespace Galvoto.Revit.Commands
                 // ducts so the same dialog experience stands regardless of how many
                 // ducts the user eventually selects.
                 var viewModel = new CutDuctsViewModel(activeView.Name);
-                System.Windows.Window window = new CutDuctsWindow(viewModel);
-                // The window is owned by Revit's main window and shown modally, so Revit stays
-                // blocked until it closes.
-                RevitDialogHelper.SetOwner(window, RevitWindowHandle.GetHandle(commandData.Application), RevitWindowChrome.BlockingDialog);
-                var dialogResult = window.ShowDialog();
+                var dialogResult = ShowWindow(viewModel, RevitWindowHandle.GetHandle(commandData.Application));
 
                 // A false or null dialog result counts as a cancel. The command ends as Succeeded
                 // with no model change.
@@ -227,6 +223,19 @@ namespace Galvoto.Revit.Commands
                     "Galvoto - Cut Ducts",
                     $"CutDuctsCommand failed: {ExceptionLocation.Summarize(ex)}");
             }
+        }
+
+        /// <summary>
+        /// Kept apart so a runtime without WPF fails on this call, inside the caller's catch.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static bool? ShowWindow(CutDuctsViewModel viewModel, IntPtr owner)
+        {
+            System.Windows.Window window = new CutDuctsWindow(viewModel);
+            // The window is owned by Revit's main window and shown modally, so Revit stays
+            // blocked until it closes.
+            RevitDialogHelper.SetOwner(window, owner, RevitWindowChrome.BlockingDialog);
+            return window.ShowDialog();
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -144,18 +145,14 @@ public sealed class DimensionToGridsCommand : IExternalCommand
                     .Concat(VisibleGridReader.LinkChoices(uiDocument.Document, view).Select(link => new AutoDimensionViewModel.GridOption(link.Item1, link.Item2)))
                     .ToArray()
             };
-            var window = new AutoDimensionWindow(viewModel);
-            RevitDialogHelper.SetOwner(
-                window,
-                RevitWindowHandle.GetHandle(commandData.Application),
-                RevitWindowChrome.BlockingDialog);
             AutoDimensionScope scope;
             // An unattended run never shows the dialog, but it still builds the window and view
             // model, because their defaults supply the types, lengths and avoidance for the
             // request.
+            var shown = ShowWindow(viewModel, RevitWindowHandle.GetHandle(commandData.Application), _unattended is null);
             if (_unattended is not null)
                 scope = AutoDimensionScope.PickedElements;
-            else if (window.ShowDialog() == true && window.Scope is { } choice)
+            else if (shown is { } choice)
                 scope = choice;
             else
             {
@@ -258,6 +255,18 @@ public sealed class DimensionToGridsCommand : IExternalCommand
 
             return ExternalCommandResults.FailedWithDialog(Title, reason + "No dimensions were added. Try again or use Found a bug? if it keeps failing.");
         }
+    }
+
+    /// <summary>
+    /// Builds the window and, when asked, shows it: the scope chosen, or null when it is closed
+    /// without one. Kept apart so a runtime without WPF fails on this call, inside the caller's catch.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    static AutoDimensionScope? ShowWindow(AutoDimensionViewModel viewModel, IntPtr owner, bool show)
+    {
+        var window = new AutoDimensionWindow(viewModel);
+        RevitDialogHelper.SetOwner(window, owner, RevitWindowChrome.BlockingDialog);
+        return show && window.ShowDialog() == true ? window.Scope : null;
     }
 
     /// <summary>

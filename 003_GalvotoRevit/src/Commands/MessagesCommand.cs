@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -21,7 +22,7 @@ public sealed class MessagesCommand : IExternalCommand
         try
         {
             TrailCommandContext.BeginCommand("Messages", commandData.Application);
-            ChatWindowLauncher.Show(RevitWindowHandle.GetHandle(commandData.Application));
+            ShowWindow(RevitWindowHandle.GetHandle(commandData.Application));
             Trail.Checkpoint("Messages.Done");
             return Result.Succeeded;
         }
@@ -33,4 +34,10 @@ public sealed class MessagesCommand : IExternalCommand
                 "The messages window could not open: " + ex.Message);
         }
     }
+
+    /// <summary>
+    /// Kept apart so a runtime without WPF fails on this call, inside the caller's catch.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void ShowWindow(IntPtr owner) => ChatWindowLauncher.Show(owner);
 }
