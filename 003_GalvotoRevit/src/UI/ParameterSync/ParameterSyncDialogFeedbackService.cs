@@ -1,5 +1,3 @@
-using Galvoto.LookupEngine.UI;
-
 namespace Galvoto.Revit.UI.ParameterSync;
 
 internal sealed class ParameterSyncDialogFeedbackService : IParameterSyncDialogFeedbackService
