@@ -23,7 +23,7 @@ public sealed class AutoTagPipelineTests
 {
     // Rectangular ducts, pipes and the air handling unit are mapped to the sample's duct, pipe and equipment tags; the damper
     // to a tag family the project does not have.
-    private const string Mapping = """
+    internal const string Mapping = """
         {"schemaVersion":2,"groups":[
           {"elementGroup":"Duct","instances":[{"instanceName":"StraightRectangular","elementFamilySelectors":[{"id":"d1",
             "elementFamilies":[{"elementFamilyName":"Rectangular Duct","elementFamilyTypeNames":["*"]}],

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Galvoto.Compute.Configuration;
@@ -10,9 +11,12 @@ using Galvoto.Revit.Adapters.Views;
 using Galvoto.Revit.Dimensioning;
 using Galvoto.Revit.Pipeline;
 using Galvoto.Compute.Pipeline;
+using Galvoto.Compute.Placement;
 using Galvoto.Compute.Emz;
 using Galvoto.Revit.Emz;
 using Galvoto.Revit.Runtime;
+using Galvoto.Revit.Configuration;
+using Galvoto.Revit.Telemetry;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -58,50 +62,124 @@ public sealed partial class ProductCommandTests
     }
 
     [Fact]
-    public async System.Threading.Tasks.Task Emz_server_serves_the_playground_and_takes_the_edited_layout_from_the_page()
+    public async System.Threading.Tasks.Task Emz_server_serves_the_playground_and_a_commit_writes_the_moved_tag_into_the_model()
     {
-        var site = new EmzSite("s1", "200", EmzElementGroup.Duct, "Ducts", "Rectangular Duct", "Mitered Elbows / Taps",
-            EmzSiteOrigin.StandardPresolved, new EmzPointAttachRegion(new EmzPoint(10, 5)), 12, 4,
-            [new EmzTagMember("c1", "M_Duct Size Tag", "Size", ["600x400"], new EmzPoint(0, 0), 12, 4)], 0,
-            new EmzLeaderJoinOffsets(new EmzPoint(-6, 0), new EmzPoint(6, 0), new EmzPoint(0, 2), new EmzPoint(0, -2)), [],
-            InitialPlacement: new EmzInitialTagPlacement(new EmzPoint(10, 10), 0, false, null, null));
-        var scene = new EmzScenePayload(6, "session-1", "Sample MEP", "Level 1 - Mechanical", 100, 100, true, new EmzRect(0, 0, 50, 50), [], [],
-            new EmzStaticObstacles([], [], []), new EmzViewDrawingInfo(0, 0, 0, 32, new EmzRect(0, 0, 50, 50), [], [], [], [], 0, [], []), [site]);
-        EmzCommitPlan? received = null;
-        using var server = new EmzLocalServer(scene, EmzEmbeddedAssets.Load(), plan =>
+        using var backend = new PackTestBackend();
+        var services = PackBootstrapper.Build(backend.NewHost(), "1.0.0-test");
+        var paths = services.GetRequiredService<IRevitTagMappingPathService>();
+        Directory.CreateDirectory(Path.GetDirectoryName(paths.ActiveUserConfigPath)!);
+        File.WriteAllText(paths.ActiveUserConfigPath, AutoTagPipelineTests.Mapping.Replace("{\"schemaVersion\":2,", "{\"schemaVersion\":2,\"placementStyle\":\"EMZ\","));
+        var (document, uiDocument) = Open();
+        var application = new UIApplication(document.Application);
+        typeof(UIApplication).GetProperty(nameof(UIApplication.ActiveUIDocument))!.GetSetMethod(nonPublic: true)!.Invoke(application, [uiDocument]);
+        var view = document.ActiveView;
+        using var scope = services.GetRequiredService<IRevitContextScopeFactory>().BeginScope(new RevitCommandContext(application));
+        var snapshot = CaptureBehindTheGate(services, document, view, 200L);
+        var site = Assert.Single(snapshot.Payload.Sites);
+        var plan = new System.Threading.Tasks.TaskCompletionSource<EmzCommitPlan>();
+        var response = new System.Threading.Tasks.TaskCompletionSource<EmzCommitResponse>();
+        // As EmzSessionWindow.AcceptCommit: the plan goes to the command, which answers the page once it has written.
+        using var server = new EmzLocalServer(snapshot.Payload, EmzEmbeddedAssets.Load(), committed =>
         {
-            received = plan;
-            return System.Threading.Tasks.Task.FromResult(new EmzCommitResponse(true, 1, 0, 0, 0));
-        }, () => { });
+            plan.SetResult(committed);
+            return response.Task;
+        }, () => { }, snapshot.ViewLines);
         // The scene is sent gzip-encoded, as browsers accept it.
         using var http = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { AutomaticDecompression = System.Net.DecompressionMethods.GZip })
             { BaseAddress = server.BaseUri };
+        var session = snapshot.Payload.SessionId;
 
         var page = await http.GetAsync("/");
         var script = await http.GetAsync("/assets/playground.js");
-        var sceneJson = await http.GetStringAsync("/api/scene?session=session-1");
-        using var events = await http.GetAsync("/api/events?session=session-1&conn=tab-1", System.Net.Http.HttpCompletionOption.ResponseHeadersRead);
+        var sceneJson = await http.GetStringAsync("/api/scene?session=" + session);
+        using var events = await http.GetAsync($"/api/events?session={session}&conn=tab-1", System.Net.Http.HttpCompletionOption.ResponseHeadersRead);
         while (!server.IsConnected) await System.Threading.Tasks.Task.Delay(10);
-        // The user dragged the suggested tag 2 mm to the right; the page posts the plan with the site moved.
+        // The user dragged the tag to 8 mm off the duct's default attach point (paper mm); the page posts the plan with it there.
+        var attach = ((EmzSegmentAttachRegion)site.AttachRegion).DefaultPoint;
+        var moved = new EmzPoint(attach.X, attach.Y - 8);
         var commit = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, "/api/commit")
         {
-            Content = new System.Net.Http.StringContent(
-                "{\"schemaVersion\":6,\"sessionId\":\"session-1\",\"placed\":[{\"siteId\":\"s1\",\"center\":[12,10],\"angleRad\":0," +
+            Content = new System.Net.Http.StringContent(FormattableString.Invariant(
+                $"{{\"schemaVersion\":{snapshot.Payload.SchemaVersion},\"sessionId\":\"{session}\",\"placed\":[{{\"siteId\":\"{site.SiteId}\",\"center\":[{moved.X},{moved.Y}],\"angleRad\":0,") +
                 "\"hasLeader\":false,\"leaderTouch\":null,\"leaderElbow\":null,\"leaderExitSide\":null,\"placedBy\":\"standard\"}]," +
                 "\"autoHandleSiteIds\":[],\"suppressedSiteIds\":[],\"unreadySiteIds\":[],\"laneCount\":0}",
                 System.Text.Encoding.UTF8, "application/json"),
         };
-        commit.Headers.Add("X-Emz-Session", "session-1");
+        commit.Headers.Add("X-Emz-Session", session);
         commit.Headers.Add("X-Emz-Conn", "tab-1");
-        var answer = await http.SendAsync(commit);
+        var posted = http.SendAsync(commit);
+        // EmzSessionRunner.Write, as the command runs it once the session window closes with the plan.
+        var commandData = (ExternalCommandData)Activator.CreateInstance(typeof(ExternalCommandData), nonPublic: true);
+        commandData.Application = application;
+        var written = (System.Runtime.CompilerServices.ITuple)typeof(EmzSessionRunner).GetMethod("Write", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, [snapshot, await plan.Task, commandData, services.GetRequiredService<RevitTelemetryReporter>()])!;
+        var run = (AtomicRunResult)written[0]!;
+        response.SetResult(new EmzCommitResponse(!run.Outcome.IsFailure, ((EmzWriteBackSiteCounts)written[1]!).AutoTagged, 0, 0, 0));
+        var answer = await posted;
 
         Assert.Equal(System.Net.HttpStatusCode.OK, page.StatusCode);
         Assert.Contains("assets/playground.js", await page.Content.ReadAsStringAsync());
         Assert.Equal(System.Net.HttpStatusCode.OK, script.StatusCode);
-        Assert.Contains("\"siteId\":\"s1\"", sceneJson);
-        Assert.Equal(System.Net.HttpStatusCode.OK, answer.StatusCode);
+        Assert.Contains($"\"siteId\":\"{site.SiteId}\"", sceneJson);
         Assert.Contains("\"ok\":true", await answer.Content.ReadAsStringAsync());
-        var edits = EmzLayoutEdits.Count(scene.Sites, received!);
-        Assert.Equal((1, 0), (edits.StandardMoved, edits.StandardAsSuggested));
+        // Duct 200 now carries a tag whose box is centred where the page left it.
+        var tag = Assert.Single(new FilteredElementCollector(document, view.Id).OfClass(typeof(IndependentTag)).Cast<IndependentTag>(),
+            tag => tag.GetTaggedLocalElementIds().Any(id => id.Value == 200L));
+        var box = tag.get_BoundingBox(view);
+        var centre = snapshot.Frame.ToPaper(new Galvoto.Compute.Placement.Math.Point2D((box.Min.X + box.Max.X) / 2 * MmPerFoot, (box.Min.Y + box.Max.Y) / 2 * MmPerFoot));
+        Assert.Equal(moved.X, centre.X, 0.05);
+        Assert.Equal(moved.Y, centre.Y, 0.05);
+    }
+
+    /// <summary>
+    /// EmzSessionCapture.Capture taking up after AutoTag.TriggerRules (rules and consolidation): the host's tags all route to
+    /// EMZ, so no standard placement (and its gate) runs; the tags are measured in the probe group that is rolled back.
+    /// </summary>
+    private static EmzSessionSnapshot CaptureBehindTheGate(IServiceProvider services, Document document, View view, params long[] hosts)
+    {
+        var config = services.GetRequiredService<IConfigService>().Reload();
+        var profile = AutoTagPipelineProfile.Emz;
+        var selection = ElementSelection.FromHostIds([.. hosts.Select(id => new ElementId(id))]);
+        var drawing = EmzViewDrawingCapture.Capture(document, view);
+        var (raw, area) = AutoTagPipelineRunner.ExtractRawData(services, config, document, view, selection, profile, null);
+        var model = AutoTagPipelineRunner.BuildPipelineModel(services, raw, config, profile);
+        var context = new AtomicTaggingPipelineContext(profile, services, services.GetRequiredService<Galvoto.Revit.Auth.LicenseGate>(),
+            config, document, view, raw, model, selection.HostElementIds, area, [], [], []);
+        var existing = AtomicTaggingPipeline.CollectPreExistingTags(context);
+        var candidates = PipeCandidateStretchFanOut.Expand(services.GetRequiredService<IPhysicalTagConsolidator>().Consolidate(
+            services.GetRequiredService<TriggerRuleEngine>().Execute(model, config.TriggerRules, config,
+                new DuctHostSpaceScorer(model, raw.CollisionElements, raw.ViewObstacles, existing, config, viewScale: view.Scale)), config), model.PipeRunTags);
+        var (emz, standard) = EmzCandidateRouting.Split(candidates, config.MappingIndex!, Galvoto.Compute.Configuration.PlacementStyle.Emz);
+        var (measured, failure) = ((TagMeasurementResult, TaggingPipelineOutcome?))typeof(EmzSessionCapture)
+            .GetMethod("MeasureAndRollBack", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [context, candidates])!;
+        Assert.True(failure is null, failure?.UserMessage);
+        var (crop, visualFrame) = AtomicTaggingPipeline.ResolvePlacementFrame(context);
+        var frame = EmzDrawingFrame.From(visualFrame, view.Scale);
+        var pack = EmzViewDrawingWire.Pack(drawing);
+        var none = new PlacementOutput([], [], [], null);
+        var mapping = config.AutoTagMapping!;
+        var scene = EmzSceneBuilder.Build(new EmzSceneInput
+        {
+            SessionId = Guid.NewGuid().ToString("N"), DocumentTitle = document.Title, ViewName = view.Name, ViewId = view.Id.Value,
+            SupportsFreeTagAngle = EmzSessionCapture.SupportsFreeTagAngle, Frame = frame, Model = model,
+            CollisionElements = raw.CollisionElements, ViewObstacles = raw.ViewObstacles, PreExistingTags = existing,
+            TagSizes = measured.TagSizes, StandardPlacement = none, EmzCandidates = emz,
+            EmzConventions = new Galvoto.Compute.Placement.Conventions.ConventionResolver(
+                Galvoto.Compute.Placement.Conventions.DefaultConventionBundle.Build(), mapping, config.MappingIndex!),
+            SecondaryGroupLayout = config.SecondaryGroupLayout,
+            IntraTagPaddingMm = GlobalPlacementSettings.FromConfig(mapping.GlobalPlacementSettings, view.Scale,
+                config.GlobalSettings.LeaderAttachmentSides).IntraTagPaddingMm,
+            CropBoundary = crop, HostCategoryLabels = new System.Collections.Generic.Dictionary<Galvoto.Compute.Elements.ElementKey, string>(),
+            LinkNames = new System.Collections.Generic.Dictionary<long, string>(), ViewDrawing = pack.Info,
+            TradeByElement = new System.Collections.Generic.Dictionary<Galvoto.Compute.Elements.ElementKey, EmzTrade>(),
+        });
+        return new EmzSessionSnapshot
+        {
+            Context = context, Payload = scene.Payload, SiteBindings = scene.SiteBindings, ViewScale = view.Scale, Drawing = drawing,
+            ViewLines = pack.Lines, Frame = frame, VisualFrame = visualFrame, CropBoundary = crop, PreExistingTags = existing,
+            StandardCandidates = standard, EmzCandidates = emz, TagSizes = measured.TagSizes, StandardPlacement = none,
+            MeasurementSkipped = measured.SkippedCandidates, UnmeasuredCandidates = scene.UnmeasuredCandidates,
+            UnsupportedHostCandidates = scene.UnsupportedHostCandidates,
+        };
     }
 }

@@ -87,7 +87,7 @@ internal static class EmzSessionCapture
         if (candidates is null) return Stopped(context, Result.Cancelled);
         if (candidates.Count == 0) return new EmzCaptureOutcome.Stopped(context, AtomicTaggingPipeline.NothingToTag(context));
 
-        var (standardCandidates, emzCandidates) = EmzCandidateRouting.Split(candidates, mappingIndex, PlacementStyle.Emz);
+        var (emzCandidates, standardCandidates) = EmzCandidateRouting.Split(candidates, mappingIndex, PlacementStyle.Emz);
         // Unreadable view geometry fails before the measurement probe touches the document.
         if (drawing is null)
         {
