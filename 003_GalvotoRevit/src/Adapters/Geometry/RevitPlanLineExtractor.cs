@@ -2002,7 +2002,7 @@ public class RevitPlanLineExtractor : IPlanLineExtractor
         }
 
         // The position is clamped to [0, 1], and zero-length segments are skipped.
-        var targetLength = totalLength * Galvoto.Revit.Helpers.FrameworkCompatibility.Clamp(normalizedPosition, 0.0, 1.0);
+        var targetLength = totalLength * FrameworkCompatibility.Clamp(normalizedPosition, 0.0, 1.0);
         var traversedLength = 0.0;
         for (var i = 0; i < points.Count - 1; i++)
         {

@@ -9,9 +9,3 @@ internal static class ArrayPolyfill
             array[i] = value;
     }
 }
-
-/// <summary>Math.Clamp, which compute supplies on net48 (004 Compat).</summary>
-internal static class FrameworkCompatibility
-{
-    public static double Clamp(double value, double min, double max) => Math.Clamp(value, min, max);
-}
