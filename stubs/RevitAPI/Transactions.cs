@@ -6,28 +6,68 @@ using Autodesk.Revit.DB.Events;
 
 namespace Autodesk.Revit.DB
 {
-    public class Transaction : IDisposable
+    /// <summary>
+    /// What the three transaction kinds share: a frame in the document's undo journal that is started, then committed
+    /// or rolled back once; disposing a started one rolls it back.
+    /// </summary>
+    public abstract class TransactionFrameScope : IDisposable
     {
-        private readonly Document _doc;
+        private protected readonly Document _doc;
+        private readonly string _what;
         private Document.TxFrame _frame;
         private TransactionStatus _status = TransactionStatus.Uninitialized;
+
+        private protected TransactionFrameScope(Document document, string what) { _doc = document; _what = what; }
+
+        private protected TransactionStatus Open(Document.TxKind kind, string name)
+        {
+            _frame = _doc.OpenFrame(kind, name);
+            return _status = TransactionStatus.Started;
+        }
+        private protected void EnsureStarted()
+        {
+            if (_status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException($"The {_what} has not been started.");
+        }
+        private protected TransactionStatus CommitFrame()
+        {
+            _doc.CommitFrame(_frame);
+            return _status = TransactionStatus.Committed;
+        }
+        private protected TransactionStatus RollBackFrame()
+        {
+            _doc.RollBackFrame(_frame);
+            return _status = TransactionStatus.RolledBack;
+        }
+
+        public TransactionStatus RollBack()
+        {
+            EnsureStarted();
+            return RollBackFrame();
+        }
+        public TransactionStatus GetStatus() => _status;
+        public bool HasStarted() => _status != TransactionStatus.Uninitialized;
+        public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
+        public void Dispose() { if (_status == TransactionStatus.Started) RollBack(); }
+    }
+
+    public class Transaction : TransactionFrameScope
+    {
         private FailureHandlingOptions _options = new FailureHandlingOptions();
 
         public Transaction(Document document) : this(document, "") { }
-        public Transaction(Document document, string name) { _doc = document; Name = name; }
+        public Transaction(Document document, string name) : base(document, "transaction") { Name = name; }
 
         public string Name { get; }
         public TransactionStatus Start()
         {
-            if (_status == TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has already been started.");
-            _frame = _doc.OpenFrame(Document.TxKind.Transaction, Name);
-            return _status = TransactionStatus.Started;
+            if (GetStatus() == TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has already been started.");
+            return Open(Document.TxKind.Transaction, Name);
         }
         public TransactionStatus Start(string name) => Start();
 
         public TransactionStatus Commit()
         {
-            if (_status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has not been started.");
+            EnsureStarted();
             var accessor = new FailuresAccessor(_doc, Name, _doc.PendingFailures.ToList());
             var result = FailureProcessingResult.Continue;
             if (accessor.Messages.Count > 0)
@@ -43,100 +83,47 @@ namespace Autodesk.Revit.DB
                     result = FailureProcessingResult.ProceedWithRollBack;
             }
             if (result == FailureProcessingResult.ProceedWithRollBack)
-            {
-                _doc.RollBackFrame(_frame);
-                return _status = TransactionStatus.RolledBack;
-            }
+                return RollBackFrame();
             _doc.PendingFailures.Clear();
-            _doc.CommitFrame(_frame);
-            return _status = TransactionStatus.Committed;
+            return CommitFrame();
         }
 
-        public TransactionStatus RollBack()
-        {
-            if (_status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has not been started.");
-            _doc.RollBackFrame(_frame);
-            return _status = TransactionStatus.RolledBack;
-        }
         public TransactionStatus RollBack(FailureHandlingOptions options) => RollBack();
 
-        public TransactionStatus GetStatus() => _status;
-        public bool HasStarted() => _status != TransactionStatus.Uninitialized;
-        public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
         public bool IsValidObject => true;
         public FailureHandlingOptions GetFailureHandlingOptions() => _options;
         public void SetFailureHandlingOptions(FailureHandlingOptions options) => _options = options ?? new FailureHandlingOptions();
-
-        public void Dispose()
-        {
-            if (_status == TransactionStatus.Started) RollBack();
-        }
     }
 
-    public class SubTransaction : IDisposable
+    public class SubTransaction : TransactionFrameScope
     {
-        private readonly Document _doc;
-        private Document.TxFrame _frame;
-        private TransactionStatus _status = TransactionStatus.Uninitialized;
+        public SubTransaction(Document document) : base(document, "sub-transaction") { }
 
-        public SubTransaction(Document document) { _doc = document; }
-
-        public TransactionStatus Start()
-        {
-            _frame = _doc.OpenFrame(Document.TxKind.Sub, "");
-            return _status = TransactionStatus.Started;
-        }
+        public TransactionStatus Start() => Open(Document.TxKind.Sub, "");
         public TransactionStatus Commit()
         {
-            if (_status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The sub-transaction has not been started.");
-            _doc.CommitFrame(_frame);
-            return _status = TransactionStatus.Committed;
+            EnsureStarted();
+            return CommitFrame();
         }
-        public TransactionStatus RollBack()
-        {
-            if (_status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The sub-transaction has not been started.");
-            _doc.RollBackFrame(_frame);
-            return _status = TransactionStatus.RolledBack;
-        }
-        public TransactionStatus GetStatus() => _status;
-        public bool HasStarted() => _status != TransactionStatus.Uninitialized;
-        public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
-        public void Dispose() { if (_status == TransactionStatus.Started) RollBack(); }
     }
 
-    public class TransactionGroup : IDisposable
+    public class TransactionGroup : TransactionFrameScope
     {
-        private readonly Document _doc;
-        private Document.TxFrame _frame;
-        private TransactionStatus _status = TransactionStatus.Uninitialized;
-
         public TransactionGroup(Document document) : this(document, "") { }
-        public TransactionGroup(Document document, string name) { _doc = document; Name = name; }
+        public TransactionGroup(Document document, string name) : base(document, "transaction group") { Name = name; }
 
         public string Name { get; }
         public TransactionStatus Start()
         {
             if (_doc.HasOpenTransaction) throw new Autodesk.Revit.Exceptions.InvalidOperationException("A transaction group cannot be started inside an open transaction.");
-            _frame = _doc.OpenFrame(Document.TxKind.Group, Name);
-            return _status = TransactionStatus.Started;
+            return Open(Document.TxKind.Group, Name);
         }
         public TransactionStatus Commit() => Assimilate();
         public TransactionStatus Assimilate()
         {
-            if (_status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction group has not been started.");
-            _doc.CommitFrame(_frame);
-            return _status = TransactionStatus.Committed;
+            EnsureStarted();
+            return CommitFrame();
         }
-        public TransactionStatus RollBack()
-        {
-            if (_status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction group has not been started.");
-            _doc.RollBackFrame(_frame);
-            return _status = TransactionStatus.RolledBack;
-        }
-        public TransactionStatus GetStatus() => _status;
-        public bool HasStarted() => _status != TransactionStatus.Uninitialized;
-        public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
-        public void Dispose() { if (_status == TransactionStatus.Started) RollBack(); }
     }
 
     public interface IFailuresPreprocessor
