@@ -10,6 +10,7 @@ namespace Autodesk.Revit.ApplicationServices
     public class Application : APIObject
     {
         private readonly List<Document> _documents = new List<Document>();
+        private int _newProjects;
 
         /// <summary>Stand-in only: the Revit stand-in program creates the session's application.</summary>
         public Application() { }
@@ -39,14 +40,14 @@ namespace Autodesk.Revit.ApplicationServices
 
         public Document OpenDocumentFile(string fileName) => Document.Open(fileName, this);
 
+        /// <summary>A new, unsaved project from the template (a model file); Revit's templates ship beside Revit.exe in Templates/.</summary>
         public Document NewProjectDocument(string templateFileName)
         {
-            if (!string.IsNullOrEmpty(templateFileName) && System.IO.File.Exists(templateFileName))
-            {
-                var d = Document.Open(templateFileName, this);
-                return d;
-            }
-            return new Document(this, new Newtonsoft.Json.Linq.JObject { ["title"] = "Project" + (_documents.Count + 1) }, null);
+            var file = System.IO.File.Exists(templateFileName) ? templateFileName
+                : System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Templates", System.IO.Path.GetFileName(templateFileName ?? ""));
+            var model = System.IO.File.Exists(file) ? Newtonsoft.Json.Linq.JObject.Parse(System.IO.File.ReadAllText(file)) : new Newtonsoft.Json.Linq.JObject();
+            model["title"] = "Project" + ++_newProjects;
+            return new Document(this, model, null);
         }
 
         public event EventHandler<DocumentChangedEventArgs> DocumentChanged;
