@@ -15,6 +15,8 @@ internal sealed class FakeSessionManager : IAuthSessionManager
 
     public Func<string, string, AuthSession> Login { get; set; } = (_, _) => throw new NotSupportedException();
 
+    public Func<string, string, AuthSession> CodeSignIn { get; set; } = (_, _) => throw new NotSupportedException();
+
     public List<string> CodesRequestedFor { get; } = [];
 
     public Task<SignInMethod> LookupEmailAsync(string email, CancellationToken cancellationToken = default) =>
@@ -33,7 +35,8 @@ internal sealed class FakeSessionManager : IAuthSessionManager
 
     public Task<AuthSession> EnrollTrialAsync(string email, CancellationToken cancellationToken = default) => throw new NotSupportedException();
 
-    public Task<AuthSession> SignInWithEmailCodeAsync(string email, string code, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+    public Task<AuthSession> SignInWithEmailCodeAsync(string email, string code, CancellationToken cancellationToken = default) =>
+        Task.FromResult(Current = CodeSignIn(email, code));
 
     public Task<IReadOnlyList<string>> GetSignInProvidersAsync(CancellationToken cancellationToken = default) =>
         Task.FromResult<IReadOnlyList<string>>([]);

@@ -64,15 +64,33 @@ public sealed class SignInTests
     }
 
     [Fact]
-    public async Task An_email_without_a_password_goes_straight_to_the_code_step()
+    public async Task A_new_email_signs_in_through_the_code_and_gets_its_trial()
     {
-        var session = new FakeSessionManager { Lookup = _ => SignInMethod.EmailCode };
+        var now = DateTimeOffset.UtcNow;
+        string? verified = null;
+        var session = new FakeSessionManager
+        {
+            Lookup = _ => SignInMethod.EmailCode,
+            CodeSignIn = (email, code) =>
+            {
+                verified = email + " " + code;
+                return new AuthSession("token", now.AddHours(1), new ApiUser("u-2", email), new TrialInfo(now, now.AddDays(15), 15));
+            },
+        };
         var viewModel = new LoginViewModel(session) { Email = "new.user@example.com" };
+        var closed = false;
+        viewModel.RequestClose += signedIn => closed = signedIn;
 
         await viewModel.ContinueAsync();
-
         Assert.Equal(LoginStep.Code, viewModel.Step);
         Assert.Equal(["new.user@example.com"], session.CodesRequestedFor);
+
+        viewModel.Code = " 123 456\n";
+        await viewModel.VerifyCodeAsync();
+
+        Assert.True(closed);
+        Assert.Equal("new.user@example.com 123456", verified);
+        Assert.Equal("Free trial · 15 days remaining", new AccountViewModel(session, "1.2.3").SubscriptionType);
     }
 
     [Theory]
