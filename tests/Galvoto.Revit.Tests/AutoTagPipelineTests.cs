@@ -40,21 +40,13 @@ public sealed class AutoTagPipelineTests
         """;
 
     [Fact]
-    public void Auto_tag_places_the_mapped_tags_on_free_spots_reports_the_element_it_cannot_tag_and_does_not_duplicate_on_a_rerun()
+    public void Auto_tag_places_the_mapped_tags_on_free_spots_and_reports_the_element_it_cannot_tag()
     {
         using var backend = new PackTestBackend();
-        var services = PackBootstrapper.Build(backend.NewHost(), "1.0.0-test");
-        var paths = services.GetRequiredService<IRevitTagMappingPathService>();
-        Directory.CreateDirectory(Path.GetDirectoryName(paths.ActiveUserConfigPath)!);
-        File.WriteAllText(paths.ActiveUserConfigPath, Mapping);
-        var document = Document.Open(AutoTagConfigurationTests.SampleModelPath(), new Autodesk.Revit.ApplicationServices.Application());
-        var application = new UIApplication(document.Application);
-        typeof(UIApplication).GetProperty(nameof(UIApplication.ActiveUIDocument))!.GetSetMethod(nonPublic: true)!
-            .Invoke(application, [new UIDocument(document)]);
-        var view = document.ActiveView;
+        var (services, document, view, scope) = Start(backend);
         var before = Tags(document, view).Select(tag => tag.Id).ToHashSet();
 
-        using (services.GetRequiredService<IRevitContextScopeFactory>().BeginScope(new RevitCommandContext(application)))
+        using (scope)
         {
             var review = RunBehindTheGates(services, document, view);
             var added = Tags(document, view).Where(tag => !before.Contains(tag.Id)).ToList();
@@ -67,15 +59,41 @@ public sealed class AutoTagPipelineTests
             var entry = Assert.Single(review.ReviewEntries);
             Assert.Equal((240L, "M_Duct Accessory Tag"), (entry.HostElementId.ElementId, entry.TagFamilyName));
             Assert.False(string.IsNullOrWhiteSpace(entry.Reason));
-
-            // Run again (as Retag, the profile that redoes a host's tags): no host ends up with two tags.
-            RunBehindTheGates(services, document, view, AutoTagPipelineProfile.Retag);
-            var hostsOfTags = Tags(document, view).SelectMany(tag => tag.GetTaggedLocalElementIds()).Select(id => id.Value).ToList();
-            Assert.Equal(hostsOfTags.Distinct().OrderBy(id => id), hostsOfTags.OrderBy(id => id));
-            Assert.Contains(200L, hostsOfTags);
-            Assert.Contains(220L, hostsOfTags);
-            Assert.Contains(250L, hostsOfTags);
         }
+    }
+
+    [Fact]
+    public void Retag_after_auto_tag_removes_the_tags_on_the_configured_hosts_and_places_them_again_one_per_host()
+    {
+        using var backend = new PackTestBackend();
+        var (services, document, view, scope) = Start(backend);
+        using (scope)
+        {
+            RunBehindTheGates(services, document, view);
+            var tagged = Tags(document, view).Select(tag => tag.Id).ToList();
+
+            RunBehindTheGates(services, document, view, AutoTagPipelineProfile.Retag);
+            var hosts = Tags(document, view).Where(tag => !tagged.Contains(tag.Id))
+                .SelectMany(tag => tag.GetTaggedLocalElementIds()).Select(id => id.Value).OrderBy(id => id);
+            // Every tag left is a new one, one per host the rules tag; duct 201's own tag went too (its run is tagged on 200).
+            Assert.Equal(Tags(document, view).Count, hosts.Count());
+            Assert.Equal([200L, 220L, 250L], hosts);
+        }
+    }
+
+    /// <summary>The pack's container with the mapping as the active configuration, the sample model and a command scope on it.</summary>
+    private static (IServiceProvider, Document, View, IDisposable) Start(PackTestBackend backend)
+    {
+        var services = PackBootstrapper.Build(backend.NewHost(), "1.0.0-test");
+        var paths = services.GetRequiredService<IRevitTagMappingPathService>();
+        Directory.CreateDirectory(Path.GetDirectoryName(paths.ActiveUserConfigPath)!);
+        File.WriteAllText(paths.ActiveUserConfigPath, Mapping);
+        var document = Document.Open(AutoTagConfigurationTests.SampleModelPath(), new Autodesk.Revit.ApplicationServices.Application());
+        var application = new UIApplication(document.Application);
+        typeof(UIApplication).GetProperty(nameof(UIApplication.ActiveUIDocument))!.GetSetMethod(nonPublic: true)!
+            .Invoke(application, [new UIDocument(document)]);
+        return (services, document, document.ActiveView,
+            services.GetRequiredService<IRevitContextScopeFactory>().BeginScope(new RevitCommandContext(application)));
     }
 
     [Fact]
@@ -108,7 +126,7 @@ public sealed class AutoTagPipelineTests
     }
 
     /// <summary>
-    /// AtomicTaggingPipeline.Execute's stages on a Place run of the selection, taking up after AutoTag.TriggerRules
+    /// AtomicTaggingPipeline.Execute's stages on a run of the selection (Place unless given), taking up after AutoTag.TriggerRules
     /// (rules and consolidation) and AutoTag.PlacementComputation (placement and write); returns the run's review.
     /// </summary>
     private static Galvoto.Compute.Review.TaggingReviewModel RunBehindTheGates(
@@ -119,15 +137,14 @@ public sealed class AutoTagPipelineTests
         var profile = rerun ?? AutoTagPipelineProfile.Place;
         var (raw, area) = AutoTagPipelineRunner.ExtractRawData(services, config, document, view, selection, profile, null);
         var model = AutoTagPipelineRunner.BuildPipelineModel(services, raw, config, profile);
-        if (profile.RemovesExistingTagsOnConfiguredHosts)
-        {
-            // As AutoTagPipelineRunner plans it and AtomicTaggingPipeline deletes it, before any gate.
-            RetagTagDeletionService.DeleteTags(document, RetagTagDeletionPlanner.SelectTagElementIdsToDelete(
-                RetagTagDeletionPlanner.ResolveEligibleHostIds(raw.TaggingData), RetagTagDeletionService.CollectViewTagMemberships(document, view)));
-        }
-
+        // Retag's plan as AutoTagPipelineRunner makes it (the sample has no stacked copies or owned curves).
+        var hosts = profile.RemovesExistingTagsOnConfiguredHosts ? RetagTagDeletionPlanner.ResolveEligibleHostIds(raw.TaggingData) : [];
         var context = new AtomicTaggingPipelineContext(profile, services, services.GetRequiredService<Galvoto.Revit.Auth.LicenseGate>(),
-            config, document, view, raw, model, selection.HostElementIds, area, [], [], []);
+            config, document, view, raw, model, selection.HostElementIds, area,
+            RetagTagDeletionPlanner.SelectTagElementIdsToDelete(hosts, RetagTagDeletionService.CollectViewTagMemberships(document, view)), [], hosts);
+        // The pipeline's Retag delete stage, which runs before its gate (a Place run deletes nothing).
+        typeof(AtomicTaggingPipeline).GetMethod("DeleteExistingTagsIfRequired", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
+            .Invoke(null, [context]);
         var obstacles = AtomicTaggingPipeline.CollectPreExistingTags(context);
         var requirements = services.GetRequiredService<TriggerRuleEngine>().Execute(model, config.TriggerRules, config,
             new DuctHostSpaceScorer(model, raw.CollisionElements, raw.ViewObstacles, obstacles, config, viewScale: view.Scale));

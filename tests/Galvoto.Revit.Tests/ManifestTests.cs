@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Autodesk.Revit.UI;
+using Galvoto.Revit.Commands;
 using Galvoto.Revit.Host.Manifest;
 using Xunit;
 
@@ -35,6 +36,11 @@ public class ManifestTests
             .Where(type => !type.IsAbstract && IsCommand(type))
             .Select(type => type.FullName!);
         Assert.Empty(commands.Except(named, StringComparer.Ordinal));
+
+        // The tagging commands sit in the Tagging panel under their profiles' ids and names (the safety switch takes the id).
+        var tagging = Leaves(manifest.Panels.Where(panel => panel.Title == "Tagging")).ToList();
+        Assert.All(new[] { AutoTagPipelineProfile.Place, AutoTagPipelineProfile.Retag, AutoTagPipelineProfile.Emz }, profile =>
+            Assert.Contains(tagging, button => button.Id == profile.TrailCommandName && button.Text == profile.DisplayName));
     }
 
     [Fact]

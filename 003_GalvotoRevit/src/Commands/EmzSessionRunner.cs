@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Galvoto.Compute.Configuration;
@@ -46,12 +47,10 @@ internal static class EmzSessionRunner
         Trail.Checkpoint(profile.TrailCommandName + ".Emz.Scene", $"sites={snapshot.Payload.Sites.Count}");
 
         var playground = Stopwatch.StartNew();
-        var window = new EmzSessionWindow(view.Name);
-        using var server = new EmzLocalServer(snapshot.Payload, EmzEmbeddedAssets.Load(), window.AcceptCommit, window.RequestCancel, snapshot.ViewLines);
-        window.Server = server;
-        var accepted = RevitDialogHelper.ShowDialogWithOwner(window, revitWindowHandle, RevitWindowChrome.BlockingDialog);
+        var (server, accepted, complete) = ShowSession(view.Name, snapshot, revitWindowHandle);
+        using var _ = server;
         playground.Stop();
-        if (accepted != true || window.Plan is not { } plan)
+        if (accepted is not { } plan)
         {
             telemetry.Cancelled(playground.ElapsedMilliseconds, 0);
             Trail.Checkpoint(profile.TrailCommandName + ".Emz.Cancelled", null);
@@ -65,7 +64,7 @@ internal static class EmzSessionRunner
             var (run, counts, unplaced) = Write(snapshot, plan, commandData, telemetryReporter);
             telemetry.WriteBack(counts, unplaced, writeBack.ElapsedMilliseconds);
             var committed = run.Outcome.CompletedRun is not null && !run.Outcome.IsFailure;
-            window.Complete(committed
+            complete(committed
                 ? new EmzCommitResponse(true, counts.AutoTagged, counts.AutoAssigned, unplaced, counts.Failed)
                 : new EmzCommitResponse(false, 0, 0, 0, 0, run.Outcome.UserMessage ?? "Revit did not keep the EMZ tags."));
             return AutoTagPipelineRunner.Finish(snapshot.Context, run, commandData, telemetryReporter, revitWindowHandle,
@@ -73,8 +72,32 @@ internal static class EmzSessionRunner
         }
         catch (Exception exception)
         {
-            window.Complete(new EmzCommitResponse(false, 0, 0, 0, 0, "Revit could not apply the EMZ tags."));
+            complete(new EmzCommitResponse(false, 0, 0, 0, 0, "Revit could not apply the EMZ tags."));
             Logger.Error("EMZ write-back failed: " + exception);
+            throw;
+        }
+    }
+
+    /// <summary>
+    /// Opens the session window and its local server and shows the window: the server, the plan committed (null when
+    /// the window closes without one) and the window's answer to the page. Kept apart so a runtime without WPF fails
+    /// on this call, inside the caller's catch.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static (EmzLocalServer Server, EmzCommitPlan? Plan, Action<EmzCommitResponse> Complete) ShowSession(
+        string viewName, EmzSessionSnapshot snapshot, IntPtr owner)
+    {
+        var window = new EmzSessionWindow(viewName);
+        var server = new EmzLocalServer(snapshot.Payload, EmzEmbeddedAssets.Load(), window.AcceptCommit, window.RequestCancel, snapshot.ViewLines);
+        window.Server = server;
+        try
+        {
+            var accepted = RevitDialogHelper.ShowDialogWithOwner(window, owner, RevitWindowChrome.BlockingDialog);
+            return (server, accepted == true ? window.Plan : null, window.Complete);
+        }
+        catch
+        {
+            server.Dispose();
             throw;
         }
     }
