@@ -51,6 +51,38 @@ public sealed class AutoTagConfigurationTests
     }
 
     [Fact]
+    public void Apply_project_preset_refuses_a_preset_naming_a_tag_family_the_project_lacks_and_names_the_issue()
+    {
+        using var backend = new PackTestBackend();
+        var services = PackBootstrapper.Build(backend.NewHost(), "1.0.0-test");
+        var document = Document.Open(SampleModelPath(), new Autodesk.Revit.ApplicationServices.Application());
+        var application = new UIApplication(document.Application);
+        typeof(UIApplication).GetProperty(nameof(UIApplication.ActiveUIDocument))!.GetSetMethod(nonPublic: true)!
+            .Invoke(application, [new UIDocument(document)]);
+        PresetActivationOutcome outcome;
+
+        // As ApplyProjectPresetCommand, with the project's assigned preset mapping the damper to a missing tag family.
+        using (services.GetRequiredService<IRevitContextScopeFactory>().BeginScope(new RevitCommandContext(application)))
+        {
+            var project = services.GetRequiredService<IActiveProjectPresetContextReader>().ReadCurrent();
+            var preset = services.GetRequiredService<ITagMappingPresetRepository>().ImportPreset(
+                services.GetRequiredService<ITagMappingConfigurationFileStore>().LoadPresetFromJson(
+                    "{\"name\":\"Bad\",\"createdBy\":\"tester\",\"createdAtUtc\":\"2026-01-01T00:00:00Z\",\"config\":"
+                    + AutoTagPipelineTests.Mapping + "}", "test"));
+            outcome = services.GetRequiredService<IPresetApplicationService>().ActivatePreset(new PresetApplicationRequest(
+                preset.Id,
+                PresetProjectIssuePolicy.FailOnBlockingIssues,
+                new ProjectPresetAssignmentContext(project.ProjectKey, project.ProjectName)));
+        }
+
+        var refused = Assert.IsType<PresetActivationOutcome.NotApplied>(outcome);
+        var issue = Assert.Single(refused.Issues);
+        Assert.True(issue.IsBlocking);
+        Assert.Equal("Missing tag family", issue.Title);
+        Assert.Contains("'M_Duct Accessory Tag'", issue.Description);
+    }
+
+    [Fact]
     public void Activation_journal_restores_the_previous_configuration_after_an_interrupted_activation()
     {
         using var backend = new PackTestBackend();

@@ -1,3 +1,4 @@
+using System.Reflection;
 using ClosedXML.Excel;
 using Galvoto.Revit.UI.CreateSheets;
 using Galvoto.Revit.UI.CutDucts;
@@ -54,6 +55,13 @@ public sealed class CreateSheetsAndCutDuctsTests : IDisposable
         Assert.True(result.HasFatalError);
         Assert.StartsWith("Missing required column 'Sheet Number'", result.FatalError!.Reason);
         Assert.Empty(result.Rows);
+        // The Create Sheets window's view model gives the parse message as the reason Create is blocked.
+        var viewModel = new CreateSheetsViewModel([new TitleBlockOption { Id = new(1), FamilyName = "A1", TypeName = "Standard" }]);
+        viewModel.DefaultTitleBlock = viewModel.AllTitleBlocks[0];
+        typeof(CreateSheetsViewModel).GetProperty(nameof(viewModel.SelectedFilePath))!.SetValue(viewModel, csv);
+        typeof(CreateSheetsViewModel).GetMethod("ParseSelectedFile", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(viewModel, null);
+        Assert.False(viewModel.CanCreate);
+        Assert.Equal(result.FatalError.Reason, viewModel.CreateBlockedReason);
     }
 
     [Fact]

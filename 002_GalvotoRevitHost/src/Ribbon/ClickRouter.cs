@@ -128,6 +128,13 @@ namespace Galvoto.Revit.Host.Ribbon
                 return;
             }
 
+            // An item with its own command handler (a Debug menu entry, which queues its command on
+            // the menu's external event) runs through that handler; routing it too would run it twice.
+            if (e.Item is RibbonCommandItem { CommandHandler: not null })
+            {
+                return;
+            }
+
             // With no active pack nothing is routed, including Update and Developer Reload,
             // because this check comes before IsGalvotoButton.
             var pack = ClickRouterState.ActivePack;

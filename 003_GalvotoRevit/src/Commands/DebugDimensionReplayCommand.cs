@@ -18,7 +18,8 @@ public sealed class DebugDimensionReplayCommand : IExternalCommand
     public Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
     {
         // Picks the newest matching report by last write time, not by name.
-        FileInfo? last = new DirectoryInfo(DimensionRunReport.Folder).GetFiles("dimension-run-*.json")
+        FileInfo? last = !Directory.Exists(DimensionRunReport.Folder) ? null
+            : new DirectoryInfo(DimensionRunReport.Folder).GetFiles("dimension-run-*.json")
             .OrderBy(f => f.LastWriteTimeUtc).LastOrDefault();
         if (last == null) { message = "No run report saved yet."; return Result.Failed; }
 

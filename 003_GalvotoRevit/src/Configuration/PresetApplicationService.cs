@@ -424,8 +424,8 @@ namespace Galvoto.Revit.Configuration
             };
 
         /// <summary>
-        /// Only Blocking severity marks an issue as blocking; every other severity is carried as
-        /// non-blocking.
+        /// Blocking severity (Error is the same value) marks an issue as blocking; a warning is
+        /// carried as non-blocking.
         /// </summary>
         private static IReadOnlyList<PresetProjectIssue> ToIssues(IReadOnlyList<ConfigEditorIssue> issues) =>
             issues.Select(issue =>

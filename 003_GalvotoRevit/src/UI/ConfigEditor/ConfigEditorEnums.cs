@@ -10,7 +10,7 @@ public enum ConfigEditorBackDestination
 public enum ConfigIssueSeverity
 {
     Blocking,
-    Error,
+    Error = Blocking,
     Warning,
 }
 

@@ -268,14 +268,14 @@ public sealed class CreateSheetsViewModel : ObservableObject
                 return "Pick a default title block to continue.";
             }
 
-            if (!_hasParsedFile)
-            {
-                return "Pick a sheet list file to continue.";
-            }
-
             if (HasParseFatalError)
             {
                 return _parseFatalError;
+            }
+
+            if (!_hasParsedFile)
+            {
+                return "Pick a sheet list file to continue.";
             }
 
             if (_assignments.Count == 0)
