@@ -69,7 +69,16 @@ namespace Autodesk.Revit.DB
             var t = Transform.Identity;
             t.Origin = a; t.BasisX = x; t.BasisY = y; t.BasisZ = x.CrossProduct(y);
             double w = SizeW > 0 ? SizeW : 0.5, h = SizeH > 0 ? SizeH : w;
-            return new GeometryElement(new GeometryObject[] { Solid.Box(new XYZ(0, -w / 2, -h / 2), new XYZ(a.DistanceTo(b), w / 2, h / 2), t, this) });
+            var box = Solid.Box(new XYZ(0, -w / 2, -h / 2), new XYZ(a.DistanceTo(b), w / 2, h / 2), t, this);
+            if (!options.IncludeNonVisibleObjects) return new GeometryElement(new GeometryObject[] { box });
+            // Hidden objects: a referenced point on each side, level with the axis at its middle.
+            var objects = new List<GeometryObject> { box };
+            foreach (var side in new[] { -1.0, 1.0 })
+            {
+                var p = (a + b) / 2 + y * (side * w / 2);
+                objects.Add(new Point(p) { Ref = Reference.ForGeometry(this, "side:" + objects.Count, p, y * side) });
+            }
+            return new GeometryElement(objects.ToArray());
         }
 
         public bool CanSplitStraight(XYZ position)

@@ -121,10 +121,11 @@ namespace Autodesk.Revit.DB
             }
             if (key.StartsWith("ref:") && e is FamilyInstance fi && Enum.TryParse<FamilyInstanceReferenceType>(key.Substring(4), out var rt))
                 return fi.GetReferences(rt).FirstOrDefault() ?? throw new Autodesk.Revit.Exceptions.ArgumentException("No such reference.");
-            var geo = e.get_Geometry(new Options { ComputeReferences = true });
+            var geo = e.get_Geometry(new Options { ComputeReferences = true, IncludeNonVisibleObjects = true });
             if (geo != null)
                 foreach (var o in geo.Flatten())
                 {
+                    if (o is Point pt && pt.Reference?.Key == key) return pt.Reference;
                     if (o is Solid sol)
                     {
                         foreach (Face f in sol.Faces) if (f.Reference?.Key == key) return f.Reference;

@@ -26,18 +26,22 @@ namespace Galvoto.Revit.Tests;
 public sealed partial class ProductCommandTests
 {
     [Fact]
-    public void Dimension_to_grids_plans_each_duct_run_against_its_parallel_grid_and_skips_short_runs()
+    public void Dimension_to_grids_places_and_writes_a_dimension_for_each_duct_run_and_pipe_leg()
     {
         using var backend = new PackTestBackend();
         var services = PackBootstrapper.Build(backend.NewHost(), "1.0.0-test");
         var (document, uiDocument) = Open();
+        // A 91 mm duct, under the dialog's 150 mm minimum.
+        Create(document, d => Autodesk.Revit.DB.Mechanical.Duct.Create(d, new ElementId(20L), new ElementId(11L), new ElementId(1L),
+            new XYZ(45, 30, 9), new XYZ(45 + 91 / MmPerFoot, 30, 9)));
         var application = new UIApplication(document.Application);
         typeof(UIApplication).GetProperty(nameof(UIApplication.ActiveUIDocument))!.GetSetMethod(nonPublic: true)!.Invoke(application, [uiDocument]);
         var view = (ViewPlan)document.ActiveView;
         DimensionRequestPlan plan;
 
-        // As DimensionToGridsCommand.Run after the gates, for a whole-view duct run that skips runs under 5 m. (Writing the
-        // chains measures the value text with WPF glyphs, which Mono lacks, so the test stops at the plan.)
+        // As DimensionToGridsCommand.Run after the gates, for a whole-view run with the dialog's defaults. Measuring the value
+        // text needs WPF's GlyphTypeface, which Mono lacks: the sizes are given the state they have for a document with no
+        // dimension type (the layout's own text estimate).
         using (services.GetRequiredService<IRevitContextScopeFactory>().BeginScope(new RevitCommandContext(application)))
         {
             var frame = RevitViewContextReader.ReadCoordinateFrame(view);
@@ -45,20 +49,50 @@ public sealed partial class ProductCommandTests
             var targets = DimensionTargetCapture.Read(document, view, frame,
                 new DimensionReferenceChoices(new DimensionGridSource.Host(), WallMeasureTo.Off, ColumnMeasureTo.Off), drawing.Drawn);
             var grids = targets.Targets.Select(t => new DimensionGrid(targets.PlannerIds[t.Key], t.Name, t.Frame with { Stations = t.Stations })).ToArray();
+            var references = targets.References.ToDictionary(p => targets.PlannerIds[p.Key], p => p.Value);
+            var members = DimensionMemberSource.Of(document, null)!;
+            var configService = services.GetRequiredService<IConfigService>();
             var capture = new DimensionCapture(services.GetRequiredService<IRevitContextAccessor>(), services.GetRequiredService<IRevitDataBuilder>(),
-                services.GetRequiredService<ICustomDataBuilder>(), services.GetRequiredService<IConfigService>())
-                .Capture(null, null, grids, targets, 0);
+                services.GetRequiredService<ICustomDataBuilder>(), configService);
+            var ducts = capture.Capture(null, null, grids, targets, 500);
+            var pipes = capture.CapturePipes(null, null, grids, targets, 500);
             plan = DimensionRequestPlanner.ExcludeShorterThan(
-                DimensionRequestPlanner.ExcludeAlreadyDimensioned(DimensionRequestPlanner.Plan(capture.Emission), capture.DimensionedPairs), 5000);
+                DimensionRequestPlanner.ExcludeAlreadyDimensioned(DimensionRequestPlanner.Plan(ducts.Emission), ducts.DimensionedPairs), 150);
+            var pipePlan = PipeDimensionPlanner.Plan(pipes.Emission, pipes.DimensionedPairs, 150);
+            var sizes = NoDimensionTypeSizes();
+            var placement = GlobalPlacementSettings.FromConfig(configService.Current.AutoTagMapping?.GlobalPlacementSettings, view.Scale, LeaderAttachmentSides.LeftRightOnly);
+            var settings = DimensionLayoutSettings.ForScale(view.Scale, DimensionWriter.TextStyle(document), sizes.LengthMm) with { MaximumExtensionMm = 500 };
+            settings = settings with { Profile = settings.Profile with { ClearanceMm = placement.InterTagPaddingMm, ModelClearanceMm = placement.ModelGeometryPaddingMm } };
+            var crop = DimensionCapture.ViewCrop(view, frame);
+            var obstacles = capture.CaptureObstacles(frame, null, settings.Profile.TextHeightMm, drawing, DimensionAvoid.Default,
+                new System.Collections.Generic.HashSet<EmzTrade> { EmzTrade.Mechanical, EmzTrade.Plumbing }, null);
+            var layout = DimensionLayoutPlanner.Plan(new DimensionLayoutInput(plan.Requests, obstacles, crop, settings));
+            var attempts = new DimensionPlacementAttempts(layout, settings);
+            DimensionWriter.Write(document, view, frame, attempts, true, false, references, members, sizes);
+            var pipeLayout = PipeDimensionStackPlacer.Place(new PipeDimensionLayoutInput(pipePlan.Bundles, obstacles, attempts.Held, crop, settings));
+            PipeDimensionWriter.Write(document, view, frame, pipeLayout, settings.Profile, true, references, members, sizes);
         }
 
-        // Duct 200 runs along X and is chained to grid 1; duct 201 runs along Y on grid B, with grid A offered as the fallback.
-        Assert.Equal(["200 -> grid 1 (then )", "201 -> grid B (then grid A)"], plan.Requests
-            .Select(request => string.Join(",", request.MembersInOrder.Select(member => member.ElementId)) + " -> " + request.Grid.Name
-                + " (then " + string.Join(",", request.Alternatives.Select(grid => grid.Name)) + ")")
-            .OrderBy(text => text, StringComparer.Ordinal));
-        // Duct 202 (4.6 m) is under the minimum.
-        Assert.Contains(plan.Skips, skip => skip.DuctIds.Contains(202L) && skip.Reason == DimensionRequestSkipReason.ShorterThanMinimum);
+        // Every duct run and pipe leg is dimensioned to its grid with the distance in the model: a rectangular duct or
+        // fabrication part at its grid-facing face (duct 201 lies on grid B, so to grid A), a round duct and a pipe at its centreline.
+        Assert.Equal(["200 -> 112: 2748", "201 -> 110: 8844", "202 -> 112: 6096", "220 -> 112: 1524", "221 -> 111: 3048", "260 -> 112: 7370"],
+            new FilteredElementCollector(document, view.Id).OfClass(typeof(Dimension)).Cast<Dimension>()
+                .Select(d => string.Join(" -> ", d.References.Cast<Reference>().Select(r => r.ElementId.Value)) + $": {d.Value!.Value * MmPerFoot:0}")
+                .OrderBy(text => text, StringComparer.Ordinal));
+        // The 91 mm duct is under the minimum.
+        Assert.Contains(plan.Skips, skip => skip.Reason == DimensionRequestSkipReason.ShorterThanMinimum);
+    }
+
+    /// <summary>
+    /// DimensionValueSizes as Read leaves it for a document with no dimension type (no type, font or text; nothing measured).
+    /// Read itself reads the type's font through WPF's GlyphTypeface, which Mono lacks, so its constructor cannot run here.
+    /// </summary>
+    private static DimensionValueSizes NoDimensionTypeSizes()
+    {
+        var sizes = (DimensionValueSizes)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(DimensionValueSizes));
+        foreach (var field in new[] { "_samples", "_lengths" }.Select(name => typeof(DimensionValueSizes).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!))
+            field.SetValue(sizes, Activator.CreateInstance(field.FieldType, nonPublic: true));
+        return sizes;
     }
 
     [Fact]

@@ -130,7 +130,11 @@ internal sealed class DimensionValueSizes
     /// <summary>The measured ink of a text this session, otherwise the font's estimate; null when
     /// neither is known.</summary>
     public DimensionValueInk? Ink(string text) =>
-        _samples.Measured.TryGetValue(text, out var sampled) ? sampled : _font?.Ink(text);
+        _samples.Measured.TryGetValue(text, out var sampled) ? sampled : _font is null ? null : FontInk(text);
+
+    /// <summary>The font's estimate, kept apart so a runtime without WPF reaches it only when there is a font.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private DimensionValueInk? FontInk(string text) => _font!.Ink(text);
 
     /// <summary>Measures the value text for these distances on the plugin's own print: draws query
     /// dimensions, reads their stored drawings and rolls the whole group back. Returns a summary of

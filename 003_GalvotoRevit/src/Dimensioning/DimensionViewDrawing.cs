@@ -118,7 +118,7 @@ internal sealed class DimensionViewDrawing
                 if (regions is not null && !regions.Touches(Rect2D.FromPoints(start, end)))
                     continue;
                 foreach (DimensionAvoidanceObstacle part in DimensionObstacleShapes.Segment(id,
-                             DimensionObstacleKind.LineSegment, start, end, maximumPieceMm))
+                             DimensionObstacleKind.SegmentLine, start, end, maximumPieceMm))
                     yield return part;
             }
         }

@@ -28,7 +28,7 @@ public enum DimensionMemberEnds
     Both = 3
 }
 
-public enum DimensionObstacleKind { Background, Model, Annotation, Tag, DimensionValue, DimensionStroke, Text, AnnotationBox, LineSegment, GridLine, Source }
+public enum DimensionObstacleKind { Background, Model, Annotation, Tag, DimensionValue, DimensionStroke, Text, AnnotationBox, LineSegment, GridLine, Source, SegmentLine }
 
 /// <summary>
 /// Size | Offset (3) records both reasons at once.

@@ -23,7 +23,8 @@ namespace Galvoto.Revit.Dimensioning.Sections
     {
         private const double FlatAxisTolerance = 0.01;
         private const double FeetToMm = 304.8;
-        private static readonly BuiltInCategory[] SectionCategories;
+        private static readonly BuiltInCategory[] SectionCategories =
+            [BuiltInCategory.OST_DuctCurves, BuiltInCategory.OST_DuctFitting, BuiltInCategory.OST_DuctAccessory, BuiltInCategory.OST_MechanicalEquipment];
 
         private readonly IRevitContextAccessor _contextAccessor;
         private readonly SectionRevitFanClassifier _fanClassifier;

@@ -52,9 +52,9 @@ internal static class SectionDimensionWriter
 			return WriteRejected(DimensionWriteStatus.NoReference, detail: "The level or measured element is no longer in the document.", retry: false);
 		// A level without a plane reference is referenced as an element.
 		var levelReference = level.GetPlaneReference() ?? new Reference(level);
-		// An ItemBottom target references the whole element; other targets need a downward face
-		// found at the candidate's station.
-		var face = piece.Underside.Target == SectionReferenceTarget.UndersideFace
+		// A Centreline target references the whole element; an UndersideFace target needs a downward
+		// face found at the candidate's station.
+		var face = piece.Underside.Target == SectionReferenceTarget.Centreline
 			? new(element)
 			: SectionFaceResolver.FindMatchingFace(element, view, frame, piece.Underside, candidate.StationMm);
 		if (face is null)
