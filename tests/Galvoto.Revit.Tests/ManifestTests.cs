@@ -73,12 +73,13 @@ public class ManifestTests
         : button.StackedButtons is { Count: > 0 } stacked ? stacked.SelectMany(LeavesOf)
         : [button];
 
-    /// <summary>Types deriving from WPF windows do not load under Mono; the commands do.</summary>
+    /// <summary>Types deriving from WPF windows do not load under Mono; the commands do. They are read from a copy loaded by
+    /// bytes, as the host loads the pack: Mono keeps a type that failed to load failed, and so every type holding it.</summary>
     private static IEnumerable<Type> LoadableTypes()
     {
         try
         {
-            return Pack.GetTypes();
+            return Assembly.Load(File.ReadAllBytes(Pack.Location)).GetTypes();
         }
         catch (ReflectionTypeLoadException ex)
         {

@@ -9,6 +9,7 @@ using Galvoto.Compute.Dimensioning;
 using Galvoto.Revit.Commands;
 using Galvoto.Revit.Adapters.Views;
 using Galvoto.Revit.Dimensioning;
+using Galvoto.Revit.Dimensioning.Sections;
 using Galvoto.Revit.Pipeline;
 using Galvoto.Compute.Pipeline;
 using Galvoto.Compute.Placement;
@@ -81,6 +82,49 @@ public sealed partial class ProductCommandTests
                 .OrderBy(text => text, StringComparer.Ordinal));
         // The 91 mm duct is under the minimum.
         Assert.Contains(plan.Skips, skip => skip.Reason == DimensionRequestSkipReason.ShorterThanMinimum);
+    }
+
+    [Fact]
+    public void Dimension_in_a_section_writes_each_duct_run_to_the_level_below()
+    {
+        using var backend = new PackTestBackend();
+        var services = PackBootstrapper.Build(backend.NewHost(), "1.0.0-test");
+        var (document, uiDocument) = Open();
+        // A round duct beside duct 200 in the section's depth.
+        var round = Create(document, d => Autodesk.Revit.DB.Mechanical.Duct.Create(d, new ElementId(20L), new ElementId(11L), new ElementId(1L),
+            new XYZ(35, 12, 9), new XYZ(50, 12, 9)));
+        var view = (ViewSection)document.GetElement(new ElementId(102L));
+        uiDocument.ActiveView = view;
+        var application = new UIApplication(document.Application);
+        typeof(UIApplication).GetProperty(nameof(UIApplication.ActiveUIDocument))!.GetSetMethod(nonPublic: true)!.Invoke(application, [uiDocument]);
+
+        // As SectionDimensionRunner.Run, which DimensionToGridsCommand.ExecuteSection calls after the gates, for the ducts with
+        // the dialog's defaults; the write is SectionDimensionWriter.Write's own batch, given the sizes of NoDimensionTypeSizes.
+        using (services.GetRequiredService<IRevitContextScopeFactory>().BeginScope(new RevitCommandContext(application)))
+        {
+            var capture = new SectionDimensionCapture(services.GetRequiredService<IRevitContextAccessor>(),
+                new SectionRevitFanClassifier()).Capture(DimensionElementTypes.Ducts, null);
+            var plan = SectionDimensionPlanner.Plan(capture.Emission, 50);
+            var settings = SectionDimensionPlanner.LayoutSettings(capture.ViewScale, DimensionWriter.TextStyle(document), 500);
+            var drawing = DimensionViewDrawing.Read(document, view, capture.ViewFrame);
+            var obstacles = new DimensionCapture(services.GetRequiredService<IRevitContextAccessor>(), services.GetRequiredService<IRevitDataBuilder>(),
+                    services.GetRequiredService<ICustomDataBuilder>(), services.GetRequiredService<IConfigService>())
+                .CaptureObstacles(capture.ViewFrame, null, settings.Profile.TextHeightMm, drawing, DimensionAvoid.Default, new System.Collections.Generic.HashSet<EmzTrade>(), null);
+            var layout = DimensionLayoutPlanner.Plan(new DimensionLayoutInput([.. plan.Runs.Select(run => run.Request)], obstacles, capture.CropMm, settings));
+            var attempts = new DimensionPlacementAttempts(layout, settings);
+            var writeOne = typeof(SectionDimensionWriter).GetMethod("WriteOne", BindingFlags.NonPublic | BindingFlags.Static)!;
+            DimensionWriter.WriteBatch(document, view, SectionDimensionWriter.TransactionName, attempts, true, true,
+                (type, font, request, candidate) => ((DimensionWriteStatus, long?, string?, bool))writeOne.Invoke(null,
+                    [document, view, capture.ViewFrame, type, font, attempts.Profile, plan.Runs.Single(run => run.Request.RequestId == request.RequestId), candidate])!,
+                NoDimensionTypeSizes());
+        }
+
+        // Each duct run is dimensioned from Level 1 (id 1) to its underside: the rectangular duct 200 at its bottom face, the
+        // round duct at its centreline (duct 201 is skipped as hidden).
+        Assert.Equal([$"1 -> {round.Id.Value}: 2743", "1 -> 200: 2543"],
+            new FilteredElementCollector(document, view.Id).OfClass(typeof(Dimension)).Cast<Dimension>()
+                .Select(d => string.Join(" -> ", d.References.Cast<Reference>().Select(r => r.ElementId.Value)) + $": {d.Value!.Value * MmPerFoot:0}")
+                .OrderBy(text => text, StringComparer.Ordinal));
     }
 
     /// <summary>
