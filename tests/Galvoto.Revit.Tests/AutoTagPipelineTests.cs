@@ -100,17 +100,10 @@ public sealed class AutoTagPipelineTests
     public void Preflight_stops_on_a_configuration_the_project_cannot_satisfy_with_the_reason()
     {
         using var backend = new PackTestBackend();
-        var services = PackBootstrapper.Build(backend.NewHost(), "1.0.0-test");
-        var paths = services.GetRequiredService<IRevitTagMappingPathService>();
-        Directory.CreateDirectory(Path.GetDirectoryName(paths.ActiveUserConfigPath)!);
-        File.WriteAllText(paths.ActiveUserConfigPath, Mapping);
-        var document = Document.Open(AutoTagConfigurationTests.SampleModelPath(), new Autodesk.Revit.ApplicationServices.Application());
-        var application = new UIApplication(document.Application);
-        typeof(UIApplication).GetProperty(nameof(UIApplication.ActiveUIDocument))!.GetSetMethod(nonPublic: true)!
-            .Invoke(application, [new UIDocument(document)]);
+        var (services, _, _, scope) = Start(backend);
 
         // AutoTagPreflightRunner.Run past AutoTag.Startup: the configuration load and the preset validation.
-        using (services.GetRequiredService<IRevitContextScopeFactory>().BeginScope(new RevitCommandContext(application)))
+        using (scope)
         {
             var config = services.GetRequiredService<IConfigService>().Reload();
             Assert.True(AutoTagCommand.HasUsableTagMapping(config));
