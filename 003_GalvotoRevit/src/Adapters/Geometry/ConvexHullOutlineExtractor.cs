@@ -410,13 +410,13 @@ public class ConvexHullOutlineExtractor : IPlanOutlineExtractor
         if (viewFacing.Count > 0)
         {
             // Depth is the smallest dot product of a face's sampled points with the view
-            // direction, in internal units. Every view-facing face within 5 mm of the smallest
-            // depth is merged into one hull, so split faces at nearly the same level give one
-            // outline.
-            var nearestDepth = viewFacing.Min(candidate => candidate.Depth);
+            // direction, in internal units. The view direction points toward the viewer, so the
+            // largest depth is nearest. Every view-facing face within 5 mm of the largest depth is
+            // merged into one hull, so split faces at nearly the same level give one outline.
+            var nearestDepth = viewFacing.Max(candidate => candidate.Depth);
             var depthTolerance = RevitUnitConverter.ToInternalLength(VisibleFaceDepthToleranceMm);
             var visibleOuterFace = BuildHull(viewFacing
-                .Where(candidate => candidate.Depth <= nearestDepth + depthTolerance)
+                .Where(candidate => candidate.Depth >= nearestDepth - depthTolerance)
                 .SelectMany(candidate => candidate.HullPoints)
                 .ToList());
             if (visibleOuterFace != null)
