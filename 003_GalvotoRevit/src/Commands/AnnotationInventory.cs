@@ -72,7 +72,7 @@ internal static class AnnotationInventory
                 otherTags++;
         }
 
-        int permDims = NewCollector().OfClass(typeof(Dimension)).GetElementCount();
+        int permDims = NewCollector().OfClass(typeof(Dimension)).Count(e => e is not SpotDimension);
         int spotDims = NewCollector().OfClass(typeof(SpotDimension)).GetElementCount();
         int textNotes = NewCollector().OfClass(typeof(TextNote)).GetElementCount();
 
