@@ -146,7 +146,7 @@ public sealed class DebugDimensionFootprintCommand : IExternalCommand
                         // The frame is 1.6 times the clearance box so the image shows some margin
                         // around it. Names start with the orientation so the count above can tell
                         // them apart.
-                        framed.Add(($"{orientation}-{dimension.Id.GetIdValue()}", digitCenter, (width + pad) * 1.6));
+                        framed.Add(($"{orientation}-{dimension.Id.GetIdValue()}-{framed.Count}", digitCenter, (width + pad) * 1.6));
                     }
 
                     report.Append(
@@ -181,7 +181,7 @@ public sealed class DebugDimensionFootprintCommand : IExternalCommand
                 openView.ZoomAndCenterRectangle(centre - halfSpan, centre + halfSpan);
                 document.ExportImage(new ImageExportOptions
                 {
-                    ExportRange = ExportRange.CurrentView,
+                    ExportRange = ExportRange.VisibleRegionOfCurrentView,
                     FilePath = Path.Combine(outputDirectory, name),
                     ZoomType = ZoomFitType.FitToPage,
                     PixelSize = 1200,
