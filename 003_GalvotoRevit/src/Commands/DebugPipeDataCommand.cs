@@ -567,8 +567,9 @@ namespace Galvoto.Revit.Commands
             // Secondary axis: 350 mm each side — shorter, perpendicular.
             double secondaryHalfLenFt = 350.0 / MmPerFoot;
 
-            XYZ normPrimary = primaryDir.Normalize();
-            XYZ normSecondary = secondaryDir.Normalize();
+            XYZ viewNormal = view.ViewDirection.Normalize();
+            XYZ normPrimary = (primaryDir - viewNormal * primaryDir.DotProduct(viewNormal)).Normalize();
+            XYZ normSecondary = viewNormal.CrossProduct(normPrimary).Normalize();
 
             // The primary line is 2 × 600 = 1200 mm long and the secondary 2 × 350 = 700 mm, both
             // centred on the origin at the origin's Z.
@@ -587,7 +588,7 @@ namespace Galvoto.Revit.Commands
             double arrowSizeFt = 120.0 / MmPerFoot;
             XYZ arrowBase = p1;
             XYZ tangent = normPrimary;
-            XYZ perp = new XYZ(-tangent.Y, tangent.X, 0.0);
+            XYZ perp = viewNormal.CrossProduct(tangent);
             // Each chevron arm goes 120 mm back along the axis and 0.6 × 120 = 72 mm to the side,
             // so each arm is about 140 mm long and the chevron points in +primary.
             XYZ arrowTip0 = arrowBase - tangent * arrowSizeFt + perp * (arrowSizeFt * 0.6);
