@@ -589,12 +589,10 @@ public sealed class TagMappingPresetRepository : ITagMappingPresetRepository
 
     private string ResolvePresetFilePath(string presetId)
     {
-        // GetFileNameWithoutExtension drops any folder part and one trailing extension, so an id
-        // can never point outside the presets folder. For example, "sub/ducts.preset" resolves to
-        // "ducts.preset.json". An id that contains a dot loses everything after its last dot, so
-        // "hvac.v2" resolves to "hvac.preset.json". Generated ids are slugs with no dots, so they
-        // are not affected.
-        string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(presetId.Trim());
+        // GetFileName drops any folder part, so an id can never point outside the presets folder.
+        // For example, "sub/ducts" resolves to "ducts.preset.json". An id that contains a dot keeps
+        // it, so "hvac.v2" resolves to "hvac.v2.preset.json", the file that ToPresetId read it from.
+        string fileNameWithoutExtension = Path.GetFileName(presetId.Trim());
         return Path.Combine(_pathService.PresetDirectoryPath, fileNameWithoutExtension + ".preset.json");
     }
 
