@@ -98,9 +98,10 @@ internal static class ParameterSyncValueConversion
         out string failureReason)
     {
         failureReason = string.Empty;
-        // The data-type check applies only to an integer-stored source whose two data type ids are
+        // The data-type check applies only to an integer- or double-stored source whose two data type ids are
         // both present. In every other case the types count as compatible.
-        if (source.StorageKind != ParameterSyncParameterStorageKind.Integer ||
+        if ((source.StorageKind != ParameterSyncParameterStorageKind.Integer &&
+             source.StorageKind != ParameterSyncParameterStorageKind.Double) ||
             string.IsNullOrWhiteSpace(source.DoubleDataTypeId) ||
             string.IsNullOrWhiteSpace(target.DoubleDataTypeId))
         {
