@@ -557,7 +557,7 @@ internal sealed class StoredDrawingReader
             }
         }
 
-        private unsafe void AddText(IntPtr text, Transform3 transform, bool inInstance, bool unseen)
+        private void AddText(IntPtr text, Transform3 transform, bool inInstance, bool unseen)
         {
             var n = _owner._n;
             var str = Marshal.AllocHGlobal(16);
@@ -579,10 +579,9 @@ internal sealed class StoredDrawingReader
                     : XYZ.Zero;
 
                 Memory.Zero(box, 24 * 4);
-                var boxPtr = box;
-                // The accessor is given the address of a variable holding the buffer pointer.
+                // The accessor is given the buffer pointer and fills the buffer directly.
                 // Vertices are then read as four x, y, z triples, 24 bytes apart.
-                n.RichBox(text, (IntPtr)(&boxPtr));
+                n.RichBox(text, box);
                 var quad = new List<XYZ>(4);
                 for (var i = 0; i < 4; i++)
                 {
