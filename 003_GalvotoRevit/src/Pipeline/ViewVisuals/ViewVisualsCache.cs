@@ -428,9 +428,10 @@ internal static class ViewVisualsCache
                         }
                         else
                         {
-                            // Any other setting change drops the full view and its edits but keeps
-                            // the link entries, which are checked against their own signatures.
+                            // Any other setting change drops the full view, its edits and the link
+                            // entries, whose signatures do not cover category visibility or filters.
                             cachedView.ForgetFullView();
+                            cachedView.Links.Clear();
                             dirty++;
                         }
                     }
