@@ -11,7 +11,7 @@ namespace Galvoto.Revit.Runtime;
 /// </summary>
 public sealed class ActiveProjectPresetContextReader : IActiveProjectPresetContextReader
 {
-    private const string ProjectIdentitySchemaName = "Galvoto.ParameterSync.ProjectIdentity";
+    private const string ProjectIdentitySchemaName = "Galvoto_ParameterSync_ProjectIdentity";
     private const string ProjectIdentityFieldName = "ProjectIdentity";
     private static readonly Guid ProjectIdentitySchemaGuid = new("9F4A3A51-9E0B-4F4C-8B94-8C7D3C4E1A62");
     private readonly IRevitContextAccessor _contextAccessor;
