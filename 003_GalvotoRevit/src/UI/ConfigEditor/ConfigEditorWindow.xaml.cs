@@ -64,7 +64,7 @@ public partial class ConfigEditorWindow
     private void ApplyPageLock()
     {
         var isLocked = _viewModel.IsPageLocked;
-        if (PageContent.IsEnabled != !isLocked)
+        if (PageContent.IsEnabled == !isLocked)
             return;
 
         if (isLocked)
