@@ -631,13 +631,15 @@ public sealed class FamilyViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Refreshes the duplicate and delete enabled state and their command can-execute.
+    /// Refreshes the duplicate, delete and move enabled state and their command can-execute.
     /// </summary>
     private void OnBusyStateChanged()
     {
         OnPropertyChanged(nameof(IsBusy));
         OnPropertyChanged(nameof(CanDuplicateButton));
         OnPropertyChanged(nameof(CanDeleteButton));
+        OnPropertyChanged(nameof(CanMoveTo));
+        ((DelegateCommand<MoveTarget?>)MoveToCommand).RaiseCanExecuteChanged();
         ((DelegateCommand)DuplicateCommand).RaiseCanExecuteChanged();
         ((DelegateCommand)DeleteCommand).RaiseCanExecuteChanged();
     }
