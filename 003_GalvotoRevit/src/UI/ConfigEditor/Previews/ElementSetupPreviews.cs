@@ -270,12 +270,15 @@ public sealed class ElementSetupPreviews<TPicture> : IDisposable where TPicture 
         _elementVersion++;
         _pictureWork = Renew(_pictureWork);
         _drawingWork = Renew(_drawingWork);
+        _picturesBeingRead.Clear();
+        _drawingsBeingRead.Clear();
     }
 
     private void MoveTagPaneOn()
     {
         _tagVersion++;
         _tagWork = Renew(_tagWork);
+        _tagsBeingRead.Clear();
     }
 
     private static CancellationTokenSource Renew(CancellationTokenSource work)
@@ -402,6 +405,7 @@ public sealed class ElementSetupPreviews<TPicture> : IDisposable where TPicture 
         {
             // Leaving in-view mode cancels any drawing read still running.
             _drawingWork = Renew(_drawingWork);
+            _drawingsBeingRead.Clear();
         }
     }
 
