@@ -238,6 +238,8 @@ namespace Galvoto.Revit.UI.ConnectConduits
             if (plan == null)
             {
                 _joinVisual.Content = null;
+                _labels.Children.Clear();
+                _labelPoints.Clear();
                 _drawnPlan = null;
                 return;
             }
