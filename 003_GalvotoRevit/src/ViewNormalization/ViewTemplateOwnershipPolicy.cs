@@ -274,11 +274,17 @@ public sealed class ViewTemplateOwnershipPolicy
         // Among matches, the shortest name wins, then case-insensitive order. For example
         // "galvoto_Plan" is picked before "galvoto_Plan_2", and "galvoto_Plan_2" before
         // "galvoto_Plan_10".
-        reusableTemplate = new FilteredElementCollector(document)
+        var templates = new FilteredElementCollector(document)
             .OfClass(typeof(View))
             .Cast<View>()
             .Where(view => view.IsTemplate)
+            .ToList();
+        var templateNames = templates.Select(view => view.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        // A numbered name that is the copy name of another existing source template belongs to that template.
+        reusableTemplate = templates
             .Where(view => IsReusableGalvotoTemplateName(view.Name, baseName))
+            .Where(view => view.Name.Equals(baseName, StringComparison.OrdinalIgnoreCase) ||
+                !templateNames.Contains(view.Name[GalvotoTemplatePrefix.Length..]))
             .OrderBy(view => view.Name.Length)
             .ThenBy(view => view.Name, StringComparer.OrdinalIgnoreCase)
             .FirstOrDefault();
