@@ -21,9 +21,9 @@ public static class AlignConnectorAxisMath
 
         var firstCosine = Dot(offset, firstNormal) / (offsetLength * firstLength);
         var secondCosine = Dot(offset, secondNormal) / (offsetLength * secondLength);
-        // The first normal must point away from the second origin and the second along the offset,
-        // away from the first, so the two normals are opposite.
-        return firstCosine <= -MinCosine && secondCosine >= MinCosine;
+        // The first normal must point along the offset toward the second origin and the second
+        // against it, toward the first, so the two normals are opposite.
+        return firstCosine >= MinCosine && secondCosine <= -MinCosine;
     }
 
     private static bool IsUsableLength(double length) =>
