@@ -283,6 +283,9 @@ public static class DimensionCandidateRanking
             var along = b.StationMm - a.StationMm;
             if (input.FreeSpace.TextCenterRegions.Count == 0 || Math.Abs(along) <= Epsilon) continue;
             var fromStation = grid.Project(from).StationMm;
+            // Region offsets are measured from the span's grid start; this moves them into the
+            // grid frame, where Reference and the text position live.
+            var shift = grid.Project(input.Span.GridStartMm).SignedOffsetMm;
             var fullLength = (input.Span.ReferenceEndMm - input.Span.ReferenceStartMm).Length /
                              (input.Span.TMax - input.Span.TMin);
             var boxes = Projected(input.NearbyObstacles, grid, profile);
@@ -321,6 +324,8 @@ public static class DimensionCandidateRanking
                         // give no candidate.
                         if (box.YAt(station) is not { } heights) continue;
                         var (low, high) = heights;
+                        low += shift;
+                        high += shift;
                         var reference = Reference(station);
                         var rMargin = Math.Min(0.075 * viewScale, (high - low) / 8);
                         var text = Clamp(reference / 2, low + rMargin, high - rMargin);
