@@ -57,9 +57,9 @@ public static class StackedCopies
 
             if (twin is not null)
             {
-                // The entry already kept is recorded as Hidden, and the current shape as Kept.
+                // The entry already kept is recorded as Kept, and the current shape as Hidden.
                 // That entry stays in kept, so any further copy is paired with it again.
-                stacked.Add(new StackedCopy(shape.Key, twin.Key, shape.Group));
+                stacked.Add(new StackedCopy(twin.Key, shape.Key, shape.Group));
             }
             else
             {
