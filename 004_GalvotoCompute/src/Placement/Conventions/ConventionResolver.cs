@@ -87,9 +87,9 @@ public sealed class ConventionResolver
 
     public ResolutionTrace ResolveWithTrace(string instanceName, ElementGroup group, string familyName, string typeName, ContentType contentType)
     {
-        // JSON overrides are indexed under the raw contentType string from JSON, so exact-level
-        // JSON matches need the enum name with the same casing. For example, a key of "Text" is
-        // matched only when ContentType.Text is resolved.
+        // JSON overrides are indexed under the enum name of the parsed contentType key, matched
+        // case-insensitively. For example, a key of "text" is matched when ContentType.Text is
+        // resolved.
         var ct = contentType.ToString(); // used as key for per-contentType JSON overrides
 
         // A null mapping index skips both row-level JSON checks, and resolution starts at the
@@ -164,7 +164,7 @@ public sealed class ConventionResolver
             if (jsonConvention.ContentType == ConventionWildcard)
                 _jsonInstanceWildcard[instance.InstanceName] = entry;
             else
-                _jsonInstanceExact[(instance.InstanceName, jsonConvention.ContentType)] = entry;
+                _jsonInstanceExact[(instance.InstanceName, NormalizeConventionContentTypeKey(jsonConvention.ContentType))] = entry;
         }
     }
 
@@ -181,7 +181,7 @@ public sealed class ConventionResolver
                 if (jsonConvention.ContentType == ConventionWildcard)
                     _jsonRowWildcard[row.Id] = entry;
                 else
-                    _jsonRowExact[(row.Id, jsonConvention.ContentType)] = entry;
+                    _jsonRowExact[(row.Id, NormalizeConventionContentTypeKey(jsonConvention.ContentType))] = entry;
             }
         }
     }
@@ -474,6 +474,9 @@ public sealed class ConventionResolver
     /// </summary>
     private static string? GetGroupWildcard(string instanceName) =>
         InstanceToGroupWildcard.TryGetValue(instanceName, out var wildcard) ? wildcard : null;
+
+    private static string NormalizeConventionContentTypeKey(string key) =>
+        Enum.TryParse<ContentType>(key, ignoreCase: true, out var parsed) ? parsed.ToString() : key;
 
     private static IReadOnlyDictionary<string, string> BuildInstanceToGroupWildcard()
     {
