@@ -531,7 +531,7 @@ public sealed class DuctHostSpaceScorer : IDuctHostSpaceScorer
                 var edge = new Segment2D(polygon[edgeIndex], polygon[(edgeIndex + 1) % polygon.Count]);
                 var minX = System.Math.Min(edge.Start.X, edge.End.X);
                 var maxX = System.Math.Max(edge.Start.X, edge.End.X);
-                if (x < minX - Epsilon || x > maxX + Epsilon)
+                if (x < minX || x >= maxX)
                     continue;
 
                 var deltaX = edge.End.X - edge.Start.X;
