@@ -32,6 +32,11 @@ public static class PathSimplifier
             lastIndex--;
         }
 
+        if (lastIndex > firstIndex && lastIndex != points.Count - 1)
+        {
+            indexToKeep.Add(lastIndex);
+        }
+
         SimplifyRecursive(points, firstIndex, lastIndex, epsilon, indexToKeep);
         // Indices are added in recursion order, so sorting restores path order.
         indexToKeep.Sort();
