@@ -230,7 +230,7 @@ internal static class SecondaryGroupLayoutSolver
                 }
 
                 // The last tag of the row above steps down into a hole ahead of this row's first tag.
-                if (row > 1 && (firstTag == Hole || column < firstTag))
+                if (row > 0 && (firstTag == Hole || column < firstTag))
                 {
                     var upper = grid[row - 1];
                     var lastOfUpper = Array.FindLastIndex(upper, t => t != Hole);
