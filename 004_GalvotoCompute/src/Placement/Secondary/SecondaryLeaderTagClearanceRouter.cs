@@ -815,7 +815,7 @@ internal static class SecondaryLeaderTagClearanceRouter
         var polygon = entry.ConvexPolygon;
         if (polygon is not null && polygon.Length > 0)
         {
-            foreach (var point in polygon)
+            foreach (var point in CollisionMath.InflateConvexPolygon(polygon, padding))
                 yield return point;
 
             yield break;
