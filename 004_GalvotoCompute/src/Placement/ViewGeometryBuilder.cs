@@ -720,7 +720,7 @@ public static class ViewGeometryBuilder
             {
                 if (second is null)
                     second = hit;
-                else
+                else if (QuantizedPoint.From(hit) != QuantizedPoint.From(second.Value))
                     return false; // More than two distinct crossings means degenerate input.
             }
         }
