@@ -99,6 +99,30 @@ public sealed class DebugCommandRunTests : IDisposable
     }
 
     [Fact]
+    public void Pipe_data_draws_the_axes_of_an_accessory_picked_in_a_section()
+    {
+        // The valve is turned so its pipe runs along the section (view direction −Y).
+        var model = Path.Combine(_backend.AppDataDirectory, "section.json");
+        File.WriteAllText(model, """
+            { "format": "galvoto-revit-model/1", "title": "Section", "activeViewId": 102, "elements": [
+              { "id": 1, "class": "Level", "name": "L1", "elevation": 0 },
+              { "id": 102, "class": "ViewSection", "name": "Section 1", "viewType": "Section", "scale": 50,
+                "cropBox": { "min": [-5, -1, 0], "max": [60, 14, 30], "transform": { "origin": [0, 15, 0], "basisX": [1, 0, 0], "basisY": [0, 0, 1], "basisZ": [0, -1, 0] } } },
+              { "id": 71, "class": "TextNoteType", "name": "2.5mm Arial", "category": "OST_TextNotes", "textSize": 0.008202 },
+              { "id": 67, "class": "FamilySymbol", "name": "50mm", "category": "OST_PipeAccessory" },
+              { "id": 241, "class": "FamilyInstance", "category": "OST_PipeAccessory", "typeId": 67, "levelId": 1, "point": [20, 5, 8], "rotation": 1.5707963267948966 } ] }
+            """);
+        var (data, document) = Session(model, 241);
+        string message = string.Empty;
+
+        var result = new DebugPipeDataCommand().Execute(data, ref message, new ElementSet());
+
+        Assert.Equal(Result.Succeeded, result);
+        // Primary and secondary axes and the two arms of the arrowhead.
+        Assert.Equal(4, new FilteredElementCollector(document, document.ActiveView.Id).OfClass(typeof(CurveElement)).GetElementCount());
+    }
+
+    [Fact]
     public void Selected_element_parameters_are_logged_for_the_single_selected_duct()
     {
         var (data, _) = Session(pickedIds: 200);
