@@ -113,6 +113,20 @@ public sealed class ConfigEditorTests : IDisposable
         Assert.Equal(preset.Id, repository.GetActivePresetId());
     }
 
+    [Fact]
+    public void Deleting_a_preset_whose_file_name_has_a_dot_deletes_that_file_only()
+    {
+        var repository = new TagMappingPresetRepository(new TempPaths(_folder), new TagMappingConfigurationFileStore());
+        var preset = repository.CreatePreset("tester");
+        var presets = Path.Combine(_folder, "presets");
+        File.Copy(Path.Combine(presets, preset.Id + ".preset.json"), Path.Combine(presets, preset.Id + ".v2.preset.json"));
+
+        repository.DeletePreset(preset.Id + ".v2");
+
+        Assert.True(File.Exists(Path.Combine(presets, preset.Id + ".preset.json")));
+        Assert.False(File.Exists(Path.Combine(presets, preset.Id + ".v2.preset.json")));
+    }
+
     private sealed class TempPaths(string root) : IRevitTagMappingPathService
     {
         public string MappingFileName => "galvoto-tag-mapping.json";
