@@ -118,6 +118,31 @@ public sealed class AutoTagPipelineTests
         }
     }
 
+    [Fact]
+    public void Preflight_view_setup_copies_the_views_template_instead_of_taking_the_copy_of_a_numbered_namesake()
+    {
+        using var backend = new PackTestBackend();
+        var (services, document, view, scope) = Start(backend);
+        using (scope)
+        {
+            var source = (View)document.GetElement(new ElementId(101));
+            using (var transaction = new Transaction(document, "Templates"))
+            {
+                transaction.Start();
+                // A second source template, "<name>_2", and its Galvoto copy.
+                foreach (var name in new[] { source.Name + "_2", "galvoto_" + source.Name + "_2" })
+                    document.GetElement(source.Duplicate(ViewDuplicateOption.Duplicate)).Name = name;
+                view.ViewTemplateId = source.Id;
+                transaction.Commit();
+            }
+
+            // HealthcheckRunner's view normalization in AutoTag's preflight.
+            services.GetRequiredService<Galvoto.Revit.ViewNormalization.ViewNormalizationService>().Normalize(document, view, []);
+
+            Assert.Equal("galvoto_" + source.Name, document.GetElement(view.ViewTemplateId).Name);
+        }
+    }
+
     /// <summary>
     /// AtomicTaggingPipeline.Execute's stages on a run of the selection (Place unless given), taking up after AutoTag.TriggerRules
     /// (rules and consolidation) and AutoTag.PlacementComputation (placement and write); returns the run's review.
