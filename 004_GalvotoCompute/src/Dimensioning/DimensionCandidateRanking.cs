@@ -296,7 +296,8 @@ public static class DimensionCandidateRanking
                 new(grid.ToPlan(new(station, 0)), grid.ToPlan(new(station, Reference(station))),
                     grid.ToPlan(new(station + rise, text)), from);
 
-            var taken = DimensionJointLayout.ConflictZones(Footprint, a.StationMm, b.StationMm,
+            // The zones take the text offset in the region frame, so they cut the regions below.
+            var taken = DimensionJointLayout.ConflictZones((station, text) => Footprint(station, text + shift), a.StationMm, b.StationMm,
                 drawn, profile, Reach(input, profile)).ToList();
 
             // Counts clear boxes across all regions of the span, so each box gets its own pocket
