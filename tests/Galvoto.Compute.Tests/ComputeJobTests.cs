@@ -71,6 +71,17 @@ public sealed partial class ComputeJobTests
     }
 
     [Fact]
+    public void StackedCopies_KeepOnlyTheCopyNearestTheCutPlane()
+    {
+        // Three identical pipes stacked at one plan spot; the cut plane lies at 1200.
+        var raw = Raw(pipes: [.. new[] { 1300d, 2000d, 2700d }.Select((z, i) => Pipe(i + 1, (0, 0), (2000, 0)) with { CenterElevation = z })]);
+
+        StackedCopies.Remove(raw, StackedCopies.Find(raw));
+
+        Assert.Equal(1, Assert.Single(raw.PipeSegments).ElementId.ElementId);
+    }
+
+    [Fact]
     public void PipeDimension_IsPlannedFromTheNearestParallelGridAndPlaced()
     {
         var raw = Raw(pipes: [Pipe(1, (0, 1000), (3000, 1000))]);
