@@ -95,6 +95,18 @@ public sealed partial class ComputeJobTests
         Assert.False(output.PlacedTags[0].Footprint.Envelope.Intersects(output.PlacedTags[1].Footprint.Envelope));
     }
 
+    [Fact]
+    public void MeshCrossingTheDepthLimit_WithAVertexOnIt_GetsAClosedCap()
+    {
+        // A tetrahedron cut by the near depth limit at 0; its corner (0, 100) lies on that limit.
+        ViewPointMm a = new(0, 0, -10), b = new(100, 0, 10), c = new(0, 100, 0), d = new(0, 0, 10);
+        var limits = new ViewModelDisplayLimits(PlacementCropBoundary.Uncropped, new ViewDepthRange(0, 100));
+
+        var faces = ViewGeometryBuilder.ClipTriangleMeshToModelDisplayLimits([[a, b, c], [a, c, d], [a, d, b], [b, d, c]], limits);
+
+        Assert.Contains(faces, face => face.All(point => point.DepthMm == 0) && face.Any(point => point == c));
+    }
+
     private static PlacementOutput Place(Rect2D crop, params RawViewObstacle[] obstacles)
     {
         using var provider = Services(Mapping);
