@@ -283,6 +283,9 @@ public static class DimensionCandidateRanking
             var along = b.StationMm - a.StationMm;
             if (input.FreeSpace.TextCenterRegions.Count == 0 || Math.Abs(along) <= Epsilon) continue;
             var fromStation = grid.Project(from).StationMm;
+            // Region offsets are measured from the span's grid start; this moves them into the
+            // grid frame, where Reference and the text position live.
+            var shift = grid.Project(input.Span.GridStartMm).SignedOffsetMm;
             var fullLength = (input.Span.ReferenceEndMm - input.Span.ReferenceStartMm).Length /
                              (input.Span.TMax - input.Span.TMin);
             var boxes = Projected(input.NearbyObstacles, grid, profile);
@@ -293,7 +296,8 @@ public static class DimensionCandidateRanking
                 new(grid.ToPlan(new(station, 0)), grid.ToPlan(new(station, Reference(station))),
                     grid.ToPlan(new(station + rise, text)), from);
 
-            var taken = DimensionJointLayout.ConflictZones(Footprint, a.StationMm, b.StationMm,
+            // The zones take the text offset in the region frame, so they cut the regions below.
+            var taken = DimensionJointLayout.ConflictZones((station, text) => Footprint(station, text + shift), a.StationMm, b.StationMm,
                 drawn, profile, Reach(input, profile)).ToList();
 
             // Counts clear boxes across all regions of the span, so each box gets its own pocket
@@ -321,6 +325,8 @@ public static class DimensionCandidateRanking
                         // give no candidate.
                         if (box.YAt(station) is not { } heights) continue;
                         var (low, high) = heights;
+                        low += shift;
+                        high += shift;
                         var reference = Reference(station);
                         var rMargin = Math.Min(0.075 * viewScale, (high - low) / 8);
                         var text = Clamp(reference / 2, low + rMargin, high - rMargin);
