@@ -354,10 +354,10 @@ public class GalvotoHostApplication : IExternalApplication
     /// </summary>
     internal static void InvokePackOnRibbonBuilt(LoadedCommandPack pack)
     {
-        var loaderMethod = pack.CommandAssembly.GetType("Galvoto.Revit.PackBootstrapper")
+        var bootstrapperType = pack.CommandAssembly.GetType("Galvoto.Revit.PackBootstrapper")
             ?? throw new InvalidOperationException(
                 "Required pack hook type 'Galvoto.Revit.PackBootstrapper' was not found.");
-        var method = loaderMethod.GetMethod("OnRibbonBuilt", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
+        var method = bootstrapperType.GetMethod("OnRibbonBuilt", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
             ?? throw new InvalidOperationException(
                 "Required pack hook 'Galvoto.Revit.PackBootstrapper.OnRibbonBuilt(IServiceProvider)' was not found.");
         try
@@ -379,10 +379,10 @@ public class GalvotoHostApplication : IExternalApplication
     /// </summary>
     internal static bool InvokePackOnHostAuthenticationFailure(LoadedCommandPack pack)
     {
-        var loaderMethod = pack.CommandAssembly.GetType("Galvoto.Revit.PackBootstrapper")
+        var bootstrapperType = pack.CommandAssembly.GetType("Galvoto.Revit.PackBootstrapper")
             ?? throw new InvalidOperationException(
                 "Required pack hook type 'Galvoto.Revit.PackBootstrapper' was not found.");
-        var method = loaderMethod.GetMethod("OnHostAuthenticationFailure",
+        var method = bootstrapperType.GetMethod("OnHostAuthenticationFailure",
                 System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static,
                 null,
                 new[] { typeof(IServiceProvider) },

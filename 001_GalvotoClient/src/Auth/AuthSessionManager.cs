@@ -539,13 +539,13 @@ public sealed class AuthSessionManager : IAuthSessionManager
         {
             // Reads the second dot-separated segment as a JWT payload. A token without one, bad
             // Base64, bad JSON or no email claim yields null rather than failing session creation.
-            var claims = accessToken.Split('.');
-            if (claims.Length < 2)
+            var segments = accessToken.Split('.');
+            if (segments.Length < 2)
             {
                 return null;
             }
 
-            var payload = Base64UrlDecode(claims[1]);
+            var payload = Base64UrlDecode(segments[1]);
             using var document = JsonDocument.Parse(System.Text.Encoding.UTF8.GetString(payload));
             var root = document.RootElement;
             if (!TryGetString(root, "email", out var email) || string.IsNullOrWhiteSpace(email))
@@ -600,13 +600,13 @@ public sealed class AuthSessionManager : IAuthSessionManager
     /// </summary>
     private void SetCurrent(AuthSession? next)
     {
-        var account = _current;
+        var previous = _current;
         _current = next;
         // Equal UserId means the same account even if the session object is a fresh instance
         // (login→refresh), so this only fires on a genuine account change. A transition to or
         // from no session always counts as a change.
-        if (account?.User?.UserId != next?.User?.UserId
-            || (account is null) != (next is null))
+        if (previous?.User?.UserId != next?.User?.UserId
+            || (previous is null) != (next is null))
         {
             AccountChanged?.Invoke(this, System.EventArgs.Empty);
         }

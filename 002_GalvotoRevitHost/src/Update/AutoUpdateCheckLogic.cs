@@ -94,12 +94,12 @@ internal static class AutoUpdateCheckLogic
         }
 
         var live = liveCurrentVersion.Trim();
-        var checked1 = notification.CurrentVersion.Trim();
+        var checkedVersion = notification.CurrentVersion.Trim();
         var avail = notification.AvailableVersion.Trim();
 
         // Trimmed, case-insensitive match: " 2.0 " equals "2.0"; if the install changed since the
         // check, the result is stale even when the available version is still newer.
-        if (!string.Equals(live, checked1, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(live, checkedVersion, StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }
