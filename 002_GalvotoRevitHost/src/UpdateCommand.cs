@@ -199,12 +199,11 @@ public sealed class UpdateCommand : IExternalCommand
         using var cts = new CancellationTokenSource();
         var window = new UpdateProgressWindow();
 
-        IntPtr ownerWindowHandle = revitMainWindowHandle;
-        if (ownerWindowHandle != IntPtr.Zero)
+        if (revitMainWindowHandle != IntPtr.Zero)
         {
             new WindowInteropHelper(window)
             {
-                Owner = ownerWindowHandle
+                Owner = revitMainWindowHandle
             };
         }
 
