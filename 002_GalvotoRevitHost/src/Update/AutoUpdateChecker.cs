@@ -495,7 +495,7 @@ public sealed class AutoUpdateChecker : IDisposable
             }
 
             var updateCommandId = RevitCommandId.LookupCommandId(
-                "B8E4F7A2-3C6D-4E1B-9F5A-2D8C7E6B1A3F".ToLowerInvariant());
+                ClickRouter.UpdateCommandId.ToLowerInvariant());
             if (updateCommandId is null)
             {
                 DiagnosticLogger.Log(
