@@ -25,7 +25,7 @@ internal static class AutoUpdateCheckLogic
         return $"Version {availableVersion.Trim()} is available (you have {currentVersion.Trim()}).";
     }
 
-    /// <summary>Two-paragraph body. Exact spacing: blank line between Available|Message (ADR-081).</summary>
+    /// <summary>Two-paragraph body. Exact spacing: blank line between Available|Message.</summary>
     public static string BuildUpdateAvailableMessage(
         string currentVersion,
         string availableVersion,
@@ -52,7 +52,7 @@ internal static class AutoUpdateCheckLogic
                "Updates are designed to be safe. Your progress won't be lost.";
     }
 
-    /// <summary>True when the manifest still advertises a newer pack than the live install (ADR-076).</summary>
+    /// <summary>True when the manifest still advertises a newer pack than the live install.</summary>
     public static bool IsPreconfirmedUpdateStillValid(string? availableVersion, string? liveCurrentVersion)
     {
         // A blank value on either side means no update is offered.
@@ -76,7 +76,7 @@ internal static class AutoUpdateCheckLogic
 
     /// <summary>
     /// True when a silent-check result is still safe to surface: same live install as when checked,
-    /// and the manifest still advertises a newer pack than that install (ADR-081).
+    /// and the manifest still advertises a newer pack than that install.
     /// </summary>
     public static bool IsNotificationStillValid(
         AutoUpdateNotification notification,
@@ -115,7 +115,7 @@ internal static class AutoUpdateCheckLogic
     }
 
     /// <summary>
-    /// Single-flight core (checker guard is separate). Returns null when up to date or on silent failure (ADR-081).
+    /// Single-flight core (checker guard is separate). Returns null when up to date or on silent failure.
     /// </summary>
     public static async Task<AutoUpdateNotification?> TryCheckAsync(
         Func<string?> getCurrentVersion,
@@ -164,7 +164,7 @@ internal static class AutoUpdateCheckLogic
         }
         catch (Exception ex)
         {
-            // Silent failure path for background checks (content-free log shape; ADR-079).
+            // Silent failure path for background checks (content-free log shape).
             DiagnosticLogger.Log(
                 $"AutoUpdateCheck ({reason}): silent failure {ex.GetType().Name}: {ex.Message}");
             return null;
@@ -172,7 +172,7 @@ internal static class AutoUpdateCheckLogic
     }
 }
 
-/// <summary>Pending notification queued for Revit Idling — never shows UI from HTTP continuation (ADR-081).</summary>
+/// <summary>Pending notification queued for Revit Idling — never shows UI from HTTP continuation.</summary>
 internal sealed record AutoUpdateNotification(
     string CurrentVersion,
     string AvailableVersion,

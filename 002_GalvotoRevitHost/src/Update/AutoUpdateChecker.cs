@@ -8,7 +8,7 @@ using Galvoto.Revit.Host.Ribbon;
 namespace Galvoto.Revit.Host.Update;
 
 /// <summary>
-/// Silent startup update check + 24h background poll (Section 3 HTTP path, ADR-081).
+/// Silent startup update check + 24h background poll.
 /// Notifications are shown only on the Revit main thread via
 /// <see cref="UIControlledApplication.Idling"/>.
 /// </summary>
@@ -343,7 +343,7 @@ public sealed class AutoUpdateChecker : IDisposable
         }
     }
 
-    /// <summary>Main thread: no TaskDialog during command execution (ADR-082).</summary>
+    /// <summary>Main thread: no TaskDialog during command execution.</summary>
     private void OnIdling(object? sender, IdlingEventArgs e)
     {
         try
@@ -442,7 +442,7 @@ public sealed class AutoUpdateChecker : IDisposable
 
             if (startUpdate)
             {
-                // Pass the already-resolved check result through the Ribbon Update command (ADR-081/082).
+                // Pass the already-resolved check result through the Ribbon Update command.
                 preconfirmedUpdate = notification.UpdateInfo;
             }
         }
@@ -457,7 +457,7 @@ public sealed class AutoUpdateChecker : IDisposable
             Interlocked.Exchange(ref _dialogOpen, 0);
         }
 
-        // PostCommand/navigation after _dialogOpen reset — avoids deferred modal work landing after reset (ADR-082).
+        // PostCommand/navigation after _dialogOpen reset — avoids deferred modal work landing after reset.
         if (preconfirmedUpdate is not null)
         {
             // Set before posting because the posted command runs later and reads it; cleared on
@@ -471,7 +471,7 @@ public sealed class AutoUpdateChecker : IDisposable
     }
 
     /// <summary>
-    /// Routes through the existing Ribbon Update command (ADR-002/076). PostCommand — not PushButton.PerformClick —
+    /// Routes through the existing Ribbon Update command. PostCommand — not PushButton.PerformClick —
     /// because this path is already on the Revit API thread.
     /// </summary>
     private bool TryPostUpdateCommand()

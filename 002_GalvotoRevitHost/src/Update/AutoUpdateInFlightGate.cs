@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 namespace Galvoto.Revit.Host.Update;
 
-/// <summary>Single-flight gate for silent auto-check HTTP work — no Revit UI (ADR-081).</summary>
+/// <summary>Single-flight gate for silent auto-check HTTP work — no Revit UI.</summary>
 internal sealed class AutoUpdateInFlightGate
 {
     private int _checkInFlight;
