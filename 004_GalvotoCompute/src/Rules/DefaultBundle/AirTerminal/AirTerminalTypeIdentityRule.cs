@@ -1,32 +1,30 @@
 using Galvoto.Compute.Configuration;
 using Galvoto.Compute.Elements;
 using Galvoto.Compute.Pipeline;
-using Galvoto.Compute.Rules;
 
 namespace Galvoto.Compute.Rules.DefaultBundle.AirTerminal;
 
 /// <summary>
-/// Emits type content for air terminals whenever config allows it. No instance filter is declared,
-/// and the run context is not read.
+/// Requests the air terminal type as tag content whenever that content is available for the element.
 /// </summary>
 public sealed class AirTerminalTypeIdentityRule : ITriggerRule
 {
     public ElementGroup TargetGroup => ElementGroup.AirTerminal;
 
-    public ContentType EmittedContentType => ContentType.Type;
+    public ContentType EmittedContentType => ContentType.AirTerminalType;
 
-    public IReadOnlySet<string>? TargetInstances => default;
+    public IReadOnlySet<string>? TargetInstances => null;
 
     public AtomicContentRequirement? Evaluate(
         NormalizedElement element,
         RuntimeGalvotoSettings config,
         PipelineRunContext context)
     {
-        if (!ContentGating.IsContentAvailable(element, ContentType.Type, config))
-        {
+        // Returns no requirement when the air terminal type is not available, so nothing is asked
+        // for the element.
+        if (!ContentGating.IsContentAvailable(element, ContentType.AirTerminalType, config))
             return null;
-        }
-
-        return AtomicContentRequirementFactory.Create(element, ContentType.Type, nameof(AirTerminalTypeIdentityRule));
+        // The rule's class name is passed along with the requested air terminal type content.
+        return AtomicContentRequirementFactory.Create(element, ContentType.AirTerminalType, nameof(AirTerminalTypeIdentityRule));
     }
 }
