@@ -453,7 +453,7 @@ public static partial class DimensionJointLayout
             return new Shape(text, chain, line, bare, ext, witnesses, c.GridPointMm, bounds, ParallelGapMm(p), reaches);
         }
 
-        public IEnumerable<OBB> Texts => ChainText is { } c ? [Text, c] : (IEnumerable<OBB>)[Text];
+        public IEnumerable<OBB> Texts => ChainText is { } c ? [Text, c] : [Text];
     }
 
     /// <summary>

@@ -694,7 +694,7 @@ public static partial class PipeDimensionStackPlacer
                 frame.ToPlan(new DimensionGridPoint(station, reach.OffsetAt(station))),
                 frame.ToPlan(new DimensionGridPoint(station + profile.TextStationShiftMm(frame), rowOffset)),
                 reach.ExtensionFromMm,
-                profile.ValueLengthMm != null ? profile.TextLengthMm : (double?)null,
+                profile.ValueLengthMm != null ? profile.TextLengthMm : null,
                 null,
                 null);
 

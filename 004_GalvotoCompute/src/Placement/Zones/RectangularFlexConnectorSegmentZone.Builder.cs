@@ -116,7 +116,7 @@ internal static class LateralSideZoneGeometry
         var primaryAxis = obb.AxisX;
         // Flipping the secondary axis with the side makes d >= 0 point away from the box on both
         // sides. This is why dMin can stay 0 for either side.
-        var secondaryAxis = obb.AxisY * (double)sideSign;
+        var secondaryAxis = obb.AxisY * sideSign;
         double dMin = 0.0;
 
         var nearStart = anchor + primaryAxis * tMin + secondaryAxis * dMin;
