@@ -963,8 +963,7 @@ public sealed class ElementGeometryBuilder
                 centerlineRadiusMm) is { } analyticalArc)
         {
             var centerline = ToCenterlineSolution(analyticalArc, startConnector, endConnector);
-            var refinedObbs = BuildObbsFromElbowSolution(centerline, width, planLines);
-            return refinedObbs;
+            return BuildObbsFromElbowSolution(centerline, width, planLines);
         }
 
         return null;

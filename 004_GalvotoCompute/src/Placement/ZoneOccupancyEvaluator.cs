@@ -176,8 +176,7 @@ public sealed class ZoneOccupancyEvaluator
             && zone is not DuctLikeInsideZoneBase
             && !InsidePaddingFallback.AllowsRelaxedRetry(zone.TypeName);
 
-        var result = scored with { IsTooFullToSearch = tooFullToSearch };
-        return result;
+        return scored with { IsTooFullToSearch = tooFullToSearch };
     }
 
     private static bool IsSampleCellOccupied(
