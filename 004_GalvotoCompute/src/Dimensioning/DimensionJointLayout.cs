@@ -180,7 +180,7 @@ public static partial class DimensionJointLayout
             // The hard test already rejects gaps within the parallel gap, so the price falls from
             // 0.5 there to 0 at the clash distance. For example, with scale 1 and a gap 0.25 past
             // the parallel gap: 0.5 × (1 − 0.25) = 0.375.
-            if (necks > 1e-8 && gap < clash)
+            if (necks > Epsilon && gap < clash)
                 return new Pair(false, 0.5 * (1 - (gap - clash + scale) / scale), false);
         }
         else if (Overlap(a.BareLine, b.BareLine, 0)) return new Pair(false, 0.8, false);

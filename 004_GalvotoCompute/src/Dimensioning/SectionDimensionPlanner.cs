@@ -289,7 +289,7 @@ public static class SectionDimensionPlanner
                 {
                     if (piece.Underside.Target != target) continue;
                     if (Math.Abs(piece.Underside.HeightMm - height)
-                        > SameHeightToleranceMm + 0.000001) continue;
+                        > SameHeightToleranceMm + Epsilon) continue;
                     // This is set before the claimed check, so a duct whose matching piece already
                     // sits in this run still passes the search on.
                     carriedHeight = true;
@@ -337,8 +337,8 @@ public static class SectionDimensionPlanner
                 // original runs i and j.
                 double low = Math.Min(minHeight[a], minHeight[b]);
                 double high = Math.Max(maxHeight[a], maxHeight[b]);
-                // The added 0.000001 keeps exactly 2 mm inside the tolerance despite rounding.
-                if (high - low > SameHeightToleranceMm + 0.000001) continue;
+                // The added Epsilon keeps exactly 2 mm inside the tolerance despite rounding.
+                if (high - low > SameHeightToleranceMm + Epsilon) continue;
                 if (!Touch(runs[i].Pieces, runs[j].Pieces, byId)) continue;
                 parent[b] = a;
                 minHeight[a] = low;
@@ -357,7 +357,7 @@ public static class SectionDimensionPlanner
     {
         if (a[0].Underside.Target != b[0].Underside.Target
             || Math.Abs(a[0].Underside.HeightMm - b[0].Underside.HeightMm)
-            > SameHeightToleranceMm + 0.000001) return false;
+            > SameHeightToleranceMm + Epsilon) return false;
         foreach (SectionRunPiece pa in a)
         {
             SectionElement ea = byId[pa.ElementId];

@@ -25,16 +25,16 @@ public sealed class PipeLeaderPlacementSearchSettings
     private const double LeaderClearancePaperMm = 0.25;
 
     /// <summary>Outward distance one drop step moves the tag row, in model units.</summary>
-    public double BlockOffsetStepMm { get; set; } = BlockOffsetStepPaperMm * 50d;
+    public double BlockOffsetStepMm { get; set; } = BlockOffsetStepPaperMm * PipeLeaderSettings.ReferenceViewScale;
 
     /// <summary>Along-pipe distance one slide step moves the row or a run end, in model units.</summary>
-    public double AlongStepMm { get; set; } = AlongStepPaperMm * 50d;
+    public double AlongStepMm { get; set; } = AlongStepPaperMm * PipeLeaderSettings.ReferenceViewScale;
 
     /// <summary>Hard bound on the extra offset of the tag row, in model units.</summary>
-    public double MaxExtraBlockOffsetMm { get; set; } = MaxExtraBlockOffsetPaperMm * 50d;
+    public double MaxExtraBlockOffsetMm { get; set; } = MaxExtraBlockOffsetPaperMm * PipeLeaderSettings.ReferenceViewScale;
 
     /// <summary>Hard bound on the horizontal reach of a slanted run, in model units.</summary>
-    public double MaxAngledReachMm { get; set; } = MaxAngledReachPaperMm * 50d;
+    public double MaxAngledReachMm { get; set; } = MaxAngledReachPaperMm * PipeLeaderSettings.ReferenceViewScale;
 
     /// <summary>
     /// The menu of first-run departures, most-preferred first.
@@ -49,10 +49,10 @@ public sealed class PipeLeaderPlacementSearchSettings
     ];
 
     /// <summary>Clearance (model units) kept between a tag box and any obstacle.</summary>
-    public double TagClearanceMm { get; set; } = TagClearancePaperMm * 50d;
+    public double TagClearanceMm { get; set; } = TagClearancePaperMm * PipeLeaderSettings.ReferenceViewScale;
 
     /// <summary>Clearance (model units) kept between one leader run and any obstacle.</summary>
-    public double LeaderClearanceMm { get; set; } = LeaderClearancePaperMm * 50d;
+    public double LeaderClearanceMm { get; set; } = LeaderClearancePaperMm * PipeLeaderSettings.ReferenceViewScale;
 
     /// <summary>The number of squeeze passes the search runs.</summary>
     public int SqueezePasses { get; set; } = 4;
@@ -78,7 +78,7 @@ public sealed class PipeLeaderPlacementSearchSettings
         // This scales the current property values, so apply it to an instance still at the 1:50
         // baseline; scaling twice multiplies again. At 1:20 the factor is 0.4 and the tag
         // clearance of 25 becomes 10.
-        var factor = viewScale / 50d;
+        var factor = viewScale / PipeLeaderSettings.ReferenceViewScale;
         // The departure menu is copied into a new array, while the crop boundary reference is
         // passed through as it is.
         return new PipeLeaderPlacementSearchSettings

@@ -43,10 +43,10 @@ public sealed class PipeLeaderScoreWeights
     private static readonly double[] RoomLadderPaperMm = [12d, 8d, 4d, 2d];
 
     /// <summary>The room ladder in model units.</summary>
-    public IReadOnlyList<double> RoomLadderMm { get; set; } = RoomLadderPaperMm.Select(mm => mm * 50d).ToArray();
+    public IReadOnlyList<double> RoomLadderMm { get; set; } = RoomLadderPaperMm.Select(mm => mm * PipeLeaderSettings.ReferenceViewScale).ToArray();
 
     /// <summary>The outward step, in model units.</summary>
-    public double StepMm { get; set; } = StepPaperMm * 50d;
+    public double StepMm { get; set; } = StepPaperMm * PipeLeaderSettings.ReferenceViewScale;
 
     /// <summary>
     /// Total discount the ladder can return — the largest rung over one step, weighted by
@@ -64,7 +64,7 @@ public sealed class PipeLeaderScoreWeights
     {
         // At 1:100 the factor is 2 and the 100-unit step becomes 200. Ladder and step scale
         // together, so MaxRoomDiscount stays 0.35 × 600 / 100 = 2.1 at any scale.
-        var factor = viewScale / 50d;
+        var factor = viewScale / PipeLeaderSettings.ReferenceViewScale;
         // The per-unit costs are copied unchanged, and the ladder gets a new array, so the scaled
         // instance shares no mutable list with this one.
         return new PipeLeaderScoreWeights
