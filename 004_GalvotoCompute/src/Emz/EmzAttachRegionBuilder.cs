@@ -6,8 +6,7 @@ using Galvoto.Compute.Placement.Math;
 namespace Galvoto.Compute.Emz;
 
 /// <summary>
-/// Builds the drafter's <b>Attach Region</b> (unified spec section 5
-/// "Accepted Attach Region") for a connected or automatically placed EMZ
+/// Builds the drafter's <b>Attach Region</b> for a connected or automatically placed EMZ
 /// symbol, in drawing <b>TARGET PAPER millimetres</b>, so the output contract
 /// and both drafting styles share one frame.
 /// </summary>

@@ -6,7 +6,7 @@ namespace Galvoto.Compute.Pipeline;
 
 /// <summary>
 /// One planned duct tag emission for one run × placement, parallel to
-/// <see cref="PlannedTagEmission.Placements"/>. See 64b-07 design §4.1.
+/// <see cref="PlannedTagEmission.Placements"/>.
 /// </summary>
 public sealed record PlannedDuctTagEmission
 {
@@ -27,12 +27,11 @@ public sealed record PlannedDuctTagEmission
 /// <summary>
 /// One attributed declaration diagnostic produced while parsing + applying the feed-tag
 /// content declaration. Distinct from <c>Galvoto.Core.Configuration.ConfigDiagnostic</c> —
-/// a 64b-07 pipeline-time emission validity finding, NOT a pipeline-assembly structural issue.
-/// See 64b-07 design §7.4.
+/// a pipeline-time emission validity finding, NOT a pipeline-assembly structural issue.
 /// </summary>
 public sealed record DuctTagEmissionDiagnostic
 {
-    /// <summary>The doc-10 <c>FEEDTAG_*</c> code.</summary>
+    /// <summary>The <c>FEEDTAG_*</c> code.</summary>
     public required string Code { get; init; }
     /// <summary>A diagnostic message.</summary>
     public required string Message { get; init; }
@@ -45,18 +44,17 @@ public sealed record DuctTagEmissionDiagnostic
 }
 
 /// <summary>
-/// The result of the 64b-07 declaration → emission pass 7b stage
-/// (<see cref="DuctTagEmission"/>). An <b>explanatory</b> result node — pass 8 does NOT
+/// The result of the declaration → emission stage
+/// (<see cref="DuctTagEmission"/>). An <b>explanatory</b> result node — tag creation does NOT
 /// consume it to emit tags; it always runs the normal route-attached <c>CreateDuctTags</c>
-/// pipeline (pass 8 no-change is a 64b-07 success criterion).
+/// pipeline.
 /// </summary>
 public sealed record DuctTagEmissionResult
 {
     /// <summary>One <see cref="PlannedDuctTagEmission"/> per eligible run × placement.</summary>
     public required IReadOnlyList<PlannedDuctTagEmission> PlannedEmissions { get; init; }
     /// <summary>
-    /// Aggregated per-<c>(element, contentType)</c> atomic requirements (design D6 —
-    /// ATOM-COND cumulative design-band half-atom): a duct whose runs resolve to both
+    /// Aggregated per-<c>(element, contentType)</c> atomic requirements: a duct whose runs resolve to both
     /// <see cref="ContentType.FrequencyTag"/> and another content type gets
     /// <see cref="AtomicContentRequirement.SuppressFaceCarrier"/>, so its co-located marker
     /// with the name label may not be suppressed by the split/fitting branches.
@@ -67,7 +65,7 @@ public sealed record DuctTagEmissionResult
 }
 
 /// <summary>
-/// One ordered element declared toward one content type within one run (64b-07 design §4.2).
+/// One ordered element declared toward one content type within one run.
 /// </summary>
 internal sealed record DuctContentRunEntry
 {
@@ -81,14 +79,14 @@ internal sealed record DuctContentRunEntry
     public required ContentType ContentType { get; init; }
     /// <summary>
     /// Whether a positive-numeric, non-zero declaration accompanied this <c>DisplayTag</c>
-    /// declaration in the same <c>(DataSheet,column)</c> — the model-confirmed D2 marker
+    /// declaration in the same <c>(DataSheet,column)</c> — the marker
     /// contract for integrated-frequency names.
     /// </summary>
     public required bool HasValue { get; init; }
 }
 
 /// <summary>
-/// One reconstructed run-local preferred-content run (64b-07 design §4.2) — transient
+/// One reconstructed run-local preferred-content run — transient
 /// policy input derived from the typed <see cref="DuctRouteConfigSnapshot"/>, never
 /// persisted, never computed in the add-in. <c>image-key</c> and the <c>polyline-start</c>
 /// route anchor <b>never</b> produce a run.
@@ -116,10 +114,10 @@ internal sealed record DuctContentRunResult
 }
 
 /// <summary>
-/// The result of the design 64b-06 <see cref="DuctFrequencyFillEmission"/> pass: the
+/// The result of the <see cref="DuctFrequencyFillEmission"/> pass: the
 /// fill-only branded emissions, positionally parallel to each run's exactly-one
-/// <c>skipped-occupied</c> placement (design §4.3 / §8.1), with NO routing field — routing
-/// is RE-DERIVED in pass 8 from the run-sheet row's route/suppress cells (design §4.4).
+/// <c>skipped-occupied</c> placement, with NO routing field — routing
+/// is RE-DERIVED at tag creation from the run-sheet row's route/suppress cells.
 /// </summary>
 internal sealed record DuctFrequencyFillResult
 {

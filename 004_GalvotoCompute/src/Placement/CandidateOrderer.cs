@@ -3,7 +3,7 @@ using Galvoto.Compute.Configuration;
 namespace Galvoto.Compute.Placement;
 
 /// <summary>
-/// Orders a fully evaluated candidate list per Algorithm.md §5, item 4.
+/// Orders a fully evaluated candidate list.
 ///
 /// Contract (mirrors the spec exactly):
 ///

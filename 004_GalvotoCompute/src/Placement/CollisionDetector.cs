@@ -4,7 +4,7 @@ using Galvoto.Compute.Placement.Math;
 namespace Galvoto.Compute.Placement;
 
 /// <summary>
-/// Tag-as-rect collision detector (Algorithm.md Step 7).
+/// Tag-as-rect collision detector.
 ///
 /// The detector resolves a candidate tag (represented as <see cref="TagFootprint2D"/>)
 /// against the global <see cref="SpatialIndex"/>. It returns:
@@ -15,7 +15,7 @@ namespace Galvoto.Compute.Placement;
 ///   - a Blocked result carrying the MTV vector when one or more obstacles
 ///     intersect the tag, OR
 ///   - a Trapped result when the MTV magnitude is
-///     below the precision threshold (algorithm Step 8 trapped detection).
+///     below the precision threshold.
 ///
 /// Thread-safety: per-instance <see cref="_queryCandidates"/> buffer; one
 /// detector per element-placement task (PlacementEngine constructs one per
@@ -83,12 +83,12 @@ public sealed class CollisionDetector
         var profile = profileOverride ?? EntryCollisionRules.BuildStrictProfile(_settings);
         var tagRect = tagFootprint.Envelope;
 
-        // Step 3: Crop boundary check. Outside means OutOfBounds and the user
+        // Crop boundary check. Outside means OutOfBounds and the user
         // must see the red tag.
         if (!_cropBoundary.ContainsFootprint(tagFootprint))
             return CollisionResult.OutOfBounds;
 
-        // Step 5: Grid query and MTV cumulation.
+        // Grid query and MTV cumulation.
         var queryRect = tagRect.Inflate(profile.MaximumPaddingMm);
         // The query writes into the per-instance buffer that the loop below iterates. Calling
         // Check again on this instance before the loop finishes, including from the debug
@@ -143,7 +143,7 @@ public sealed class CollisionDetector
         // Euclidean length of the summed vector, for example (3,4) gives 5 mm.
         double magnitude = System.Math.Sqrt(mtvX * mtvX + mtvY * mtvY);
 
-        // Algorithm Step 8 trapped detection: MTV magnitude under 0.001 mm
+        // Trapped detection: MTV magnitude under 0.001 mm
         // means the tag is wedged inside an obstacle (or inside crop minus obstacle).
         // Strict `<` so an exactly-zero MTV (degenerate input from the
         // expand-rect-to-grid-cell fallback) reports Trapped, not a spurious

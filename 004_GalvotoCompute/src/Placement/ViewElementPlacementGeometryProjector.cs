@@ -225,7 +225,6 @@ public static class ViewElementPlacementGeometryProjector
         // to (0.6, -0.8), and (0, -1) becomes (0, 1).
         if (TryNormalize(longestEdge, out Vector2D axis))
         {
-            // Keep placement.md section 4.6.4 as the hard sign contract.
             return axis.X < -DirectionTolerance ||
                    System.Math.Abs(axis.X) <= DirectionTolerance && axis.Y < 0.0
                 ? axis * -1.0

@@ -7,7 +7,7 @@ namespace Galvoto.Compute.Topology;
 
 /// <summary>
 /// Projects a pipeline model's topology elements into the duct topology stage's input contract.
-/// Stateless. See Slices/SL002-classification.md §7.4.4.
+/// Stateless.
 /// </summary>
 public sealed class DuctTopologyInputBuilder : IDuctTopologyInputBuilder
 {

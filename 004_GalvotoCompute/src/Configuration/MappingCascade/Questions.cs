@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace Galvoto.Compute.Configuration.MappingCascade;
 
 // ---------------------------------------------------------------------------
-//  Residual questions (confidence spec §6)
+//  Residual questions
 //
 //  A question asks ONE constrained disambiguation among a mechanically
 //  enumerable candidate set. Ill-formed questions (open-ended route
@@ -11,7 +11,7 @@ namespace Galvoto.Compute.Configuration.MappingCascade;
 //  list is derived from deterministic local evidence, and the answer vocabulary
 //  is the library's own closed types.
 //
-//  The three kinds correspond to the §4 candidate strata.
+//  The three kinds correspond to the candidate strata.
 // ---------------------------------------------------------------------------
 
 /// <summary>
@@ -30,7 +30,7 @@ public sealed record ElementQuestion(
 /// presentation tag instance symbolizes. Candidates are the S1 declaration-
 /// vocabulary rule output (DeclarationAwareContentMapper). Asked for instances
 /// that bind no element and reference no resolver (the class invisible to the
-/// §4.4.1 self-probe), or whose references touch multiple declared types.
+/// self-probe), or whose references touch multiple declared types.
 /// </summary>
 public sealed record TagContentQuestion(
     TagIdentity Identity,
@@ -44,7 +44,7 @@ public sealed record TagContentQuestion(
 /// where the plate TRANSLATION changes). Candidates are host-class-compatible
 /// (origin-point-anchored) presentation tags. This is the question
 /// DeclarationTagOriginBindings exists to answer deterministically when (a)
-/// the host's script bridge can resolve exactly one host (§3.1), or (b) the
+/// the host's script bridge can resolve exactly one host, or (b) the
 /// compatible-tag set outside element-scope is empty. When BOTH fail and more
 /// than one host-compatible tag exists, the cascade asks this question instead
 /// of tripping the prior ElementScopeTagOriginHostExcludedException fail-fast.

@@ -21,7 +21,7 @@ internal static class FlatGroupCandidateEvaluator
 
         foreach (var element in elements)
         {
-            // §3.2: tag emission candidates are limited to elements that have
+            // Tag emission candidates are limited to elements that have
             // a valid, existing generic-annotation mapping path. A missing tag
             // mapping short-circuits before any rule's enablement/format logic.
             if (!HasTagMapping(element, config))

@@ -33,7 +33,7 @@ public class FlexDuctGroupEvaluator : IGroupEvaluator
                 if (!TriggerEmissionPolicy.Evaluate(element, rule.EmittedContentType, config).CanEmit)
                     continue;
 
-                // §3.2: flex duct eligibility for generic-annotation emission
+                // Flex duct eligibility for generic-annotation emission
                 // requires a valid tag mapping in addition to the row's enable flag.
                 if (!HasTagMapping(element, config))
                     continue;

@@ -6,7 +6,7 @@ using Galvoto.Compute.Placement.Overflow;
 namespace Galvoto.Compute.Placement.Secondary;
 
 /// <summary>
-/// 次要引线 Step 50a：射线扫描顺序搜索——多段边界 + 无 HitExit + 有序空闲区间 in-space 探测。
+/// 次要引线：射线扫描顺序搜索——多段边界 + 无 HitExit + 有序空闲区间 in-space 探测。
 /// <para>阶数 O(E·K·log N + M·A·C)：E 事件数（每边 ≤ 2N）、K 每扫描线命中数（K ≤ N）、N
 /// 禁区重叠数、M 原始多边形数、A 合法面积点位数、C 候选数。网格 O(G²) 被替代；因每扫描线
 /// 保留有序空闲区间直接产生候选，C 也远小于 6G。候选结果为搜索网格的无损闭包（完整性不变量）。</para>
@@ -250,7 +250,7 @@ public static partial class SecondaryLegalAreaFinder
     }
 
     /// <summary>
-    /// Creates the complete Step 50a result shell without materializing any sweep event.
+    /// Creates the complete result shell without materializing any sweep event.
     /// </summary>
     internal static SecondaryLegalAreaSearchResult FindForPlacementLazy(
         SecondaryCenterSpaceModel model,
