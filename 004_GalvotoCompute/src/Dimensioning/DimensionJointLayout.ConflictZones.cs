@@ -18,26 +18,26 @@ public static partial class DimensionJointLayout
     {
         // Three samples determine each linear margin: the base at (minX, 0), the candidate moved
         // to maxX, and the candidate moved to 1 on the second parameter.
-        var top = Shape.Of(moving(minX, 0), profile);
-        var bottom = Shape.Of(moving(maxX, 0), profile);
-        var full = Shape.Of(moving(minX, 1), profile);
+        var origin = Shape.Of(moving(minX, 0), profile);
+        var movedX = Shape.Of(moving(maxX, 0), profile);
+        var movedY = Shape.Of(moving(minX, 1), profile);
         var padding = Padding(profile);
         // No view-scale term here, since only hard tests become zones.
         var fence = Math.Max(padding, ParallelGapMm(profile)) + Epsilon;
-        var within0 = within?.Inflate(fence);
+        var fencedWithin = within?.Inflate(fence);
         foreach (var other in drawn)
         {
             var shape = Shape.Of(other, profile);
-            if (within0 is { } w && !w.Intersects(shape.Bounds)) continue;
+            if (fencedWithin is { } w && !w.Intersects(shape.Bounds)) continue;
             // Tests are matched by index across the samples. moving must keep the same parts and
             // direction over the range, or the lists misalign.
             double[][] At(Shape candidate) => HardConflicts(candidate, shape, padding).Select(margins => margins.ToArray()).ToArray();
-            var atX = At(bottom);
-            var atY = At(full);
-            var atW = At(top);
-            foreach (int zone in Enumerable.Range(0, atW.Length))
+            var atX = At(movedX);
+            var atY = At(movedY);
+            var atOrigin = At(origin);
+            foreach (int zone in Enumerable.Range(0, atOrigin.Length))
             {
-                yield return atW[zone].Select((margin, i) =>
+                yield return atOrigin[zone].Select((margin, i) =>
                     DimensionLinear.Through(minX, maxX,
                         margin + ZoneGuardMm, atX[zone][i] + ZoneGuardMm, atY[zone][i] + ZoneGuardMm)).ToArray();
             }

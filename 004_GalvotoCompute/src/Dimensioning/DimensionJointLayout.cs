@@ -157,8 +157,8 @@ public static partial class DimensionJointLayout
     {
         // Cheap reject. Inflate by the farthest any test or price reaches; beyond that the pair
         // has no relation.
-        var shortcuts = a.Bounds.Inflate(Math.Max(padding, Math.Max(a.ParallelGap, b.ParallelGap) + scale));
-        if (!shortcuts.Intersects(b.Bounds)) return default;
+        var relationBounds = a.Bounds.Inflate(Math.Max(padding, Math.Max(a.ParallelGap, b.ParallelGap) + scale));
+        if (!relationBounds.Intersects(b.Bounds)) return default;
         var hard = HardConflicts(a, b, padding);
         // A hard conflict overrides any price or alignment.
         if (hard.Any(margins => margins.All(margin => margin >= 0))) return new Pair(true, 0, false);
@@ -170,7 +170,7 @@ public static partial class DimensionJointLayout
             var along = b.BareLine.Center - a.BareLine.Center;
             // Length the two bare lines share along a's axis. It is positive only when they
             // overlap lengthwise.
-            double necks = Math.Min(a.BareLine.ExtentX, along.DotProduct(a.BareLine.AxisX) + b.BareLine.ExtentX)
+            double sharedLength = Math.Min(a.BareLine.ExtentX, along.DotProduct(a.BareLine.AxisX) + b.BareLine.ExtentX)
                          - Math.Max(-a.BareLine.ExtentX, along.DotProduct(a.BareLine.AxisX) - b.BareLine.ExtentX);
             double gap = Math.Abs(along.DotProduct(a.BareLine.AxisY));
             // Alignment is checked before the closeness price: same grid, opposite directions, and
@@ -180,7 +180,7 @@ public static partial class DimensionJointLayout
             // The hard test already rejects gaps within the parallel gap, so the price falls from
             // 0.5 there to 0 at the clash distance. For example, with scale 1 and a gap 0.25 past
             // the parallel gap: 0.5 × (1 − 0.25) = 0.375.
-            if (necks > Epsilon && gap < clash)
+            if (sharedLength > Epsilon && gap < clash)
                 return new Pair(false, 0.5 * (1 - (gap - clash + scale) / scale), false);
         }
         else if (Overlap(a.BareLine, b.BareLine, 0)) return new Pair(false, 0.8, false);

@@ -39,7 +39,7 @@ public static class WorldAlignedZoneBuilder
         // Host AABB half-extents along the face axis and the outward axis.
         double hostSpanAlongModel = host.HalfExtentAlong(along);
         // Used to push c0 from the host center onto the face in the outward direction.
-        double hostSpanOutiaModel = host.HalfExtentAlong(outward);
+        double hostSpanOutwardModel = host.HalfExtentAlong(outward);
 
         // The along/outward extents are the zone's own text footprint (see
         // TagOrientationPlanner.MaxExtentsForZoneType).
@@ -61,7 +61,7 @@ public static class WorldAlignedZoneBuilder
             + 350d;
 
         // c0 is the midpoint of the host face, and the zone's along range is symmetric about it.
-        PlacementMath.Point2D c0 = host.Center + outward * hostSpanOutiaModel;
+        PlacementMath.Point2D c0 = host.Center + outward * hostSpanOutwardModel;
         PlacementMath.Point2D p0 = c0 + along * -alongHalf + outward * startOutward;
         PlacementMath.Point2D p1 = c0 + along * alongHalf + outward * startOutward;
         PlacementMath.Point2D p2 = c0 + along * alongHalf + outward * endOutward;
