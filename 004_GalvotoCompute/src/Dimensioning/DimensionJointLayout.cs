@@ -163,8 +163,7 @@ public static partial class DimensionJointLayout
         // A hard conflict overrides any price or alignment.
         if (hard.Any(margins => margins.All(margin => margin >= 0))) return new Pair(true, 0, false);
         bool parallel = Parallel(a, b);
-        var uV = a.Line.AxisX;
-        double across = uV.DotProduct(b.Line.AxisX);
+        double across = a.Line.AxisX.DotProduct(b.Line.AxisX);
         if (parallel)
         {
             var along = b.BareLine.Center - a.BareLine.Center;
