@@ -32,12 +32,11 @@ namespace Galvoto.Revit.Commands
 			{
 				RevitCommandContext requiredContext = revitContextAccessor.GetRequiredContext();
 				Document document = requiredContext.Document ?? throw new InvalidOperationException("DebugAabbCommand: no active document.");
-				View view = requiredContext.UiDocument?.ActiveView;
-				if (view is null)
+				View activeView = requiredContext.UiDocument?.ActiveView;
+				if (activeView is null)
 				{
 					throw new InvalidOperationException("DebugAabbCommand: no active view.");
 				}
-				View activeView = view;
 				if (!(activeView is ViewPlan) && activeView.ViewType != ViewType.Section)
 				{
 					TaskDialog.Show("Galvoto Debug AABB", "This command only works in Floor Plan, Ceiling Plan, or Section views.");
@@ -235,7 +234,7 @@ namespace Galvoto.Revit.Commands
 				DetailCurve item = doc.Create.NewDetailCurve(view, Line.CreateBound(a, b));
 				OverrideGraphicSettings overrideGraphicSettings = new OverrideGraphicSettings();
 				overrideGraphicSettings.SetProjectionLineColor(color);
-				view.SetElementOverrides(((Element)item).Id, overrideGraphicSettings);
+				view.SetElementOverrides(item.Id, overrideGraphicSettings);
 				return true;
 			}
 			catch

@@ -44,12 +44,11 @@ namespace Galvoto.Revit.Commands
 				{
 					RevitCommandContext requiredContext = revitContextAccessor.GetRequiredContext();
 					Document document = requiredContext.Document ?? throw new InvalidOperationException(GetType().Name + ": no active document.");
-					View view = requiredContext.UiDocument?.ActiveView;
-					if (view is null)
+					View activeView = requiredContext.UiDocument?.ActiveView;
+					if (activeView is null)
 					{
 						throw new InvalidOperationException(GetType().Name + ": no active view.");
 					}
-					View activeView = view;
 					// Only plan views and section views are accepted; any other view gets a dialog
 					// and returns Cancelled without changing the document.
 					if (!(activeView is ViewPlan) && activeView.ViewType != ViewType.Section)
@@ -115,8 +114,7 @@ namespace Galvoto.Revit.Commands
 					// All lines go into one transaction, so a single undo removes the whole
 					// drawing.
 					transaction.Commit();
-					string text = DialogTitle;
-					TaskDialog.Show(text, $"Drew {num} {LineSource.ToString().ToLowerInvariant()} line segment(s)\n" + $"for {num2}/{list.Count} selected element(s).\n\n" + "Undo (Ctrl+Z) to remove debug geometry.");
+					TaskDialog.Show(DialogTitle, $"Drew {num} {LineSource.ToString().ToLowerInvariant()} line segment(s)\n" + $"for {num2}/{list.Count} selected element(s).\n\n" + "Undo (Ctrl+Z) to remove debug geometry.");
 					return Result.Succeeded;
 				}
 			}
@@ -214,7 +212,7 @@ namespace Galvoto.Revit.Commands
 				overrideGraphicSettings.SetProjectionLineColor(color);
 				// The colour is an override in this view only; the line keeps its default style in
 				// other views.
-				view.SetElementOverrides(((Element)item).Id, overrideGraphicSettings);
+				view.SetElementOverrides(item.Id, overrideGraphicSettings);
 				return true;
 			}
 			catch

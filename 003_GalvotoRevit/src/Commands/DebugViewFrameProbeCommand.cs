@@ -840,13 +840,12 @@ namespace Galvoto.Revit.Commands
                               $"extX={F(obb.ExtentX, inv)} extY={F(obb.ExtentY, inv)} mm " +
                               $"aspect={(obb.ExtentY > 1e-9 ? obb.ExtentX / obb.ExtentY : double.NaN).ToString("F3", inv)}");
 
-                var activeView = view;
                 // The OBB primary axis and the view Right/Up directions are passed with Z dropped.
                 // The middle element of the returned tuple is not used here.
                 var (resolvedPrimary, _, usedElementPrimary) = AirTerminalVisualOrientationResolver.ResolveFinalTagFrame(
                     obb.AxisX,
-                    new Galvoto.Compute.Placement.Math.Vector2D(activeView.RightDirection.X, activeView.RightDirection.Y),
-                    new Galvoto.Compute.Placement.Math.Vector2D(activeView.UpDirection.X, activeView.UpDirection.Y));
+                    new Galvoto.Compute.Placement.Math.Vector2D(view.RightDirection.X, view.RightDirection.Y),
+                    new Galvoto.Compute.Placement.Math.Vector2D(view.UpDirection.X, view.UpDirection.Y));
                 double resolved = Math.Atan2(resolvedPrimary.Y, resolvedPrimary.X);
                 sb.AppendLine($"    AirTerminalResolvedPrimary angle={Deg(resolved, inv)} deg " +
                               $"usedElementPrimary={usedElementPrimary}");
