@@ -53,16 +53,16 @@ namespace Galvoto.Revit.Commands
 					}
 					sectionFrame = viewPlacementContextReadResult.Context.CoordinateFrame;
 				}
-				ICollection<ElementId> list;
+				ICollection<ElementId> selectedIds;
 				try
 				{
-					UIDocument obj = requiredContext.UiDocument ?? throw new InvalidOperationException("No active UI document.");
+					UIDocument uiDocument = requiredContext.UiDocument ?? throw new InvalidOperationException("No active UI document.");
 					// A non-empty preselection is used as-is; the pick prompt appears only when
 					// nothing is preselected.
-					list = obj.Selection.GetElementIds().ToList();
-					if (list.Count == 0)
+					selectedIds = uiDocument.Selection.GetElementIds().ToList();
+					if (selectedIds.Count == 0)
 					{
-						list = obj.Selection.PickObjects(ObjectType.Element, "Select elements to draw Revit bounding boxes, then click Finish.").Select((Reference r) => r.ElementId)
+						selectedIds = uiDocument.Selection.PickObjects(ObjectType.Element, "Select elements to draw Revit bounding boxes, then click Finish.").Select((Reference r) => r.ElementId)
 							.ToList();
 					}
 				}
@@ -70,39 +70,39 @@ namespace Galvoto.Revit.Commands
 				{
 					return Result.Cancelled;
 				}
-				if (list.Count == 0)
+				if (selectedIds.Count == 0)
 				{
 					TaskDialog.Show("Galvoto Debug AABB", "No elements selected.");
 					return Result.Cancelled;
 				}
-				// num counts rectangles, not elements: each element can add up to two, one per
+				// The count is of rectangles, not elements: each element can add up to two, one per
 				// box.
-				int num = 0;
+				int drawnCount = 0;
 				using Transaction transaction = new Transaction(document, "Galvoto - Debug AABB");
 				transaction.Start();
-				foreach (ElementId item in list)
+				foreach (ElementId item in selectedIds)
 				{
 					Element element = document.GetElement(item);
 					if (!(element is null))
 					{
 						// View-specific box, drawn magenta. It can be null, and then nothing is
 						// drawn for it.
-						BoundingBoxXYZ boundingBox = element.get_BoundingBox(activeView);
-						if (boundingBox != null && DrawBoundingBox(document, activeView, boundingBox, new Color(204, 0, 255), sectionFrame))
+						BoundingBoxXYZ viewBox = element.get_BoundingBox(activeView);
+						if (viewBox != null && DrawBoundingBox(document, activeView, viewBox, new Color(204, 0, 255), sectionFrame))
 						{
-							num++;
+							drawnCount++;
 						}
 						// Passing null asks for the model box, drawn cyan, so the two can be
 						// compared.
-						BoundingBoxXYZ boundingBox2 = element.get_BoundingBox(null);
-						if (boundingBox2 != null && DrawBoundingBox(document, activeView, boundingBox2, new Color(0, 204, 255), sectionFrame))
+						BoundingBoxXYZ modelBox = element.get_BoundingBox(null);
+						if (modelBox != null && DrawBoundingBox(document, activeView, modelBox, new Color(0, 204, 255), sectionFrame))
 						{
-							num++;
+							drawnCount++;
 						}
 					}
 				}
 				transaction.Commit();
-				TaskDialog.Show("Galvoto Debug AABB", $"Drew {num} bounding box loop(s).\n\n" + "Magenta = active-view bounding box\nCyan = model/global bounding box" + ((sectionFrame != null) ? "\n(Section: boxes projected to drawing right/up, drawn on the section plane)" : "") + "\n\nUndo (Ctrl+Z) to remove debug geometry.");
+				TaskDialog.Show("Galvoto Debug AABB", $"Drew {drawnCount} bounding box loop(s).\n\n" + "Magenta = active-view bounding box\nCyan = model/global bounding box" + ((sectionFrame != null) ? "\n(Section: boxes projected to drawing right/up, drawn on the section plane)" : "") + "\n\nUndo (Ctrl+Z) to remove debug geometry.");
 				return Result.Succeeded;
 			}
 		}
@@ -117,29 +117,29 @@ namespace Galvoto.Revit.Commands
 			XYZ max = box.Max;
 			// Z is set to 0 for all four corners, so they lie in one plane and only the XY extent
 			// is outlined.
-			XYZ a = new XYZ(min.X, min.Y, 0.0);
-			XYZ xYZ = new XYZ(max.X, min.Y, 0.0);
-			XYZ xYZ2 = new XYZ(max.X, max.Y, 0.0);
-			XYZ xYZ3 = new XYZ(min.X, max.Y, 0.0);
-			int num = 0;
-			if (TryCreateDetailLine(doc, view, a, xYZ, color))
+			XYZ bottomLeft = new XYZ(min.X, min.Y, 0.0);
+			XYZ bottomRight = new XYZ(max.X, min.Y, 0.0);
+			XYZ topRight = new XYZ(max.X, max.Y, 0.0);
+			XYZ topLeft = new XYZ(min.X, max.Y, 0.0);
+			int drawnEdges = 0;
+			if (TryCreateDetailLine(doc, view, bottomLeft, bottomRight, color))
 			{
-				num++;
+				drawnEdges++;
 			}
-			if (TryCreateDetailLine(doc, view, xYZ, xYZ2, color))
+			if (TryCreateDetailLine(doc, view, bottomRight, topRight, color))
 			{
-				num++;
+				drawnEdges++;
 			}
-			if (TryCreateDetailLine(doc, view, xYZ2, xYZ3, color))
+			if (TryCreateDetailLine(doc, view, topRight, topLeft, color))
 			{
-				num++;
+				drawnEdges++;
 			}
-			if (TryCreateDetailLine(doc, view, xYZ3, a, color))
+			if (TryCreateDetailLine(doc, view, topLeft, bottomLeft, color))
 			{
-				num++;
+				drawnEdges++;
 			}
 			// True if at least one of the four edges was drawn.
-			return num > 0;
+			return drawnEdges > 0;
 		}
 
 		/// <summary>
@@ -150,68 +150,68 @@ namespace Galvoto.Revit.Commands
 		private static bool DrawSectionBoundingBox(Document doc, View view, ViewCoordinateFrame frame, BoundingBoxXYZ box, Color color)
 		{
 			// These start at opposite infinities so the first corner always replaces them.
-			double num = double.PositiveInfinity;
-			double num2 = double.PositiveInfinity;
-			double num3 = double.NegativeInfinity;
-			double num4 = double.NegativeInfinity;
-			double[] array = new double[2] { box.Min.X, box.Max.X };
-			double[] array2 = new double[2] { box.Min.Y, box.Max.Y };
-			double[] array3 = new double[2] { box.Min.Z, box.Max.Z };
-			foreach (double inputFeet in array)
+			double minX = double.PositiveInfinity;
+			double minY = double.PositiveInfinity;
+			double maxX = double.NegativeInfinity;
+			double maxY = double.NegativeInfinity;
+			double[] xs = new double[2] { box.Min.X, box.Max.X };
+			double[] ys = new double[2] { box.Min.Y, box.Max.Y };
+			double[] zs = new double[2] { box.Min.Z, box.Max.Z };
+			foreach (double xFeet in xs)
 			{
-				foreach (double inputFeet2 in array2)
+				foreach (double yFeet in ys)
 				{
-					foreach (double inputFeet3 in array3)
+					foreach (double zFeet in zs)
 					{
-						Point3D pointInModelMm = new Point3D(RevitUnitConverter.ToMm(inputFeet), RevitUnitConverter.ToMm(inputFeet2), RevitUnitConverter.ToMm(inputFeet3));
+						Point3D pointInModelMm = new Point3D(RevitUnitConverter.ToMm(xFeet), RevitUnitConverter.ToMm(yFeet), RevitUnitConverter.ToMm(zFeet));
 						Point2D point2DMm = frame.ProjectModelPointToViewMm(pointInModelMm);
-						if (point2DMm.X < num)
+						if (point2DMm.X < minX)
 						{
-							num = point2DMm.X;
+							minX = point2DMm.X;
 						}
-						if (point2DMm.Y < num2)
+						if (point2DMm.Y < minY)
 						{
-							num2 = point2DMm.Y;
+							minY = point2DMm.Y;
 						}
-						if (point2DMm.X > num3)
+						if (point2DMm.X > maxX)
 						{
-							num3 = point2DMm.X;
+							maxX = point2DMm.X;
 						}
-						if (point2DMm.Y > num4)
+						if (point2DMm.Y > maxY)
 						{
-							num4 = point2DMm.Y;
+							maxY = point2DMm.Y;
 						}
 					}
 				}
 			}
 			// NaN coordinates never win a comparison, so the bounds would keep their infinite
 			// starts; this check rejects that case.
-			if (num > num3 || num2 > num4)
+			if (minX > maxX || minY > maxY)
 			{
 				return false;
 			}
-			XYZ a = ToSectionPlaneXYZ(frame, num, num2);
-			XYZ xYZ = ToSectionPlaneXYZ(frame, num3, num2);
-			XYZ xYZ2 = ToSectionPlaneXYZ(frame, num3, num4);
-			XYZ xYZ3 = ToSectionPlaneXYZ(frame, num, num4);
-			int num5 = 0;
-			if (TryCreateDetailLine(doc, view, a, xYZ, color))
+			XYZ bottomLeft = ToSectionPlaneXYZ(frame, minX, minY);
+			XYZ bottomRight = ToSectionPlaneXYZ(frame, maxX, minY);
+			XYZ topRight = ToSectionPlaneXYZ(frame, maxX, maxY);
+			XYZ topLeft = ToSectionPlaneXYZ(frame, minX, maxY);
+			int drawnEdges = 0;
+			if (TryCreateDetailLine(doc, view, bottomLeft, bottomRight, color))
 			{
-				num5++;
+				drawnEdges++;
 			}
-			if (TryCreateDetailLine(doc, view, xYZ, xYZ2, color))
+			if (TryCreateDetailLine(doc, view, bottomRight, topRight, color))
 			{
-				num5++;
+				drawnEdges++;
 			}
-			if (TryCreateDetailLine(doc, view, xYZ2, xYZ3, color))
+			if (TryCreateDetailLine(doc, view, topRight, topLeft, color))
 			{
-				num5++;
+				drawnEdges++;
 			}
-			if (TryCreateDetailLine(doc, view, xYZ3, a, color))
+			if (TryCreateDetailLine(doc, view, topLeft, bottomLeft, color))
 			{
-				num5++;
+				drawnEdges++;
 			}
-			return num5 > 0;
+			return drawnEdges > 0;
 		}
 
 		private static XYZ ToSectionPlaneXYZ(ViewCoordinateFrame frame, double xMm, double yMm)
@@ -231,10 +231,10 @@ namespace Galvoto.Revit.Commands
 			}
 			try
 			{
-				DetailCurve item = doc.Create.NewDetailCurve(view, Line.CreateBound(a, b));
+				DetailCurve detailCurve = doc.Create.NewDetailCurve(view, Line.CreateBound(a, b));
 				OverrideGraphicSettings overrideGraphicSettings = new OverrideGraphicSettings();
 				overrideGraphicSettings.SetProjectionLineColor(color);
-				view.SetElementOverrides(item.Id, overrideGraphicSettings);
+				view.SetElementOverrides(detailCurve.Id, overrideGraphicSettings);
 				return true;
 			}
 			catch

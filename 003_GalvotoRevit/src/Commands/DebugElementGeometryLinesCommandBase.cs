@@ -68,53 +68,53 @@ namespace Galvoto.Revit.Commands
 						}
 						sectionFrame = viewPlacementContextReadResult.Context.CoordinateFrame;
 					}
-					IList<ElementId> list;
+					IList<ElementId> selectedIds;
 					try
 					{
 						// Pressing Esc during picking throws OperationCanceledException, which
 						// this command treats as Cancelled, not as a failure.
-						list = (requiredContext.UiDocument ?? throw new InvalidOperationException("No active UI document.")).Selection.PickObjects(ObjectType.Element, "Select elements to draw " + LineSource.ToString().ToLowerInvariant() + " lines, then click Finish.").Select((Reference r) => r.ElementId)
+						selectedIds = (requiredContext.UiDocument ?? throw new InvalidOperationException("No active UI document.")).Selection.PickObjects(ObjectType.Element, "Select elements to draw " + LineSource.ToString().ToLowerInvariant() + " lines, then click Finish.").Select((Reference r) => r.ElementId)
 							.ToList();
 					}
 					catch (Autodesk.Revit.Exceptions.OperationCanceledException)
 					{
 						return Result.Cancelled;
 					}
-					if (list.Count == 0)
+					if (selectedIds.Count == 0)
 					{
 						TaskDialog.Show(DialogTitle, "No elements selected.");
 						return Result.Cancelled;
 					}
-					// num counts drawn segments; num2 counts elements that got at least one
+					// These count drawn segments, and elements that got at least one
 					// segment.
-					int num = 0;
-					int num2 = 0;
+					int segmentCount = 0;
+					int drawnElementCount = 0;
 					using Transaction transaction = new Transaction(document, TransactionName);
 					transaction.Start();
-					foreach (ElementId item in list)
+					foreach (ElementId item in selectedIds)
 					{
-						// Ids that no longer resolve are skipped but still count in the list.Count
+						// Ids that no longer resolve are skipped but still count in the selectedIds.Count
 						// shown as the denominator.
 						Element element = document.GetElement(item);
 						if (!(element is null))
 						{
-							IReadOnlyList<IReadOnlyList<XYZ>> readOnlyList = CollectPolylines(element, activeView);
-							int num3 = 0;
-							foreach (IReadOnlyList<XYZ> points in readOnlyList)
+							IReadOnlyList<IReadOnlyList<XYZ>> polylines = CollectPolylines(element, activeView);
+							int elementSegments = 0;
+							foreach (IReadOnlyList<XYZ> points in polylines)
 							{
-								num3 += DrawPolyline(document, activeView, points, LineColor, sectionFrame);
+								elementSegments += DrawPolyline(document, activeView, points, LineColor, sectionFrame);
 							}
-							if (num3 > 0)
+							if (elementSegments > 0)
 							{
-								num2++;
-								num += num3;
+								drawnElementCount++;
+								segmentCount += elementSegments;
 							}
 						}
 					}
 					// All lines go into one transaction, so a single undo removes the whole
 					// drawing.
 					transaction.Commit();
-					TaskDialog.Show(DialogTitle, $"Drew {num} {LineSource.ToString().ToLowerInvariant()} line segment(s)\n" + $"for {num2}/{list.Count} selected element(s).\n\n" + "Undo (Ctrl+Z) to remove debug geometry.");
+					TaskDialog.Show(DialogTitle, $"Drew {segmentCount} {LineSource.ToString().ToLowerInvariant()} line segment(s)\n" + $"for {drawnElementCount}/{selectedIds.Count} selected element(s).\n\n" + "Undo (Ctrl+Z) to remove debug geometry.");
 					return Result.Succeeded;
 				}
 			}
@@ -152,17 +152,17 @@ namespace Galvoto.Revit.Commands
 			{
 				return 0;
 			}
-			int num = 0;
+			int drawn = 0;
 			for (int i = 0; i < points.Count - 1; i++)
 			{
 				XYZ a = ToPlotXYZ(points[i], sectionFrame);
 				XYZ b = ToPlotXYZ(points[i + 1], sectionFrame);
 				if (TryCreateDetailLine(doc, view, a, b, color))
 				{
-					num++;
+					drawn++;
 				}
 			}
-			return num;
+			return drawn;
 		}
 
 		/// <summary>
@@ -207,12 +207,12 @@ namespace Galvoto.Revit.Commands
 			}
 			try
 			{
-				DetailCurve item = doc.Create.NewDetailCurve(view, Line.CreateBound(a, b));
+				DetailCurve detailCurve = doc.Create.NewDetailCurve(view, Line.CreateBound(a, b));
 				OverrideGraphicSettings overrideGraphicSettings = new OverrideGraphicSettings();
 				overrideGraphicSettings.SetProjectionLineColor(color);
 				// The colour is an override in this view only; the line keeps its default style in
 				// other views.
-				view.SetElementOverrides(item.Id, overrideGraphicSettings);
+				view.SetElementOverrides(detailCurve.Id, overrideGraphicSettings);
 				return true;
 			}
 			catch

@@ -47,10 +47,10 @@ namespace Galvoto.Revit.Dimensioning
 			System.Diagnostics.Stopwatch stopwatch = System.Diagnostics.Stopwatch.StartNew();
 			RawPipelineData rawPipelineData = _revitDataBuilder.BuildMappingFreeDuctRunData(selection, linkInstanceId, false);
 			// Read time is taken before the restart so the two timings do not overlap.
-			long elapsedMilliseconds = stopwatch.ElapsedMilliseconds;
+			long readMs = stopwatch.ElapsedMilliseconds;
 			stopwatch.Restart();
 			PipelineModel pipelineModel = _customDataBuilder.Build(rawPipelineData, _configService.Current);
-			Trail.Checkpoint("AutoDimension.DuctParts", $"readMs={elapsedMilliseconds} buildMs={stopwatch.ElapsedMilliseconds}");
+			Trail.Checkpoint("AutoDimension.DuctParts", $"readMs={readMs} buildMs={stopwatch.ElapsedMilliseconds}");
 			// Without a selection, every host duct in the built model counts as selected. With
 			// one, each id gets the link instance key, so the ids must belong to that link when
 			// one is given.
@@ -179,17 +179,17 @@ namespace Galvoto.Revit.Dimensioning
 				// Gives ids such as "Dimension 123"; text boxes add " text" and strokes reuse the
 				// bare id.
 				string baseId = $"{(isDimension ? "Dimension" : "Annotation")} {id.GetIdValue()}";
-				foreach (IReadOnlyList<XYZ> points4 in obstacleTextCorners)
+				foreach (IReadOnlyList<XYZ> textPoints in obstacleTextCorners)
 				{
-					Point2D[] array4 = points4.Select(ToPoint).ToArray();
+					Point2D[] drawnPoints = textPoints.Select(ToPoint).ToArray();
 					// Text corners become an axis-aligned box in drawing space, so rotated text
 					// takes its whole bounding rectangle.
-					obstacles.Add(new DimensionAvoidanceObstacle(baseId + " text", isDimension ? DimensionObstacleKind.DimensionValue : DimensionObstacleKind.Text, new Rect2D(array4.Min((Point2D p) => p.X), array4.Min((Point2D p) => p.Y), array4.Max((Point2D p) => p.X), array4.Max((Point2D p) => p.Y))));
+					obstacles.Add(new DimensionAvoidanceObstacle(baseId + " text", isDimension ? DimensionObstacleKind.DimensionValue : DimensionObstacleKind.Text, new Rect2D(drawnPoints.Min((Point2D p) => p.X), drawnPoints.Min((Point2D p) => p.Y), drawnPoints.Max((Point2D p) => p.X), drawnPoints.Max((Point2D p) => p.Y))));
 				}
 				DimensionObstacleKind strokeKind = ((!isDimension) ? DimensionObstacleKind.LineSegment : DimensionObstacleKind.DimensionStroke);
-				foreach (var (xyz, xyz2) in strokes)
+				foreach (var (start, end) in strokes)
 				{
-					addStrokes(baseId, strokeKind, ToPoint(xyz), ToPoint(xyz2));
+					addStrokes(baseId, strokeKind, ToPoint(start), ToPoint(end));
 				}
 			}
 			// The stored drawing is read first; only elements without one fall back to the exporter.
@@ -217,7 +217,7 @@ namespace Galvoto.Revit.Dimensioning
 					}
 					// Value text ink is added only for dimensions whose type resolves to a
 					// DimensionType; unseen text never becomes an obstacle.
-					if (element is Dimension stored_observed && document.GetElement(stored_observed.GetTypeId()) is DimensionType dimensionType)
+					if (element is Dimension dimension && document.GetElement(dimension.GetTypeId()) is DimensionType dimensionType)
 					{
 						foreach (StoredPlainText text in drawing.PlainTexts)
 						{
@@ -322,8 +322,8 @@ namespace Galvoto.Revit.Dimensioning
 			}
 			// All crop loops are flattened and placed at the frame origin height, so a
 			// non-rectangular or multi-loop crop yields its single enclosing rectangle.
-			Point2D[] array = crop.Loops.SelectMany((IReadOnlyList<Point2D> loop) => loop).Select((Point2D point) => frame.ProjectModelPointToViewMm(new Point3D(point.X, point.Y, frame.ModelOriginMm.Z))).ToArray();
-			return new Rect2D(array.Min((Point2D p) => p.X), array.Min((Point2D p) => p.Y), array.Max((Point2D p) => p.X), array.Max((Point2D p) => p.Y));
+			Point2D[] projected = crop.Loops.SelectMany((IReadOnlyList<Point2D> loop) => loop).Select((Point2D point) => frame.ProjectModelPointToViewMm(new Point3D(point.X, point.Y, frame.ModelOriginMm.Z))).ToArray();
+			return new Rect2D(projected.Min((Point2D p) => p.X), projected.Min((Point2D p) => p.Y), projected.Max((Point2D p) => p.X), projected.Max((Point2D p) => p.Y));
 		}
 
 		/// <summary>A drawing-space (mm) rectangle back to the model-frame footprint.</summary>

@@ -317,23 +317,23 @@ internal sealed class DimensionValueSizes
             var digits = digitsMm / MmPerFoot;
             // Each column is at least ten line lengths wide, so even short spans keep neighbouring
             // texts apart.
-            var column1 = Math.Max(digits, 10 * thick) + margin;
+            var columnWidth = Math.Max(digits, 10 * thick) + margin;
             // A column that would not fit inside the crop: advance to the next row.
-            if (column > minAlong + margin && column + column1 > minAlong + cropWidth - margin)
+            if (column > minAlong + margin && column + columnWidth > minAlong + cropWidth - margin)
             {
                 column = minAlong + margin;
                 row += spacing;
             }
             var left = column;
-            column += column1;
+            column += columnWidth;
             var bottom = row;
             // Probes beyond the crop are still drawn; they are only counted.
             if (bottom + line > minAcross + cropHeight - margin
                 || left + digits > minAlong + cropWidth - margin)
                 _outsideCrop++;
-            double right1 = left + digits;
+            double rightEdge = left + digits;
             var startLine = document.Create.NewDetailCurve(view, Line.CreateBound(At(left, bottom), At(left, bottom + line)));
-            var endLine = document.Create.NewDetailCurve(view, Line.CreateBound(At(right1, bottom), At(right1, bottom + line)));
+            var endLine = document.Create.NewDetailCurve(view, Line.CreateBound(At(rightEdge, bottom), At(rightEdge, bottom + line)));
             var references = new ReferenceArray();
             references.Append(new Reference(startLine));
             references.Append(new Reference(endLine));

@@ -25,18 +25,18 @@ internal static partial class ParameterSyncRuntimeHelpers
 		if (primaryLevel != null)
 		{
 			ParameterSyncParameterIdentity baseId = BuildIdentity(primaryLevel);
-			string text = primaryLevel.Definition?.Name ?? baseId.DefinitionName;
-			ParameterSyncParameterIdentity elevationId = ParameterSyncCalculatedIdentities.BuildLevelElevationIdentity(baseId, text);
+			string levelParameterName = primaryLevel.Definition?.Name ?? baseId.DefinitionName;
+			ParameterSyncParameterIdentity elevationId = ParameterSyncCalculatedIdentities.BuildLevelElevationIdentity(baseId, levelParameterName);
 			yield return new ParameterSyncParameterOption(elevationId, elevationId.DefinitionName, elevationId.DefinitionName, IsShared: false, IsWritable: false, "Elevation of the referenced Level");
-			ParameterSyncParameterIdentity nameId = ParameterSyncCalculatedIdentities.BuildLevelNameIdentity(baseId, text);
+			ParameterSyncParameterIdentity nameId = ParameterSyncCalculatedIdentities.BuildLevelNameIdentity(baseId, levelParameterName);
 			yield return new ParameterSyncParameterOption(nameId, nameId.DefinitionName, nameId.DefinitionName, IsShared: false, IsWritable: false, "Name of the referenced Level");
 		}
-		bool flag = FindElevationFromLevelParameter(element) != null;
-		if (primaryLevel != null && flag)
+		bool hasElevationFromLevel = FindElevationFromLevelParameter(element) != null;
+		if (primaryLevel != null && hasElevationFromLevel)
 		{
 			yield return new ParameterSyncParameterOption(ParameterSyncCalculatedIdentities.BuildAbsoluteElevationIdentity(), "Absolute Elevation", "Absolute Elevation (Level elev + Elev from Level)", IsShared: false, IsWritable: false, "Level elev + Elev from Level");
 		}
-		if (ParameterSyncCalculatedIdentities.SupportsBottomElevation(revitGroup) && flag && FindHeightParameter(element) != null)
+		if (ParameterSyncCalculatedIdentities.SupportsBottomElevation(revitGroup) && hasElevationFromLevel && FindHeightParameter(element) != null)
 		{
 			yield return new ParameterSyncParameterOption(ParameterSyncCalculatedIdentities.BuildBottomElevationIdentity(), "Bottom Elevation from Level", "Bottom Elevation from Level (Elev from Level − Height/2 (rounded integer, center origin))", IsShared: false, IsWritable: false, "Elev from Level − Height/2 (rounded integer, center origin)");
 		}
@@ -112,9 +112,9 @@ internal static partial class ParameterSyncRuntimeHelpers
 
 	public static ParameterSyncParameterValueSnapshot ReadBottomElevationValueSnapshot(Document document, Element element)
 	{
-		Parameter parameter = FindElevationFromLevelParameter(element);
-		Parameter parameter2 = FindHeightParameter(element);
-		if (parameter == null || parameter2 == null)
+		Parameter elevationFromLevelParameter = FindElevationFromLevelParameter(element);
+		Parameter heightParameter = FindHeightParameter(element);
+		if (elevationFromLevelParameter == null || heightParameter == null)
 		{
 			return null;
 		}
@@ -122,16 +122,16 @@ internal static partial class ParameterSyncRuntimeHelpers
 		string dataTypeId = SpecTypeId.Length.TypeId;
 		// Both parameters exist at this point, so an unreadable offset or height gives a blank
 		// snapshot rather than null.
-		if (!TryReadDoubleInternal(parameter, out var value) || !TryReadDoubleInternal(parameter2, out var value2))
+		if (!TryReadDoubleInternal(elevationFromLevelParameter, out var elevationFromLevelInternal) || !TryReadDoubleInternal(heightParameter, out var heightInternal))
 		{
 			return ParameterSyncCalculatedIdentities.BuildBlankBottomElevationIntegerSnapshot(dataTypeId, projectLengthUnitTypeId);
 		}
-		double internalValue = ParameterSyncCalculatedIdentities.BottomElevationFromLevelInternal(value, value2);
+		double internalValue = ParameterSyncCalculatedIdentities.BottomElevationFromLevelInternal(elevationFromLevelInternal, heightInternal);
 		// The result is converted to project units before rounding, so the integer is in the
 		// project's length unit. With millimetres, 762.4 becomes 762.
 		double snappedExpr = ConvertInternalValueToProjectValue(internalValue, projectLengthUnitTypeId);
-		int num = ParameterSyncCalculatedIdentities.RoundProjectLengthToInteger(snappedExpr);
-		return ParameterSyncCalculatedIdentities.BuildBottomElevationIntegerSnapshot(num, dataTypeId, projectLengthUnitTypeId, TryGetUnitDisplayLabel(projectLengthUnitTypeId));
+		int roundedBottomElevation = ParameterSyncCalculatedIdentities.RoundProjectLengthToInteger(snappedExpr);
+		return ParameterSyncCalculatedIdentities.BuildBottomElevationIntegerSnapshot(roundedBottomElevation, dataTypeId, projectLengthUnitTypeId, TryGetUnitDisplayLabel(projectLengthUnitTypeId));
 	}
 
 	private static string TryGetUnitDisplayLabel(string unitTypeId)
@@ -258,18 +258,18 @@ internal static partial class ParameterSyncRuntimeHelpers
 		{
 			return parameter;
 		}
-		Element element2;
+		Element elementType;
 		try
 		{
-			element2 = element.Document.GetElement(element.GetTypeId());
+			elementType = element.Document.GetElement(element.GetTypeId());
 		}
 		catch
 		{
 			return null;
 		}
-		if (element2 != null)
+		if (elementType != null)
 		{
-			return FindHeightParameterOnElement(element2);
+			return FindHeightParameterOnElement(elementType);
 		}
 		return null;
 	}
@@ -285,10 +285,10 @@ internal static partial class ParameterSyncRuntimeHelpers
 		}
 		try
 		{
-			Parameter parameter2 = element.get_Parameter((BuiltInParameter)(-1001300L));
-			if (IsUsableDoubleParameter(parameter2))
+			Parameter builtInHeight = element.get_Parameter((BuiltInParameter)(-1001300L));
+			if (IsUsableDoubleParameter(builtInHeight))
 			{
-				return parameter2;
+				return builtInHeight;
 			}
 		}
 		catch
@@ -325,22 +325,22 @@ internal static partial class ParameterSyncRuntimeHelpers
 		// element's parameter order, not in the order of the names list.
 		try
 		{
-			foreach (Parameter parameter2 in element.Parameters)
+			foreach (Parameter candidate in element.Parameters)
 			{
-				if (!IsUsableDoubleParameter(parameter2))
+				if (!IsUsableDoubleParameter(candidate))
 				{
 					continue;
 				}
-				string name2 = parameter2.Definition?.Name;
-				if (name2 == null)
+				string candidateName = candidate.Definition?.Name;
+				if (candidateName == null)
 				{
 					continue;
 				}
-				foreach (string item in names)
+				foreach (string name in names)
 				{
-					if (name2.Equals(item, StringComparison.OrdinalIgnoreCase))
+					if (candidateName.Equals(name, StringComparison.OrdinalIgnoreCase))
 					{
-						return parameter2;
+						return candidate;
 					}
 				}
 			}
@@ -477,14 +477,14 @@ internal static partial class ParameterSyncRuntimeHelpers
 		{
 			return null;
 		}
-		IReadOnlyList<Connector> readOnlyList = ReadNumberedConnectors(part);
+		IReadOnlyList<Connector> connectors = ReadNumberedConnectors(part);
 		// Connector numbers are 1-based, so number n maps to index n - 1. A number past the last
 		// connector gives no value.
-		if (connectorNumber > readOnlyList.Count)
+		if (connectorNumber > connectors.Count)
 		{
 			return null;
 		}
-		string connectorValue = FormatFabricationConnectorValue(document, readOnlyList[connectorNumber - 1]);
+		string connectorValue = FormatFabricationConnectorValue(document, connectors[connectorNumber - 1]);
 		if (connectorValue == null)
 		{
 			return null;
@@ -575,34 +575,34 @@ internal static partial class ParameterSyncRuntimeHelpers
 
 	public static IReadOnlyDictionary<string, IReadOnlyList<Element>> ReadScopedElementsBySecondary(Document document, View activeView, ParameterSyncScopeSelection selection)
 	{
-		IReadOnlyList<Element> readOnlyList = ReadElementsForGroup(document, activeView, selection.RevitGroup);
+		IReadOnlyList<Element> elements = ReadElementsForGroup(document, activeView, selection.RevitGroup);
 		// The fabrication name context is built once from every collected element, before scope
 		// filtering, and only for fabrication ductwork.
-		FabricationIdentityNameContext fabricationIdentityContext = ((selection.RevitGroup == ParameterSyncRevitElementGroup.FabricationDuctwork) ? FabricationIdentityNameContext.ForScope(document, readOnlyList) : null);
-		Dictionary<string, List<Element>> dictionary = new Dictionary<string, List<Element>>(StringComparer.Ordinal);
-		foreach (Element element in readOnlyList)
+		FabricationIdentityNameContext fabricationIdentityContext = ((selection.RevitGroup == ParameterSyncRevitElementGroup.FabricationDuctwork) ? FabricationIdentityNameContext.ForScope(document, elements) : null);
+		Dictionary<string, List<Element>> elementsBySecondary = new Dictionary<string, List<Element>>(StringComparer.Ordinal);
+		foreach (Element element in elements)
 		{
 			var (primaryName, secondaryName) = ResolveFamilyType(document, selection.RevitGroup, element, fabricationIdentityContext);
-			(string, string)? value = ParameterSyncScopeAxes.Project(selection.RevitGroup, primaryName, secondaryName);
+			(string, string)? projected = ParameterSyncScopeAxes.Project(selection.RevitGroup, primaryName, secondaryName);
 			// Elements with no projection onto the scope axes are left out.
-			if (!value.HasValue)
+			if (!projected.HasValue)
 			{
 				continue;
 			}
-			(string, string) value2 = value.Value;
-			if (!selection.Covers(value2.Item1, value2.Item2))
+			(string, string) axes = projected.Value;
+			if (!selection.Covers(axes.Item1, axes.Item2))
 			{
 				continue;
 			}
 			// Elements are grouped by secondary name. Keys compare ordinally, so names differing
 			// only in case stay separate groups.
-			if (!dictionary.TryGetValue(value2.Item2, out var value3))
+			if (!elementsBySecondary.TryGetValue(axes.Item2, out var group))
 			{
-				value3 = (dictionary[value2.Item2] = new List<Element>());
+				group = (elementsBySecondary[axes.Item2] = new List<Element>());
 			}
-			value3.Add(element);
+			group.Add(element);
 		}
-		return dictionary.ToDictionary((KeyValuePair<string, List<Element>> entry) => entry.Key, (KeyValuePair<string, List<Element>> entry) => (IReadOnlyList<Element>)entry.Value, StringComparer.Ordinal);
+		return elementsBySecondary.ToDictionary((KeyValuePair<string, List<Element>> entry) => entry.Key, (KeyValuePair<string, List<Element>> entry) => (IReadOnlyList<Element>)entry.Value, StringComparer.Ordinal);
 	}
 
 	public static IReadOnlyList<Element> ReadElementsForGroup(Document document, View activeView, ParameterSyncRevitElementGroup group)
@@ -631,8 +631,8 @@ internal static partial class ParameterSyncRuntimeHelpers
 			{
 				Parameter parameter = grouping.First();
 				ParameterSyncParameterIdentity identity = BuildIdentity(parameter);
-				string text = parameter.Definition?.Name ?? identity.DefinitionName;
-				return new ParameterSyncParameterOption(identity, text, text, parameter.IsShared, grouping.All((Parameter p) => !p.IsReadOnly), null);
+				string name = parameter.Definition?.Name ?? identity.DefinitionName;
+				return new ParameterSyncParameterOption(identity, name, name, parameter.IsShared, grouping.All((Parameter p) => !p.IsReadOnly), null);
 			})
 			.Concat(ReadConnectorPropertyOptions(element))
 			.Concat(ReadCalculatedValueOptions(element, revitGroup));
@@ -929,22 +929,22 @@ internal static partial class ParameterSyncRuntimeHelpers
 		{
 			// Only distance and angle dimensions get a unit id; values of other dimension types
 			// stay in internal units.
-			ForgeTypeId forgeTypeId = dimension.UnitType switch
+			ForgeTypeId specTypeId = dimension.UnitType switch
 			{
 				FabricationDimensionUnitType.Distance => SpecTypeId.Length, 
 				FabricationDimensionUnitType.Angle => SpecTypeId.Angle, 
 				_ => null, 
 			};
-			if (forgeTypeId == null || string.IsNullOrWhiteSpace(forgeTypeId.TypeId))
+			if (specTypeId == null || string.IsNullOrWhiteSpace(specTypeId.TypeId))
 			{
 				return null;
 			}
-			ForgeTypeId forgeTypeId2 = document.GetUnits().GetFormatOptions(forgeTypeId).GetUnitTypeId();
-			if (string.IsNullOrWhiteSpace(forgeTypeId2.TypeId))
+			ForgeTypeId unitTypeId = document.GetUnits().GetFormatOptions(specTypeId).GetUnitTypeId();
+			if (string.IsNullOrWhiteSpace(unitTypeId.TypeId))
 			{
 				return null;
 			}
-			return forgeTypeId2.TypeId;
+			return unitTypeId.TypeId;
 		}
 		catch
 		{
@@ -954,11 +954,11 @@ internal static partial class ParameterSyncRuntimeHelpers
 
 	public static ParameterSyncParameterIdentity BuildIdentity(Parameter parameter)
 	{
-		string text = ReadDefinitionName(parameter);
+		string definitionName = ReadDefinitionName(parameter);
 		var (parameterSyncParameterIdentityKind, sharedGuid, parameterIdValue) = ClassifyParameter(parameter);
 		// Only the field for the classified kind is filled: the built-in id, the shared GUID or
 		// the project id.
-		return new ParameterSyncParameterIdentity(parameterSyncParameterIdentityKind, FormatStableKey(parameterSyncParameterIdentityKind, sharedGuid, parameterIdValue, text), (parameterSyncParameterIdentityKind == ParameterSyncParameterIdentityKind.BuiltIn) ? new int?((int)parameterIdValue) : null, (parameterSyncParameterIdentityKind == ParameterSyncParameterIdentityKind.Shared) ? new Guid?(sharedGuid) : null, (parameterSyncParameterIdentityKind == ParameterSyncParameterIdentityKind.Project) ? new long?(parameterIdValue) : null, text);
+		return new ParameterSyncParameterIdentity(parameterSyncParameterIdentityKind, FormatStableKey(parameterSyncParameterIdentityKind, sharedGuid, parameterIdValue, definitionName), (parameterSyncParameterIdentityKind == ParameterSyncParameterIdentityKind.BuiltIn) ? new int?((int)parameterIdValue) : null, (parameterSyncParameterIdentityKind == ParameterSyncParameterIdentityKind.Shared) ? new Guid?(sharedGuid) : null, (parameterSyncParameterIdentityKind == ParameterSyncParameterIdentityKind.Project) ? new long?(parameterIdValue) : null, definitionName);
 	}
 
 	public static string BuildStableKey(Parameter parameter)
@@ -1050,13 +1050,13 @@ internal static partial class ParameterSyncRuntimeHelpers
 		// Values match within 1E-09 absolute, or within 1E-12 of the larger magnitude. Example:
 		// 1000000 and 1000000.0000005 differ by 5E-07. That is above the absolute limit but below
 		// 1E-06, so they match.
-		double num = Math.Abs(source - target);
-		if (num <= NumericComparisonAbsoluteTolerance)
+		double difference = Math.Abs(source - target);
+		if (difference <= NumericComparisonAbsoluteTolerance)
 		{
 			return true;
 		}
-		double num2 = Math.Max(Math.Abs(source), Math.Abs(target));
-		return num <= num2 * NumericComparisonRelativeTolerance;
+		double magnitude = Math.Max(Math.Abs(source), Math.Abs(target));
+		return difference <= magnitude * NumericComparisonRelativeTolerance;
 	}
 
 	public static bool TryConvertToTargetValue(ParameterSyncParameterValueSnapshot source, ParameterSyncParameterValueSnapshot target, out ParameterSyncConvertedValue convertedValue, out string failureReason)
@@ -1070,7 +1070,7 @@ internal static partial class ParameterSyncRuntimeHelpers
 		{
 			// A null string is written as empty. A missing typed value returns false without
 			// calling Set and is reported as a rejected write.
-			bool flag = value.StorageKind switch
+			bool written = value.StorageKind switch
 			{
 				ParameterSyncParameterStorageKind.String => parameter.Set(value.StringValue ?? string.Empty), 
 				ParameterSyncParameterStorageKind.Integer => value.IntegerValue.HasValue && parameter.Set(value.IntegerValue.Value), 
@@ -1078,8 +1078,8 @@ internal static partial class ParameterSyncRuntimeHelpers
 				ParameterSyncParameterStorageKind.ElementId => value.ElementIdValue.HasValue && parameter.Set(value.ElementIdValue.Value.CreateElementId()), 
 				_ => false, 
 			};
-			failureReason = (flag ? string.Empty : "Revit rejected the parameter write.");
-			return flag;
+			failureReason = (written ? string.Empty : "Revit rejected the parameter write.");
+			return written;
 		}
 		catch (Exception ex)
 		{
@@ -1135,16 +1135,16 @@ internal static partial class ParameterSyncRuntimeHelpers
 		// The trimmed text is tried as a long first, then as an invariant-culture double. So " 007
 		// " becomes "7" and "1.50" becomes "1.5", while "1,5" parses as neither and is kept as
 		// text. The raw value is stored alongside in each case.
-		string text = value!.Trim();
-		if (long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var result))
+		string trimmed = value!.Trim();
+		if (long.TryParse(trimmed, NumberStyles.Integer, CultureInfo.InvariantCulture, out var integer))
 		{
-			return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.String, result.ToString(CultureInfo.InvariantCulture), IsBlank: false, value, null, null, null, null, result, null);
+			return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.String, integer.ToString(CultureInfo.InvariantCulture), IsBlank: false, value, null, null, null, null, integer, null);
 		}
-		if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var result2))
+		if (double.TryParse(trimmed, NumberStyles.Float, CultureInfo.InvariantCulture, out var number))
 		{
-			return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.String, NormalizeDouble(result2), IsBlank: false, value, null, null, null, null, result2, null);
+			return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.String, NormalizeDouble(number), IsBlank: false, value, null, null, null, null, number, null);
 		}
-		return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.String, text, IsBlank: false, value, null, null, null, null, null, null);
+		return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.String, trimmed, IsBlank: false, value, null, null, null, null, null, null);
 	}
 
 	private static ParameterSyncParameterValueSnapshot BuildIntegerSnapshot(int value)
@@ -1169,8 +1169,8 @@ internal static partial class ParameterSyncRuntimeHelpers
 	private static ParameterSyncParameterValueSnapshot BuildElementIdSnapshot(ElementId value)
 	{
 		// A null id is recorded as -1. This snapshot is never blank, even for an invalid id.
-		long num = ((value != null) ? value.GetIdValue() : (-1));
-		return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.ElementId, num.ToString(CultureInfo.InvariantCulture), IsBlank: false, null, null, null, num, null, num, null);
+		long idValue = ((value != null) ? value.GetIdValue() : (-1));
+		return new ParameterSyncParameterValueSnapshot(ParameterSyncParameterStorageKind.ElementId, idValue.ToString(CultureInfo.InvariantCulture), IsBlank: false, null, null, null, idValue, null, idValue, null);
 	}
 
 	private static string ResolveDoubleDataTypeId(Parameter parameter)
@@ -1243,20 +1243,20 @@ internal static partial class ParameterSyncRuntimeHelpers
 		// Round-trip formatting keeps every digit. Exponent forms such as 1E-05 are returned
 		// unchanged. Otherwise trailing zeros after the point are removed, and the point too when
 		// nothing follows it.
-		string text = value.ToString("R", CultureInfo.InvariantCulture);
-		if (text.Contains('E') || text.Contains('e'))
+		string roundTrip = value.ToString("R", CultureInfo.InvariantCulture);
+		if (roundTrip.Contains('E') || roundTrip.Contains('e'))
 		{
-			return text;
+			return roundTrip;
 		}
-		if (!text.Contains('.'))
+		if (!roundTrip.Contains('.'))
 		{
-			return text;
+			return roundTrip;
 		}
-		string text2 = text.TrimEnd('0');
-		if (!text2.EndsWith(".", StringComparison.Ordinal))
+		string trimmed = roundTrip.TrimEnd('0');
+		if (!trimmed.EndsWith(".", StringComparison.Ordinal))
 		{
-			return text2;
+			return trimmed;
 		}
-		return text2[..^1];
+		return trimmed[..^1];
 	}
 }

@@ -62,10 +62,10 @@ internal static class ProjectCensusCache
 
         // The read runs outside the lock, so a slow census read does not block the change handler.
         // Two callers may both read, and the later store wins.
-        var read1 = read();
+        var census = read();
         lock (Sync)
-            EntryFor(document).Fabrication = read1;
-        return read1;
+            EntryFor(document).Fabrication = census;
+        return census;
     }
 
     /// <summary>
@@ -78,10 +78,10 @@ internal static class ProjectCensusCache
             if (EntryFor(document).StandardTypesByCategories.TryGetValue(categoriesKey, out var cached))
                 return cached;
 
-        var read1 = read();
+        var census = read();
         lock (Sync)
-            EntryFor(document).StandardTypesByCategories[categoriesKey] = read1;
-        return read1;
+            EntryFor(document).StandardTypesByCategories[categoriesKey] = census;
+        return census;
     }
 
     /// <summary>
@@ -104,10 +104,10 @@ internal static class ProjectCensusCache
         lock (Sync)
             if (EntryFor(document).Families is { } cached)
                 return cached;
-        var read1 = read();
+        var census = read();
         lock (Sync)
-            EntryFor(document).Families = read1;
-        return read1;
+            EntryFor(document).Families = census;
+        return census;
     }
 
 

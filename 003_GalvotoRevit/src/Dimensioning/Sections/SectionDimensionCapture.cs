@@ -62,7 +62,7 @@ namespace Galvoto.Revit.Dimensioning.Sections
 
             var sectionElements = new List<SectionElement>(elements.Count);
             var selected = new HashSet<long>();
-            var selection_ids = selection is null ? null : new HashSet<long>(selection.Select(id => id.GetIdValue()));
+            var selectedIds = selection is null ? null : new HashSet<long>(selection.Select(id => id.GetIdValue()));
 
             foreach (var element in elements)
             {
@@ -98,7 +98,7 @@ namespace Galvoto.Revit.Dimensioning.Sections
                     : types.HasFlag(DimensionElementTypes.Ducts);
                 // When a selection is given it alone decides, and the type flags are ignored.
                 // Unselected elements still stay in the element list.
-                if (selection_ids is null ? wants : selection_ids.Contains(elementId))
+                if (selectedIds is null ? wants : selectedIds.Contains(elementId))
                     selected.Add(elementId);
             }
 

@@ -116,9 +116,9 @@ public sealed partial class ElementSetupViewModel : ObservableObject
     private static bool Confirm(string title, string lead, IEnumerable<string> items, string question)
     {
         var rows = items.ToArray();
-        var visied = rows.Take(8).Select(item => "  " + item);
+        var shown = rows.Take(8).Select(item => "  " + item);
         var more = rows.Length > 8 ? ["  and " + (rows.Length - 8) + " more"] : Array.Empty<string>();
-        return MessageBox.Show(string.Join(Environment.NewLine, [lead, .. visied, .. more, string.Empty, question]),
+        return MessageBox.Show(string.Join(Environment.NewLine, [lead, .. shown, .. more, string.Empty, question]),
                    title,
                    MessageBoxButton.YesNo,
                    MessageBoxImage.Warning)
