@@ -58,7 +58,7 @@ public sealed partial class DebugDimensionParityCommand : IExternalCommand
         // The frame origin is converted from feet to millimetres. The direction vectors are unit
         // vectors and are copied unchanged.
         var frame = new ViewCoordinateFrame(
-            new Point3D(origin.X * 304.8, origin.Y * 304.8, origin.Z * 304.8),
+            new Point3D(origin.X * MmPerFoot, origin.Y * MmPerFoot, origin.Z * MmPerFoot),
             new Vector3D(right.X, right.Y, right.Z),
             new Vector3D(up.X, up.Y, up.Z),
             new Vector3D(toward.X, toward.Y, toward.Z));

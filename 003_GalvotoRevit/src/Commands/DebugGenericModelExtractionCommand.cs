@@ -285,7 +285,7 @@ public sealed class DebugGenericModelExtractionCommand : UI.IExternalCommand
     private static int DrawConnectorCross(DB.Document doc, DB.View activeView, DB.XYZ origin)
     {
         // ConnectorCrossMm in mm, halfCross is in feet.
-        var halfCross = ConnectorCrossMm / 2.0 / 304.8;
+        var halfCross = ConnectorCrossMm / 2.0 / MmPerFoot;
         var minusX = new DB.XYZ(origin.X - halfCross, origin.Y, origin.Z);
         var plusX  = new DB.XYZ(origin.X + halfCross, origin.Y, origin.Z);
         var minusY = new DB.XYZ(origin.X, origin.Y - halfCross, origin.Z);

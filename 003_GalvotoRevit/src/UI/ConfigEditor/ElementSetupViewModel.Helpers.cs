@@ -116,8 +116,8 @@ public sealed partial class ElementSetupViewModel : ObservableObject
     private static bool Confirm(string title, string lead, IEnumerable<string> items, string question)
     {
         var rows = items.ToArray();
-        var shown = rows.Take(8).Select(item => "  " + item);
-        var more = rows.Length > 8 ? ["  and " + (rows.Length - 8) + " more"] : Array.Empty<string>();
+        var shown = rows.Take(ConfirmationListLimit).Select(item => "  " + item);
+        var more = rows.Length > ConfirmationListLimit ? ["  and " + (rows.Length - ConfirmationListLimit) + " more"] : Array.Empty<string>();
         return MessageBox.Show(string.Join(Environment.NewLine, [lead, .. shown, .. more, string.Empty, question]),
                    title,
                    MessageBoxButton.YesNo,

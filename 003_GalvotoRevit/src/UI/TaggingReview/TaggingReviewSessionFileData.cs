@@ -42,7 +42,7 @@ public sealed record TaggingReviewSessionFileData(string DocumentTitle, string D
 
 	/// <summary>
 	/// Lists and dictionaries are copied into new collections before writing. The version is
-	/// written as 7, the same value as CurrentSchemaVersion and the load check.
+	/// written as CurrentSchemaVersion, the value the load check wants.
 	/// </summary>
 	internal static string Serialize(string documentTitle, string documentPath, long viewId, string viewName, TaggingReviewModel model)
 	{
@@ -51,7 +51,7 @@ public sealed record TaggingReviewSessionFileData(string DocumentTitle, string D
 			ElementUniqueIds = model.ElementUniqueIds.ToDictionary((KeyValuePair<ElementKey, string> entry) => entry.Key, (KeyValuePair<ElementKey, string> entry) => entry.Value),
 			LinkNames = model.LinkNames.ToDictionary((KeyValuePair<long, string> entry) => entry.Key, (KeyValuePair<long, string> entry) => entry.Value),
 			LinkInstanceUniqueIds = model.LinkInstanceUniqueIds.ToDictionary((KeyValuePair<long, string> entry) => entry.Key, (KeyValuePair<long, string> entry) => entry.Value),
-			SchemaVersion = 7
+			SchemaVersion = CurrentSchemaVersion
 		}, SerializerOptions);
 	}
 
@@ -70,7 +70,7 @@ public sealed record TaggingReviewSessionFileData(string DocumentTitle, string D
 				return null;
 			}
 			// A file that parses but has another version is deleted rather than loaded.
-			if (taggingReviewSessionFileData.SchemaVersion != 7)
+			if (taggingReviewSessionFileData.SchemaVersion != CurrentSchemaVersion)
 			{
 				TryDeleteStaleFile(filePath);
 				return null;
