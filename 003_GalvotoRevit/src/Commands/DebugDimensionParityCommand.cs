@@ -147,7 +147,7 @@ public sealed partial class DebugDimensionParityCommand : IExternalCommand
             var width = duct.get_Parameter(BuiltInParameter.RBS_CURVE_WIDTH_PARAM).AsDouble();
             // A face qualifies only if its normal is within about 8 degrees of the grid direction
             // (dot > 0.99). It is probed from 10 feet past the station toward the grid.
-            var best = faces.Where(f => ((Face)f).Reference is not null && f.FaceNormal.DotProduct(toward) > .99)
+            var best = faces.Where(f => f.Reference is not null && f.FaceNormal.DotProduct(toward) > .99)
                 .Select(f => new { Reference = f.Reference, Hit = f.Project(center + toward * 10) })
                 .Where(x => x.Hit is not null)
                 .OrderBy(x => Math.Abs(Flat(x.Hit.XYZPoint - center).GetLength() - width / 2))

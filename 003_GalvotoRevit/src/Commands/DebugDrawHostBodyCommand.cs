@@ -59,10 +59,9 @@ namespace Galvoto.Revit.Commands
                 var document = commandContext.Document
                     ?? throw new InvalidOperationException("DebugDrawHostBodyCommand: no active document.");
 
-                if (commandContext.UiDocument?.ActiveView is not { } activeView)
+                if (commandContext.UiDocument?.ActiveView is not { } targetView)
                     throw new InvalidOperationException("DebugDrawHostBodyCommand: no active view.");
 
-                var targetView = (Autodesk.Revit.DB.View)activeView;
                 var activeViewPlan = targetView as ViewPlan;
 
                 if (activeViewPlan is null && targetView.ViewType != ViewType.Section)
@@ -300,7 +299,7 @@ namespace Galvoto.Revit.Commands
             try
             {
                 var line = Autodesk.Revit.DB.Line.CreateBound(a, b);
-                var detailCurve = doc.Create.NewDetailCurve(view, line) as DetailCurve;
+                var detailCurve = doc.Create.NewDetailCurve(view, line);
                 if (detailCurve is not null && color is not null)
                 {
                     var ogs = new OverrideGraphicSettings();

@@ -347,7 +347,7 @@ namespace Galvoto.Revit.Commands
         {
             // Only End connectors count, and the one nearest the given point is taken as that end.
             // Curve connectors along the pipe body are ignored here.
-            Connector end = ((MEPCurve)pipe).ConnectorManager.Connectors.Cast<Connector>()
+            Connector end = pipe.ConnectorManager.Connectors.Cast<Connector>()
                 .Where(candidate => candidate.ConnectorType == ConnectorType.End)
                 .OrderBy(candidate => candidate.Origin.DistanceTo(endPoint))
                 .FirstOrDefault();

@@ -28,7 +28,7 @@ public sealed class DebugTaggingReviewCommand : IExternalCommand
             // data.
             TaggingReviewSource source = new(
                 document,
-                ((Element)document.ActiveView).Id.GetIdValue());
+                document.ActiveView.Id.GetIdValue());
             TaggingReviewWindowLauncher.Show(
                 model,
                 source,

@@ -319,7 +319,7 @@ namespace Galvoto.Revit.Pipeline
 
                 // Only rectangular, round and oval duct types get a name. Any other profile
                 // returns null.
-                DuctType ductType = (DuctType)duct.DuctType;
+                DuctType ductType = duct.DuctType;
 
                 return ductType.Shape switch
                 {
@@ -449,7 +449,7 @@ namespace Galvoto.Revit.Pipeline
                     return null;
                 }
 
-                FlexDuctType ductType = (FlexDuctType)flexDuct.FlexDuctType;
+                FlexDuctType ductType = flexDuct.FlexDuctType;
 
                 // Only round flex ducts are named. Any other profile returns null.
                 return ductType.Shape == ConnectorProfileType.Round

@@ -224,7 +224,7 @@ namespace Galvoto.Revit.Pipeline.Secondary
             }
             finally
             {
-                if (outerTransaction != null) ((IDisposable)outerTransaction).Dispose();
+                if (outerTransaction != null) outerTransaction.Dispose();
             }
         }
 
