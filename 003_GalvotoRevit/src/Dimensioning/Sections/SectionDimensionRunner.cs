@@ -99,10 +99,10 @@ internal static class SectionDimensionRunner
 		var outcomes = SectionDimensionWriter.Write(
 			uiDocument.Document, view, capture.ViewFrame, plan, attempts,
 			lockCancelBeforeCommit: true);
-		var elapssedWriteMs = Lap();
+		var writeMs = Lap();
 
 		return new(
 			capture, plan, obstacles, layout, unplaced, outcomes, textStyle,
-			new(captureMs, planMs, obstaclesMs, layoutMs, elapssedWriteMs));
+			new(captureMs, planMs, obstaclesMs, layoutMs, writeMs));
 	}
 }

@@ -136,16 +136,16 @@ internal sealed class ProgressWindowProfile
         // Sized for enum values 0 to 15. A stage in the execution order whose value is 16 or more
         // throws IndexOutOfRangeException here.
         var index = new int[16];
-        for (var I = 0; I < index.Length; I++)
+        for (var i = 0; i < index.Length; i++)
         {
-            index[I] = -1;
+            index[i] = -1;
         }
 
-        for (var I = 0; I < executionOrder.Length; I++)
+        for (var i = 0; i < executionOrder.Length; i++)
         {
             // If a stage is listed twice, its later position wins. A stage left out keeps -1, as
             // ConfigLoad does in the tagging runs.
-            index[(int)executionOrder[I]] = I;
+            index[(int)executionOrder[i]] = i;
         }
 
         return index;
@@ -155,7 +155,7 @@ internal sealed class ProgressWindowProfile
         IReadOnlyDictionary<PhaseKind, double> weights)
     {
         var segments = new StageSegment[spans.Length];
-        for (var I = 0; I < spans.Length; I++)
+        for (var i = 0; i < spans.Length; i++)
         {
             var weight = 0d;
             // A stage with no weight entry adds nothing. A weighted stage that falls inside no
@@ -165,13 +165,13 @@ internal sealed class ProgressWindowProfile
                 // This compares enum values, not execution order. A section therefore takes in
                 // every weighted stage the enum lists between First and Last, even stages its span
                 // does not name.
-                if (stage >= spans[I].First && stage <= spans[I].Last)
+                if (stage >= spans[i].First && stage <= spans[i].Last)
                 {
                     weight += stageWeight;
                 }
             }
 
-            segments[I] = new StageSegment(spans[I].First, spans[I].Last, weight);
+            segments[i] = new StageSegment(spans[i].First, spans[i].Last, weight);
         }
 
         return segments;
