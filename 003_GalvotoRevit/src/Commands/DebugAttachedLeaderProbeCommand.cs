@@ -200,35 +200,35 @@ public sealed class DebugAttachedLeaderProbeCommand : IExternalCommand
         Element e = host.Element;
         XYZ right = view.RightDirection;
         XYZ up = view.UpDirection;
-        // Model feet per paper millimetre. At 1:100 this is 100 / 304.8 ≈ 0.328 ft, so Law returns
+        // Model feet per paper millimetre. At 1:100 this is 100 / 304.8 ≈ 0.328 ft, so ToPaper returns
         // paper millimetres along the view's right and up axes.
         double paper = view.Scale / Mm;
 
-        (double u, double c) ProjL(XYZ p) => Law(host.Transform.OfPoint(p));
+        (double u, double c) HostToPaper(XYZ p) => ToPaper(host.Transform.OfPoint(p));
 
         List<(double u, double c)>? poly = (e.Location as LocationCurve)?.Curve is { } curve
-            ? curve.Tessellate().Select(p => ProjL(p)).ToList()
+            ? curve.Tessellate().Select(p => HostToPaper(p)).ToList()
             : null;
-        (double u, double c)? locPoint = (e.Location as LocationPoint) is { } lp ? Law(host.Transform.OfPoint(lp.Point)) : null;
+        (double u, double c)? locPoint = (e.Location as LocationPoint) is { } lp ? ToPaper(host.Transform.OfPoint(lp.Point)) : null;
         BoundingBoxXYZ bb = e.get_BoundingBox(null);
         // In a plan, right and up are horizontal, so Z does not move the projection. These four
         // corners span the box's full X/Y extent even when the view is rotated.
         List<(double u, double c)> corners = new[] { bb.Min, bb.Max, new XYZ(bb.Min.X, bb.Max.Y, bb.Min.Z), new XYZ(bb.Max.X, bb.Min.Y, bb.Min.Z) }
-            .Select(p => ProjL(p)).ToList();
+            .Select(p => HostToPaper(p)).ToList();
         (double u, double c) bbMin = (corners.Min(c => c.u), corners.Min(c => c.c));
         (double u, double c) bbMax = (corners.Max(c => c.u), corners.Max(c => c.c));
         (double u, double c) bbCenter = ((bbMin.u + bbMax.u) / 2, (bbMin.c + bbMax.c) / 2);
         // Only family instances with an MEP model report connectors. Other hosts, such as duct
         // curves, log an empty list and skip the connector comparison.
         List<(double u, double c)> connectors = (e is FamilyInstance fi && fi.MEPModel?.ConnectorManager is { } cm)
-            ? cm.Connectors.Cast<Connector>().Select(c => ProjL(c.Origin)).ToList()
+            ? cm.Connectors.Cast<Connector>().Select(c => HostToPaper(c.Origin)).ToList()
             : [];
 
         string source = host.Transform.IsIdentity ? "local" : "linked";
         log.AppendLine($"\n== {e.Category?.Name} {e.Id} {source} {e.Name} loc={(poly is not null ? "curve" : locPoint is not null ? "point" : "none")}");
-        if (poly is not null) log.AppendLine($"  curve paper: {dim(poly[0])} -> {dim(poly[^1])} pts={poly.Count}");
-        if (locPoint is not null) log.AppendLine($"  locPoint {dim(locPoint.Value)}");
-        log.AppendLine($"  bbox center {dim(bbCenter)} size {bbMax.u - bbMin.u:F1}x{bbMax.c - bbMin.c:F1} connectors {string.Join(" ", connectors.Select(dim))}");
+        if (poly is not null) log.AppendLine($"  curve paper: {FormatPaper(poly[0])} -> {FormatPaper(poly[^1])} pts={poly.Count}");
+        if (locPoint is not null) log.AppendLine($"  locPoint {FormatPaper(locPoint.Value)}");
+        log.AppendLine($"  bbox center {FormatPaper(bbCenter)} size {bbMax.u - bbMin.u:F1}x{bbMax.c - bbMin.c:F1} connectors {string.Join(" ", connectors.Select(FormatPaper))}");
 
         (double u, double c) center = poly is not null ? Mid(poly) : locPoint ?? bbCenter;
         (double u, double c) along = poly is not null
@@ -238,27 +238,27 @@ public sealed class DebugAttachedLeaderProbeCommand : IExternalCommand
         // Half the paper length, so a multiple of ±1 along the curve reaches its ends. For a 100
         // mm run, span is 50.
         double span = poly is not null ? Length(poly) / 2 : Math.Max(bbMax.u - bbMin.u, bbMax.c - bbMin.c) / 2;
-        // The depth of the view plane along the view direction. A puts every point it builds on
+        // The depth of the view plane along the view direction. ToModel puts every point it builds on
         // this plane, whatever depth the host has.
         double z = view.Origin.DotProduct(view.ViewDirection);
-        (double u, double c) Lbb(double a, double c) => (center.u + along.u * a + across.u * c, center.c + along.c * a + across.c * c);
-        (double u, double c) requested = Lbb(0, span > 0 ? Math.Max(20, span * 0.6) : 20);
+        (double u, double c) AlongAcross(double a, double c) => (center.u + along.u * a + across.u * c, center.c + along.c * a + across.c * c);
+        (double u, double c) requested = AlongAcross(0, span > 0 ? Math.Max(20, span * 0.6) : 20);
 
         // Try a category tag first, then a multi-category tag.
         IndependentTag? tag = null;
         foreach (TagMode mode in new[] { TagMode.TM_ADDBY_CATEGORY, TagMode.TM_ADDBY_MULTICATEGORY })
         {
-            try { tag = IndependentTag.Create(doc, view.Id, host.Reference, true, mode, TagOrientation.Horizontal, A(requested)); }
+            try { tag = IndependentTag.Create(doc, view.Id, host.Reference, true, mode, TagOrientation.Horizontal, ToModel(requested)); }
             catch (Exception ex) { log.AppendLine($"  create {mode} failed: {ex.Message}"); continue; }
             break;
         }
         // If neither tag mode could be created, the host is left with only the failure lines.
         if (tag is null) return;
         doc.Regenerate();
-        log.AppendLine($"  view {view.Name} 1:{view.Scale} requested head {dim(requested)} got {dim(Law(tag.TagHeadPosition))}");
+        log.AppendLine($"  view {view.Name} 1:{view.Scale} requested head {FormatPaper(requested)} got {FormatPaper(ToPaper(tag.TagHeadPosition))}");
         // The tag was created for one reference, so the first one is the host.
         Reference reference = tag.GetTaggedReferences().First();
-        log.AppendLine($"  tag {tag.Id} start condition {tag.LeaderEndCondition} canAttach {tag.CanLeaderEndConditionBeAssigned(LeaderEndCondition.Attached)} head {dim(Law(tag.TagHeadPosition))}");
+        log.AppendLine($"  tag {tag.Id} start condition {tag.LeaderEndCondition} canAttach {tag.CanLeaderEndConditionBeAssigned(LeaderEndCondition.Attached)} head {FormatPaper(ToPaper(tag.TagHeadPosition))}");
 
         // Start from an attached leader end, then regenerate.
         if (tag.LeaderEndCondition != LeaderEndCondition.Attached)
@@ -268,18 +268,18 @@ public sealed class DebugAttachedLeaderProbeCommand : IExternalCommand
             tag.LeaderEndCondition = LeaderEndCondition.Attached;
         }
         doc.Regenerate();
-        log.AppendLine($"  no elbow, head {dim(Law(tag.TagHeadPosition))}: {LeaderDist(LeaderEnd(), Law(tag.TagHeadPosition))}");
+        log.AppendLine($"  no elbow, head {FormatPaper(ToPaper(tag.TagHeadPosition))}: {LeaderDist(LeaderEnd(), ToPaper(tag.TagHeadPosition))}");
         // t is a multiple of max(span, 10) mm along the host and u a multiple of max(0.6·span, 20)
         // mm across it. With span 50, (-0.6, 1.0) puts the head at (-30, 30).
         foreach ((double t, double u) in new[] { (-0.6, 1.0), (0.6, 1.0), (1.4, 1.0), (-1.4, 1.0), (1.0, 0.5) })
         {
-            (double u, double c) head = Lbb(t * Math.Max(span, 10), u * Math.Max(span * 0.6, 20));
-            tag.TagHeadPosition = A(head);
+            (double u, double c) head = AlongAcross(t * Math.Max(span, 10), u * Math.Max(span * 0.6, 20));
+            tag.TagHeadPosition = ToModel(head);
             doc.Regenerate();
-            log.AppendLine($"  no elbow, head rel ({t},{u}) {dim(Law(tag.TagHeadPosition))}: {LeaderDist(LeaderEnd(), Law(tag.TagHeadPosition))}");
+            log.AppendLine($"  no elbow, head rel ({t},{u}) {FormatPaper(ToPaper(tag.TagHeadPosition))}: {LeaderDist(LeaderEnd(), ToPaper(tag.TagHeadPosition))}");
         }
         // The head goes back to the requested point so every elbow trial shares one head position.
-        tag.TagHeadPosition = A(requested);
+        tag.TagHeadPosition = ToModel(requested);
         doc.Regenerate();
 
         // Elbow positions: along the curve for curve hosts, around the box for the rest.
@@ -291,17 +291,17 @@ public sealed class DebugAttachedLeaderProbeCommand : IExternalCommand
         // which circles the box.
         foreach ((double t, double d) in alts)
         {
-            (double u, double c) elbow = poly is not null ? Lbb(t * span, d) : Lbb(t * (span + 8), d * (span + 8));
+            (double u, double c) elbow = poly is not null ? AlongAcross(t * span, d) : AlongAcross(t * (span + 8), d * (span + 8));
             string verdict;
-            try { tag.SetLeaderElbow(reference, A(elbow)); doc.Regenerate(); verdict = "ok"; }
+            try { tag.SetLeaderElbow(reference, ToModel(elbow)); doc.Regenerate(); verdict = "ok"; }
             catch (Exception ex) { verdict = "threw " + ex.Message; }
-            (double u, double c) actual = tag.HasLeaderElbow(reference) ? Law(tag.GetLeaderElbow(reference)) : elbow;
-            log.AppendLine($"  elbow rel ({t},{d}) {dim(elbow)} {verdict} actual {dim(actual)}: {LeaderDist(LeaderEnd(), actual)}");
+            (double u, double c) actual = tag.HasLeaderElbow(reference) ? ToPaper(tag.GetLeaderElbow(reference)) : elbow;
+            log.AppendLine($"  elbow rel ({t},{d}) {FormatPaper(elbow)} {verdict} actual {FormatPaper(actual)}: {LeaderDist(LeaderEnd(), actual)}");
         }
         return;
 
-        (double u, double c) Law(XYZ p) => (p.DotProduct(right) / paper, p.DotProduct(up) / paper);
-        XYZ A((double u, double c) p) => right * (p.u * paper) + up * (p.c * paper) + view.ViewDirection * z;
+        (double u, double c) ToPaper(XYZ p) => (p.DotProduct(right) / paper, p.DotProduct(up) / paper);
+        XYZ ToModel((double u, double c) p) => right * (p.u * paper) + up * (p.c * paper) + view.ViewDirection * z;
 
         // Sets the leader end to Free in a sub-transaction that is rolled back, and reads where
         // the end lands; null when it cannot be read.
@@ -316,7 +316,7 @@ public sealed class DebugAttachedLeaderProbeCommand : IExternalCommand
                 // "end unreadable".
                 tag.LeaderEndCondition = LeaderEndCondition.Free;
                 doc.Regenerate();
-                return Law(tag.GetLeaderEnd(reference));
+                return ToPaper(tag.GetLeaderEnd(reference));
             }
             catch { return null; }
             finally { sub.RollBack(); }
@@ -328,13 +328,13 @@ public sealed class DebugAttachedLeaderProbeCommand : IExternalCommand
         {
             if (end is null) return "end unreadable";
             (double u, double c) p = end.Value;
-            List<string> parts = new() { $"end {dim(p)} rel along {Dot(p, center, along):F1} across {Dot(p, center, across):F1}" };
-            if (poly is not null) { (double u, double c) n = Nearest(poly, from); parts.Add($"| nearestOnCurve(from) err {din(p, n):F2}"); }
-            if (locPoint is not null) parts.Add($"| locPt err {din(p, locPoint.Value):F2}");
-            parts.Add($"| bbCenter err {din(p, bbCenter):F2}");
+            List<string> parts = new() { $"end {FormatPaper(p)} rel along {Dot(p, center, along):F1} across {Dot(p, center, across):F1}" };
+            if (poly is not null) { (double u, double c) n = Nearest(poly, from); parts.Add($"| nearestOnCurve(from) err {PaperDistance(p, n):F2}"); }
+            if (locPoint is not null) parts.Add($"| locPt err {PaperDistance(p, locPoint.Value):F2}");
+            parts.Add($"| bbCenter err {PaperDistance(p, bbCenter):F2}");
             (double u, double c) clamp = (Clamp(from.u, bbMin.u, bbMax.u), Clamp(from.c, bbMin.c, bbMax.c));
-            parts.Add($"| nearestBBox(from) err {din(p, clamp):F2}");
-            if (connectors.Count > 0) parts.Add($"| nearestConnector err {connectors.Min(c => din(p, c)):F2}");
+            parts.Add($"| nearestBBox(from) err {PaperDistance(p, clamp):F2}");
+            if (connectors.Count > 0) parts.Add($"| nearestConnector err {connectors.Min(c => PaperDistance(p, c)):F2}");
             return string.Join(" ", parts);
         }
     }
@@ -369,7 +369,7 @@ public sealed class DebugAttachedLeaderProbeCommand : IExternalCommand
     private static double Dist((double u, double c) a, (double u, double c) b)
         => Math.Sqrt((a.u - b.u) * (a.u - b.u) + (a.c - b.c) * (a.c - b.c));
 
-    internal static string dim((double u, double c) p) => $"({p.u:F1},{p.c:F1})";
+    internal static string FormatPaper((double u, double c) p) => $"({p.u:F1},{p.c:F1})";
 
     private static (double u, double c) Unit((double u, double c) v)
     {
@@ -397,13 +397,13 @@ public sealed class DebugAttachedLeaderProbeCommand : IExternalCommand
             // start point. A one-point polyline returns that point unchanged.
             double f = len2 < 1e-12 ? 0 : Clamp(((q.u - a.u) * ab.u + (q.c - a.c) * ab.c) / len2, 0, 1);
             (double u, double c) cand = (a.u + ab.u * f, a.c + ab.c * f);
-            double d = din(cand, q);
+            double d = PaperDistance(cand, q);
             if (d < bestD) { bestD = d; best = cand; }
         }
         return best;
     }
 
-    internal static double din((double u, double c) a, (double u, double c) b) => Math.Sqrt((a.u - b.u) * (a.u - b.u) + (a.c - b.c) * (a.c - b.c));
+    internal static double PaperDistance((double u, double c) a, (double u, double c) b) => Math.Sqrt((a.u - b.u) * (a.u - b.u) + (a.c - b.c) * (a.c - b.c));
 
     private static double Clamp(double v, double lo, double hi) => v < lo ? lo : v > hi ? hi : v;
 
