@@ -58,7 +58,7 @@ public sealed partial class DebugDimensionParityCommand : IExternalCommand
         // The frame origin is converted from feet to millimetres. The direction vectors are unit
         // vectors and are copied unchanged.
         var frame = new ViewCoordinateFrame(
-            new Point3D(origin.X * 304.8, origin.Y * 304.8, origin.Z * 304.8),
+            new Point3D(origin.X * MmPerFoot, origin.Y * MmPerFoot, origin.Z * MmPerFoot),
             new Vector3D(right.X, right.Y, right.Z),
             new Vector3D(up.X, up.Y, up.Z),
             new Vector3D(toward.X, toward.Y, toward.Z));
@@ -147,7 +147,7 @@ public sealed partial class DebugDimensionParityCommand : IExternalCommand
             var width = duct.get_Parameter(BuiltInParameter.RBS_CURVE_WIDTH_PARAM).AsDouble();
             // A face qualifies only if its normal is within about 8 degrees of the grid direction
             // (dot > 0.99). It is probed from 10 feet past the station toward the grid.
-            var best = faces.Where(f => ((Face)f).Reference is not null && f.FaceNormal.DotProduct(toward) > .99)
+            var best = faces.Where(f => f.Reference is not null && f.FaceNormal.DotProduct(toward) > .99)
                 .Select(f => new { Reference = f.Reference, Hit = f.Project(center + toward * 10) })
                 .Where(x => x.Hit is not null)
                 .OrderBy(x => Math.Abs(Flat(x.Hit.XYZPoint - center).GetLength() - width / 2))
