@@ -6,7 +6,7 @@ using Galvoto.Revit.Pipeline;
 namespace Galvoto.Revit.Emz;
 
 /// <summary>
-/// ADR-13 section 5.1: the emz.* data for a button click, appended onto the per-button
+/// The emz.* data for a button click, appended onto the per-button
 /// pipeline data. <see cref="Data"/> is the additive payload that always ships; <see
 /// cref="PlaygroundMs"/> is captured for the always-on run-log record but excluded by
 /// contract from the analytics event.
@@ -38,7 +38,7 @@ internal sealed class EmzTelemetry
         data["emzEmzCandidates"] = snapshot.EmzCandidates.Count;
         data["emzUnmeasured"] = snapshot.UnmeasuredCandidates.Count;
         data["emzUnsupportedHosts"] = snapshot.UnsupportedHostCandidates.Count;
-        // ADR-32 section 9.4: the view-drawing mirror's outcome and capture time.
+        // The view-drawing mirror's outcome and capture time.
         data["emzViewDrawingMode"] = snapshot.Drawing.Mode.ToString();
         // The cast truncates the capture time toward zero, so 12.9 ms records as 12.
         data["emzViewDrawingMs"] = (long)snapshot.Drawing.CaptureMs;

@@ -7,7 +7,7 @@ namespace Galvoto.Revit.Emz;
 
 /// <summary>
 /// The failure the Emz Done phase raises when there is no usable text/vector snapshot to
-/// stage the playground with. ADR-32 section 8.4's fail-soft rule catches only this typed
+/// stage the playground with. The fail-soft rule catches only this typed
 /// case, so other failures (a scene-frame problem, a host read error) still block.
 /// </summary>
 internal sealed class EmzViewDrawingException : Exception
@@ -22,7 +22,7 @@ internal sealed class EmzViewDrawingException : Exception
 
 /// <summary>
 /// One DWG underlay layer a Site unit can match, as the playground's screening list names
-/// it (ADR-32 section 8.2). A pure data row.
+/// it. A pure data row.
 /// </summary>
 /// <param name="LayerId">The Visuals layer id, its grouping identity.</param>
 /// <param name="Name">The source model's title for a linked layer, else the layer name.</param>
@@ -35,7 +35,7 @@ internal sealed record EmzViewDrawingLayer(
     bool IsHalftone);
 
 /// <summary>
-/// One DWG underlay element the playground draws (ADR-32 section 9.1): its Visuals visual,
+/// One DWG underlay element the playground draws: its Visuals visual,
 /// the layer it belongs to, and the trade that colours it.
 /// </summary>
 /// <param name="Visual">The polyline or text shape, in native display feet.</param>
@@ -51,7 +51,7 @@ internal sealed record EmzViewDrawingElement(
     bool MayBlock);
 
 /// <summary>
-/// The Done phase's read of the active view's 2D DWG/HybridDwg underlay (ADR-32), staged
+/// The Done phase's read of the active view's 2D DWG/HybridDwg underlay, staged
 /// on the Emz context for both the placement playground and the committed write-back.
 /// </summary>
 /// <param name="Frame">The captured geometry, in the view's native display frame at read time.</param>

@@ -30,6 +30,6 @@ public record RawCollisionElement(
     public IReadOnlyList<RawLineSegment>? PlanLines { get; set; }
     public double? CenterlineRadiusMm { get; set; }
 
-    /// <summary>Captured 3D Generic Model geometry (ADR 0009). See <see cref="RawSymbolicGraphics"/>.</summary>
+    /// <summary>Captured 3D Generic Model geometry. See <see cref="RawSymbolicGraphics"/>.</summary>
     public RawSymbolicGraphics? SymbolicGraphics { get; set; }
 }

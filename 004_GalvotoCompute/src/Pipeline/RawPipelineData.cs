@@ -32,6 +32,6 @@ public sealed class RawPipelineData
     public IReadOnlyList<RawMechanicalEquipment> PipeTopologyBridgeEquipment { get; set; }
         = Array.Empty<RawMechanicalEquipment>();
 
-    /// <summary>Generic Model 3D instances pulled by the extractor (ADR 0009).</summary>
+    /// <summary>Generic Model 3D instances pulled by the extractor.</summary>
     public IReadOnlyList<RawGenericModel> GenericModels { get; set; } = Array.Empty<RawGenericModel>();
 }
