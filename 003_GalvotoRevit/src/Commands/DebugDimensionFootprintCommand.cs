@@ -22,10 +22,10 @@ namespace Galvoto.Revit.Commands;
 [Transaction(TransactionMode.Manual)]
 public sealed class DebugDimensionFootprintCommand : IExternalCommand
 {
-    private static readonly Color Digits = new((byte)30, (byte)170, (byte)60);
-    private static readonly Color Clearance = new((byte)240, (byte)150, (byte)0);
+    private static readonly Color Digits = new(30, 170, 60);
+    private static readonly Color Clearance = new(240, 150, 0);
     // Not drawn here; only recognised when removing boxes of earlier runs.
-    private static readonly Color Earlier = new((byte)220, (byte)30, (byte)30);
+    private static readonly Color Earlier = new(220, 30, 30);
     private const double MmPerFoot = 304.8;
 
     public Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
@@ -95,7 +95,7 @@ public sealed class DebugDimensionFootprintCommand : IExternalCommand
                 var labels = dimension.NumberOfSegments > 0
                     ? dimension.Segments.Cast<DimensionSegment>().Select(s => (s.Value, s.ValueString,
                         s.IsTextPositionAdjustable() ? s.TextPosition : null))
-                    : new[] { ((double?)dimension.Value, dimension.ValueString,
+                    : new[] { (dimension.Value, dimension.ValueString,
                         dimension.IsTextPositionAdjustable() ? dimension.TextPosition : null) };
 
                 XYZ direction = curve.Direction.Normalize();

@@ -239,7 +239,7 @@ public sealed class DebugLeaderOutlineProbeCommand : IExternalCommand
     private static Rect2D? Box(IEnumerable<Point2D> points)
     {
         List<Point2D> buffer = points.ToList();
-        return buffer.Count == 0 ? (Rect2D?)null : new Rect2D(buffer.Min(p => p.X), buffer.Min(p => p.Y), buffer.Max(p => p.X), buffer.Max(p => p.Y));
+        return buffer.Count == 0 ? null : new Rect2D(buffer.Min(p => p.X), buffer.Min(p => p.Y), buffer.Max(p => p.X), buffer.Max(p => p.Y));
     }
 
     /// <summary>

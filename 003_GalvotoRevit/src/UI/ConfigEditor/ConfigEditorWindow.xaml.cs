@@ -148,7 +148,7 @@ public partial class ConfigEditorWindow
     {
         // A page without Content is keyed by itself, and PrepareNextPage uses the same key to find
         // pages that still need a view.
-        var key = page.Content ?? (object)page;
+        var key = page.Content ?? page;
         if (_pageViews.TryGetValue(key, out var cached))
             return cached;
 
@@ -210,7 +210,7 @@ public partial class ConfigEditorWindow
         // is over and background page building can start without competing with it.
         if (firstLoad)
             slide.Completed += OnFirstPageEntered;
-        ((Transform)view.RenderTransform).BeginAnimation(TranslateTransform.YProperty, slide);
+        view.RenderTransform.BeginAnimation(TranslateTransform.YProperty, slide);
         view.BeginAnimation(OpacityProperty, fade);
     }
 
@@ -242,7 +242,7 @@ public partial class ConfigEditorWindow
         var next = _viewModel.Pages
             .Where(page => page.Content is not IssuesViewModel)
             .OrderBy(page => page.Content is ElementSetupViewModel ? 0 : 1)
-            .FirstOrDefault(page => !_pageViews.ContainsKey(page.Content ?? (object)page));
+            .FirstOrDefault(page => !_pageViews.ContainsKey(page.Content ?? page));
         if (next == null)
             return;
 
