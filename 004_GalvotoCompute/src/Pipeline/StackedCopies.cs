@@ -122,10 +122,9 @@ public static class StackedCopies
         Func<T, ElementKey> key,
         out List<T> bridged)
     {
-        var combined = new List<T>();
-        combined.AddRange(bridge);
-        combined.AddRange(tagged.Where(e => hidden.Contains(key(e))));
-        bridged = combined;
+        bridged = new List<T>();
+        bridged.AddRange(bridge);
+        bridged.AddRange(tagged.Where(e => hidden.Contains(key(e))));
         return tagged.Where(e => !hidden.Contains(key(e))).ToList();
     }
 

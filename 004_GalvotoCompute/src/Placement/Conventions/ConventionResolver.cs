@@ -77,12 +77,11 @@ public sealed class ConventionResolver
         var baseTrace = ResolveWithTrace(element.InstanceName, element.ElementGroup, element.FamilyName, element.TypeName, contentType);
         if (!element.UsesObliqueElbowZones)
             return baseTrace;
-        var shaped = baseTrace with
+        return baseTrace with
         {
             Entry = ObliqueElbowConvention.Apply(baseTrace.Entry),
             Source = baseTrace.Source + "+ObliqueElbow",
         };
-        return shaped;
     }
 
     public ResolutionTrace ResolveWithTrace(string instanceName, ElementGroup group, string familyName, string typeName, ContentType contentType)
