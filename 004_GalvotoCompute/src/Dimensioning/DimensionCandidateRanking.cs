@@ -440,7 +440,7 @@ public static class DimensionCandidateRanking
         // columns are 0.25 mm wide, so a box may cover up to 2048 cells before it joins the
         // always-returned list.
         var d = profile.TextLengthMm / ColumnCellsPerTextLength;
-        cache.All.Fill(boxes, profile.TextLengthMm, profile.TextLengthMm, maximumCellsPerBox: 64);
+        cache.All.Fill(boxes, profile.TextLengthMm, profile.TextLengthMm, StationBoxes.MaximumCellsPerBox);
         cache.Model.Fill(models, d, profile.TextLengthMm, 2048);
         // The remembered crossing line is keyed on the line alone, not on the obstacles, so it
         // must be dropped whenever the model index is refilled.
