@@ -102,17 +102,17 @@ public sealed class DebugDimensionFootprintCommand : IExternalCommand
                 // Crossing the view direction with the leg gives the perpendicular to the leg
                 // within the view plane.
                 XYZ across = view.ViewDirection.CrossProduct(direction).Normalize();
-                foreach ((double? mm, string valueString, XYZ? textPosition) in labels)
+                foreach ((double? value, string valueString, XYZ? textPosition) in labels)
                 {
                     // Labels with no value, or whose text position cannot be read, are not boxed.
-                    if (mm is not double lengthMmValue || textPosition is null)
+                    if (value is not double lengthFeet || textPosition is null)
                     {
                         continue;
                     }
 
                     // Dimension values are in Revit's internal feet, so multiplying by 304.8 gives
                     // the millimetres the formatter expects, e.g. 3.28084 ft becomes 1000 mm.
-                    string text = measure(lengthMmValue * MmPerFoot);
+                    string text = measure(lengthFeet * MmPerFoot);
                     DimensionValueInk? ink = font?.Ink(text);
 
                     // The reading sits on the upright side of the leg.

@@ -475,15 +475,15 @@ public sealed class TagMappingPresetRepository : ITagMappingPresetRepository
             "Refresh the preset list before saving setup changes.");
         // The domain comes from the stored file, not from the setup. Captures outside that domain
         // are therefore discarded.
-        TagMappingPresetDocument document2 = document with
+        TagMappingPresetDocument updatedDocument = document with
         {
             Config = PrepareConfigForStore(setup.Config),
             UnclassifiedElements = NormalizeUnclassifiedElements(
                 setup.UnclassifiedElements,
                 TagMappingPresetDomains.ParseOrHvac(document.Domain))
         };
-        WritePresetDocumentAtomic(presetFilePath, document2);
-        return ToSummary(presetId, document2, presetFilePath, HasMoreThanOnePresetFile());
+        WritePresetDocumentAtomic(presetFilePath, updatedDocument);
+        return ToSummary(presetId, updatedDocument, presetFilePath, HasMoreThanOnePresetFile());
     }
 
     /// <summary>

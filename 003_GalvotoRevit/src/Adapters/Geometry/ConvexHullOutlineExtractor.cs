@@ -54,9 +54,9 @@ public class ConvexHullOutlineExtractor : IPlanOutlineExtractor
             return hull;
         }
 
-        var before = element.get_BoundingBox(planView);
-        var after = element.get_BoundingBox(null);
-        if (before == null || after == null)
+        var viewBox = element.get_BoundingBox(planView);
+        var modelBox = element.get_BoundingBox(null);
+        if (viewBox == null || modelBox == null)
         {
             return hull;
         }
@@ -64,19 +64,19 @@ public class ConvexHullOutlineExtractor : IPlanOutlineExtractor
         double toleranceInternal = RevitUnitConverter.ToInternalLength(ViewOnlyExtentToleranceMm);
         // Only X and Y are compared. A difference in Z alone does not count.
         var isViewOnly = false
-            || before.Min.X < after.Min.X - toleranceInternal
-            || before.Min.Y < after.Min.Y - toleranceInternal
-            || before.Max.X > after.Max.X + toleranceInternal
-            || before.Max.Y > after.Max.Y + toleranceInternal;
+            || viewBox.Min.X < modelBox.Min.X - toleranceInternal
+            || viewBox.Min.Y < modelBox.Min.Y - toleranceInternal
+            || viewBox.Max.X > modelBox.Max.X + toleranceInternal
+            || viewBox.Max.Y > modelBox.Max.Y + toleranceInternal;
         if (!isViewOnly)
         {
             return hull;
         }
 
         var points = new List<RawPoint>(hull);
-        foreach (var x in new[] { before.Min.X, before.Max.X })
+        foreach (var x in new[] { viewBox.Min.X, viewBox.Max.X })
         {
-            foreach (var y in new[] { before.Min.Y, before.Max.Y })
+            foreach (var y in new[] { viewBox.Min.Y, viewBox.Max.Y })
             {
                 points.Add(new RawPoint(RevitUnitConverter.ToMm(x), RevitUnitConverter.ToMm(y), 0));
             }

@@ -366,7 +366,7 @@ internal static class ViewVisualsCache
                 return;
             // Nothing cached for this document means nothing to patch, so the id lists are never
             // read.
-            if (!Documents.TryGetValue(docKey, out var document) || document.Views.Count == 0)
+            if (!Documents.TryGetValue(docKey, out var documentEntry) || documentEntry.Views.Count == 0)
                 return;
 
             var deleted = e.GetDeletedElementIds();
@@ -375,20 +375,20 @@ internal static class ViewVisualsCache
             var diagHead = $"tx=[{string.Join(",", e.GetTransactionNames())}] add={added.Count} mod={modified.Count} del={deleted.Count}";
             foreach (var deletedId in deleted)
             {
-                var deletedViewId = deletedId.GetIdValue();
-                document.Views.Remove(deletedViewId);
+                var deletedIdValue = deletedId.GetIdValue();
+                documentEntry.Views.Remove(deletedIdValue);
 
-                foreach (var cached in document.Views.Values)
+                foreach (var cached in documentEntry.Views.Values)
                 {
-                    cached.Links.Remove(deletedViewId);
+                    cached.Links.Remove(deletedIdValue);
                     if (cached.FullView is not null)
                     {
-                        cached.DirtyHostIds.Remove(deletedViewId);
+                        cached.DirtyHostIds.Remove(deletedIdValue);
                         // A deleted id is tried as a cached view, a link entry and a host element
                         // at once. An element added since the capture simply cancels out; anything
                         // older is recorded as deleted so the next patch removes it.
-                        if (!cached.AddedHostIds.Remove(deletedViewId))
-                            cached.DeletedHostIds.Add(deletedViewId);
+                        if (!cached.AddedHostIds.Remove(deletedIdValue))
+                            cached.DeletedHostIds.Add(deletedIdValue);
                     }
                 }
             }
@@ -406,7 +406,7 @@ internal static class ViewVisualsCache
                     // document is dropped and the remaining ids need no processing.
                     if (changedView.IsTemplate)
                     {
-                        document.Views.Clear();
+                        documentEntry.Views.Clear();
                         _lastChangeDiag = $"CLEARED view template {hostId} {diagHead}";
                         return;
                     }
@@ -415,7 +415,7 @@ internal static class ViewVisualsCache
                     // view-settings change. Otherwise the view element itself is passed over and
                     // the other ids in that transaction are tracked as element edits.
                     if (added.Count == 0 && deleted.Count == 0
-                        && document.Views.TryGetValue(hostId, out var cachedView)
+                        && documentEntry.Views.TryGetValue(hostId, out var cachedView)
                         && cachedView.FullView is not null)
                     {
                         // The full view is kept when hide/isolate is active now or was at capture;
@@ -439,12 +439,12 @@ internal static class ViewVisualsCache
                 }
                 if (AffectsEveryView(element))
                 {
-                    document.Views.Clear();
+                    documentEntry.Views.Clear();
                     _lastChangeDiag = $"CLEARED {element.GetType().Name} {hostId} {diagHead}";
                     return;
                 }
 
-                foreach (var cached in document.Views.Values)
+                foreach (var cached in documentEntry.Views.Values)
                 {
                     if (cached.FullView is not null)
                     {
@@ -462,7 +462,7 @@ internal static class ViewVisualsCache
             // Past 50000 tracked ids the full view is dropped, which bounds the size of the id
             // sets per view.
             var trackedOverflow = 0;
-            foreach (var cached in document.Views.Values)
+            foreach (var cached in documentEntry.Views.Values)
             {
                 if (cached.FullView is not null
                     && cached.DirtyHostIds.Count + cached.DeletedHostIds.Count
@@ -473,7 +473,7 @@ internal static class ViewVisualsCache
                 }
             }
 
-            var withEdits = document.Views.Values.Where(v => v.FullView is not null).ToList();
+            var withEdits = documentEntry.Views.Values.Where(v => v.FullView is not null).ToList();
             _lastChangeDiag = $"TRACKED {diagHead}; views with pending edits={withEdits.Count}"
                 + (withEdits.Count > 0 ? $" (max dirty={withEdits.Max(v => v.DirtyHostIds.Count)} deleted={withEdits.Max(v => v.DeletedHostIds.Count)})" : "")
                 + (visibilityOnly > 0 ? "; temporary hide/isolate, visible-set diff next" : "")
