@@ -439,9 +439,9 @@ public static class DimensionCandidateRanking
         // queries a strip only one stroke wide at a single station. With text length 8 mm the
         // columns are 0.25 mm wide, so a box may cover up to 2048 cells before it joins the
         // always-returned list.
-        var d = profile.TextLengthMm / ColumnCellsPerTextLength;
+        var columnWidth = profile.TextLengthMm / ColumnCellsPerTextLength;
         cache.All.Fill(boxes, profile.TextLengthMm, profile.TextLengthMm, StationBoxes.MaximumCellsPerBox);
-        cache.Model.Fill(models, d, profile.TextLengthMm, 2048);
+        cache.Model.Fill(models, columnWidth, profile.TextLengthMm, 2048);
         // The remembered crossing line is keyed on the line alone, not on the obstacles, so it
         // must be dropped whenever the model index is refilled.
         cache.ForgetLastLine();
@@ -501,7 +501,7 @@ public static class DimensionCandidateRanking
         var segLo = Math.Min(lineEnd, reference);
         var segHi = Math.Max(lineEnd, reference);
         var textClearance = Math.Max(0, Math.Min(Math.Min(textX0 - segLo, segHi - textX1), preferences.ComfortClearancePaperMm * scale));
-        var textClearance2 = textClearance * textClearance;
+        var textClearanceSquared = textClearance * textClearance;
         // Only boxes within the current clearance can lower it, so the query is the text box grown
         // by that clearance. Distances stay squared until the end to avoid a square root per box.
         var (nearby, nearbyCount) = boxes.All.Near(new(textY0 - textClearance, textX0 - textClearance, textY1 + textClearance, textX1 + textClearance));
@@ -510,12 +510,12 @@ public static class DimensionCandidateRanking
             var box = nearby[i].Box;
             var dx = Math.Max(0, Math.Max(box.MinX - textY1, textY0 - box.MaxX));
             var dy = Math.Max(0, Math.Max(box.MinY - textX1, textX0 - box.MaxY));
-            textClearance2 = Math.Min(textClearance2, dx * dx + dy * dy);
+            textClearanceSquared = Math.Min(textClearanceSquared, dx * dx + dy * dy);
         }
         var (modelCrossings, endCrossings) = boxes.Crossings(station, segLo, segHi, scale, profile.LineHalfWidthMm);
         // Dividing by scale turns model mm into paper mm. The member-end distance is min(t, 1 - t)
         // of the full length. Example: t 0.1, full length 2000, scale 100 gives 2 paper mm.
-        return new(Math.Sqrt(textClearance2) / scale, Math.Abs(text - preferredTextOffset) / scale,
+        return new(Math.Sqrt(textClearanceSquared) / scale, Math.Abs(text - preferredTextOffset) / scale,
             Math.Min(t, 1 - t) * fullLength / scale, modelCrossings / scale, endCrossings / scale,
             Math.Abs(station - groupStation) / scale);
     }

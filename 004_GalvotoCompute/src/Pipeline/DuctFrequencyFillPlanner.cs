@@ -195,12 +195,12 @@ internal sealed class DuctFrequencyFillPlanner : IDuctFrequencyFillPlanner
     /// Emits one fill for each content entry on the host.
     /// </summary>
     private static IEnumerable<PlannedDuctTagEmission> CreateFills(TagHost host, DuctTagEmissionReason reason) => host.Entries.Select(entry => CreateFill(entry, reason));
-    private static PlannedDuctTagEmission CreateFill(DuctContentRunEntry host, DuctTagEmissionReason reason) => new()
+    private static PlannedDuctTagEmission CreateFill(DuctContentRunEntry entry, DuctTagEmissionReason reason) => new()
     {
-        RunId = host.RunId,
-        ElementId = host.ElementId,
-        PositionInRun = host.PositionInRun,
-        ContentType = host.ContentType,
+        RunId = entry.RunId,
+        ElementId = entry.ElementId,
+        PositionInRun = entry.PositionInRun,
+        ContentType = entry.ContentType,
         Kind = DuctTagEmissionKind.FrequencyFill,
         Reasons = ReadOnlySetHelper.Create(new HashSet<DuctTagEmissionReason> { reason })
     };

@@ -79,9 +79,9 @@ public static class PathSimplifier
         var dx = lineEnd.X - lineStart.X;
         var dy = lineEnd.Y - lineStart.Y;
 
-        var lineLengthSq = System.Math.Sqrt(dx * dx + dy * dy);
+        var lineLength = System.Math.Sqrt(dx * dx + dy * dy);
         // For a degenerate chord, this falls back to the distance from the start point.
-        if (lineLengthSq < 1e-6)
+        if (lineLength < 1e-6)
         {
             var diffX = pt.X - lineStart.X;
             var diffY = pt.Y - lineStart.Y;
@@ -92,6 +92,6 @@ public static class PathSimplifier
         var diffY2 = pt.Y - lineStart.Y;
         // The cross-product magnitude over the chord length is the distance to the infinite line,
         // not to the segment.
-        return System.Math.Abs(dx * diffY2 - dy * diffX2) / lineLengthSq;
+        return System.Math.Abs(dx * diffY2 - dy * diffX2) / lineLength;
     }
 }

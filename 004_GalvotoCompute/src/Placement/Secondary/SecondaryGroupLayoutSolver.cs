@@ -202,7 +202,7 @@ internal static class SecondaryGroupLayoutSolver
     /// </summary>
     private static (bool, List<int[][]>) MovesOf(int[][] grid, bool[] moved, Func<int[][], bool>? fits)
     {
-        var childFirst = new List<int[][]>();
+        var nextGrids = new List<int[][]>();
 
         for (var row = 0; row < grid.Length; row++)
         {
@@ -226,7 +226,7 @@ internal static class SecondaryGroupLayoutSolver
                     // returned alone, so no other move from this grid is tried.
                     if (row > 0 && column == 0)
                         return (true, [down]);
-                    childFirst.Add(down);
+                    nextGrids.Add(down);
                 }
 
                 // The last tag of the row above steps down into a hole ahead of this row's first tag.
@@ -237,7 +237,7 @@ internal static class SecondaryGroupLayoutSolver
                     // Needs a tag past the first cell of the row above. A tag in that row's first
                     // cell, or an all-hole row (index -1), never steps down this way.
                     if (lastOfUpper > 0 && !moved[upper[lastOfUpper]])
-                        childFirst.Add(Move(grid, row - 1, lastOfUpper, row, column));
+                        nextGrids.Add(Move(grid, row - 1, lastOfUpper, row, column));
                 }
 
                 // The first tag of the row below steps up into a hole past this row's last tag.
@@ -245,7 +245,7 @@ internal static class SecondaryGroupLayoutSolver
                 {
                     var onto = Array.FindIndex(lower, t => t != Hole);
                     if (onto >= 0 && !moved[lower[onto]])
-                        childFirst.Add(Move(grid, row + 1, onto, row, column));
+                        nextGrids.Add(Move(grid, row + 1, onto, row, column));
                 }
             }
 
@@ -266,12 +266,12 @@ internal static class SecondaryGroupLayoutSolver
                     // packed.
                     shifted[row][lastTag] = Hole;
                     if (fits(shifted))
-                        childFirst.Add(shifted);
+                        nextGrids.Add(shifted);
                 }
             }
         }
 
-        return (false, childFirst);
+        return (false, nextGrids);
     }
 
     private static int[][] Move(int[][] grid, int fromRow, int fromColumn, int toRow, int toColumn)
@@ -382,7 +382,7 @@ internal static class SecondaryGroupLayoutSolver
         var chosen = candidates[0];
         var hasChosen = false;
 
-        const double AspectIsOnlyTheDifference = 1e-6;
+        const double AspectTolerance = 1e-6;
         foreach (var candidate in candidates)
         {
             if (candidate.Table.Area > smallest * AreaTieRatio)
@@ -390,7 +390,7 @@ internal static class SecondaryGroupLayoutSolver
             if (!hasChosen || candidate.Moves < chosen.Moves)
                 chosen = candidate;
             else if (candidate.Moves == chosen.Moves &&
-                     candidate.Table.Aspect < chosen.Table.Aspect - AspectIsOnlyTheDifference)
+                     candidate.Table.Aspect < chosen.Table.Aspect - AspectTolerance)
                 chosen = candidate;
             hasChosen = true;
         }

@@ -137,7 +137,7 @@ internal static class SecondaryLeaderTagClearanceRouter
         {
             if (bounds.Deadline.IsExpired) return StoppedAtDeadline();
             if (exit.Side != baselineRoute.ExitSide) continue;
-            var fullEdge = new SafeEdge(baselineRoute.EndPoint, baselineRoute.EndPoint);
+            var baselineEndEdge = new SafeEdge(baselineRoute.EndPoint, baselineRoute.EndPoint);
             var firstLegCandidates = BuildFirstLegCandidates(
                 baselineRoute.StartPoint,
                 exit.Outward,
@@ -172,7 +172,7 @@ internal static class SecondaryLeaderTagClearanceRouter
                              exit.Side,
                              baselineRoute.StartPoint,
                              exit.Outward,
-                             fullEdge,
+                             baselineEndEdge,
                              firstLegMm,
                              spatialIndex,
                              preparedByEntry,

@@ -101,7 +101,7 @@ internal static class TransitionZoneProfileBuilder
 
         // The stored inner half-width is the mean of the two ends. For example, ends of 50 and 100
         // give inner 75, outer 100 and a band of 25.
-        var innerHalfWidth = System.Math.Min(minSideOneSided, maxSideOneSided);
+        var narrowHalfWidth = System.Math.Min(minSideOneSided, maxSideOneSided);
         var outerHalfWidth = System.Math.Max(minSideOneSided, maxSideOneSided);
         // The profile centre moves to the midpoint of the projected span because the footprint
         // need not be centred on the geometry centre.
@@ -114,7 +114,7 @@ internal static class TransitionZoneProfileBuilder
             secondaryAxis,
             primaryHalfLength,
             outerHalfWidth,
-            (innerHalfWidth + outerHalfWidth) / 2d);
+            (narrowHalfWidth + outerHalfWidth) / 2d);
 
         return true;
     }
