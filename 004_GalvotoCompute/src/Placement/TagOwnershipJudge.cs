@@ -1,6 +1,7 @@
 using Galvoto.Compute.Configuration;
 using Galvoto.Compute.Elements;
 using Galvoto.Compute.Placement.Math;
+using Galvoto.Compute.Placement.PipeLeaders;
 
 namespace Galvoto.Compute.Placement;
 
@@ -150,22 +151,13 @@ internal sealed class TagOwnershipJudge
     {
         for (int i = 0; i < a.Count; i++)
             for (int j = 0; j < b.Count; j++)
-                if (Crosses(a[i], a[(i + 1) % a.Count], b[j], b[(j + 1) % b.Count])) return 0.0;
+                if (PipeLeaderArranger.SegmentsCross(a[i], a[(i + 1) % a.Count], b[j], b[(j + 1) % b.Count])) return 0.0;
         var best = double.MaxValue;
         foreach (var p in a) best = System.Math.Min(best, DistanceToConvexPolygon(p, b));
         foreach (var p in b) best = System.Math.Min(best, DistanceToConvexPolygon(p, a));
         return best;
     }
 
-    private static bool Crosses(Point2D p1, Point2D p2, Point2D q1, Point2D q2)
-        => Side(p1, p2, q1) * Side(p1, p2, q2) < 0 && Side(q1, q2, p1) * Side(q1, q2, p2) < 0;
-
-    private static double Side(Point2D o, Point2D p, Point2D q)
-    {
-        var u = p - o;
-        var v = q - o;
-        return u.X * v.Y - u.Y * v.X;
-    }
 
     private static (ElementKey ElementId, double Distance) Nearest(
         Point2D sample, List<SpatialEntry> bodies, IReadOnlyList<Point2D>[] bodyCorners, ElementKey hostElementId)

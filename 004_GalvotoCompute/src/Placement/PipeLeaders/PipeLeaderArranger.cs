@@ -1074,7 +1074,7 @@ public static class PipeLeaderArranger
     /// Strict sign tests: segments that only touch, share an end or lie collinear do not count as
     /// crossing.
     /// </summary>
-    private static bool SegmentsCross(Point2D a1, Point2D a2, Point2D b1, Point2D b2)
+    internal static bool SegmentsCross(Point2D a1, Point2D a2, Point2D b1, Point2D b2)
     {
         var d1 = SideOf(b1, b2, a1);
         var d2 = SideOf(b1, b2, a2);
