@@ -213,7 +213,7 @@ namespace Galvoto.Revit.Commands
                         {
                             if (primaryDir is not null && secondaryDir is not null)
                             {
-                                DrawAccessoryAxes(document, activeView, accessory, primaryDir, secondaryDir);
+                                DrawAccessoryAxes(document, activeView, accessory, primaryDir);
                             }
                         }
                         catch (Exception ex)
@@ -551,8 +551,7 @@ namespace Galvoto.Revit.Commands
             Document document,
             View view,
             FamilyInstance accessory,
-            XYZ primaryDir,
-            XYZ secondaryDir)
+            XYZ primaryDir)
         {
             XYZ origin = (accessory.Location as LocationPoint)?.Point;
             // An accessory without a point location gets no axes, but its note still stands.
@@ -572,7 +571,7 @@ namespace Galvoto.Revit.Commands
             XYZ normSecondary = viewNormal.CrossProduct(normPrimary).Normalize();
 
             // The primary line is 2 × 600 = 1200 mm long and the secondary 2 × 350 = 700 mm, both
-            // centred on the origin at the origin's Z.
+            // centred on the origin in the view's plane.
             XYZ p0 = origin - normPrimary * primaryHalfLenFt;
             XYZ p1 = origin + normPrimary * primaryHalfLenFt;
             XYZ s0 = origin - normSecondary * secondaryHalfLenFt;
@@ -588,7 +587,7 @@ namespace Galvoto.Revit.Commands
             double arrowSizeFt = 120.0 / MmPerFoot;
             XYZ arrowBase = p1;
             XYZ tangent = normPrimary;
-            XYZ perp = viewNormal.CrossProduct(tangent);
+            XYZ perp = normSecondary;
             // Each chevron arm goes 120 mm back along the axis and 0.6 × 120 = 72 mm to the side,
             // so each arm is about 140 mm long and the chevron points in +primary.
             XYZ arrowTip0 = arrowBase - tangent * arrowSizeFt + perp * (arrowSizeFt * 0.6);
