@@ -5,6 +5,7 @@ using Galvoto.Compute.Elements;
 using Galvoto.Compute.Pipeline;
 using Galvoto.Compute.Placement;
 using Galvoto.Compute.Placement.Math;
+using Galvoto.Compute.Placement.Secondary;
 using Galvoto.Compute.Placement.Zones;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -93,6 +94,21 @@ public sealed partial class ComputeJobTests
             Assert.False(tag.Footprint.Envelope.Intersects(new Rect2D(0, -25, 4000, 125)));
         });
         Assert.False(output.PlacedTags[0].Footprint.Envelope.Intersects(output.PlacedTags[1].Footprint.Envelope));
+    }
+
+    [Fact]
+    public void SecondaryIndex_WrapsAnInsulatedDuctsPolygonFootprintInItsInsulation()
+    {
+        // A 1000 x 400 mm duct body given as a polygon, with 50 mm insulation.
+        Point2D[] body = [new(0, 0), new(1000, 0), new(1000, 400), new(0, 400)];
+        var duct = new ElementPlacementGeometry(ElementKey.Host(1), ElementGroup.Duct, "Rectangular", "Duct",
+            new Point2D(500, 200), 0, new Rect2D(0, 0, 1000, 400), null, new Vector2D(1, 0), 500, 200,
+            null!, [body], [], [], default, null, null, InsulationThicknessMm: 50);
+
+        var index = SecondarySpatialIndexBuilder.Build([duct]);
+
+        // The band 420..440 mm lies within the insulation above the body.
+        Assert.NotEmpty(index.Query(new Rect2D(400, 420, 600, 440)));
     }
 
     [Fact]

@@ -70,7 +70,7 @@ public static class SecondarySpatialIndexBuilder
             foreach (var polygon in element.FootprintPolygons)
             {
                 index.Insert(
-                    polygon, element.ElementId,
+                    CollisionMath.InflateConvexPolygon(polygon, ResolveInsulationThickness(element)), element.ElementId,
                     SpatialEntryKind.HostBody);
             }
             inserted = true;
