@@ -347,8 +347,8 @@ public sealed partial class ElementSetupViewModel : ObservableObject
     private static int FindCardIndex(
         IReadOnlyList<EditorBindingCard> cards, string? bindingId, string contentTypeName)
     {
-        // Split cards share an Id, so an Id match returns the first split card. The content type
-        // fallback only runs when no card carries the Id.
+        // Cards can share an Id, so an Id match must also list the content type. The content type
+        // fallback only runs when no card carries both.
         if (!string.IsNullOrWhiteSpace(bindingId))
         {
             var match = cards
@@ -356,7 +356,8 @@ public sealed partial class ElementSetupViewModel : ObservableObject
                 .FirstOrDefault(item => string.Equals(
                     item.card.BindingId,
                     bindingId,
-                    StringComparison.Ordinal));
+                    StringComparison.Ordinal) && item.card.ContentTypes.Any(content =>
+                    string.Equals(content.ContentType, contentTypeName, StringComparison.Ordinal)));
             if (match.card is not null)
                 return match.index;
         }
