@@ -171,14 +171,9 @@ public sealed partial class ElementSetupViewModel : ObservableObject
             sourceCard.TagFamilyTypeName,
             sourceCard.IsEnabled,
             [movedContent]);
-        // Clamped to 0..cards.Count, where the count still includes the source card, then shifted
-        // down by one when it lies past the source card. With 3 cards, the source at 1 and
-        // insertIndex 5, this gives 5 → 3 → 2.
+        // Clamped to 0..cards.Count. The source card keeps its other content types and stays in
+        // the list, so no shift is needed. With 3 cards and insertIndex 5, this gives 3 (last).
         var adjustedInsertIndex = Math.Max(0, Math.Min(insertIndex, cards.Count));
-        if (adjustedInsertIndex > sourceCardIndex)
-        {
-            adjustedInsertIndex--;
-        }
 
         cards.Insert(adjustedInsertIndex, movedCard);
         return SerializeEditorBindingCards(selector, cards);
