@@ -106,6 +106,23 @@ public sealed partial class ComputeJobTests
         Assert.Equal(bundle.BundleId, Assert.Single(layout.Stacks).BundleId);
     }
 
+    [Fact]
+    public void PipeDimension_KeepsItsTextOffABackgroundObstacle()
+    {
+        var raw = Raw(pipes: [Pipe(1, (0, 1000), (3000, 1000))]);
+        var frame = new ViewCoordinateFrame(new Point3D(0, 0, 0), new Vector3D(1, 0, 0), new Vector3D(0, 1, 0), new Vector3D(0, 0, 1));
+        var plan = PipeDimensionPlanner.Plan(new PipeDimensionEmissionInput(raw, ReadOnlySetHelper.Create(new HashSet<ElementKey> { ElementKey.Host(1) }),
+            [new(10, "A", new DimensionGridFrame(new Point2D(0, 0), new Vector2D(1, 0)))], frame, PipeAngleLimits.Default),
+            ReadOnlySetHelper.Create(new HashSet<(long, long)>()), 0);
+        Point2D TextWith(params DimensionAvoidanceObstacle[] obstacles) => Assert.Single(Assert.Single(PipeDimensionStackPlacer.Place(
+            new PipeDimensionLayoutInput(plan.Bundles, obstacles, [], null, DimensionLayoutSettings.ForScale(50, DimensionTextStyle.Fallback))).Stacks).Placements).Footprint.TextCenterMm;
+
+        // A Background obstacle laid over the text's free spot must push the text elsewhere.
+        var text = TextWith();
+        Assert.NotEqual(text, TextWith(new DimensionAvoidanceObstacle("Background 1", DimensionObstacleKind.Background,
+            new Rect2D(text.X - 100, text.Y - 100, text.X + 100, text.Y + 100))));
+    }
+
     [Theory]
     [InlineData("Transition", DuctTopologyRole.InlineBridge, true)]
     [InlineData("Cap", DuctTopologyRole.Barrier, false)]

@@ -42,11 +42,7 @@ internal sealed class DimensionObstacleIndex
 
         for (var index = 0; index < obstacles.Count; index++)
         {
-            // Obstacles with a default Kind get the inverted Empty range, so they are never stored
-            // in a cell and never returned by Query.
-            cells[index] = obstacles[index].Kind != default
-                ? Cells(obstacles[index].Bounds)
-                : Empty;
+            cells[index] = Cells(obstacles[index].Bounds);
             var (FirstColumn, FirstRow, LastColumn, LastRow) = cells[index];
             _firstColumn[index] = FirstColumn;
             _firstRow[index] = FirstRow;

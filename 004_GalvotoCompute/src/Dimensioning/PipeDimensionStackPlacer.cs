@@ -282,11 +282,9 @@ public static partial class PipeDimensionStackPlacer
             // Obstacles go into a spatial index so each free-space search reads only those near its span.
             for (var i = 0; i < input.Obstacles.Count; i++)
             {
-                // Obstacles of the default kind are left out of the index, so no free-space search
-                // here sees them. The key holds the obstacle's list index, which Nearby and
-                // FreeSpace cast back to read _input.Obstacles, so the key must stay that index.
-                if (input.Obstacles[i].Kind != default)
-                    _obstacles.Insert(input.Obstacles[i].Bounds, Galvoto.Compute.Elements.ElementKey.Host(i), Galvoto.Compute.Placement.SpatialEntryKind.HostBody);
+                // The key holds the obstacle's list index, which Nearby and FreeSpace cast back to
+                // read _input.Obstacles, so the key must stay that index.
+                _obstacles.Insert(input.Obstacles[i].Bounds, Galvoto.Compute.Elements.ElementKey.Host(i), Galvoto.Compute.Placement.SpatialEntryKind.HostBody);
             }
         }
 
