@@ -5,6 +5,7 @@ using Galvoto.Compute.Elements;
 using Galvoto.Compute.Pipeline;
 using Galvoto.Compute.Placement;
 using Galvoto.Compute.Placement.Math;
+using Galvoto.Compute.Placement.Secondary;
 using Galvoto.Compute.Placement.Zones;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -93,6 +94,21 @@ public sealed partial class ComputeJobTests
             Assert.False(tag.Footprint.Envelope.Intersects(new Rect2D(0, -25, 4000, 125)));
         });
         Assert.False(output.PlacedTags[0].Footprint.Envelope.Intersects(output.PlacedTags[1].Footprint.Envelope));
+    }
+
+    [Fact]
+    public void LazySecondarySearch_StopsItsStreamedSweepAtTheTimeLimit()
+    {
+        var host = new OBB(new Point2D(0, 0), new Vector2D(1, 0), new Vector2D(0, 1), 100, 100);
+        var layout = new SecondaryRigidLayout(new SecondaryCandidateGroup(ElementKey.Host(1), []), [], TagFootprint2D.AxisAligned(new Rect2D(-50, -20, 50, 20)));
+        var model = new SecondaryCenterSpaceModel(layout, host, host, PlacementCropBoundary.Uncropped, null, new Rect2D(-1000, -1000, 1000, 1000),
+            new SecondaryHostFrameCenterLimits(-1000, 1000, -1000, 1000),
+            [new(SecondarySearchRegionSide.Left, [new(-1000, -100), new(-100, -100), new(-100, 100), new(-1000, 100)]),
+             new(SecondarySearchRegionSide.Right, []), new(SecondarySearchRegionSide.Top, []), new(SecondarySearchRegionSide.Bottom, [])], [], []);
+
+        // A zero limit is spent before the sweep starts.
+        var search = SecondaryLegalAreaFinder.FindForPlacementLazy(model, [], 1, null, LeaderAttachmentSides.All, streamedSearchTimeLimitMs: 0);
+        Assert.True(search.AreaStream!.Run(_ => true, _ => false, () => false).TimedOut);
     }
 
     [Fact]

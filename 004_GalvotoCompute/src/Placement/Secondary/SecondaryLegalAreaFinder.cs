@@ -268,8 +268,9 @@ public static partial class SecondaryLegalAreaFinder
             streamedSearchTimeLimitMs,
             nameof(streamedSearchTimeLimitMs));
 
-        // The lazy shell does not materialize the expensive full-sweep tables.
-        var searchDeadline = SecondarySearchDeadline.None;
+        // The lazy shell does not materialize the expensive full-sweep tables; the streamed sweep
+        // stops at this deadline.
+        var searchDeadline = SecondarySearchDeadline.StartingNow(streamedSearchTimeLimitMs);
 
         var host = model.HostInnerRectangle;
         var exitOffsets = ProjectExitsToHost(
