@@ -143,6 +143,20 @@ public sealed class AutoTagPipelineTests
         }
     }
 
+    [Fact]
+    public void A_new_review_run_whose_save_fails_keeps_the_previous_runs_session_file()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "galvoto-review-" + Guid.NewGuid().ToString("N"), "session.json");
+        Galvoto.Revit.UI.TaggingReview.ReviewSessionFile.Save(path, () => "previous run");
+
+        // TaggingReviewSessionStore.Store's save of a new run, whose serialization throws.
+        Assert.Throws<InvalidOperationException>(() =>
+            Galvoto.Revit.UI.TaggingReview.ReviewSessionFile.SaveNewRun(path, () => throw new InvalidOperationException()));
+
+        Assert.Equal("previous run", File.ReadAllText(path));
+        Directory.Delete(Path.GetDirectoryName(path)!, recursive: true);
+    }
+
     /// <summary>
     /// AtomicTaggingPipeline.Execute's stages on a run of the selection (Place unless given), taking up after AutoTag.TriggerRules
     /// (rules and consolidation) and AutoTag.PlacementComputation (placement and write); returns the run's review.

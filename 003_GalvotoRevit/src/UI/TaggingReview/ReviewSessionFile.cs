@@ -11,12 +11,11 @@ namespace Galvoto.Revit.UI.TaggingReview
     public static class ReviewSessionFile
     {
         // A fresh run has no finished predecessor at this path, so any copy
-        // already here can only be a previous run's state. Delete it before
-        // writing anything.
+        // already here can only be a previous run's state. It is replaced only
+        // once the new run's file is written, so a failed save keeps it.
         public static void SaveNewRun(string path, Func<string> serialize)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            File.Delete(path);
 
             Save(path, serialize);
         }
