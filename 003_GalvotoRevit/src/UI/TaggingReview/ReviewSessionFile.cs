@@ -15,8 +15,6 @@ namespace Galvoto.Revit.UI.TaggingReview
         // once the new run's file is written, so a failed save keeps it.
         public static void SaveNewRun(string path, Func<string> serialize)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-
             Save(path, serialize);
         }
 
